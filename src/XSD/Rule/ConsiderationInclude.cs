@@ -1,0 +1,24 @@
+namespace Briraria.Delo.Sev.XSD.Rule
+{
+    using System;
+    using System.Xml.Serialization;
+    using System.Linq.Expressions;
+
+   /// <remarks/>
+   [System.SerializableAttribute()]
+   public enum ConsiderationInclude
+   {
+
+      /// <remarks/>
+      None,
+
+      /// <remarks/>
+      All,
+
+      /// <remarks/>
+      First,
+
+      /// <remarks/>
+      Last,
+   }
+}

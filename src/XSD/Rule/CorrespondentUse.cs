@@ -1,0 +1,18 @@
+namespace Briraria.Delo.Sev.XSD.Rule
+{
+    using System;
+    using System.Xml.Serialization;
+    using System.Linq.Expressions;
+
+   /// <remarks/>
+   [System.SerializableAttribute()]
+   public enum CorrespondentUse
+   {
+
+      /// <remarks/>
+      Sender,
+
+      /// <remarks/>
+      Author,
+   }
+}

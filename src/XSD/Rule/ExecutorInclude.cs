@@ -1,0 +1,21 @@
+namespace Briraria.Delo.Sev.XSD.Rule
+{
+    using System;
+    using System.Xml.Serialization;
+    using System.Linq.Expressions;
+
+   /// <remarks/>
+   [System.SerializableAttribute()]
+   public enum ExecutorInclude
+   {
+
+      /// <remarks/>
+      None,
+
+      /// <remarks/>
+      All,
+
+      /// <remarks/>
+      Responsible,
+   }
+}
