@@ -1,7 +1,5 @@
 using System;
 using System.Xml.Serialization;
-using Briraria.Delo.Sev.FileModel.Common;
-using Briraria.Delo.Sev.FileModel.Sev;
 
 namespace Briraria.Delo.Sev.XSD.Rule
 {

@@ -1,6 +1,5 @@
 using System;
 using System.Xml.Serialization;
-using Briraria.Delo.Sev.FileModel.Common;
 
 namespace Briraria.Delo.Sev.XSD.Rule
 {

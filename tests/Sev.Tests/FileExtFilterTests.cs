@@ -1,0 +1,10 @@
+using Xunit;
+
+namespace Sev.Tests
+{
+    public class FileExtFilterTests
+    {
+        [Fact]
+        public void Placeholder() { }
+    }
+}
