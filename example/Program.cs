@@ -1,13 +1,61 @@
 using System;
+using System.Linq;
+using Briraria.Delo.Common;
+using Briraria.Delo.Sev;
+using Briraria.Delo.Sev.Service;
 
 namespace Sev.Example
 {
+    /// <summary>
+    /// Does the host's part: loads the data file, runs one command through the module inside the
+    /// host's transaction, commits, prints the result and saves the data file back.
+    /// </summary>
     public static class Program
     {
         public static int Main(string[] args)
         {
-            Console.Error.WriteLine("usage: DATA.xml COMMAND [ARGS...]");
-            return 2;
+            if (args.Length < 2)
+            {
+                Console.Error.WriteLine("usage: DATA.xml COMMAND [ARGS...]");
+                return 2;
+            }
+            Store.Current = Store.Load(args[0]);
+            var head = WorkContext.Current.Head;
+            head.BeginDbTran();
+            try
+            {
+                Run(args[1], args.Skip(2).ToArray());
+                head.Commit();
+            }
+            catch (Exception ex)
+            {
+                head.Rollback();
+                Console.WriteLine("error: " + ex.Message + (ex is SevLogicException sev ? " (code " + sev.Code + ")" : ""));
+                return 1;
+            }
+            finally
+            {
+                Store.Current.Save(args[0]);
+            }
+            return 0;
+        }
+
+        public static void Run(string command, string[] a)
+        {
+            switch (command)
+            {
+                case "participants":
+                    foreach (var p in ParticipantHelper.Participants())
+                        Console.WriteLine($"{p.ISN_LCLASSIF}\t{p.DUE_ORGANIZ}\t{p.CLASSIF_NAME}");
+                    break;
+                case "collision":
+                    var collisions = new SevCollisionHelper();
+                    Console.WriteLine("resolve type: " + collisions.Collision(int.Parse(a[0]), a.ElementAtOrDefault(1), false));
+                    Console.Write(collisions.CollisionLog);
+                    break;
+                default:
+                    throw new ArgumentException("unknown command " + command);
+            }
         }
     }
 }

@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using Briraria.Delo.Common;
 using Briraria.Delo96.Api;
 using Briraria.Delo96.Api.Entities;
+using Briraria.Delo.Sev.Service;
 
 namespace Briraria.Delo.Sev
 {

@@ -17,6 +17,8 @@ namespace Briraria.Delo.Sev.Service
 
         internal static string GetOrCreateUID(string objectName, object id, string ownerId, string senderID) { return Default.GetOrCreateUID(objectName, id, ownerId, senderID); }
 
+        internal static string GetOrCreateUID(string objectName, object id, string ownerId) { return Default.GetOrCreateUID(objectName, id, ownerId, null); }
+
         /// <summary>
         /// Устанавливает UID объектам в соответствии с другой системой. При вызове этого метода
         /// удаляются все предыдущие ассоциации для данного объекта (у объекта может быть только одна ассоциация,
@@ -52,10 +54,16 @@ namespace Briraria.Delo.Sev.Service
         /// </summary>
         public static string LocalId(string globalId, string objectName, string ownerId, string senderID) { return Default.LocalId(globalId, objectName, ownerId, senderID); }
 
+        public static string LocalId(string globalId, string objectName) { return Default.LocalId(globalId, objectName, null, null); }
+
         /// <summary>
         /// По идентификатору обекта системы СЭВ возвращает соответствующую ассоциацию.
         /// </summary>
         public static T Entity<T>(string globalId, string ownerId, LoadOptions loadOptions) where T : EntityBase { return Default.Entity<T>(globalId, ownerId, loadOptions); }
+
+        public static T Entity<T>(string globalId) where T : EntityBase { return Default.Entity<T>(globalId, null, LoadOptions.Default); }
+
+        public static T Entity<T>(string globalId, string ownerId) where T : EntityBase { return Default.Entity<T>(globalId, ownerId, LoadOptions.Default); }
 
         /// <summary>
         /// По идентификатору обекта системы СЭВ возвращает его неполную ссылку.
@@ -74,6 +82,8 @@ namespace Briraria.Delo.Sev.Service
 
         public static IEnumerable<RESOLUTION_Ref> ResolutionRef(string globalID, string ownerID) { return Default.ResolutionRef(globalID, ownerID); }
 
+        public static IEnumerable<RESOLUTION_Ref> ResolutionRef(string globalID) { return Default.ResolutionRef(globalID, null); }
+
         public static IEnumerable<DOC_RC_Ref> DocumentsRef(string globalID, string ownerID, string senderID) { return Default.DocumentsRef(globalID, ownerID, senderID); }
 
         /// <summary>
@@ -88,6 +98,8 @@ namespace Briraria.Delo.Sev.Service
         public static IEnumerable<PRJ_RC_Ref> ProjectsRef(string globalID, string ownerID, string senderID) { return Default.ProjectsRef(globalID, ownerID, senderID); }
 
         public static IEnumerable<PRJ_VISA_SIGN_Ref> VisaSignRef(string globalID, string ownerID) { return Default.VisaSignRef(globalID, ownerID); }
+
+        public static IEnumerable<PRJ_VISA_SIGN_Ref> VisaSignRef(string globalID) { return Default.VisaSignRef(globalID, null); }
 
         /// <summary>
         /// Возвращает ссылку на проект по GLOBAL_ID.

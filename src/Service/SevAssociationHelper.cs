@@ -347,6 +347,8 @@ namespace Briraria.Delo.Sev.Service
             return res;
         }
 
+        internal IEnumerable<DOC_RC_Ref> DocumentsRef(string globalID) => DocumentsRef(globalID, null, null);
+
         internal IEnumerable<DOC_RC_Ref> DocumentsRef(string globalID, string ownerID, string senderID)
         {
             if (string.IsNullOrEmpty(globalID))

@@ -1,0 +1,8 @@
+namespace Briraria.Delo.Settings.Cryptography;
+
+/// <summary>
+/// Settings for the cryptography used when sending; the module reads none of them itself.
+/// </summary>
+public class UseCryptography
+{
+}
