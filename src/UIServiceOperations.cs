@@ -20,7 +20,6 @@ using Organization = Briraria.Delo.XSD.Organization;
 using DocumentInfo = Briraria.Delo.XSD.DocumentInfo;
 using ReportInfo = Briraria.Delo.XSD.ReportInfo;
 using System.Linq;
-using FileInfo = Briraria.Delo.XSD.FileInfo;
 using Briraria.Delo.OperationContexts;
 using Briraria.Delo.Sev.XSD.Rule;
 using Briraria.Delo.XSD.Email;

@@ -26,6 +26,6 @@ namespace Briraria.Delo.Sev.XSD
 		/// Расширение для получания произвольных данных
 		/// </summary>
 		[XmlAnyElement]
-		public List<XmlAnyElement> Data { get; set; }
+		public List<System.Xml.XmlElement> Data { get; set; }
 	}
 }

@@ -1,0 +1,55 @@
+// Stand-in for the host program's exchange-format library (Briraria.Delo.Utils.XmlValidator).
+using System.Collections.Generic;
+using System.IO;
+using System.Xml;
+using System.Xml.Schema;
+
+namespace Briraria.Delo.Utils
+{
+    /// <summary>
+    /// Validates an XML text against the schemas added as (target namespace, schema text) pairs.
+    /// Warnings count as errors, so an element no schema declares is rejected, not skipped.
+    /// </summary>
+    public class XmlValidator
+    {
+        private readonly List<string> _errors = new List<string>();
+
+        public List<KeyValuePair<string, string>> Schemas { get; } = new List<KeyValuePair<string, string>>();
+
+        /// <summary>
+        /// The errors of the last Validate, one per line with its line and position.
+        /// </summary>
+        public string ErrorsText => string.Join("\n", _errors);
+
+        public bool Validate(string xml)
+        {
+            _errors.Clear();
+            var schemaSet = new XmlSchemaSet();
+            foreach (var schema in Schemas)
+            {
+                using (var reader = XmlReader.Create(new StringReader(schema.Value)))
+                    schemaSet.Add(schema.Key, reader);
+            }
+            schemaSet.Compile();
+
+            var settings = new XmlReaderSettings
+            {
+                ValidationType = ValidationType.Schema,
+                Schemas = schemaSet,
+                ValidationFlags = XmlSchemaValidationFlags.ReportValidationWarnings,
+            };
+            settings.ValidationEventHandler += (sender, e) =>
+                _errors.Add(string.Format("({0},{1}): {2}", e.Exception.LineNumber, e.Exception.LinePosition, e.Message));
+            try
+            {
+                using (var reader = XmlReader.Create(new StringReader(xml ?? string.Empty), settings))
+                    while (reader.Read()) { }
+            }
+            catch (XmlException ex)
+            {
+                _errors.Add(string.Format("({0},{1}): {2}", ex.LineNumber, ex.LinePosition, ex.Message));
+            }
+            return _errors.Count == 0;
+        }
+    }
+}
