@@ -8,7 +8,8 @@ namespace Briraria.Delo.Utils
 {
     /// <summary>
     /// Validates an XML text against the schemas added as (target namespace, schema text) pairs.
-    /// Warnings count as errors, so an element no schema declares is rejected, not skipped.
+    /// A root element no schema declares is an error; below it, content the schemas leave open
+    /// (xs:anyType, lax wildcards) is checked only where a declaration exists.
     /// </summary>
     public class XmlValidator
     {
@@ -36,14 +37,31 @@ namespace Briraria.Delo.Utils
             {
                 ValidationType = ValidationType.Schema,
                 Schemas = schemaSet,
-                ValidationFlags = XmlSchemaValidationFlags.ReportValidationWarnings,
             };
             settings.ValidationEventHandler += (sender, e) =>
-                _errors.Add(string.Format("({0},{1}): {2}", e.Exception.LineNumber, e.Exception.LinePosition, e.Message));
+            {
+                if (e.Severity == XmlSeverityType.Error)
+                    _errors.Add(string.Format("({0},{1}): {2}", e.Exception.LineNumber, e.Exception.LinePosition, e.Message));
+            };
             try
             {
                 using (var reader = XmlReader.Create(new StringReader(xml ?? string.Empty), settings))
-                    while (reader.Read()) { }
+                {
+                    var root = true;
+                    while (reader.Read())
+                    {
+                        if (root && reader.NodeType == XmlNodeType.Element)
+                        {
+                            root = false;
+                            if (reader.SchemaInfo?.SchemaElement == null)
+                            {
+                                var info = (IXmlLineInfo)reader;
+                                _errors.Add(string.Format("({0},{1}): The element '{2}' is not declared.", info.LineNumber, info.LinePosition,
+                                    new XmlQualifiedName(reader.LocalName, reader.NamespaceURI)));
+                            }
+                        }
+                    }
+                }
             }
             catch (XmlException ex)
             {
