@@ -109,6 +109,19 @@ namespace Sev.Tests
         }
 
         [Fact]
+        public void CustomStorage_ValueLongerThanAChunkReadsBackWhole()
+        {
+            var passport = new Briraria.Delo.XSD.DocumentInfo();
+            passport.Header.ReturnID = new string('r', 4500);
+            SevCustomStorageHelper.SavePassport(5, 401, 1, passport);
+
+            Assert.Equal(3, Briraria.Delo96.Api.Entities.Helpers.CUSTOM_STORAGE_Helper.Load("Briraria.Delo.Sev.DocumentInfo:ISN#5$ParticipantIsn#401$OwnerIsn1").Count);
+            Assert.Equal(passport.Header.ReturnID, SevCustomStorageHelper.LoadPassprot(5, 401, 1).Header.ReturnID);
+            SevCustomStorageHelper.DeletePassport(5, 401, 1);
+            Assert.Null(SevCustomStorageHelper.LoadPassprot(5, 401, 1));
+        }
+
+        [Fact]
         public void Rollback_UndoesASave()
         {
             var head = WorkContext.Current.Head;
