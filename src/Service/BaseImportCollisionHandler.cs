@@ -37,6 +37,11 @@ namespace Briraria.Delo.Sev.Service
         }
 
         /// <summary>
+        /// The form of the import's callers: a collision that may not be skipped is thrown.
+        /// </summary>
+        internal int Collision(string collisionName, string msg, bool? optionalSkip) => Collision(collisionName, msg, optionalSkip != true);
+
+        /// <summary>
         /// Each Cnn method fixes the conflict text for one code. Subclasses override these to route
         /// by number instead.
         /// </summary>

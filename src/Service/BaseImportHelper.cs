@@ -593,7 +593,7 @@ namespace Briraria.Delo.Sev.Service
 
                 if (address != null && addressOptions != null && addressOptions.Use != ContactUse.DoNotUse)
                 {
-                    // In Always mode the message value overwrites the stored one. In NotOverride
+                    // In Always mode the message value overwrites the stored one. In IfEmpty
                     // mode it fills only empty fields.
                     if (NeedFillField(addressOptions.Use, org.ADDRESS))
                         org.ADDRESS = address.Text;
@@ -723,7 +723,7 @@ namespace Briraria.Delo.Sev.Service
 
         private bool NeedFillField(ContactUse use, string currValue)
         {
-            return use == ContactUse.Always || (use == ContactUse.NotOverride && string.IsNullOrEmpty(currValue));
+            return use == ContactUse.Always || (use == ContactUse.IfEmpty && string.IsNullOrEmpty(currValue));
         }
 
         private void AppendNewAddressToList(List<ADDRESS_Entity> addressList, string zipCode, string settlement, string addres, string regionDue)

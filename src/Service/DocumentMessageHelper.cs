@@ -160,7 +160,7 @@ namespace Briraria.Delo.Sev.Service
     /// <param name="subject"></param>
     /// <param name="body"></param>
     /// <returns></returns>
-    public static Envelop CreateEnvelope( long participantID, string messageDirectory, string subject, string body )
+    public static Envelop CreateEnvelope( long participantID, string messageDirectory, string subject, string body = null )
     {
       // Throws when no participant exists for the identifier. Channel and organization are read
       // without null checks.

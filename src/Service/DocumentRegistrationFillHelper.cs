@@ -501,7 +501,7 @@ namespace Briraria.Delo.Sev.Service
 			// With Skip, the passport header's sender is used as correspondent instead of the
 			// document's authors, and this is allowed only for ISHODQ groups.
 			if (_mainDocument.Type == DocumentType.MainDocument
-				&& _correspondentUse.Use == AuthorUse.Skip)
+				&& _correspondentUse.Use == CorrespondentUse.Sender)
 			{
 				if (_docGroup.RC_TYPE != (int)DOC_TYPES.ISHODQ)
 				{

@@ -83,7 +83,7 @@ namespace Briraria.Delo.Sev.Service
 
 			// Each notification part is built only when both the subscription and the rule enable
 			// it. HasSubscriptions must test the same conditions.
-			if (subscriptions.Forwarding.Include && rule.NotificationConfig.Forwarding.Include != ForwardingInclude.Skip)
+			if (subscriptions.Forwarding.Include && rule.NotificationConfig.Forwarding.Include != ForwardingInclude.None)
 			{
 				this.Forwarding(document, rule.NotificationConfig.Forwarding.Include);
 			}
@@ -93,7 +93,7 @@ namespace Briraria.Delo.Sev.Service
 				this.Redirection(document);
 			}
 
-			if (subscriptions.Consideration.Include && rule.NotificationConfig.Consideration.Include != ConsiderationInclude.Skip)
+			if (subscriptions.Consideration.Include && rule.NotificationConfig.Consideration.Include != ConsiderationInclude.None)
 			{
 				this.Consideration(document, rule.NotificationConfig.Consideration.Include, tasks);
 			}
@@ -468,9 +468,9 @@ namespace Briraria.Delo.Sev.Service
 		public bool HasSubscriptions(SendReportRule rule, Subscriptions subscriptions)
 		{
 			return subscriptions.Registration.Include && rule.NotificationConfig.Registration.Include ||
-					subscriptions.Forwarding.Include && rule.NotificationConfig.Forwarding.Include != ForwardingInclude.Skip ||
+					subscriptions.Forwarding.Include && rule.NotificationConfig.Forwarding.Include != ForwardingInclude.None ||
 					subscriptions.Redirection.Include && rule.NotificationConfig.Redirection.Include ||
-					subscriptions.Consideration.Include && rule.NotificationConfig.Consideration.Include != ConsiderationInclude.Skip ||
+					subscriptions.Consideration.Include && rule.NotificationConfig.Consideration.Include != ConsiderationInclude.None ||
 					subscriptions.Report.Include && rule.NotificationConfig.Report.Include ||
 					subscriptions.Answer.Include && rule.NotificationConfig.Answer.Include ||
 					subscriptions.AddresseeRegSubscription.Include;

@@ -448,7 +448,7 @@ namespace Briraria.Delo.Sev.Service
                 Contact pcontact = approval.ParentContact;
                 // The parent (whose visa this additional visa is) is resolved only in extended
                 // mode. Otherwise the visa is stored without a parent.
-                if (pcontact != null && options.Use == VisaSignUse.Extended)
+                if (pcontact != null && options.Use == VisaSignUse.Extraction)
                 {
                     var parentOrg = GetOrganization(pcontact);
                     if (parentOrg == null)

@@ -778,7 +778,7 @@ namespace Briraria.Delo.Sev.Service
             {
                 result.Add("Зарегистрирован");
             }
-            if (subsrc.Forwarding.Include && rule.Forwarding.Include != SubscriptionIncludeEvent.Exclude)
+            if (subsrc.Forwarding.Include && rule.Forwarding.Include != ForwardingInclude.None)
             {
                 result.Add("Переадресован");
             }
@@ -786,7 +786,7 @@ namespace Briraria.Delo.Sev.Service
             {
                 result.Add("Направлен");
             }
-            if (subsrc.Consideration.Include && rule.Consideration.Include != SubscriptionIncludeEvent.Exclude)
+            if (subsrc.Consideration.Include && rule.Consideration.Include != ConsiderationInclude.None)
             {
                 result.Add("Рассмотрен");
             }

@@ -16,7 +16,7 @@ namespace Briraria.Delo.Sev.Service {
 		/// <summary>
 		/// Returns the first matching rule in link order, or null.
 		/// </summary>
-		public static SEV_RULE_Entity Rule(SEV_PARTICIPANT_Ref participantRef, DOCGROUP_CL_Ref docGroupRef, DEPARTMENT_Entity ownerDepartment, int ruleKind) {
+		public static SEV_RULE_Entity Rule(SEV_PARTICIPANT_Ref participantRef, DOCGROUP_CL_Ref docGroupRef, DEPARTMENT_Entity ownerDepartment, long ruleKind) {
 			foreach(var ruleLink in participantRef.Entity.SEV_PARTICIPANT_RULE_List) {
 				var rule = EntityHelper.Load<SEV_RULE_Entity>(ruleLink.RULE_Ref, LoadOptions.Reload);
 

@@ -109,7 +109,7 @@ namespace Briraria.Delo.Sev.Service
 			RegisterExpansion();
 
             // Сохраняем, если что-то зарегистрировано или при обработке были ошибки.
-            if (createApproval || _result.State != SevMessageState.Success)
+            if (createApproval || _result.State != SevDocumentUpdateState.None)
             {
                 // Сохраняем все изменения.
                 _prjRcHelper.Changes.Put(_prjRcHelper.PrjRc);
