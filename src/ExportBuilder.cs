@@ -114,9 +114,9 @@ namespace Briraria.Delo.Sev
 		/// Если выгружаемый документ не виден пользователю, он будет пропущен и не попадёт в экспорт.
 		/// </summary>
 		/// <param name="docRc">Документ типа DOC_RC.</param>
-		public void Export(DOC_RC_Entity docRc)
+		public string Export(DOC_RC_Entity docRc)
 		{
-			Export(docRc, true);
+			return Export(docRc, true);
 		}
 
 		/// <summary>
@@ -169,9 +169,9 @@ namespace Briraria.Delo.Sev
 		/// Метод выгружает проект документа и помечает его как основной.
 		/// </summary>
 		/// <param name="prj">Проект.</param>
-		public void Export(PRJ_RC_Entity prj)
+		public string Export(PRJ_RC_Entity prj)
 		{
-			Export(prj, true);
+			return Export(prj, true);
 		}
 
 		/// <summary>
@@ -1353,7 +1353,7 @@ namespace Briraria.Delo.Sev
 				contact);
 		}
 
-		public static Delo.XSD.Contact CreateContact(ORGANIZ_CL_Ref organizationRef, CONTACT_Ref contactRef, string officialFio)
+		public static Delo.XSD.Contact CreateContact(ORGANIZ_CL_Ref organizationRef, CONTACT_Ref contactRef, string officialFio = null)
 		{
 			var organization = organizationRef.Entity;
 			var contact =

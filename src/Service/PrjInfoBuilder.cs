@@ -187,9 +187,9 @@ namespace Briraria.Delo.Sev.Service
             {
                 mainDoc.Control = null;
             }
-            else if (claim.Config.Project.Term.Include == XsdRule.TermInclude.OnlyGeneral)
+            else if (claim.Config.Project.Term.Include == XsdRule.TermInclude.Direction)
             {
-                // For OnlyGeneral the deadline is the latest TERM_DATE among the claimed
+                // For Direction the deadline is the latest TERM_DATE among the claimed
                 // visas/signs; Max throws if none match.
                 mainDoc.Control = new XsdDoc.DocumentControl
                 {
