@@ -7,7 +7,6 @@ using Briraria.Delo96.Api;
 using Briraria.Delo96.Api.Entities;
 using Briraria.Delo96.Api.Entities.Helpers;
 using Briraria.Delo96.Api.Extensions;
-using XSD = Briraria.Delo.XSD;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -16,6 +15,8 @@ using Briraria.Delo.Sev.Messages;
 
 namespace Briraria.Delo.Sev.Service
 {
+    using XSD = Briraria.Delo.XSD;
+
     /// <summary>
     /// Класс, формирующий XML-пакет из вложенного в проект отчёта
     /// </summary>
