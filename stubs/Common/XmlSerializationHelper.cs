@@ -35,5 +35,36 @@ namespace Briraria.Delo.Common
             using (var reader = XmlReader.Create(new StringReader(xml)))
                 return serializer.Deserialize(reader);
         }
+
+        /// <summary>Writes the object to a file (created or replaced), UTF-8, indented.</summary>
+        public static void SerializeToFile(object obj, string path, XmlSerializer serializer = null)
+        {
+            using (var stream = new FileStream(path, FileMode.Create, FileAccess.Write, FileShare.None))
+                SerializeToStream(obj, stream, null, null, serializer);
+        }
+
+        /// <summary>Writes the object to the stream; a null encoding is UTF-8, null namespaces are
+        /// the serializer's own, a null serializer is one for the object's type.</summary>
+        public static void SerializeToStream(object obj, Stream stream, Encoding encoding, XmlSerializerNamespaces namespaces, XmlSerializer serializer)
+        {
+            serializer = serializer ?? new XmlSerializer(obj.GetType());
+            using (var writer = XmlWriter.Create(stream, new XmlWriterSettings { Encoding = encoding ?? Encoding.UTF8, Indent = true, CloseOutput = false }))
+            {
+                if (namespaces == null) serializer.Serialize(writer, obj);
+                else serializer.Serialize(writer, obj, namespaces);
+            }
+        }
+
+        public static T DeserializeFromFile<T>(string path, XmlSerializer serializer = null)
+        {
+            using (var stream = File.OpenRead(path))
+                return DeserializeFromStream<T>(stream, serializer);
+        }
+
+        public static T DeserializeFromStream<T>(Stream stream, XmlSerializer serializer = null)
+        {
+            using (var reader = XmlReader.Create(stream))
+                return (T)(serializer ?? new XmlSerializer(typeof(T))).Deserialize(reader);
+        }
     }
 }
