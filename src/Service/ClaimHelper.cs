@@ -6,12 +6,10 @@ namespace Briraria.Delo.Sev.Service
   using System.Threading.Tasks;
   using Briraria.Delo.Common;
   using Briraria.Delo.Sev.XSD.Rule;
-  using Briraria.Delo.Sev.XSD.ScriptConfig;
   using Briraria.Delo96.Api;
   using Briraria.Delo96.Api.Entities;
   using Briraria.Delo96.Api.Entities.Helpers;
   using Briraria.Delo96.Api.Sev;
-  using Briraria.Platform.AppSettings.Abstractions;
 
   public class ClaimHelper
   {

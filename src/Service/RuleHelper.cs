@@ -6,7 +6,6 @@ using System.Text.RegularExpressions;
 using Briraria.Delo.Common;
 using Briraria.Delo.Sev;
 using Briraria.Delo.Sev.XSD;
-using Briraria.Delo.Sev.ValuesStorage;
 using Briraria.Delo96.Api.Entities;
 using Briraria.Delo96.Api.Entities.Helpers;
 using Briraria.Delo.XSD;

@@ -8,7 +8,7 @@ namespace Briraria.Delo96.Api.Entities.Helpers
 {
     /// <summary>A department with DUE_LINK_ORGANIZ set is a branch: it stands for that organisation
     /// in the exchange. Deleted departments link nothing.</summary>
-    public static class ClassifHelper
+    public static partial class ClassifHelper
     {
         /// <summary>The branch that stands for the organisation, or null.</summary>
         public static DEPARTMENT_Entity GetDepartmentLinkFromOrganization(this string orgDue)
