@@ -1,8 +1,12 @@
 using System;
+using System.IO;
 using System.Linq;
 using Briraria.Delo.Common;
 using Briraria.Delo.Sev;
 using Briraria.Delo.Sev.Service;
+using Briraria.Delo.XSD;
+using Briraria.Delo96.Api.Entities;
+using Briraria.Delo96.Api.Entities.Helpers;
 
 namespace Sev.Example
 {
@@ -53,9 +57,44 @@ namespace Sev.Example
                     Console.WriteLine("resolve type: " + collisions.Collision(int.Parse(a[0]), a.ElementAtOrDefault(1), false));
                     Console.Write(collisions.CollisionLog);
                     break;
+                case "export":
+                    string[] what = a[0].Split(':');
+                    var exporter = new ExportBuilder(new DocumentInfo(), "DocInfo.xml", 8);
+                    if (what[0] == "prj") exporter.Export(new PRJ_RC_Ref(long.Parse(what[1])).Entity);
+                    else exporter.Export(new DOC_RC_Ref(long.Parse(what[1])).Entity);
+                    Directory.CreateDirectory(a[1]);
+                    exporter.ExportFileContents(a[1]);
+                    exporter.Save(a[1], SevSerializer.DocInfoSerializer);
+                    PrintFiles(a[1]);
+                    break;
+                case "doc-claims":
+                    var docHelper = new DOC_RC_Helper { DocRc = EntityHelper.LoadForEdit<DOC_RC_Entity>(new DOC_RC_Ref(long.Parse(a[0]))) };
+                    var claims = ClaimHelper.GetClaimList(docHelper);
+                    ClaimHelper.SendClaim(claims, docHelper);
+                    PrintFiles(Path.Combine(SevConfigHelper.GetDirectory(), "Claims"));
+                    break;
+                case "prj-claims":
+                    var prjHelper = new PRJ_RC_Helper { PrjRc = EntityHelper.LoadForEdit<PRJ_RC_Entity>(new PRJ_RC_Ref(long.Parse(a[0]))) };
+                    foreach (var claim in ClaimHelper.GetClaimList(prjHelper))
+                        Console.WriteLine(claim.ToXML());
+                    break;
+                case "receive-rule":
+                    var passport = (DocumentInfo)XmlSerializationHelper.DeserializeFromXml(File.ReadAllText(Path.Combine(a[0], "DocInfo.xml")), SevSerializer.DocInfoSerializer);
+                    var rule = RuleHelper.ReceiveDocumentRule(new SEV_PARTICIPANT_Ref(long.Parse(a[1])), passport,
+                        ClassifHelper.GetDepartmentLinkFromOrganization(a[2]), (int)SevOutService.ServiceType.ReceiveDocument, out var notFound);
+                    Console.WriteLine(rule == null ? "no rule" : $"rule {rule.ISN_LCLASSIF}\t{rule.CLASSIF_NAME}");
+                    foreach (var contact in notFound)
+                        Console.WriteLine("addressee not found: " + (contact.OfficialPerson?.FIO ?? contact.Department?.Name ?? contact.Organization?.ShortName));
+                    break;
                 default:
                     throw new ArgumentException("unknown command " + command);
             }
+        }
+
+        static void PrintFiles(string directory)
+        {
+            foreach (string file in Directory.GetFiles(directory, "*", SearchOption.AllDirectories).OrderBy(f => f))
+                Console.WriteLine($"{file}\t{new FileInfo(file).Length}");
         }
     }
 }
