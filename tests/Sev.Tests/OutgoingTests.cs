@@ -1,0 +1,110 @@
+using System.IO;
+using System.Linq;
+using Briraria.Delo.Common;
+using Briraria.Delo.Sev;
+using Briraria.Delo.Sev.Service;
+using Briraria.Delo.XSD;
+using Briraria.Delo96.Api.Entities;
+using Briraria.Delo96.Api.Entities.Helpers;
+using Xunit;
+
+namespace Sev.Tests
+{
+    public class OutgoingTests
+    {
+        readonly string _dir = Data.Load();
+
+        static DOC_RC_Helper Card(long isn) => new DOC_RC_Helper { DocRc = EntityHelper.LoadForEdit<DOC_RC_Entity>(new DOC_RC_Ref(isn)) };
+
+        static DocumentInfo Export(string outDir, DOC_RC_Entity doc)
+        {
+            var exporter = new ExportBuilder(new DocumentInfo(), "DocInfo.xml", 8);
+            exporter.Export(doc);
+            Directory.CreateDirectory(outDir);
+            exporter.ExportFileContents(outDir);
+            exporter.Save(outDir, SevSerializer.DocInfoSerializer);
+            return (DocumentInfo)File.ReadAllText(Path.Combine(outDir, "DocInfo.xml")).DeserializeFromXml(SevSerializer.DocInfoSerializer);
+        }
+
+        [Fact]
+        public void DocumentClaims_OnePerParticipantQueuedAndMarked()
+        {
+            var helper = Card(1001);
+            var claims = ClaimHelper.GetClaimList(helper);
+            Assert.Equal(new[] { "0.2.", "0.3." }, claims.Select(c => c.Recipients.Single().DUE_ORGANIZ));
+            // The resolution goes only to the organisation of one of its executors.
+            Assert.Equal(new[] { 1007L }, claims[0].Tasks.Select(t => t.ISN_RESOLUTION));
+            Assert.Empty(claims[1].Tasks);
+
+            ClaimHelper.SendClaim(claims, helper);
+
+            Assert.Equal(2, Directory.GetFiles(Path.Combine(SevConfigHelper.GetDirectory(), "Claims"), "*.claim", SearchOption.AllDirectories).Length);
+            Assert.All(new DOC_RC_Ref(1001).Entity.REF_SEND_List, rs => Assert.Equal(-3, rs.ISN_REESTR));
+            Assert.Empty(ClaimHelper.GetClaimList(Card(1001)));
+        }
+
+        [Fact]
+        public void DocumentClaim_LeavesOutWhatItIsToldTo()
+        {
+            var claim = ClaimHelper.GetClaimList(Card(1001))[0];
+            Assert.Contains("ISN_REF_LINK=\"1009\"", claim.ToXML());
+            Assert.Contains("ISN_RESOLUTION=\"1007\"", claim.ToXML());
+
+            claim.DontIncludeLinks = claim.DontIncludeResolutions = claim.DontIncludeSubscriptions = true;
+            claim.Subscriptions.Reception.Include = true;
+            string xml = claim.ToXML();
+            Assert.DoesNotContain("ISN_REF_LINK", xml);
+            Assert.DoesNotContain("ISN_RESOLUTION", xml);
+            Assert.DoesNotContain("Include=\"true\"", xml.Substring(xml.IndexOf("<Subscriptions")));
+        }
+
+        [Fact]
+        public void ProjectClaims_OnePerParticipantWithItsVisaOrSign()
+        {
+            var claims = ClaimHelper.GetClaimList(new PRJ_RC_Helper { PrjRc = new PRJ_RC_Ref(1100).Entity });
+            Assert.Equal(new[] { 1101L, 1102L }, claims.Select(c => c.Recipients.Single().ISN_PRJ_VISA_SIGN));
+            Assert.Contains("<VisaSign ISN_PRJ_VISA_SIGN=\"1102\" />", claims[1].ToXML());
+        }
+
+        [Fact]
+        public void Export_WritesThePassportAndTheFiles()
+        {
+            string outDir = Path.Combine(_dir, "out");
+            var passport = Export(outDir, new DOC_RC_Ref(1001).Entity);
+
+            var main = passport.DocumentList.Document.Single(d => d.MainDocument);
+            Assert.Equal("01-15/7", main.RegistrationInfo.Number);
+            Assert.Equal(2, main.File.Count);
+            Assert.Equal("Подготовить договор поставки", passport.TaskList.Task.Single().Text);
+            Assert.Equal(File.ReadAllText(Path.Combine(_dir, "files-a", "letter.txt")), File.ReadAllText(Path.Combine(outDir, "[1].txt")));
+        }
+
+        [Fact]
+        public void Export_LeavesOutAFileTheUserMayNotRead()
+        {
+            var file = EntityHelper.LoadForEdit<REF_FILE_Entity>(new REF_FILE_Ref(1006));
+            file.SECURLEVEL = 2;
+            var changes = new Changes();
+            changes.Put(file);
+            changes.Save();
+
+            var main = Export(Path.Combine(_dir, "out"), new DOC_RC_Ref(1001).Entity).DocumentList.Document.Single(d => d.MainDocument);
+            Assert.Equal(new[] { "1005" }, main.File.Select(f => f.LID));
+        }
+
+        [Fact]
+        public void ReceiveRule_MatchesTheGroupByItsEtalonAndNamesTheUnknownAddressee()
+        {
+            Data.Load("org-b.xml");
+            var passport = (DocumentInfo)File.ReadAllText(Path.Combine(_dir, "msg-a-to-b", "DocInfo.xml")).DeserializeFromXml(SevSerializer.DocInfoSerializer);
+            var branch = ClassifHelper.GetDepartmentLinkFromOrganization("0.1.");
+
+            var rule = RuleHelper.ReceiveDocumentRule(new SEV_PARTICIPANT_Ref(501), passport, branch, 2, out var notFound);
+            Assert.Equal(902, rule.ISN_LCLASSIF);
+            Assert.Equal("Иванова Н.Н.", notFound.Single().OfficialPerson.FIO);
+
+            passport.DocumentList.Document.Single(d => d.MainDocument).Group.Name = "Приказы";
+            Assert.Null(RuleHelper.ReceiveDocumentRule(new SEV_PARTICIPANT_Ref(501), passport, branch, 2, out _));
+        }
+    }
+}
