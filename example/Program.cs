@@ -1,8 +1,12 @@
 using System;
+using System.IO;
 using System.Linq;
 using Briraria.Delo.Common;
 using Briraria.Delo.Sev;
 using Briraria.Delo.Sev.Service;
+using Briraria.Delo.Sev.Sync;
+using Briraria.Delo.XSD;
+using Briraria.Delo96.Api.Entities;
 
 namespace Sev.Example
 {
@@ -53,6 +57,36 @@ namespace Sev.Example
                     Console.WriteLine("resolve type: " + collisions.Collision(int.Parse(a[0]), a.ElementAtOrDefault(1), false));
                     Console.Write(collisions.CollisionLog);
                     break;
+                case "send-sync":
+                {
+                    string claims = Path.Combine(SevConfigHelper.GetDirectory() ?? "", "Claims");
+                    string[] Sent() => Directory.Exists(claims) ? Directory.GetFiles(claims, "*.sync") : new string[0];
+                    var before = Sent();
+                    SyncHelper.SendDepartmentsSyncInfo(a[0], a.Skip(1).ToList());
+                    foreach (string path in Sent().Except(before)) Console.WriteLine(path);
+                    break;
+                }
+                case "sync-info":
+                {
+                    var builder = new SyncInfoBuilder(new ORGANIZ_CL_Ref(a[0]).Entity);
+                    builder.AppendSenderSyncContacts();
+                    builder.SetRecipient(new ORGANIZ_CL_Ref(a[1]));
+                    Directory.CreateDirectory(a[2]);
+                    builder.Export(a[2]);
+                    Console.WriteLine(Path.Combine(a[2], "SyncInfo.xml"));
+                    break;
+                }
+                case "apply-sync":
+                {
+                    var info = XmlSerializationHelper.DeserializeFromFile<SyncInfo>(a[0]);
+                    var update = new SyncUpdateHelper(info);
+                    string report = update.Update().SerializeToXml();
+                    SyncHelper.SaveSyncDate(update.ParticipantIsn, info.Header.Time);
+                    File.WriteAllText(Path.Combine(Path.GetDirectoryName(Path.GetFullPath(a[0])), "SyncReport.xml"), report);
+                    Console.WriteLine(report);
+                    Console.WriteLine("last sync date: " + SyncHelper.LoadLastSyncDate(update.ParticipantIsn));
+                    break;
+                }
                 default:
                     throw new ArgumentException("unknown command " + command);
             }

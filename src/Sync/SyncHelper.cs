@@ -216,9 +216,9 @@ namespace Briraria.Delo.Sev.Sync
             AppTrace.Info(@"Обновление или добавление {0} GLOBAL_ID={1} для {2}.", objectName, syncIdent, contact.ISN_CONTACT);
             AssociationHelper.AssignUID(objectName, contact.ISN_CONTACT, syncIdent, null);
 
-            // Mirrors the new identifier on the entity; the caller is responsible for saving the
+            // Mirrors a new SEV index on the entity; the caller is responsible for saving the
             // contact.
-            contact.SEV_INDEX = syncIdent;
+            if (objectName == CONTACT) contact.SEV_INDEX = syncIdent;
             return true;
         }
 
@@ -275,7 +275,7 @@ namespace Briraria.Delo.Sev.Sync
         }
 
         /// <summary>
-        /// The datetime argument is not used; the stored date is always the current local time.
+        /// Stores the given date as the participant's sync file date.
         /// </summary>
         public static void SaveSyncDate(long participantISN, DateTime datetime)
         {
@@ -286,7 +286,7 @@ namespace Briraria.Delo.Sev.Sync
 
                 ISN_SEV_SYNC_REPORT = changes.CreateISN("SEQ_CLASSIF"),
                 ISN_PARTICIPANT = participantISN,
-                FILE_SYNC_DATE = DateTime.Now
+                FILE_SYNC_DATE = datetime
             };
 
             changes.Put(sevSyncReportEnt);
