@@ -132,7 +132,7 @@ namespace Briraria.Delo.Sev.Sync
 
                             // The exchange index is assigned without reporting it; only a newly
                             // assigned identity code is reported as a change.
-                            SyncHelper.UpdateGlobalID(contact, syncContact, SyncHelper.CONTACT);
+                            changed |= SyncHelper.UpdateGlobalID(contact, syncContact, SyncHelper.CONTACT);
 
                             if (SyncHelper.UpdateGlobalID(contact, syncContact, SyncHelper.IDENTITY_CODE))
                             {
