@@ -7,6 +7,7 @@ using Briraria.Delo.Sev.Service;
 using Briraria.Delo.XSD;
 using Briraria.Delo96.Api.Entities;
 using Briraria.Delo96.Api.Entities.Helpers;
+using Briraria.Delo.Sev.Sync;
 
 namespace Sev.Example
 {
@@ -85,6 +86,30 @@ namespace Sev.Example
                     Console.WriteLine(rule == null ? "no rule" : $"rule {rule.ISN_LCLASSIF}\t{rule.CLASSIF_NAME}");
                     foreach (var contact in notFound)
                         Console.WriteLine("addressee not found: " + (contact.OfficialPerson?.FIO ?? contact.Department?.Name ?? contact.Organization?.ShortName));
+                    break;
+                case "send-sync":
+                    string claimsDir = Path.Combine(SevConfigHelper.GetDirectory(), "Claims");
+                    var before = Directory.Exists(claimsDir) ? Directory.GetFiles(claimsDir, "*.sync") : new string[0];
+                    SyncHelper.SendDepartmentsSyncInfo(a[0], a.Skip(1).ToList());
+                    foreach (string path in Directory.GetFiles(claimsDir, "*.sync").Except(before))
+                        Console.WriteLine(path);
+                    break;
+                case "sync-info":
+                    var builder = new SyncInfoBuilder(new ORGANIZ_CL_Ref(a[0]).Entity);
+                    builder.AppendSenderSyncContacts();
+                    builder.SetRecipient(new ORGANIZ_CL_Ref(a[1]));
+                    Directory.CreateDirectory(a[2]);
+                    builder.Export(a[2]);
+                    Console.WriteLine(Path.Combine(a[2], "SyncInfo.xml"));
+                    break;
+                case "apply-sync":
+                    var info = XmlSerializationHelper.DeserializeFromFile<SyncInfo>(a[0]);
+                    var update = new SyncUpdateHelper(info);
+                    string report = update.Update().SerializeToXml();
+                    SyncHelper.SaveSyncDate(update.ParticipantIsn, info.Header.Time);
+                    File.WriteAllText(Path.Combine(Path.GetDirectoryName(Path.GetFullPath(a[0])), "SyncReport.xml"), report);
+                    Console.WriteLine(report);
+                    Console.WriteLine("last sync date: " + SyncHelper.LoadLastSyncDate(update.ParticipantIsn));
                     break;
                 default:
                     throw new ArgumentException("unknown command " + command);
