@@ -1,7 +1,6 @@
 using Briraria.Delo.Common;
 using Briraria.Delo.Sev.XSD.Rule;
 using Briraria.Delo.Sev.Extensions;
-using Briraria.Delo.Sev.Utils;
 using Briraria.Delo.Utils;
 using Briraria.Delo96.Api;
 using Briraria.Delo96.Api.Entities;
@@ -11,7 +10,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using Briraria.Delo.Sev.Messages;
 
 namespace Briraria.Delo.Sev.Service
 {

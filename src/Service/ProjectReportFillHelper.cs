@@ -1,6 +1,5 @@
 using Briraria.Delo.Common;
 using Briraria.Delo.Sev.Extensions;
-using Briraria.Delo.Sev.Naming;
 using Briraria.Delo.Sev.XSD.Rule;
 using Briraria.Delo.Utils;
 using Briraria.Delo.XSD;
@@ -8,7 +7,6 @@ using Briraria.Delo96.Api;
 using Briraria.Delo96.Api.Entities;
 using Briraria.Delo96.Api.Entities.Helpers;
 using Briraria.Delo96.Api.Extensions;
-using Briraria.Platform.AppSettings.Abstractions;
 using System;
 using System.Collections.Generic;
 using System.IO;
