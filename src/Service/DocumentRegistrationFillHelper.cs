@@ -7,13 +7,11 @@ using Briraria.Delo.Common;
 using Briraria.Delo.Exceptions;
 using Briraria.Delo.Sev.Extensions;
 using Briraria.Delo.Sev.XSD.Rule;
-using Briraria.Delo.Sev.XSD.Task;
 using Briraria.Delo.XSD;
 using Briraria.Delo96.Api;
 using Briraria.Delo96.Api.Entities;
 using Briraria.Delo96.Api.Entities.Helpers;
 using Briraria.Delo96.Api.Extensions;
-using Briraria.Delo96.Api.Update;
 
 namespace Briraria.Delo.Sev.Service
 {
@@ -808,7 +806,7 @@ namespace Briraria.Delo.Sev.Service
 				if (rfe.EDSContact != null && rfe.EDSContact.Contact != null && rfe.EDSContact.Contact.Organization != null)
 				{
 					ORGANIZ_CL_Entity org =
-						AssociationHelper.Entity<ORGANIZ_CL_Entity>(rfe.EDSContact.Contact.Organization.UID, null, null);
+						AssociationHelper.Entity<ORGANIZ_CL_Entity>(rfe.EDSContact.Contact.Organization.UID, null);
 					if (org != null)
 					{
 						CONTACT_Ref person = GetContact(org.Ref, rfe.EDSContact.Contact);

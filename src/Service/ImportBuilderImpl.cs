@@ -12,7 +12,6 @@ namespace Briraria.Delo.Sev.Service
   using Briraria.Delo96.Api;
   using Briraria.Delo96.Api.Entities;
   using Briraria.Delo96.Api.Entities.Helpers;
-  using Briraria.Delo.Common.Security;
   using Briraria.Delo.Sev.XSD.Rule;
 /*------------------------------------------------------------------------------*/
 # region ImportBuilderImpl

@@ -10,8 +10,6 @@ namespace Briraria.Delo.Sev.Service
     using Briraria.Delo96.Api.Entities;
     using Briraria.Delo96.Api.Entities.Helpers;
     using Briraria.Delo96.Api.Extensions;
-    using Briraria.Delo96.Api.Storage;
-    using Briraria.Delo96.Api.Update;
     using System;
     using System.Collections.Generic;
     using System.IO;
@@ -680,7 +678,7 @@ namespace Briraria.Delo.Sev.Service
                 // Т.к. структура сертификата не известна, то оставим пустое значение 
                 rfileEDS.ID_CERTIFICATE = null;
                 rfileEDS.CERTIFICATE_OWNER = ValidateLength(rfe.Certificate, REF_FILE_EDS_Helper.CERTIFICATE_OWNER_MAX_LENGTH, "Владелец сертификата");
-                rfileEDS.ISN_SIGN_KIND = rfe.KindID;
+                rfileEDS.ISN_SIGN_KIND = (int?)rfe.KindID;
                 rfileEDS.SIGN_TEXT = rfe.Type;
                 rfileEDS.SIGNING_DATE = rfe.Date;
                 rfileEDS.DUE_PERSON = duePerson;

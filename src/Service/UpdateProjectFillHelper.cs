@@ -7,7 +7,6 @@ using Briraria.Delo96.Api;
 using Briraria.Delo96.Api.Entities;
 using Briraria.Delo96.Api.Entities.Helpers;
 using Briraria.Delo96.Api.Extensions;
-using Briraria.Delo96.Api.Update;
 using System;
 using System.Collections.Generic;
 using System.Data;

@@ -70,6 +70,8 @@ namespace Briraria.Delo.Common
         internal Dictionary<string, List<Dictionary<string, string>>> Tables = new Dictionary<string, List<Dictionary<string, string>>>();
         internal Dictionary<string, byte[]> Files = new Dictionary<string, byte[]>();
         internal Dictionary<string, List<string>> CustomStorage = new Dictionary<string, List<string>>();
+        /// <summary>The flags and object id a custom storage key was saved with.</summary>
+        internal Dictionary<string, (int Flags, string ObjectId)> CustomStorageOwners = new Dictionary<string, (int, string)>();
         internal long Sequence = 1000;
         public Dictionary<string, string> Config { get; private set; } = new Dictionary<string, string>();
         public Dictionary<string, XElement> Settings { get; private set; } = new Dictionary<string, XElement>();
@@ -164,6 +166,7 @@ namespace Briraria.Delo.Common
                     return;
                 case EntityStateEnum.Added:
                 case EntityStateEnum.Changed:
+                    entity.OnWriting(this);
                     if (entity._State == EntityStateEnum.Added && meta.Columns.TryGetValue("INS_DATE", out PropertyInfo ins) && entity["INS_DATE"] == null)
                         ins.SetValue(entity, DateTime.Now);
                     var row = entity.Values.ToDictionary(v => v.Key, v => ToText(v.Value));
@@ -191,6 +194,7 @@ namespace Briraria.Delo.Common
             Tables = saved.Tables;
             Files = saved.Files;
             CustomStorage = saved.CustomStorage;
+            CustomStorageOwners = saved.CustomStorageOwners;
             Sequence = saved.Sequence;
         }
 
@@ -199,6 +203,7 @@ namespace Briraria.Delo.Common
             Tables = Tables.ToDictionary(t => t.Key, t => t.Value.Select(r => new Dictionary<string, string>(r)).ToList()),
             Files = new Dictionary<string, byte[]>(Files),
             CustomStorage = CustomStorage.ToDictionary(c => c.Key, c => c.Value.ToList()),
+            CustomStorageOwners = new Dictionary<string, (int, string)>(CustomStorageOwners),
             Sequence = Sequence, Config = Config, Settings = Settings, UserIsn = UserIsn, Directory = Directory,
         };
 
@@ -220,6 +225,7 @@ namespace Briraria.Delo.Common
                     case "Storage":
                         if (!store.CustomStorage.TryGetValue(a("Key"), out var values)) store.CustomStorage[a("Key")] = values = new List<string>();
                         values.Add(a("Value"));
+                        if (a("ObjectId") != null) store.CustomStorageOwners[a("Key")] = (int.Parse(a("Flags") ?? "0"), a("ObjectId"));
                         break;
                     case "File":
                         store.Files[a("Table") + "#" + a("Isn")] = a("Path") != null
@@ -244,7 +250,8 @@ namespace Briraria.Delo.Common
             foreach (var table in Tables)
                 root.Add(table.Value.Select(r => new XElement(table.Key, r.Where(c => c.Value != null).Select(c => new XAttribute(c.Key, c.Value)))));
             foreach (var s in CustomStorage)
-                root.Add(s.Value.Select(v => new XElement("Storage", new XAttribute("Key", s.Key), new XAttribute("Value", v))));
+                root.Add(s.Value.Select(v => new XElement("Storage", new XAttribute("Key", s.Key), new XAttribute("Value", v),
+                    CustomStorageOwners.TryGetValue(s.Key, out var owner) ? new object[] { new XAttribute("Flags", owner.Flags), new XAttribute("ObjectId", owner.ObjectId) } : null)));
             foreach (var f in Files)
             {
                 string[] key = f.Key.Split('#');

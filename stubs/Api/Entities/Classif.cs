@@ -15,6 +15,8 @@ namespace Briraria.Delo96.Api.Entities
         public string CITY { get => Get<string>(); set => Set(value); }
         public string ZIPCODE { get => Get<string>(); set => Set(value); }
         public string DUE_REGION { get => Get<string>(); set => Set(value); }
+        /// <summary>Days from a document's date to its plan date for this correspondent.</summary>
+        public int? PLAN_TERM { get => Get<int?>(); set => Set(value); }
         [Child("DUE_ORGANIZ", "DUE")] public List<CONTACT_Entity> CONTACT_List { get; set; } = new List<CONTACT_Entity>();
         [Child("DUE_ORGANIZ", "DUE")] public List<ADDRESS_Entity> ADDRESS_List { get; set; } = new List<ADDRESS_Entity>();
         /// <summary>The user-list items that name this organisation (by ISN_NODE): what the
@@ -93,6 +95,8 @@ namespace Briraria.Delo96.Api.Entities
     /// <item>ADD_ORGANIZ, EDIT_ORGANIZ, ADD_CITIZEN, EDIT_CITIZEN, EXEC_RESOLUTION: 1 = the right is held.</item>
     /// <item>SEV_ALLOW_DELIVERY, FILE_DONT_DEL, FILE_LOCK: the user's parameters, 1 = on.</item>
     /// <item>DUE_CARD, ISN_CABINET: the card index and cabinet the user works in.</item>
+    /// <item>REG_DOCGROUPS: the DUEs of the document groups (with the groups under them) whose
+    /// cards the user may register, comma-separated.</item>
     /// </list></summary>
     public class USER_CL_Entity : ClassifEntity
     {
@@ -109,6 +113,7 @@ namespace Briraria.Delo96.Api.Entities
         public int FILE_LOCK { get => Get<int>(); set => Set(value); }
         public string DUE_CARD { get => Get<string>(); set => Set(value); }
         public long? ISN_CABINET { get => Get<long?>(); set => Set(value); }
+        public string REG_DOCGROUPS { get => Get<string>(); set => Set(value); }
         public UserRights Rights => new UserRights(this);
         public UserParms Parms => new UserParms(this);
         public new USER_CL_Ref Ref => (USER_CL_Ref)base.Ref;
@@ -263,6 +268,8 @@ namespace Briraria.Delo96.Api.Entities
         public int? TEST_UNIQ_FLAG { get => Get<int?>(); set => Set(value); }
         public int? PRJ_TEST_UNIQ_FLAG { get => Get<int?>(); set => Set(value); }
         public int? PRJ_NUM_FLAG { get => Get<int?>(); set => Set(value); }
+        /// <summary>Days from a card's date to its plan date.</summary>
+        public int? PLAN_TERM { get => Get<int?>(); set => Set(value); }
         /// <summary>The additional fields of the group's cards, in row order.</summary>
         [Child("DUE_DOCGROUP", "DUE")] public List<AR_DOCGROUP_Entity> AR_DOCGROUP_List { get; set; } = new List<AR_DOCGROUP_Entity>();
         /// <summary>A group with no group under it.</summary>
@@ -299,6 +306,8 @@ namespace Briraria.Delo96.Api.Entities
         public decimal? MIN_VAL { get => Get<decimal?>(); set => Set(value); }
         public decimal? MAX_VAL { get => Get<decimal?>(); set => Set(value); }
         public int USE_LIST_FLAG { get => Get<int>(); set => Set(value); }
+        /// <summary>1: a field of the card's rubrics (AR_RUBRIC_VALUE), not of the card.</summary>
+        public int RUBRIC_FLAG { get => Get<int>(); set => Set(value); }
         [Child("ISN_AR_DESCRIPT")] public List<AR_VALUE_LIST_Entity> AR_VALUE_LIST_List { get; set; } = new List<AR_VALUE_LIST_Entity>();
         public new AR_DESCRIPT_Ref Ref => (AR_DESCRIPT_Ref)base.Ref;
     }

@@ -81,6 +81,16 @@ namespace Briraria.Delo96.Api.Entities
         public DOCGROUP_CL_Ref DOCGROUP_Ref => DUE_DOCGROUP == null ? null : new DOCGROUP_CL_Ref(DUE_DOCGROUP);
         public SECURITY_CL_Ref SECURITY_CL_Ref => SECURLEVEL == null ? null : new SECURITY_CL_Ref(SECURLEVEL.Value);
         public new PRJ_RC_Ref Ref => (PRJ_RC_Ref)base.Ref;
+
+        /// <summary>A current version makes the other versions of its batch not current.</summary>
+        internal override void OnWriting(Briraria.Delo.Common.Store store)
+        {
+            if (CURRENT_FLAG != 1) return;
+            string batch = ISN_PRJ_BATCH.ToString(System.Globalization.CultureInfo.InvariantCulture), self = ISN_PRJ.ToString(System.Globalization.CultureInfo.InvariantCulture);
+            foreach (var row in store.Table("PRJ_RC"))
+                if (row.TryGetValue("ISN_PRJ_BATCH", out string b) && b == batch && row.TryGetValue("ISN_PRJ", out string p) && p != self)
+                    row["CURRENT_FLAG"] = "0";
+        }
     }
 
     public class PRJ_RC_Ref : EntityRef<PRJ_RC_Entity>

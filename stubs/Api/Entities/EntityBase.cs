@@ -52,6 +52,9 @@ namespace Briraria.Delo96.Api.Entities
 
         public bool IsDirty(string column) => Dirty.Contains(column);
 
+        /// <summary>Called by the store just before the row is written (added or changed).</summary>
+        internal virtual void OnWriting(Store store) { }
+
         /// <summary>A dynamic column (additional fields).</summary>
         public object this[string column]
         {

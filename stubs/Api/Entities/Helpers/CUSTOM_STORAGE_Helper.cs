@@ -22,6 +22,19 @@ namespace Briraria.Delo96.Api.Entities.Helpers
                 throw LogicTrace.Err("Значение длиннее {0} символов: {1}", MaxValueLength, key);
             if (list.Count == 0) Store.Current.CustomStorage.Remove(key);
             else Store.Current.CustomStorage[key] = list;
+            if (list.Count == 0) Store.Current.CustomStorageOwners.Remove(key);
         }
+
+        /// <summary>Like <see cref="Save(string, IEnumerable{string})"/>, and records the flags
+        /// (128: the values belong to the object) and the id of the object the values belong to.</summary>
+        public static void Save(string key, IEnumerable<string> values, int flags, string objectId)
+        {
+            Save(key, values);
+            if (Store.Current.CustomStorage.ContainsKey(key)) Store.Current.CustomStorageOwners[key] = (flags, objectId);
+        }
+
+        /// <summary>Values about the folders of a cabinet (the object).</summary>
+        public static void Save(string key, IEnumerable<string> values, FolderContentType flags, string objectId) =>
+            Save(key, values, (int)flags, objectId);
     }
 }

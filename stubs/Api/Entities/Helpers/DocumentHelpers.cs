@@ -9,7 +9,7 @@ namespace Briraria.Delo96.Api.Entities.Helpers
 {
     /// <summary>Works on one card (<see cref="DocRc"/>) for one user (<see cref="User"/>, the
     /// current user unless set).</summary>
-    public class DOC_RC_Helper
+    public partial class DOC_RC_Helper
     {
         Changes _changes;
         DOC_RCSaveContext _viewContext;
@@ -53,7 +53,7 @@ namespace Briraria.Delo96.Api.Entities.Helpers
     }
 
     /// <summary>Works on one resolution (<see cref="Res"/>) of the card of <see cref="DocHelper"/>.</summary>
-    public class RESOLUTION_Helper
+    public partial class RESOLUTION_Helper
     {
         internal RESOLUTION_Helper(DOC_RC_Helper docHelper, RESOLUTION_Entity res)
         {
@@ -138,7 +138,7 @@ namespace Briraria.Delo96.Api.Entities.Helpers
 
     /// <summary>Works on one project (<see cref="PrjRc"/>) for one user (<see cref="User"/>, the
     /// current user unless set).</summary>
-    public class PRJ_RC_Helper
+    public partial class PRJ_RC_Helper
     {
         Changes _changes;
         DOC_RCSaveContext _viewContext;
