@@ -86,6 +86,21 @@ namespace Sev.Example
                     foreach (var contact in notFound)
                         Console.WriteLine("addressee not found: " + (contact.OfficialPerson?.FIO ?? contact.Department?.Name ?? contact.Organization?.ShortName));
                     break;
+                case "import":
+                    var request = new RequestContextBase();
+                    var importer = new ImportBuilder(request)
+                    {
+                        Passport = (DocumentInfo)XmlSerializationHelper.DeserializeFromXml(File.ReadAllText(Path.Combine(a[0], "DocInfo.xml")), SevSerializer.DocInfoSerializer),
+                        GetResourceContent = name => File.Exists(Path.Combine(a[0], name)) ? Path.Combine(a[0], name) : null,
+                    };
+                    importer.Import();
+                    request.Changes.Save();
+                    foreach (var card in request.Changes.Proposed.OfType<DOC_RC_Entity>())
+                        Console.WriteLine($"card {card.ISN_DOC}\t{card.FREE_NUM}");
+                    foreach (var project in request.Changes.Proposed.OfType<PRJ_RC_Entity>())
+                        Console.WriteLine($"project {project.ISN_PRJ}\t{project.FREE_NUM}");
+                    Console.Write(importer.GetCollisionLog());
+                    break;
                 default:
                     throw new ArgumentException("unknown command " + command);
             }

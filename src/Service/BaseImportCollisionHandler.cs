@@ -37,9 +37,10 @@ namespace Briraria.Delo.Sev.Service
         }
 
         /// <summary>
-        /// The form of the import's callers: a collision that may not be skipped is thrown.
+        /// The form of the import's callers: a collision marked optionalSkip stops the import
+        /// (the callers go on past the others with continue, and dereference what it found missing).
         /// </summary>
-        internal int Collision(string collisionName, string msg, bool? optionalSkip) => Collision(collisionName, msg, optionalSkip != true);
+        internal int Collision(string collisionName, string msg, bool? optionalSkip) => Collision(collisionName, msg, optionalSkip == true);
 
         /// <summary>
         /// Each Cnn method fixes the conflict text for one code. Subclasses override these to route

@@ -233,7 +233,15 @@ namespace Briraria.Delo.Common
                             : Convert.FromBase64String(e.Value);
                         break;
                     default:
-                        store.Table(e.Name.LocalName).Add(e.Attributes().ToDictionary(x => x.Name.LocalName, x => x.Value));
+                        // A row with the key of an earlier row of the table adds its columns to
+                        // that row (a later block of the file can extend a row).
+                        var row = e.Attributes().ToDictionary(x => x.Name.LocalName, x => x.Value);
+                        Type type = typeof(Store).Assembly.GetType("Briraria.Delo96.Api.Entities." + e.Name.LocalName + "_Entity");
+                        var keys = type == null ? new List<string>() : EntityMeta.Of(type).Keys.Select(k => k.Name).ToList();
+                        var earlier = keys.Count == 0 || !keys.All(row.ContainsKey) ? null
+                            : store.Table(e.Name.LocalName).FirstOrDefault(r => keys.All(k => r.TryGetValue(k, out string v) && v == row[k]));
+                        if (earlier != null) foreach (var cell in row) earlier[cell.Key] = cell.Value;
+                        else store.Table(e.Name.LocalName).Add(row);
                         break;
                 }
             }
