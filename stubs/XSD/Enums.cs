@@ -31,7 +31,7 @@ namespace Briraria.Delo.XSD
         Incomong = 0,
         Incoming = Incomong,
         Outgoing = 1,
-        Created = 2,
+        Created = Outgoing,
         Project = 3,
         MainDocument = 4,
         OutputIncoming = 5,
