@@ -39,7 +39,7 @@ namespace Sev.Tests
         [Fact]
         public void Import_CreatedDocumentBecomesOutgoingCardWithSignerFilesAndTask()
         {
-            Import("doc", d => d.Type = DocumentType.Created);
+            Import("doc");
 
             var card = Created<DOC_RC_Entity>(d => d.ISN_DOC);
             Assert.Equal(KIND_DOC.OUTGOING, card.KIND_DOC);
