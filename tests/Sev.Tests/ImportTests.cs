@@ -95,11 +95,7 @@ namespace Sev.Tests
         [Fact]
         public void Import_UnknownRubricIsOnlyLogged()
         {
-            var importer = Import("doc", d =>
-            {
-                d.Type = DocumentType.Created;
-                d.Rubric.Add(new Rubric { Name = "Нет такой рубрики" });
-            });
+            var importer = Import("doc", d => d.Rubric.Add(new Rubric { Name = "Нет такой рубрики" }));
 
             Assert.Contains("Не найдена рубрика по значениям элемента Document/Rubric.", importer.GetCollisionLog());
             Assert.Empty(Created<DOC_RC_Entity>(d => d.ISN_DOC).REF_RUBRIC_List);
