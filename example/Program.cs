@@ -4,6 +4,7 @@ using System.Linq;
 using Briraria.Delo.Common;
 using Briraria.Delo.Sev;
 using Briraria.Delo.Sev.Service;
+using Briraria.Delo.Sev.XSD.Claim;
 using Briraria.Delo.XSD;
 using Briraria.Delo96.Api.Entities;
 using Briraria.Delo96.Api.Entities.Helpers;
@@ -86,9 +87,47 @@ namespace Sev.Example
                     foreach (var contact in notFound)
                         Console.WriteLine("addressee not found: " + (contact.OfficialPerson?.FIO ?? contact.Department?.Name ?? contact.Organization?.ShortName));
                     break;
+                case "doc-message":
+                    var docClaim = File.ReadAllText(a[0]).DeserializeFromXml<Claim>();
+                    PrintMessage(DocumentMessageHelper.MakeDocumentMessage(docClaim, a[1]));
+                    break;
+                case "prj-message":
+                    var prjClaim = File.ReadAllText(a[0]).DeserializeFromXml<ProjectClaim>();
+                    PrintMessage(DocumentMessageHelper.MakeProjectMessage(prjClaim, a[1]));
+                    break;
+                case "mark-doc-sent":
+                    DocumentMessageHelper.MarkSendDocumentResult(File.ReadAllText(a[0]).DeserializeFromXml<Claim>(), a[1], a.ElementAtOrDefault(2));
+                    break;
+                case "mark-prj-sent":
+                    DocumentMessageHelper.MarkSendProjectResult(File.ReadAllText(a[0]).DeserializeFromXml<ProjectClaim>(), a[1], a.ElementAtOrDefault(2));
+                    break;
+                case "register-doc":
+                    DocumentMessageHelper.RegisterDocument(a[0], a[1], File.ReadAllText(a[2]), a[3], a[4], a.Length > 5 ? int.Parse(a[5]) : null);
+                    break;
+                case "register-prj":
+                    DocumentMessageHelper.RegisterProject(a[0], a[1], File.ReadAllText(a[2]), a[3], a[4]);
+                    break;
+                case "update-doc":
+                    Console.WriteLine(DocumentMessageHelper.UpdateDocument(a[0], a[1], a[2] == "-" ? null : File.ReadAllText(a[2]), a[3], a[4],
+                        long.Parse(a[5]), a.Length > 6 ? int.Parse(a[6]) : null).SerializeToXml());
+                    break;
+                case "update-prj":
+                    Console.WriteLine(DocumentMessageHelper.UpdateProject(a[0], a[1] == "-" ? null : File.ReadAllText(a[1]), a[2], a[3],
+                        long.Parse(a[4]), a.Length > 5 ? int.Parse(a[5]) : null).SerializeToXml());
+                    break;
                 default:
                     throw new ArgumentException("unknown command " + command);
             }
+        }
+
+        /// <summary>Prints the message folder, its return id and the envelope the host would send it in.</summary>
+        static void PrintMessage(string directory)
+        {
+            PrintFiles(directory);
+            var passport = (DocumentInfo)File.ReadAllText(Path.Combine(directory, "DocInfo.xml")).DeserializeFromXml(SevSerializer.DocInfoSerializer);
+            Console.WriteLine("return id: " + passport.Header.ReturnID);
+            var participant = ParticipantHelper.ParticipantByUID(passport.Header.Recipient.Contact[0].Organization.UID);
+            Console.WriteLine(DocumentMessageHelper.CreateEnvelope(participant.ISN_LCLASSIF, Path.GetFileName(directory), "Документ СЭВ").SerializeToXml());
         }
 
         static void PrintFiles(string directory)

@@ -640,10 +640,11 @@ namespace Briraria.Delo.Sev.Service
         // re-evaluated on each use.
         IEnumerable<PRJ_VISA_SIGN_Entity> visaSigns = prjHelper.PrjRc.PRJ_VISA_SIGN_List.Where(
           pvs => claim.VisaSignList.Exists( vs => vs.ISN_PRJ_VISA_SIGN == pvs.ISN_PRJ_VISA_SIGN ) );
-        // When nothing matches, the method logs and returns, and nothing is saved.
+        // When nothing matches, the method logs, closes its transaction and returns; nothing is saved.
         if( visaSigns.Count() == 0 )
         {
           AppTrace.Err( "В РКПД нет визирующих/подписывающих которые указаны в Claim'e" );
+          head.Commit();
           return;
         }
 

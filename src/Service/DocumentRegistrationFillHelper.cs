@@ -20,17 +20,17 @@ namespace Briraria.Delo.Sev.Service
 	/// </summary>
 	internal class DocumentRegistrationFillHelper : BaseImportHelper
 	{
-		private bool _isCB;
+		protected bool _isCB;
 
-		private DocumentInfo _documentInfo;
+		protected DocumentInfo _documentInfo;
 
-		private Document _mainDocument;
+		protected Document _mainDocument;
 
 		private readonly DOCGROUP_CL_Entity _docGroup;
 
-		private readonly DocumentReceiveRuleConfig _config;
+		protected readonly DocumentReceiveRuleConfig _config;
 
-		private readonly DOC_RC_Helper _docRcHelper;
+		protected readonly DOC_RC_Helper _docRcHelper;
 
 		private readonly string _messageDirectory;
 
@@ -44,7 +44,7 @@ namespace Briraria.Delo.Sev.Service
 		/// <summary>
 		/// Зарегистрированные поручения
 		/// </summary>
-		private Dictionary<string, RESOLUTION_Ref> _registeredResolutions;
+		protected Dictionary<string, RESOLUTION_Ref> _registeredResolutions;
 
 		/// <summary>
 		/// Код конфликта (10, 17 или 19 - корреспонденты будут и там и там; 20 - автоматическая задача поиска корреспондентов не запускается)
@@ -679,7 +679,7 @@ namespace Briraria.Delo.Sev.Service
 		/// <summary>
 		/// Регистрация тематик документа
 		/// </summary>
-		private void RegisterRubric()
+		protected void RegisterRubric()
 		{
 			if (!_config.Document.Rubric.Use)
 			{
@@ -791,7 +791,7 @@ namespace Briraria.Delo.Sev.Service
 			}
 		}
 
-		private void RegisterFileEDS(DeloFile XSDFile, REF_FILE_Entity file, IFileHelper fileHelper)
+		protected void RegisterFileEDS(DeloFile XSDFile, REF_FILE_Entity file, IFileHelper fileHelper)
 		{
 			foreach (EDS rfe in XSDFile.EDS)
 			{
@@ -832,7 +832,7 @@ namespace Briraria.Delo.Sev.Service
 			}
 		}
 
-		private void RegisterFileRestriction(Restriction restriction, REF_FILE_Entity file)
+		protected void RegisterFileRestriction(Restriction restriction, REF_FILE_Entity file)
 		{
 			if (restriction == null)
 			{
@@ -845,7 +845,7 @@ namespace Briraria.Delo.Sev.Service
 			file.ACCESS_MODE = data > 3 ? 4 : data > 1 ? 2 : 1;
 		}
 
-		private void RegisterFileAccess(Access access, REF_FILE_Entity file)
+		protected void RegisterFileAccess(Access access, REF_FILE_Entity file)
 		{
 			if (!_config.Document.Access.Use || access == null)
 			{
@@ -1051,7 +1051,7 @@ namespace Briraria.Delo.Sev.Service
 		/// </summary>
 		/// <param name="XSDTask">Информация о поручении из XSD</param>
 		/// <param name="parentId">Идентификатор родительского поручения</param>
-		private void RegisterTask(Task XSDTask, string parentId)
+		protected void RegisterTask(Task XSDTask, string parentId)
 		{
 			if (XSDTask.Parent.DocumentID != _mainDocument.DocumentID)
 			{
@@ -1194,7 +1194,7 @@ namespace Briraria.Delo.Sev.Service
 			_registeredResolutions.Add(XSDTask.TaskID, resHelper.Res.Ref);
 		}
 
-		private void RegisterTaskFiles(RESOLUTION_Helper resolutionHelper, Task task)
+		protected void RegisterTaskFiles(RESOLUTION_Helper resolutionHelper, Task task)
 		{
 			if (task.File.Count == 0)
 			{
@@ -1273,7 +1273,7 @@ namespace Briraria.Delo.Sev.Service
 		/// </summary>
 		/// <param name="resource">Ресурс из паспорта</param>
 		/// <returns>Путь к файлу ресурса</returns>
-		private string GetResourceFileName(ResourceInfo resource)
+		protected string GetResourceFileName(ResourceInfo resource)
 		{
 			string fileName = Path.Combine(_messageDirectory, resource.UniqueName);
 			// Resource names have to resolve inside the message directory; names that reach the

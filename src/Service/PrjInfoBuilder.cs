@@ -23,7 +23,7 @@ namespace Briraria.Delo.Sev.Service
         {
             Passport = new XsdDoc.DocumentInfo();
 
-            ExportBuilder = new ExportBuilder(Passport, "DocInfo.xml");
+            ExportBuilder = new ExportBuilder(Passport, "DocInfo.xml", 8);
             ExportBuilder.OwnerOrganiz = senderRef.Entity;
             ExportBuilder.CheckLinkedOrganiz = true;
             // A null value leaves access unrestricted, so nothing is filtered by who may see it.

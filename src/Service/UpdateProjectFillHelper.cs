@@ -106,14 +106,15 @@ namespace Briraria.Delo.Sev.Service
 			// receive the same PRJ_RC entity and may read the visa and sign rows added here.
 			var createApproval = RegisterApproval(approvalUIDs);
 			RegisterExpansion();
+			_result.State = !createApproval ? SevDocumentUpdateState.None
+				: CollisionHandler.CollisionLog.Length > 0 ? SevDocumentUpdateState.Partial : SevDocumentUpdateState.Full;
 
             // Сохраняем, если что-то зарегистрировано или при обработке были ошибки.
             if (createApproval || _result.State != SevDocumentUpdateState.None)
             {
                 // Сохраняем все изменения.
                 _prjRcHelper.Changes.Put(_prjRcHelper.PrjRc);
-                // Changes are saved in one call, so nothing is written when nothing was registered
-                // and the result stays Success.
+                // Changes are saved in one call, so nothing is written when nothing was registered.
                 _prjRcHelper.Changes.Save();
             }
 			return _result;
