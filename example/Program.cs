@@ -36,6 +36,7 @@ namespace Sev.Example
             {
                 head.Rollback();
                 Console.WriteLine("error: " + ex.Message + (ex is SevLogicException sev ? " (code " + sev.Code + ")" : ""));
+                if (Environment.GetEnvironmentVariable("SEV_TRACE") != null) Console.Error.WriteLine(ex);
                 return 1;
             }
             finally

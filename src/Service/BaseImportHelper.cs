@@ -182,10 +182,11 @@ namespace Briraria.Delo.Sev.Service
 
                 if (oDocRC == null)
                 {
-                    // When the linked document has no authors and the handler does not cancel,
-                    // First on the next line throws on the empty list.
-                    if (linkObject.Author.Count == 0 && CollisionHandler.C39(null, false) == CheckPressResult.Cancel)
+                    // A linked document with no authors cannot be searched for: the collision is
+                    // logged and the link skipped.
+                    if (linkObject.Author.Count == 0)
                     {
+                        CollisionHandler.C39(null, false);
                         return;
                     }
 

@@ -776,7 +776,7 @@ namespace Briraria.Delo.Sev.Service
 					{
 						REF_FILE_Entity refFile = _docRcHelper.Append_REF_FILE(fileName, null);
 						RefFileHelper.SetContents(refFile, fileName);
-						refFile.DESCRIPTION = ValidateLength(XSDFile.Description, 255, "Описание файла");
+						refFile.DESCRIPTION = ValidateLength(XSDFile.Description ?? resourceFileInfo.Name, 255, "Описание файла");
 						refFile.LOCK_FLAG = 1; //Только чтение == LOCK_FLAG
 						string customStoragePrefix = String.Format(ObjectSendTimePrefix, "REF_FILE", refFile.ISN_REF_FILE);
 						AssociationHelper.AssignUID(refFile.Ref.GetEntityName(), refFile.ISN_REF_FILE, XSDFile.UID, _ownerOrganizationRef.DUE);

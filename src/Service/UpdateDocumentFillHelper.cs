@@ -221,7 +221,7 @@ namespace Briraria.Delo.Sev.Service
 					_protocol.FileVersionAdded(xFile.Description, xFile.EDS.Any());
 				}
 				RefFileHelper.SetContents(refFile, fileName);
-				refFile.DESCRIPTION = Text(xFile.Description, 255, "Описание файла");
+				refFile.DESCRIPTION = Text(xFile.Description ?? item.Name, 255, "Описание файла");
 				AssociationHelper.AssignUID("REF_FILE.ETAG", refFile.ISN_REF_FILE, xFile.eTag, _ownerOrganizationRef.DUE);
 				CUSTOM_STORAGE_Helper.Save(string.Format(ObjectSendTimePrefix, "REF_FILE", refFile.ISN_REF_FILE),
 					Enumerable.Repeat(_documentInfo.Header.Time.ToString(), 1), 128, refFile.ISN_REF_FILE.ToString());
