@@ -616,7 +616,7 @@ namespace Briraria.Delo.Sev.Service
                 //добавляем файл
                 var newRefFile = _prjRcHelper.Append_REF_FILE(fileUniqueName, duePerson);
                 RefFileHelper.SetContents(newRefFile, fileUniqueName);
-                newRefFile.DESCRIPTION = ValidateLength(XSDFile.Description, 255, "Описание файла");
+                newRefFile.DESCRIPTION = ValidateLength(XSDFile.Description ?? sfile.Name, 255, "Описание файла");
 
                 // The flag name is built per file so that the header time stored below can be
                 // found again by file key.
