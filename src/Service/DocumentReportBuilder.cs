@@ -1,6 +1,7 @@
 using Briraria.Delo.Common;
 using Briraria.Delo.Sev.XSD.Rule;
 using Briraria.Delo.XSD;
+using Briraria.Delo96.Api;
 using Briraria.Delo96.Api.Entities;
 using Briraria.Delo96.Api.Entities.Helpers;
 using System;

@@ -158,6 +158,14 @@ namespace Briraria.Delo96.Api.Entities.Helpers
         public bool CanViewFile(REF_FILE_Ref fileRef) =>
             AccessRules.CanReadProject(User, PrjRc) && AccessRules.CanReadFileGrade(User, fileRef?.Entity);
 
+        /// <summary>A file may be deleted by who may read it, unless it is locked or kept from
+        /// deletion.</summary>
+        public bool CanDeleteFile(REF_FILE_Ref fileRef)
+        {
+            var file = fileRef?.Entity;
+            return CanViewFile(fileRef) && file.LOCK_FLAG == 0 && file.DONTDEL_FLAG == 0;
+        }
+
         /// <summary>The project's files (the project's own rows, so changes to them are saved with
         /// it); with <paramref name="readableOnly"/>, those the user may read.</summary>
         public IEnumerable<REF_FILE_Entity> GetFiles(bool readableOnly) =>
