@@ -143,7 +143,7 @@ namespace Briraria.Delo.Sev.Service
 				if (GetApprovalRefByUID(approval.UID) == null)
 				{
 					//визирование/подписание, полученное в сообщении, в проекте нет
-					if (options.Use == VisaSignUse.None || 
+					if (options.Use == VisaSignUse.All || options.Use == VisaSignUse.None || 
                         options.Use == VisaSignUse.Extraction && IsOwnerContact(approval.Contact))
 					{
 						var regApp = RegisterApproval(approval);

@@ -1,10 +1,13 @@
 using System.IO;
 using System.Linq;
+using System.Text;
 using Briraria.Delo.Common;
 using Briraria.Delo.Sev;
 using Briraria.Delo.Sev.Service;
 using Briraria.Delo.Sev.XSD;
+using Briraria.Delo.Sev.XSD.Claim;
 using Briraria.Delo.XSD;
+using Briraria.Delo96.Api;
 using Briraria.Delo96.Api.Entities;
 using Briraria.Delo96.Api.Entities.Helpers;
 using Xunit;
@@ -93,6 +96,114 @@ namespace Sev.Tests
             Assert.ThrowsAny<System.Exception>(() => DocumentMessageHelper.RegisterDocument(message, "0.1.", Rule, "0.1.", "0.2.", null));
             Assert.Empty(EntityHelper.Search(new Query<DOC_RC_Entity>()));
             Assert.Empty(EntityHelper.Search(new Query<SEV_SUBSCRIBE_Entity>()));
+        }
+
+        [Fact]
+        public void DocumentUpdate_ASecondUpdateExtendsTheProtocolFile()
+        {
+            string message = SendToB();
+            DocumentMessageHelper.RegisterDocument(message, "0.1.", Rule, "0.1.", "0.2.", null);
+            foreach (int n in new[] { 1, 2 })
+            {
+                var passport = Passport(message);
+                File.WriteAllText(Path.Combine(message, $"f{n}.txt"), "том " + n);
+                passport.Header.ResourceList.Resource.Add(new ResourceInfo { UID = 10 + n, UniqueName = $"f{n}.txt" });
+                passport.DocumentList.Document.Single(d => d.MainDocument).File.Add(new DeloFile { UID = $"f{n}", eTag = $"e{n}", Description = $"Том{n}.txt", ResourceID = 10 + n });
+                XmlSerializationHelper.SerializeToFile(passport, Path.Combine(message, "DocInfo.xml"), SevSerializer.DocInfoSerializer);
+                DocumentMessageHelper.UpdateDocument(message, "0.1.", Rule, "0.1.", "0.2.", Registered().ISN_DOC, null);
+            }
+
+            var protocol = Registered().REF_FILE_List.Single(f => f.DESCRIPTION == "Протокол регистрации");
+            var text = new MemoryStream();
+            RefFileHelper.GetContents(protocol, text);
+            Assert.Contains("Том1.txt", Encoding.UTF8.GetString(text.ToArray()));
+            Assert.Contains("Том2.txt", Encoding.UTF8.GetString(text.ToArray()));
+        }
+
+        /// <summary>A's claim of project 1100 for B's visa (row 1101), as the host reads it back.</summary>
+        static ProjectClaim ProjectClaimToB() =>
+            ClaimHelper.GetClaimList(new PRJ_RC_Helper { PrjRc = new PRJ_RC_Ref(1100).Entity })
+                .Select(c => c.ToXML().DeserializeFromXml<ProjectClaim>())
+                .Single(c => c.VisaSignList.Single().ISN_PRJ_VISA_SIGN == 1101);
+
+        /// <summary>A builds the message of project 1100 for B and marks it sent; B's data is loaded.</summary>
+        string SendProjectToB()
+        {
+            var claim = ProjectClaimToB();
+            string message = DocumentMessageHelper.MakeProjectMessage(claim, Path.Combine(_dir, "out-p"));
+            DocumentMessageHelper.MarkSendProjectResult(claim, Passport(message).Header.ReturnID, null);
+            Store.Current = Store.Load(Path.Combine(_dir, "org-b.xml"));
+            return message;
+        }
+
+        string PrjRule => File.ReadAllText(Path.Combine(_dir, "receive-prj.xml"));
+
+        static PRJ_RC_Entity Project() => EntityHelper.Search(new Query<PRJ_RC_Entity>()).Single();
+
+        [Fact]
+        public void ProjectMessage_CarriesTheApprovalsUnderTheirUidsAndTheFile()
+        {
+            string message = DocumentMessageHelper.MakeProjectMessage(ProjectClaimToB(), Path.Combine(_dir, "out-p"));
+
+            var passport = Passport(message);
+            var main = passport.DocumentList.Document.Single(d => d.MainDocument);
+            var rows = EntityHelper.Search(new Query<SEV_ASSOCIATION_Entity>()).Where(a => a.OBJECT_NAME == "PRJ_VISA_SIGN").ToDictionary(a => a.GLOBAL_ID, a => a.OBJECT_ID);
+            Assert.Equal(new[] { "ISN#1101", "ISN#1102" }, main.Approval.Select(a => rows[a.UID]));
+            Assert.Equal(new[] { ApprovalKind.Visa, ApprovalKind.Sign }, main.Approval.Select(a => a.Kind));
+            var resource = passport.Header.ResourceList.Resource.Single(r => r.UID == main.File.Single().ResourceID);
+            Assert.Equal(123, new FileInfo(Path.Combine(message, resource.UniqueName)).Length);
+        }
+
+        [Fact]
+        public void ProjectSendMark_RecordsTheReturnIdAndLeavesNoTransactionOpen()
+        {
+            var claim = ProjectClaimToB();
+            DocumentMessageHelper.MarkSendProjectResult(claim, "r-1", null);
+            Assert.False(WorkContext.Current.Head.InDbTran);
+            Assert.Equal("r-1", new SEV_ASSOCIATION_Ref("ISN#1101", "PRJ_VISA_SIGN.RETURN_ID").Entity.GLOBAL_ID);
+
+            // A claim that names no row of the project records nothing, and closes its transaction too.
+            claim.VisaSignList.Single().ISN_PRJ_VISA_SIGN = 9999;
+            DocumentMessageHelper.MarkSendProjectResult(claim, "r-2", null);
+            Assert.False(WorkContext.Current.Head.InDbTran);
+            Assert.Equal("r-1", EntityHelper.Search(new Query<SEV_REPORT_Entity>()).Single().RETURN_ID);
+        }
+
+        [Fact]
+        public void ProjectMessage_RegisteredOnceWithItsApprovalsAndSubscription()
+        {
+            string message = SendProjectToB();
+            DocumentMessageHelper.RegisterProject(message, "0.3.", PrjRule, "0.1.", "0.2.");
+
+            var prj = Project();
+            Assert.Equal(new[] { 2, 1 }, prj.PRJ_VISA_SIGN_List.Select(v => v.KIND));
+            Assert.Equal("0.1.1.", prj.PRJ_VISA_SIGN_List[0].DUE_PERSON);
+            var subscription = EntityHelper.Search(new Query<SEV_SUBSCRIBE_Entity>()).Single();
+            Assert.Equal((prj.ISN_PRJ, 7), (subscription.ISN_DOC, subscription.KIND_DOC));
+            var approvals = Passport(message).DocumentList.Document.Single(d => d.MainDocument).Approval;
+            Assert.Equal(string.Join(",", approvals.Select(a => a.UID)), subscription.VISA_SIGN_UIDS);
+            var repeat = Assert.Throws<SevLogicException>(() => DocumentMessageHelper.RegisterProject(message, "0.3.", PrjRule, "0.1.", "0.2."));
+            Assert.Equal(12, repeat.Code);
+        }
+
+        [Fact]
+        public void ProjectUpdate_AddsANewApproverAndReportsItApplied()
+        {
+            string message = SendProjectToB();
+            DocumentMessageHelper.RegisterProject(message, "0.3.", PrjRule, "0.1.", "0.2.");
+            var passport = Passport(message);
+            var main = passport.DocumentList.Document.Single(d => d.MainDocument);
+            var visa = Passport(message).DocumentList.Document.Single(d => d.MainDocument).Approval[0];
+            visa.UID = "a-new";
+            visa.Contact = main.Writer[0].Contact; // A's lawyer
+            main.Approval.Add(visa);
+            XmlSerializationHelper.SerializeToFile(passport, Path.Combine(message, "DocInfo.xml"), SevSerializer.DocInfoSerializer);
+
+            var result = DocumentMessageHelper.UpdateProject(message, PrjRule, "0.1.", "0.2.", Project().ISN_PRJ, null);
+
+            Assert.Equal(SevDocumentUpdateState.Full, result.State);
+            Assert.Equal(3, Project().PRJ_VISA_SIGN_List.Count);
+            Assert.EndsWith(",a-new", EntityHelper.Search(new Query<SEV_SUBSCRIBE_Entity>()).Single().VISA_SIGN_UIDS);
         }
     }
 }

@@ -90,6 +90,7 @@ namespace Briraria.Delo96.Api.Entities.Helpers
                 ISN_REF_FILE = NewIsn(),
                 ISN_REF_DOC = owner,
                 NAME = Path.GetFileName(name),
+                DESCRIPTION = Path.GetFileName(name),
                 CATEGORY = category,
                 ORDERNUM = EntityUpdateHelper.GetOrdernum(list, f => f.ORDERNUM),
             };
