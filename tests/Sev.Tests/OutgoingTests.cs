@@ -76,7 +76,7 @@ namespace Sev.Tests
             Assert.Equal("01-15/7", main.RegistrationInfo.Number);
             Assert.Equal(2, main.File.Count);
             Assert.Equal("Подготовить договор поставки", passport.TaskList.Task.Single().Text);
-            Assert.Equal(File.ReadAllText(Path.Combine(_dir, "files-a", "letter.txt")), File.ReadAllText(Path.Combine(outDir, "[1].txt")));
+            Assert.Equal(File.ReadAllText(Path.Combine(_dir, "files-a", "letter.txt")), File.ReadAllText(Path.Combine(outDir, "Письмо[1].txt")));
         }
 
         [Fact]
