@@ -5,6 +5,7 @@ using Briraria.Delo.Common;
 using Briraria.Delo.Sev;
 using Briraria.Delo.Sev.Service;
 using Briraria.Delo.Sev.XSD.Claim;
+using Briraria.Delo.Sev.XSD.Rule;
 using Briraria.Delo.XSD;
 using Briraria.Delo96.Api.Entities;
 using Briraria.Delo96.Api.Entities.Helpers;
@@ -155,6 +156,60 @@ namespace Sev.Example
                         Console.WriteLine($"project {project.ISN_PRJ}\t{project.FREE_NUM}");
                     Console.Write(importer.GetCollisionLog());
                     break;
+                case "reception":
+                    PrintReports(ReportMessageHelper.MakeReception(ReadDocInfo(a[0]), new ORGANIZ_CL_Ref(a[1]).Entity));
+                    break;
+                case "failure":
+                    PrintReports(ReportMessageHelper.MakeFailure(ReadDocInfo(a[0]), new ORGANIZ_CL_Ref(a[1]).Entity, new Failure { Text = a[2] }, null));
+                    break;
+                case "ui-send-failure":
+                    PrintNew(Path.Combine(SevConfigHelper.GetDirectory(), "Out"), () => new UIServiceOperations().SendFailure(new RequestContextBase(), a[0], a[1]));
+                    break;
+                case "mark-status":
+                    var mark = ReportMessageHelper.MarkDocumentSendStatus(ReadDocInfo(a[0]), bool.Parse(a[1]), DateTime.Now);
+                    Console.WriteLine($"SEV_REPORT ISN_DOC={mark.ISN_DOC} EVENT={mark.ISN_REPORT_EVENT} INFO={mark.INFO} RETURN_ID={mark.RETURN_ID}");
+                    break;
+                case "doc-reports":
+                    PrintReports(ReportMessageHelper.CreateReport(long.Parse(a[0]), a[1]));
+                    break;
+                case "prj-reports":
+                    PrintReports(ReportMessageHelper.CreateProjectReport(long.Parse(a[0]), a[1], null));
+                    break;
+                case "editing-report":
+                    string[] edited = a[0].Split(':');
+                    string ruleXml = new SEV_RULE_Ref(long.Parse(a[4])).Entity.SCRIPT_CONFIG;
+                    PrintNew(Path.Combine(SevConfigHelper.GetDirectory(), "Out"), () =>
+                    {
+                        if (edited[0] == "prj") ReportMessageHelper.CreateUpdateReport(new PRJ_RC_Ref(long.Parse(edited[1])).Entity, ReadDocInfo(a[1]), new ORGANIZ_CL_Ref(a[2]),
+                            new SEV_PARTICIPANT_Ref(long.Parse(a[3])), ruleXml.DeserializeFromXml<SendProjectReportRule>().NotificationConfig);
+                        else ReportMessageHelper.CreateUpdateReport(new DOC_RC_Ref(long.Parse(edited[1])).Entity, ReadDocInfo(a[1]), new ORGANIZ_CL_Ref(a[2]),
+                            new SEV_PARTICIPANT_Ref(long.Parse(a[3])), ruleXml.DeserializeFromXml<SendReportRule>().NotificationConfig);
+                    });
+                    break;
+                case "receive-report":
+                    var docReport = XmlSerializationHelper.DeserializeFromFile<ReportInfo>(Path.Combine(a[0], "Report.xml"), SevSerializer.ReportInfoSerializer);
+                    var reportDoc = new DOC_RC_Helper { DocRc = EntityHelper.LoadForEdit<DOC_RC_Entity>(AssociationHelper.DocRef(docReport.Notification.InitialDoc.UID)) };
+                    reportDoc.Changes.Put(reportDoc.DocRc);
+                    Warned(() => ReportMessageHelper.ReceiveReport(reportDoc, a[0], File.ReadAllText(a[1]), a[2], a[3]));
+                    PrintEvents(reportDoc.DocRc.ISN_DOC);
+                    foreach (var send in new DOC_RC_Ref(reportDoc.DocRc.ISN_DOC).Entity.REF_SEND_List)
+                        Console.WriteLine($"REF_SEND {send.ISN_REF_SEND}\tREG_N={send.REG_N}\tREG_DATE={send.REG_DATE:dd.MM.yyyy}\tANSWER={send.ANSWER}");
+                    foreach (var reply in EntityHelper.Search(new Query<REPLY_Entity>()).Where(r => r.REPLY_DATE != null))
+                        Console.WriteLine($"REPLY {reply.ISN_REPLY}\t{reply.REPLY_DATE:dd.MM.yyyy}\t{reply.REPLY_TEXT}");
+                    break;
+                case "receive-prj-report":
+                    var prjReport = XmlSerializationHelper.DeserializeFromFile<ReportInfo>(Path.Combine(a[0], "Report.xml"), SevSerializer.ReportInfoSerializer);
+                    var reportPrj = new PRJ_RC_Helper { PrjRc = EntityHelper.LoadForEdit<PRJ_RC_Entity>(AssociationHelper.PrjRef(prjReport.Notification.InitialDoc.VersionUID)) };
+                    reportPrj.Changes.Put(reportPrj.PrjRc);
+                    Warned(() => ReportMessageHelper.ReceiveProjectReport(reportPrj, a[0], File.ReadAllText(a[1]), a[2]));
+                    PrintEvents(reportPrj.PrjRc.ISN_PRJ);
+                    foreach (var visa in new PRJ_RC_Ref(reportPrj.PrjRc.ISN_PRJ).Entity.PRJ_VISA_SIGN_List)
+                        Console.WriteLine($"PRJ_VISA_SIGN {visa.ISN_PRJ_VISA_SIGN}\tREP_DATE={visa.REP_DATE:dd.MM.yyyy}\tREP_TEXT={visa.REP_TEXT}");
+                    break;
+                case "ui-update-doc":
+                    PrintNew(Path.Combine(SevConfigHelper.GetDirectory(), "Out"), () =>
+                        Console.WriteLine(new UIServiceOperations().UpdateDocumentTyped(new RequestContextBase(), a[0], a[1]).SerializeToXml()));
+                    break;
                 default:
                     throw new ArgumentException("unknown command " + command);
             }
@@ -168,6 +223,39 @@ namespace Sev.Example
             Console.WriteLine("return id: " + passport.Header.ReturnID);
             var participant = ParticipantHelper.ParticipantByUID(passport.Header.Recipient.Contact[0].Organization.UID);
             Console.WriteLine(DocumentMessageHelper.CreateEnvelope(participant.ISN_LCLASSIF, Path.GetFileName(directory), "Документ СЭВ").SerializeToXml());
+        }
+
+        static DocumentInfo ReadDocInfo(string path) =>
+            (DocumentInfo)XmlSerializationHelper.DeserializeFromXml(File.ReadAllText(Directory.Exists(path) ? Path.Combine(path, "DocInfo.xml") : path), SevSerializer.DocInfoSerializer);
+
+        /// <summary>Prints the report folders written and their files.</summary>
+        static void PrintReports(System.Collections.Generic.List<string> directories)
+        {
+            foreach (string directory in directories)
+                PrintFiles(directory);
+        }
+
+        /// <summary>Runs a call that writes under a directory and prints the files it added.</summary>
+        static void PrintNew(string directory, Action call)
+        {
+            Directory.CreateDirectory(directory);
+            var before = Directory.GetFiles(directory, "*", SearchOption.AllDirectories);
+            call();
+            foreach (string file in Directory.GetFiles(directory, "*", SearchOption.AllDirectories).Except(before).OrderBy(f => f))
+                Console.WriteLine($"{file}\t{new FileInfo(file).Length}");
+        }
+
+        /// <summary>A logic exception with code -1 is the host's warning: the report is saved.</summary>
+        static void Warned(Action call)
+        {
+            try { call(); }
+            catch (SevLogicException warning) when (warning.Code == -1) { Console.WriteLine("warning: " + warning.Message); }
+        }
+
+        static void PrintEvents(long isn)
+        {
+            foreach (var ev in EntityHelper.Search(new Query<SEV_REPORT_Entity>()).Where(r => r.ISN_DOC == isn))
+                Console.WriteLine($"SEV_REPORT {ev.ISN_REPORT_EVENT}\t{ev.EVENT_DATE:dd.MM.yyyy HH:mm}\t{ev.INFO}");
         }
 
         static void PrintFiles(string directory)

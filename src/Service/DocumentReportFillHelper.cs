@@ -184,7 +184,7 @@ namespace Briraria.Delo.Sev.Service
 
                     ReplaceFailure();
                     break;
-                case DocumentMessageType.Notification:
+                case DocumentMessageType.Report:
                     SEV_REPORT_Entity newExamenDateReport = Previous(SevEventIsn.ExamenResult).FirstOrDefault();
                     if (newExamenDateReport != null)
                         if (newExamenDateReport.EVENT_DATE > lastEventTime)

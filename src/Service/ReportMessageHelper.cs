@@ -95,7 +95,7 @@ namespace Briraria.Delo.Sev.Service
                 var reportHeaderParms = CreateHeaderParams(documentInfo);
 
                 var reportBuilder = new DocumentReportBuilder(owner, participant);
-                reportBuilder.BuildHeader(reportHeaderParms, DocumentMessageType.Notification);
+                reportBuilder.BuildHeader(reportHeaderParms, DocumentMessageType.Receipt);
 
                 reportBuilder.Passport.Notification.Reception = DateTime.Now;
 
@@ -725,7 +725,7 @@ namespace Briraria.Delo.Sev.Service
                 {
                     var reportBuilder = new DocumentReportBuilder(owner, participant);
 
-                    reportBuilder.BuildHeader(reportHeaderParms, DocumentMessageType.Registration);
+                    reportBuilder.BuildHeader(reportHeaderParms, DocumentMessageType.DocumentEditing);
 
                     reportBuilder.Passport.Notification.Registration = new Registration()
                     {
@@ -1181,7 +1181,7 @@ namespace Briraria.Delo.Sev.Service
                 {
                     var reportBuilder = new ProjectReportBuilder(owner, participant);
 
-                    reportBuilder.BuildHeader(reportHeaderParms, DocumentMessageType.Registration);
+                    reportBuilder.BuildHeader(reportHeaderParms, DocumentMessageType.Editing);
 
                     reportBuilder.Passport.Notification.Registration = new Registration()
                     {

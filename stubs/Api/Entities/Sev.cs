@@ -119,6 +119,11 @@ namespace Briraria.Delo96.Api.Entities
         public string SUBSCRIPTIONS { get => Get<string>(); set => Set(value); }
     }
 
+    public class SEV_SUBSCRIBE_Ref : EntityRef<SEV_SUBSCRIBE_Entity>
+    {
+        public SEV_SUBSCRIBE_Ref(long isn) : base(isn) { }
+    }
+
     /// <summary>An event reported about a card or project (ISN_DOC).</summary>
     public class SEV_REPORT_Entity : EntityBase
     {
