@@ -213,7 +213,7 @@ namespace Briraria.Delo.Sev
 
 				var participant = ParticipantHelper.ParticipantByUID(reportInfo.Header.Recipient.Contact[0].Organization.UID);
 
-				var envelope = DocumentMessageHelper.CreateEnvelope(participant.ISN_LCLASSIF, editingDirectory, "Отчет СЭВ");
+				var envelope = DocumentMessageHelper.CreateEnvelope(participant.ISN_LCLASSIF, Path.GetFileName(editingDirectory), "Отчет СЭВ");
 				var envelopeFile = editingDirectory + ".env";
 				XmlSerializationHelper.SerializeToFile(envelope, envelopeFile);
 			}
