@@ -433,6 +433,8 @@ namespace Briraria.Delo.Sev.Service
                 {
                     DocumentID = this.ExportBuilder.Export(project)
                 };
+                // The export brings every approval of the project; only those the rule lets through go below.
+                this.DocumentList.Single(d => d.DocumentID == this.Passport.Notification.SignInformation.DocumentID).Approval.Clear();
             }
             // Single relies on the DocumentID of the first SignInformation still being in
             // DocumentList; when sign and visa information both run, the second call reuses that

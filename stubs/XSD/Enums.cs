@@ -23,7 +23,8 @@ namespace Briraria.Delo.XSD
     }
 
     /// <summary>
-    /// Kind of a document in the package; Incomong and Incoming are one value.
+    /// Kind of a document in the package; Incomong and Incoming are one value, and so are Project and
+    /// OutputIncoming (a project as its receiver keeps it).
     /// </summary>
     [Serializable]
     public enum DocumentType
@@ -34,7 +35,7 @@ namespace Briraria.Delo.XSD
         Created = Outgoing,
         Project = 3,
         MainDocument = 4,
-        OutputIncoming = 5,
+        OutputIncoming = Project,
     }
 
     /// <summary>
