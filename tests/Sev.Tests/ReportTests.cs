@@ -1,0 +1,167 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Briraria.Delo.Common;
+using Briraria.Delo.Sev;
+using Briraria.Delo.Sev.Service;
+using Briraria.Delo.Sev.XSD;
+using Briraria.Delo.XSD;
+using Briraria.Delo96.Api.Entities;
+using Briraria.Delo96.Api.Entities.Helpers;
+using Xunit;
+
+namespace Sev.Tests
+{
+    /// <summary>A sends card 1001 (or project 1200) to B, B registers it and reports back to A.</summary>
+    public class ReportTests
+    {
+        readonly string _dir = Data.Load();
+        string _current = "org-a.xml";
+
+        void Switch(string name)
+        {
+            Store.Current.Save(Path.Combine(_dir, _current));
+            Store.Current = Store.Load(Path.Combine(_dir, _current = name));
+        }
+
+        static DocumentInfo Passport(string message) =>
+            (DocumentInfo)File.ReadAllText(Path.Combine(message, "DocInfo.xml")).DeserializeFromXml(SevSerializer.DocInfoSerializer);
+
+        static List<SEV_REPORT_Entity> Events(long isn) => EntityHelper.Search(new Query<SEV_REPORT_Entity>()).Where(r => r.ISN_DOC == isn).ToList();
+
+        /// <summary>A's message of card 1001 to B, marked sent, registered by B; B's data is loaded.</summary>
+        string DocumentAtB()
+        {
+            var claim = ClaimHelper.GetClaimList(new DOC_RC_Helper { DocRc = new DOC_RC_Ref(1001).Entity })
+                .Single(c => c.Recipients.Any(r => r.ISN_REF_SEND == 1003));
+            File.WriteAllText(Path.Combine(_dir, "claim.xml"), claim.ToXML());
+            var xsd = File.ReadAllText(Path.Combine(_dir, "claim.xml")).DeserializeFromXml<Briraria.Delo.Sev.XSD.Claim.Claim>();
+            string message = DocumentMessageHelper.MakeDocumentMessage(xsd, Path.Combine(_dir, "out"));
+            DocumentMessageHelper.MarkSendDocumentResult(xsd, Passport(message).Header.ReturnID, null);
+            Switch("org-b.xml");
+            DocumentMessageHelper.RegisterDocument(message, "0.1.", "<ReceiveDocumentRule />", "0.1.", "0.2.", null);
+            return message;
+        }
+
+        static long BCard => EntityHelper.Search(new Query<DOC_RC_Entity>()).Single().ISN_DOC;
+
+        /// <summary>A receives the report in DIR into the card it is about, as the host would.</summary>
+        void ReceiveAtA(string dir)
+        {
+            if (_current != "org-a.xml") Switch("org-a.xml");
+            var report = XmlSerializationHelper.DeserializeFromFile<ReportInfo>(Path.Combine(dir, "Report.xml"), SevSerializer.ReportInfoSerializer);
+            var helper = new DOC_RC_Helper { DocRc = EntityHelper.LoadForEdit<DOC_RC_Entity>(AssociationHelper.DocRef(report.Notification.InitialDoc.UID)) };
+            helper.Changes.Put(helper.DocRc);
+            ReportMessageHelper.ReceiveReport(helper, dir, "<ReceiveReportRule />", "0.1.", "0.2.");
+        }
+
+        [Fact]
+        public void DocumentReports_ReceiptRegistrationTaskReportAndEditingReachA()
+        {
+            string message = DocumentAtB();
+            string receipt = ReportMessageHelper.MakeReception(Passport(message), new ORGANIZ_CL_Ref("0.1.").Entity).Single();
+            string registration = ReportMessageHelper.CreateReport(BCard, Path.Combine(_dir, "r1")).Single();
+            ReceiveAtA(receipt);
+            ReceiveAtA(registration);
+            ReceiveAtA(registration);
+            Assert.Single(Events(1001), e => e.ISN_REPORT_EVENT == (long)SevEventIsn.Frid_ReportDelivery);
+            Assert.Single(Events(1001), e => e.ISN_REPORT_EVENT == (long)SevEventIsn.Frid_ResolutionPutting);
+            Assert.Equal("01-15/7", new DOC_RC_Ref(1001).Entity.REF_SEND_List.Single(s => s.ISN_REF_SEND == 1003).REG_N);
+
+            Switch("org-b.xml");
+            var reply = EntityHelper.Search(new Query<REPLY_Entity>()).Single(r => r.DUE == "0.1.1.");
+            reply = EntityHelper.LoadForEdit<REPLY_Entity>(reply.Ref);
+            reply.REPLY_DATE = new DateTime(2026, 12, 10, 15, 0, 0);
+            reply.REPLY_TEXT = "Договор подготовлен";
+            var changes = new Changes();
+            changes.Put(reply);
+            changes.Save();
+            string taskReport = ReportMessageHelper.CreateReport(BCard, Path.Combine(_dir, "r2")).Single();
+            var editing = new Editing { DocumentID = Passport(message).DocumentList.Document.Single(d => d.MainDocument).UID, Text = "отредактирован" };
+            string notice = ReportMessageHelper.CreateEditing(BCard, editing, 501, "0.1.").Single();
+            ReceiveAtA(taskReport);
+            ReceiveAtA(notice);
+            Assert.Single(Events(1001), e => e.ISN_REPORT_EVENT == (long)SevEventIsn.FridReport);
+            Assert.Contains(Events(1001), e => e.ISN_REPORT_EVENT == (long)SevEventIsn.DocumentEdited && e.INFO.EndsWith("отредактирован"));
+            Assert.Equal("Договор подготовлен", new REPLY_Ref(1011).Entity.REPLY_TEXT);
+        }
+
+        [Fact]
+        public void DocumentReport_WrittenOnlyWhenTheCardChanged()
+        {
+            DocumentAtB();
+            Assert.Single(ReportMessageHelper.CreateReport(BCard, Path.Combine(_dir, "r1")));
+            Assert.Empty(ReportMessageHelper.CreateReport(BCard, Path.Combine(_dir, "r2")));
+            var card = EntityHelper.LoadForEdit<DOC_RC_Entity>(new DOC_RC_Ref(BCard));
+            card.FREE_NUM = "Вх-1";
+            var changes = new Changes();
+            changes.Put(card);
+            changes.Save();
+            Assert.Single(ReportMessageHelper.CreateReport(BCard, Path.Combine(_dir, "r3")));
+        }
+
+        [Fact]
+        public void FailureFromTheUi_IsRecordedAtA()
+        {
+            string message = DocumentAtB();
+            string manual = Path.Combine(SevConfigHelper.GetDirectory(), "Manual");
+            Directory.CreateDirectory(manual);
+            Directory.Move(message, Path.Combine(manual, "msg"));
+            XmlSerializationHelper.SerializeToFile(new Envelop { MessageDir = "msg" }, Path.Combine(manual, "msg.env"));
+            string outDir = Path.Combine(SevConfigHelper.GetDirectory(), "Out");
+
+            new UIServiceOperations().SendFailure(new RequestContextBase(), "msg.env", "Документ не по адресу");
+
+            string failure = Directory.GetDirectories(outDir).Single();
+            Assert.Equal(Path.GetFileName(failure), XmlSerializationHelper.DeserializeFromFile<Envelop>(failure + ".env").MessageDir);
+            ReceiveAtA(failure);
+            Assert.Contains(Events(1001), e => e.ISN_REPORT_EVENT == (long)SevEventIsn.Frid_ReportFailure && e.INFO.EndsWith("Документ не по адресу"));
+        }
+
+        [Fact]
+        public void UiUpdate_SendsAnEditingNoticeInAnEnvelopeNamingItsFolder()
+        {
+            string message = DocumentAtB();
+            var result = new UIServiceOperations().UpdateDocumentTyped(new RequestContextBase(), BCard.ToString(), message);
+
+            Assert.Equal(Briraria.Delo.Sev.Email.EmailDocumentUpdateState.None, result.State);
+            string notice = Directory.GetDirectories(Path.Combine(SevConfigHelper.GetDirectory(), "Out")).Single();
+            Assert.Equal(Path.GetFileName(notice), XmlSerializationHelper.DeserializeFromFile<Envelop>(notice + ".env").MessageDir);
+        }
+
+        [Fact]
+        public void ProjectReports_ReceiptVisaAndSignatureReachAOnce()
+        {
+            var claim = ClaimHelper.GetClaimList(new PRJ_RC_Helper { PrjRc = new PRJ_RC_Ref(1200).Entity }).Single();
+            var xsd = claim.ToXML().DeserializeFromXml<Briraria.Delo.Sev.XSD.Claim.ProjectClaim>();
+            string message = DocumentMessageHelper.MakeProjectMessage(xsd, Path.Combine(_dir, "out"));
+            DocumentMessageHelper.MarkSendProjectResult(xsd, Passport(message).Header.ReturnID, null);
+            Switch("org-b.xml");
+            DocumentMessageHelper.RegisterProject(message, "0.3.", File.ReadAllText(Path.Combine(_dir, "receive-prj.xml")), "0.1.", "0.2.");
+            var project = EntityHelper.LoadForEdit<PRJ_RC_Entity>(EntityHelper.Search(new Query<PRJ_RC_Entity>()).Single().Ref);
+            string receipt = ReportMessageHelper.MakeReception(Passport(message), new ORGANIZ_CL_Ref("0.1.").Entity).Single();
+            foreach (var vs in project.PRJ_VISA_SIGN_List)
+            {
+                vs.REP_DATE = new DateTime(2026, 12, 8);
+                if (vs.KIND == 2) vs.ISN_VISA_TYPE = 1; else vs.SIGN_TYPE = 1;
+            }
+            var changes = new Changes();
+            changes.Put(project);
+            changes.Save();
+            string report = ReportMessageHelper.CreateProjectReport(project.ISN_PRJ, Path.Combine(_dir, "r1"), null).Single();
+
+            Switch("org-a.xml");
+            foreach (string dir in new[] { receipt, report, report })
+            {
+                var helper = new PRJ_RC_Helper { PrjRc = EntityHelper.LoadForEdit<PRJ_RC_Entity>(new PRJ_RC_Ref(1200)) };
+                helper.Changes.Put(helper.PrjRc);
+                ReportMessageHelper.ReceiveProjectReport(helper, dir, "<ReceiveProjectReportRule />", "0.1.");
+            }
+            Assert.Single(Events(1200), e => e.ISN_REPORT_EVENT == (long)SevEventIsn.Delivery);
+            Assert.Single(Events(1200), e => e.ISN_REPORT_EVENT == (long)SevEventIsn.VisaSign);
+            Assert.Single(Events(1200), e => e.ISN_REPORT_EVENT == (long)SevEventIsn.SingDocument);
+            Assert.All(new PRJ_RC_Ref(1200).Entity.PRJ_VISA_SIGN_List, vs => Assert.Equal(new DateTime(2026, 12, 8), vs.REP_DATE));
+        }
+    }
+}
