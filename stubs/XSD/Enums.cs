@@ -23,7 +23,8 @@ namespace Briraria.Delo.XSD
     }
 
     /// <summary>
-    /// Kind of a document in the package; Incomong and Incoming are one value, and so are Project and
+    /// Kind of a document in the package; Incomong and Incoming are one value, Outgoing and Created
+    /// (an outgoing card as its export and its import name it) another, and so are Project and
     /// OutputIncoming (the name the subscription code tests a project by).
     /// </summary>
     [Serializable]
