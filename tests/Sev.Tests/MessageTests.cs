@@ -39,6 +39,18 @@ namespace Sev.Tests
         static DOC_RC_Entity Registered() => EntityHelper.Search(new Query<DOC_RC_Entity>()).Single();
 
         [Fact]
+        public void SendStatus_FailureIsRecordedOnTheSendersCard()
+        {
+            var claim = ClaimHelper.GetClaimList(new DOC_RC_Helper { DocRc = new DOC_RC_Ref(1001).Entity })[0];
+            var xsd = File.ReadAllText(WriteClaim(claim.ToXML())).DeserializeFromXml<Briraria.Delo.Sev.XSD.Claim.Claim>();
+            var passport = Passport(DocumentMessageHelper.MakeDocumentMessage(xsd, Path.Combine(_dir, "out")));
+
+            var mark = ReportMessageHelper.MarkDocumentSendStatus(passport, false, new System.DateTime(2026, 12, 13, 9, 30, 0));
+            Assert.Equal((1001L, 8L), (mark.ISN_DOC, mark.ISN_REPORT_EVENT));
+            Assert.Contains(EntityHelper.Search(new Query<SEV_REPORT_Entity>()), r => r.ISN_DOC == 1001 && r.ISN_REPORT_EVENT == 8 && r.RETURN_ID == passport.Header.ReturnID);
+        }
+
+        [Fact]
         public void DocumentMessage_RegisteredOnceAndTheRepeatRefused()
         {
             string message = SendToB();
