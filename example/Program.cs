@@ -129,9 +129,13 @@ namespace Sev.Example
                     break;
                 case "register-doc":
                     DocumentMessageHelper.RegisterDocument(a[0], a[1], File.ReadAllText(a[2]), a[3], a[4], a.Length > 5 ? int.Parse(a[5]) : null);
+                    var registered = AssociationHelper.DocRef(ReadDocInfo(a[0]).DocumentList.Document.Single(d => d.MainDocument).UID).Entity;
+                    Console.WriteLine($"card {registered.ISN_DOC}\t{registered.FREE_NUM}");
                     break;
                 case "register-prj":
                     DocumentMessageHelper.RegisterProject(a[0], a[1], File.ReadAllText(a[2]), a[3], a[4]);
+                    var registeredProject = AssociationHelper.PrjRef(ReadDocInfo(a[0]).DocumentList.Document.Single(d => d.MainDocument).VersionUID).Entity;
+                    Console.WriteLine($"project {registeredProject.ISN_PRJ}\t{registeredProject.FREE_NUM}");
                     break;
                 case "update-doc":
                     Console.WriteLine(DocumentMessageHelper.UpdateDocument(a[0], a[1], a[2] == "-" ? null : File.ReadAllText(a[2]), a[3], a[4],
