@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using Briraria.Delo.Common;
 using Briraria.Delo.Sev;
+using Briraria.Delo.Sev.Email;
 using Briraria.Delo.Sev.Service;
 using Briraria.Delo.Sev.XSD.Claim;
 using Briraria.Delo.Sev.XSD.Rule;
@@ -213,6 +214,10 @@ namespace Sev.Example
                 case "ui-update-doc":
                     PrintNew(Path.Combine(SevConfigHelper.GetDirectory(), "Out"), () =>
                         Console.WriteLine(new UIServiceOperations().UpdateDocumentTyped(new RequestContextBase(), a[0], a[1]).SerializeToXml()));
+                    break;
+                case "email-update":
+                    using (var emailUpdate = new EmailDocumentUpdateHelper(long.Parse(a[0]), long.Parse(a[1]), a[2], long.Parse(a[3])))
+                        Console.WriteLine(emailUpdate.Update().SerializeToXml());
                     break;
                 default:
                     throw new ArgumentException("unknown command " + command);

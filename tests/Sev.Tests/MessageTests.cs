@@ -36,7 +36,8 @@ namespace Sev.Tests
         static DocumentInfo Passport(string message) =>
             (DocumentInfo)File.ReadAllText(Path.Combine(message, "DocInfo.xml")).DeserializeFromXml(SevSerializer.DocInfoSerializer);
 
-        static DOC_RC_Entity Registered() => EntityHelper.Search(new Query<DOC_RC_Entity>()).Single();
+        /// <summary>The card the message became (2001 is the e-mail sample's card).</summary>
+        static DOC_RC_Entity Registered() => EntityHelper.Search(new Query<DOC_RC_Entity>()).Single(d => d.ISN_DOC != 2001);
 
         [Fact]
         public void SendStatus_FailureIsRecordedOnTheSendersCard()
@@ -106,7 +107,7 @@ namespace Sev.Tests
             changes.Save();
 
             Assert.ThrowsAny<System.Exception>(() => DocumentMessageHelper.RegisterDocument(message, "0.1.", Rule, "0.1.", "0.2.", null));
-            Assert.Empty(EntityHelper.Search(new Query<DOC_RC_Entity>()));
+            Assert.DoesNotContain(EntityHelper.Search(new Query<DOC_RC_Entity>()), d => d.ISN_DOC != 2001);
             Assert.Empty(EntityHelper.Search(new Query<SEV_SUBSCRIBE_Entity>()));
         }
 

@@ -44,7 +44,7 @@ namespace Sev.Tests
             return message;
         }
 
-        static long BCard => EntityHelper.Search(new Query<DOC_RC_Entity>()).Single().ISN_DOC;
+        static long BCard => EntityHelper.Search(new Query<DOC_RC_Entity>()).Single(d => d.ISN_DOC != 2001).ISN_DOC;
 
         /// <summary>A receives the report in DIR into the card it is about, as the host would.</summary>
         void ReceiveAtA(string dir)

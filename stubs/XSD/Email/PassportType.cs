@@ -30,8 +30,21 @@ namespace Briraria.Delo.XSD.Email
     {
         public PassportDocumentType()
         {
+            Addressee = new List<OfficialPersonType>();
             Task = new List<PassportTaskType>();
         }
+
+        /// <summary>The sender's number and date of the document.</summary>
+        public string RegNumber { get; set; }
+
+        public DateTime? RegDate { get; set; }
+
+        [XmlIgnore]
+        public bool RegDateSpecified => RegDate.HasValue;
+
+        /// <summary>The persons of the recipient the document is addressed to.</summary>
+        [XmlElement]
+        public List<OfficialPersonType> Addressee { get; set; }
 
         [XmlElement]
         public List<PassportTaskType> Task { get; set; }
@@ -44,9 +57,42 @@ namespace Briraria.Delo.XSD.Email
     [XmlType(Namespace = EmailSchema.Email_TargetNamespace)]
     public class PassportTaskType
     {
+        public PassportTaskType()
+        {
+            Executor = new List<TaskExecutorType>();
+        }
+
+        /// <summary>The sender's identifier of the task; a repeated message carries the same one.</summary>
+        public string ID { get; set; }
         public string Kind { get; set; }
         public string TaskText { get; set; }
         public OfficialPersonType Author { get; set; }
+        public DateTime? Date { get; set; }
+
+        [XmlIgnore]
+        public bool DateSpecified => Date.HasValue;
+
+        public DateTime? PlanDate { get; set; }
+
+        [XmlIgnore]
+        public bool PlanDateSpecified => PlanDate.HasValue;
+
+        [XmlElement]
+        public List<TaskExecutorType> Executor { get; set; }
+    }
+
+    /// <summary>
+    /// An executor: a person of the recipient, or an organisation (with its representative).
+    /// </summary>
+    [Serializable]
+    [XmlType(Namespace = EmailSchema.Email_TargetNamespace)]
+    public class TaskExecutorType
+    {
+        [XmlAttribute]
+        public bool Responsible { get; set; }
+
+        public OfficialPersonType OfficialPerson { get; set; }
+        public TaskOrganizationType Organization { get; set; }
     }
 
     [Serializable]

@@ -22,15 +22,29 @@ namespace Briraria.Delo.Xsd.Resources
   </xs:complexType>
   <xs:complexType name=""PassportDocumentType"">
     <xs:sequence>
+      <xs:element name=""RegNumber"" type=""xs:string"" minOccurs=""0""/>
+      <xs:element name=""RegDate"" type=""xs:dateTime"" minOccurs=""0""/>
+      <xs:element name=""Addressee"" type=""OfficialPersonType"" minOccurs=""0"" maxOccurs=""unbounded""/>
       <xs:element name=""Task"" type=""PassportTaskType"" minOccurs=""0"" maxOccurs=""unbounded""/>
     </xs:sequence>
   </xs:complexType>
   <xs:complexType name=""PassportTaskType"">
     <xs:sequence>
+      <xs:element name=""ID"" type=""xs:string"" minOccurs=""0""/>
       <xs:element name=""Kind"" type=""xs:string""/>
       <xs:element name=""TaskText"" type=""xs:string"" minOccurs=""0""/>
       <xs:element name=""Author"" type=""OfficialPersonType"" minOccurs=""0""/>
+      <xs:element name=""Date"" type=""xs:dateTime"" minOccurs=""0""/>
+      <xs:element name=""PlanDate"" type=""xs:dateTime"" minOccurs=""0""/>
+      <xs:element name=""Executor"" type=""TaskExecutorType"" minOccurs=""0"" maxOccurs=""unbounded""/>
     </xs:sequence>
+  </xs:complexType>
+  <xs:complexType name=""TaskExecutorType"">
+    <xs:sequence>
+      <xs:element name=""OfficialPerson"" type=""OfficialPersonType"" minOccurs=""0""/>
+      <xs:element name=""Organization"" type=""TaskOrganizationType"" minOccurs=""0""/>
+    </xs:sequence>
+    <xs:attribute name=""Responsible"" type=""xs:boolean"" use=""optional""/>
   </xs:complexType>
   <xs:complexType name=""ExpansionType"">
     <xs:sequence>

@@ -1,0 +1,81 @@
+using System.IO;
+using System.Linq;
+using System.Text;
+using Briraria.Delo.Common;
+using Briraria.Delo.Sev.Email;
+using Briraria.Delo96.Api;
+using Briraria.Delo96.Api.Entities;
+using Briraria.Delo96.Api.Entities.Helpers;
+using Xunit;
+
+namespace Sev.Tests
+{
+    /// <summary>B's card 2001 and the repeated e-mail message 2003 of the sample data.</summary>
+    public class EmailUpdateTests
+    {
+        readonly string _dir = Data.Load("org-b.xml");
+
+        static EmailDocumentUpdateResult Update()
+        {
+            using (var helper = new EmailDocumentUpdateHelper(2001, 2003, "0.1.", 0))
+                return helper.Update();
+        }
+
+        static RESOLUTION_Entity[] Resolutions() =>
+            EntityHelper.Search(new Query<RESOLUTION_Entity>()).OrderBy(r => r.ISN_RESOLUTION).ToArray();
+
+        /// <summary>The message repeated with another resolution text.</summary>
+        static void ChangeText()
+        {
+            var passport = new REF_FILE_Ref(2004).Entity;
+            var text = new MemoryStream();
+            RefFileHelper.GetContents(passport, text);
+            string xml = Encoding.UTF8.GetString(text.ToArray()).Replace("Подготовить ответ по поставке", "Подготовить ответ до 10.12");
+            RefFileHelper.SetContents(passport, new MemoryStream(Encoding.UTF8.GetBytes(xml)));
+        }
+
+        [Fact]
+        public void EmailUpdate_AddsResolutionWithExecutorAndFile_AndReportsMissingPerson()
+        {
+            var result = Update();
+
+            Assert.Equal(EmailDocumentUpdateState.Partial, result.State);
+            Assert.Equal("Орлов П.П.", result.OfficialPerson.Single().Name);
+            Assert.Contains("Не найдены в справочнике подразделений:\r\nОтдел снабжения - Орлов П.П.".Replace("\r\n", System.Environment.NewLine), result.GetReport());
+            var res = Resolutions().Single();
+            Assert.Equal(2001, res.ISN_REF_DOC);
+            Assert.Equal("0.1.1.", res.DUE);
+            Assert.Equal("0.1.2.", res.REPLY_List.Single().DUE);
+            Assert.Contains(new DOC_RC_Ref(2001).Entity.REF_FILE_List, f => f.DESCRIPTION == "График поставки.txt" && f.FILESIZE > 0);
+        }
+
+        [Fact]
+        public void EmailUpdate_ChangedResolutionWithReport_IsAddedAsNewVersion()
+        {
+            Update();
+            var res = EntityHelper.LoadForEdit<RESOLUTION_Entity>(Resolutions().Single().Ref);
+            res.REPLY_List.Single().REPLY_TEXT = "Ответ подготовлен";
+            var changes = new Changes();
+            changes.Put(res);
+            changes.Save();
+            ChangeText();
+
+            Update();
+
+            var all = Resolutions();
+            Assert.Equal(new[] { "Подготовить ответ по поставке", "Подготовить ответ до 10.12" }, all.Select(r => r.RESOLUTION_TEXT));
+            Assert.Contains(all[1].REF_FILE_List, f => f.DESCRIPTION == "Протокол автоматического редактирования");
+        }
+
+        [Fact]
+        public void EmailUpdate_ChangedResolutionWithoutReport_IsEditedInPlace()
+        {
+            Update();
+            ChangeText();
+
+            Assert.Equal(EmailDocumentUpdateState.Partial, Update().State);
+
+            Assert.Equal("Подготовить ответ до 10.12", Resolutions().Single().RESOLUTION_TEXT);
+        }
+    }
+}
