@@ -183,7 +183,7 @@ public static class EmailUpdateMessage
                 PersonNotFound(task.Author);
                 return;
             }
-            var executors = Executors(task, author.CLASSIF_NAME);
+            var executors = Executors(task);
             var res = string.IsNullOrEmpty(task.ID) ? null : AssociationHelper.ResolutionRef(task.ID, _ownerDue)
                 .Select(r => EntityHelper.LoadForEdit<RESOLUTION_Entity>(r))
                 .Where(r => r != null && r.ISN_REF_DOC == _helper.DocRc.ISN_DOC)
@@ -285,7 +285,7 @@ public static class EmailUpdateMessage
         /// Исполнители резолюции: ДЛ своей организации или представители чужой. Ненайденные,
         /// логически удаленные и повторные в резолюцию не попадают.
         /// </summary>
-        private List<TaskExecutor> Executors(PassportTaskType task, string authorName)
+        private List<TaskExecutor> Executors(PassportTaskType task)
         {
             var executors = new List<TaskExecutor>();
             var repeated = new List<OfficialPersonType>();
