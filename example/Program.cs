@@ -83,7 +83,7 @@ namespace Sev.Example
                         Console.WriteLine(claim.ToXML());
                     break;
                 case "receive-rule":
-                    var passport = (DocumentInfo)XmlSerializationHelper.DeserializeFromXml(File.ReadAllText(Path.Combine(a[0], "DocInfo.xml")), SevSerializer.DocInfoSerializer);
+                    var passport = ReadDocInfo(a[0]);
                     var rule = RuleHelper.ReceiveDocumentRule(new SEV_PARTICIPANT_Ref(long.Parse(a[1])), passport,
                         ClassifHelper.GetDepartmentLinkFromOrganization(a[2]), (int)SevOutService.ServiceType.ReceiveDocument, out var notFound);
                     Console.WriteLine(rule == null ? "no rule" : $"rule {rule.ISN_LCLASSIF}\t{rule.CLASSIF_NAME}");
@@ -150,7 +150,7 @@ namespace Sev.Example
                     var request = new RequestContextBase();
                     var importer = new ImportBuilder(request)
                     {
-                        Passport = (DocumentInfo)XmlSerializationHelper.DeserializeFromXml(File.ReadAllText(Path.Combine(a[0], "DocInfo.xml")), SevSerializer.DocInfoSerializer),
+                        Passport = ReadDocInfo(a[0]),
                         GetResourceContent = name => File.Exists(Path.Combine(a[0], name)) ? Path.Combine(a[0], name) : null,
                     };
                     importer.Import();
@@ -228,7 +228,7 @@ namespace Sev.Example
         static void PrintMessage(string directory)
         {
             PrintFiles(directory);
-            var passport = (DocumentInfo)File.ReadAllText(Path.Combine(directory, "DocInfo.xml")).DeserializeFromXml(SevSerializer.DocInfoSerializer);
+            var passport = ReadDocInfo(directory);
             Console.WriteLine("return id: " + passport.Header.ReturnID);
             var participant = ParticipantHelper.ParticipantByUID(passport.Header.Recipient.Contact[0].Organization.UID);
             Console.WriteLine(DocumentMessageHelper.CreateEnvelope(participant.ISN_LCLASSIF, Path.GetFileName(directory), "Документ СЭВ").SerializeToXml());
