@@ -25,12 +25,14 @@ namespace Sev.Tests
             EntityHelper.Search(new Query<RESOLUTION_Entity>()).OrderBy(r => r.ISN_RESOLUTION).ToArray();
 
         /// <summary>The message repeated with another resolution text.</summary>
-        static void ChangeText()
+        static void ChangeText() => EditPassport("Подготовить ответ по поставке", "Подготовить ответ до 10.12");
+
+        static void EditPassport(string from, string to)
         {
             var passport = new REF_FILE_Ref(2004).Entity;
             var text = new MemoryStream();
             RefFileHelper.GetContents(passport, text);
-            string xml = Encoding.UTF8.GetString(text.ToArray()).Replace("Подготовить ответ по поставке", "Подготовить ответ до 10.12");
+            string xml = Encoding.UTF8.GetString(text.ToArray()).Replace(from, to);
             RefFileHelper.SetContents(passport, new MemoryStream(Encoding.UTF8.GetBytes(xml)));
         }
 
@@ -76,6 +78,25 @@ namespace Sev.Tests
             Assert.Equal(EmailDocumentUpdateState.Partial, Update().State);
 
             Assert.Equal("Подготовить ответ до 10.12", Resolutions().Single().RESOLUTION_TEXT);
+        }
+    
+        [Theory]
+        [InlineData("<TaskText>Подготовить ответ по поставке</TaskText>", "<Text>Подготовить ответ по поставке</Text>", "invalid child element 'Text'")]
+        [InlineData("<Author><Name>Кузнецов К.К.</Name><Official><Post>Генеральный директор</Post></Official></Author>", "", "Не указан автор резолюции")]
+        [InlineData("File Name=\"График поставки.txt\"", "File Name=\"../escape.txt\"", "Недопустимое имя файла сообщения")]
+        public void EmailUpdate_RefusesMessage_AndChangesNothing(string from, string to, string error)
+        {
+            EditPassport(from, to);
+            var file = EntityHelper.LoadForEdit<REF_FILE_Entity>(new REF_FILE_Ref(2005));
+            file.DESCRIPTION = file.DESCRIPTION.Replace("График поставки.txt", "../escape.txt");
+            var changes = new Changes();
+            changes.Put(file);
+            changes.Save();
+
+            Assert.Contains(error, Assert.ThrowsAny<System.Exception>(() => Update()).Message);
+
+            Assert.Empty(Resolutions());
+            Assert.False(File.Exists(Path.Combine(Path.GetTempPath(), "escape.txt")));
         }
     }
 }
