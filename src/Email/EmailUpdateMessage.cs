@@ -142,7 +142,7 @@ public static class EmailUpdateMessage
                             continue;
                         }
                     }
-                    RefFileHelper.SetContents(refFile, path);
+                    RefFileHelper.SetContents(refFile, new MemoryStream(contents));
                     _protocol.FileVersionAdded(xFile.Name, false);
                     _applied++;
                     continue;
@@ -164,7 +164,7 @@ public static class EmailUpdateMessage
                     continue;
                 }
                 refFile = _helper.Append_REF_FILE(path);
-                RefFileHelper.SetContents(refFile, path);
+                RefFileHelper.SetContents(refFile, new MemoryStream(contents));
                 _helper.ApplyDefaultRefFileRules(refFile);
                 _protocol.FileAdded(xFile.Name, false);
                 _applied++;
