@@ -496,7 +496,7 @@ namespace Briraria.Delo.Sev.Service
 		private void RegisterDocumentCorrespondent()
 		{
 			Contact correspondentContact = _documentInfo.Header.Sender.Contact;
-			// With Skip, the passport header's sender is used as correspondent instead of the
+			// With Sender, the passport header's sender is used as correspondent instead of the
 			// document's authors, and this is allowed only for ISHODQ groups.
 			if (_mainDocument.Type == DocumentType.MainDocument
 				&& _correspondentUse.Use == CorrespondentUse.Sender)
@@ -806,7 +806,7 @@ namespace Briraria.Delo.Sev.Service
 				if (rfe.EDSContact != null && rfe.EDSContact.Contact != null && rfe.EDSContact.Contact.Organization != null)
 				{
 					ORGANIZ_CL_Entity org =
-						AssociationHelper.Entity<ORGANIZ_CL_Entity>(rfe.EDSContact.Contact.Organization.UID, null);
+						AssociationHelper.Entity<ORGANIZ_CL_Entity>(rfe.EDSContact.Contact.Organization.UID, null, null);
 					if (org != null)
 					{
 						CONTACT_Ref person = GetContact(org.Ref, rfe.EDSContact.Contact);

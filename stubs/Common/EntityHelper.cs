@@ -10,7 +10,11 @@ using Briraria.Delo96.Api.Entities;
 
 namespace Briraria.Delo.Common
 {
-    public enum LoadOptions { Default, ForEdit, Reload }
+    /// <summary>How a row is loaded; null is the default.</summary>
+    public class LoadOptions
+    {
+        public static readonly LoadOptions Default = new LoadOptions(), ForEdit = new LoadOptions(), Reload = new LoadOptions();
+    }
 
     public enum LoadMode { Load, FieldsList, ForDictionary, EnteredOnly, List, WithSqlCriteria, CriteriaListOnly }
 
@@ -87,7 +91,7 @@ namespace Briraria.Delo.Common
             return (EntityBaseRef)Activator.CreateInstance(refType, args);
         }
 
-        public static T Load<T>(EntityBaseRef reference, LoadOptions options = LoadOptions.Default) where T : EntityBase
+        public static T Load<T>(EntityBaseRef reference, LoadOptions options = null) where T : EntityBase
         {
             if (reference == null) return null;
             var meta = EntityMeta.Of(reference.EntityType);
@@ -95,7 +99,7 @@ namespace Briraria.Delo.Common
             return row == null ? null : (T)Store.Current.Materialize(meta, row);
         }
 
-        public static T Load<T>(EntityRef<T> reference, LoadOptions options = LoadOptions.Default) where T : EntityBase => Load<T>((EntityBaseRef)reference, options);
+        public static T Load<T>(EntityRef<T> reference, LoadOptions options = null) where T : EntityBase => Load<T>((EntityBaseRef)reference, options);
 
         public static IEnumerable<T> Load<T>(IEnumerable<EntityBaseRef> references, LoadOptions options) where T : EntityBase =>
             references.Select(r => Load<T>(r, options)).ToList();
