@@ -2,9 +2,10 @@ namespace Briraria.Delo.Sev
 {
     /// <summary>
     /// Event kinds of the SEV_REPORT rows written from received reports (ISN_REPORT_EVENT).
-    /// Kinds that replace their previous row (delivery, failure, time stamp, editing, registration)
-    /// stay at or below 100, or equal 109; kinds that are appended once each lie above 100, so that
-    /// a full report clears them before it writes them anew. 1 and 8 are the send result's kinds.
+    /// Kinds that replace their previous row (delivery, failure, time stamp, registration) and the
+    /// editing notices, appended one per notice, stay at or below 100, or equal 109; kinds that are
+    /// appended once each lie above 100, so that a full report clears them before it writes them
+    /// anew. 1 and 8 are the send result's kinds.
     /// </summary>
     public enum SevEventIsn : long
     {

@@ -444,9 +444,9 @@ namespace Briraria.Delo.Sev.Service
                 // чья виза (если доп. виза)
                 var parent = (DEPARTMENT_Ref)null;
                 Contact pcontact = approval.ParentContact;
-                // The parent (whose visa this additional visa is) is resolved only in extended
-                // mode. Otherwise the visa is stored without a parent.
-                if (pcontact != null && options.Use == VisaSignUse.Extraction)
+                // The parent (whose visa this additional visa is) is resolved only when Use is None,
+                // as on update. Otherwise the visa is stored without a parent.
+                if (pcontact != null && options.Use == VisaSignUse.None)
                 {
                     var parentOrg = GetOrganization(pcontact);
                     if (parentOrg == null)
