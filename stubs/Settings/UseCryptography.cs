@@ -1,3 +1,4 @@
+// Stand-in for the host program's platform API: the cryptography settings.
 namespace Briraria.Delo.Settings.Cryptography;
 
 /// <summary>
