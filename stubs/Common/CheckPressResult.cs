@@ -5,7 +5,6 @@ namespace Briraria.Delo.Common
     /// its own rule returns its resolve type instead, which is never Cancel.</summary>
     public static class CheckPressResult
     {
-        public const int Ok = 1;
         public const int Cancel = 2;
     }
 }

@@ -153,7 +153,6 @@ namespace Briraria.Delo96.Api.Entities
         public DateTime? SIGNING_DATE { get => Get<DateTime?>(); set => Set(value); }
         public long ISN_USER { get => Get<long>(); set => Set(value); }
         public long? ISN_SIGN_KIND { get => Get<long?>(); set => Set(value); }
-        public SIGN_KIND_CL_Ref SIGN_KIND_Ref => ISN_SIGN_KIND == null ? null : new SIGN_KIND_CL_Ref(ISN_SIGN_KIND.Value);
         public new REF_FILE_EDS_Ref Ref => (REF_FILE_EDS_Ref)base.Ref;
     }
 

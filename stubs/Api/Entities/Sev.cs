@@ -70,7 +70,6 @@ namespace Briraria.Delo96.Api.Entities
     {
         [Key] public long ISN_PARTICIPANT { get => Get<long>(); set => Set(value); }
         [Key] public long ISN_RULE { get => Get<long>(); set => Set(value); }
-        public SEV_PARTICIPANT_Ref PARTICIPANT_Ref => ISN_PARTICIPANT == 0 ? null : new SEV_PARTICIPANT_Ref(ISN_PARTICIPANT);
         public SEV_RULE_Ref RULE_Ref => ISN_RULE == 0 ? null : new SEV_RULE_Ref(ISN_RULE);
     }
 

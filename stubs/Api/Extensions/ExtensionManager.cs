@@ -4,14 +4,12 @@ using System.Linq;
 
 namespace Briraria.Delo96.Api.Extensions
 {
-    /// <summary>Holds the extension objects the host registered; none unless registered.</summary>
+    /// <summary>Holds the extension objects the host registered; here none are.</summary>
     public class ExtensionManager
     {
         readonly List<object> _extensions = new List<object>();
 
         public static ExtensionManager Instance { get; } = new ExtensionManager();
-
-        public void Register<T>(T extension) where T : class => _extensions.Add(extension);
 
         /// <summary>The registered extensions that implement T, in order of registration.</summary>
         public IEnumerable<T> Get<T>() => _extensions.OfType<T>().ToList();
