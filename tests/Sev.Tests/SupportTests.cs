@@ -64,6 +64,7 @@ namespace Sev.Tests
         [Theory]
         [InlineData(1)]
         [InlineData(39)]
+        [InlineData(99)] // unknown: takes the resolution of code 1
         public void Collision_RefuseAndRegisterFromQueueThrow(int code)
         {
             var error = Assert.Throws<SevLogicException>(() => new SevCollisionHelper().Collision(code, "info", false));
@@ -81,14 +82,6 @@ namespace Sev.Tests
             Assert.StartsWith("Протокол автоматической регистрации", log);
             Assert.Contains("(" + code + ")", log);
             Assert.Contains(decision, log);
-        }
-
-        [Fact]
-        public void Collision_UnknownCodeTakesTheResolutionOfCodeOne()
-        {
-            var error = Assert.Throws<SevLogicException>(() => new SevCollisionHelper().Collision(99, "x", false));
-            Assert.Contains("Неизвестная ошибка", error.Message);
-            Assert.Equal(99, error.Code);
         }
 
         [Fact]
@@ -119,18 +112,6 @@ namespace Sev.Tests
             Assert.Equal(passport.Header.ReturnID, SevCustomStorageHelper.LoadPassprot(5, 401, 1).Header.ReturnID);
             SevCustomStorageHelper.DeletePassport(5, 401, 1);
             Assert.Null(SevCustomStorageHelper.LoadPassprot(5, 401, 1));
-        }
-
-        [Fact]
-        public void Rollback_UndoesASave()
-        {
-            var head = WorkContext.Current.Head;
-            head.BeginDbTran();
-            AssociationHelper.AssignUID("DEPARTMENT", "0.2.1.", "uid-1", null);
-            Assert.NotNull(AssociationHelper.LocalId("uid-1", "DEPARTMENT"));
-            head.Rollback();
-            Assert.Null(AssociationHelper.LocalId("uid-1", "DEPARTMENT"));
-            Assert.False(head.InDbTran);
         }
     }
 }

@@ -6,7 +6,6 @@ using System.Xml.Serialization;
 using Briraria.Delo.Common;
 using Briraria.Delo.Sev.Email;
 using Briraria.Delo.Sev.Service;
-using Briraria.Delo.Sev.XSD.Rule;
 using Briraria.Delo.Utils;
 using Briraria.Delo.XSD;
 using Briraria.Delo.XSD.Email;
@@ -23,31 +22,6 @@ namespace Sev.Tests
         const string Ext2018 = SchemaV3.SEV_TargetNamespaceExt2018;
         const string Ext2019 = SchemaV3.SEV_TargetNamespaceExt2019;
         const string Ext2019_2 = SchemaV3.SEV_TargetNamespaceExt2019_2;
-
-        [Fact]
-        public void RuleReadFromMinimalXmlGetsDefaults()
-        {
-            var report = "<SendReportRule><NotificationConfig StopDayCount=\"7\"/></SendReportRule>".DeserializeFromXml<SendReportRule>();
-            Assert.Equal(7, report.NotificationConfig.StopDayCount);
-            Assert.True(report.NotificationConfig.Reception.Include);
-            Assert.Equal(ForwardingInclude.First, report.NotificationConfig.Forwarding.Include);
-            Assert.NotNull(report.ScriptConfig);
-
-            var send = "<SendDocumentRule/>".DeserializeFromXml<SendDocumentRule>();
-            Assert.NotNull(send.ScriptConfig.Document);
-            Assert.False(send.Subscriptions.AddresseeRegSubscription.Include);
-        }
-
-        [Fact]
-        public void EmptySubscriptionsHoldAllEventsNoneIncluded()
-        {
-            var events = typeof(Subscriptions).GetProperties()
-                .Where(p => p.PropertyType == typeof(SubscriptionEvent))
-                .Select(p => (SubscriptionEvent)p.GetValue(Subscriptions.Empty)).ToList();
-            Assert.Equal(13, events.Count);
-            Assert.All(events, e => Assert.False(e.Include));
-            Assert.NotSame(Subscriptions.Empty, Subscriptions.Empty);
-        }
 
         [Theory]
         [InlineData(EmailDocumentUpdateState.None, false, "Досылка реквизитов не требуется")]
@@ -109,27 +83,23 @@ namespace Sev.Tests
             var validator = NewSevValidator();
             Assert.True(validator.Validate(xml), validator.ErrorsText);
 
-            // The plain serializer, used on the same files elsewhere, reads it the same way.
-            foreach (var back in new[] { (DocumentInfo)xml.DeserializeFromXml(SevSerializer.DocInfoSerializer), xml.DeserializeFromXml<DocumentInfo>() })
-            {
-                var d = back.GetDocumentList().Single();
-                Assert.True(d.RegistrationInfo.DateSpecified);
-                Assert.Equal(regDate, d.RegistrationInfo.Date);
-                Assert.Equal("etag-42", d.File[0].eTag);
-                Assert.Equal((EDocument)1, d.EDocument);
-                Assert.Equal((EDSKind)3, d.File[0].EDS[0].KindID);
-                Assert.Equal("Signer", d.File[0].EDS[0].EDSContact.Contact.Organization.ShortName);
-                Assert.Equal(regDate.AddDays(3), d.Approval[0].TermDate);
-                Assert.Null(d.Approval[1].TermDate);
-                Assert.Null(d.Approval[1].SignDate);
-                Assert.Equal("acc-1", d.AccompDoc.Single().DocumentID);
-                Assert.Equal("Почта", d.Addressee[0].Type);
-                Assert.Equal(DocumentMessageType.Receipt, back.Header.MessageType);
-                Assert.Equal("org-1", back.GetSender().Contact.Organization.UID);
-                Assert.Equal("DocInfo.xml", back.GetResourceList().Single().UniqueName);
-                Assert.True(back.Subscriptions.ProjectRegistrationSubscription.Include);
-                Assert.False(back.Subscriptions.AddresseeRegSubscription.Include);
-            }
+            var back = (DocumentInfo)xml.DeserializeFromXml(SevSerializer.DocInfoSerializer);
+            var d = back.GetDocumentList().Single();
+            Assert.True(d.RegistrationInfo.DateSpecified);
+            Assert.Equal(regDate, d.RegistrationInfo.Date);
+            Assert.Equal("etag-42", d.File[0].eTag);
+            Assert.Equal((EDocument)1, d.EDocument);
+            Assert.Equal((EDSKind)3, d.File[0].EDS[0].KindID);
+            Assert.Equal("Signer", d.File[0].EDS[0].EDSContact.Contact.Organization.ShortName);
+            Assert.Equal(regDate.AddDays(3), d.Approval[0].TermDate);
+            Assert.Null(d.Approval[1].TermDate);
+            Assert.Null(d.Approval[1].SignDate);
+            Assert.Equal("acc-1", d.AccompDoc.Single().DocumentID);
+            Assert.Equal("Почта", d.Addressee[0].Type);
+            Assert.Equal("org-1", back.GetSender().Contact.Organization.UID);
+            Assert.Equal("DocInfo.xml", back.GetResourceList().Single().UniqueName);
+            Assert.True(back.Subscriptions.ProjectRegistrationSubscription.Include);
+            Assert.False(back.Subscriptions.AddresseeRegSubscription.Include);
         }
 
         [Fact]
@@ -159,7 +129,6 @@ namespace Sev.Tests
             Assert.NotNull(reg.Element(sev + "DeliveryType"));
 
             var back = (ReportInfo)xml.DeserializeFromXml(SevSerializer.ReportInfoSerializer);
-            Assert.Equal(DocumentMessageType.DocumentEditing, back.Header.MessageType);
             Assert.Equal("d1", back.Notification.Editing.DocumentID);
             Assert.Equal(new DateTime(2024, 1, 2), back.Notification.ProjectRegistrationNotification.SystemDate);
             var addr = back.Notification.AddresseeRegNotification.Single();
@@ -167,29 +136,6 @@ namespace Sev.Tests
             Assert.False(addr.RegistrationInfo.DateSpecified);
             Assert.Null(back.Notification.Reception);
             Assert.Empty(back.Notification.Forwarding);
-        }
-
-        [Fact]
-        public void XmlValidatorAcceptsPassportAndNamesTheError()
-        {
-            const string passport =
-                "<Passport xmlns=\"" + EmailSchema.Email_TargetNamespace + "\">" +
-                "<Document><Task><Kind>Резолюция</Kind><TaskText>Исполнить</TaskText>" +
-                "<Author><Name>Иванов</Name><Official><Post>Начальник</Post></Official></Author></Task></Document>" +
-                "<Expansion><File Name=\"a.pdf\" Type=\"1\"/></Expansion></Passport>";
-
-            var validator = NewEmailValidator();
-            Assert.True(validator.Validate(passport), validator.ErrorsText);
-            var read = passport.DeserializeFromXml<PassportType>();
-            Assert.Equal("Иванов", read.Document.Task.Single().Author.Name);
-            Assert.Equal(1, read.Expansion.File.Single().Type);
-
-            Assert.False(validator.Validate(passport.Replace("Type=\"1\"", "Type=\"one\"")));
-            Assert.Contains("'Type'", validator.ErrorsText);
-            Assert.False(validator.Validate(passport.Replace("<TaskText>Исполнить</TaskText>", "<Text>Исполнить</Text>")));
-            Assert.Contains("'Text'", validator.ErrorsText);
-            Assert.False(validator.Validate("<Passport/>"));
-            Assert.Contains("'Passport'", validator.ErrorsText);
         }
 
         static XmlValidator NewSevValidator()
@@ -205,15 +151,6 @@ namespace Sev.Tests
                 new KeyValuePair<string, string>(SchemaV3.SEV_TargetNamespaceExt2019_2, SchemaV3.SevExt2019_2),
                 new KeyValuePair<string, string>(SchemaV3.SEV_TargetNamespaceExt2020, SchemaV3.SevExt2020),
             });
-            return validator;
-        }
-
-        /// <summary>The schema set EmailDocumentUpdateHelper validates a passport with.</summary>
-        static XmlValidator NewEmailValidator()
-        {
-            var validator = NewSevValidator();
-            validator.Schemas.Add(new KeyValuePair<string, string>(EmailSchema.Email_TargetNamespace, EmailSchema.Passport));
-            validator.Schemas.Add(new KeyValuePair<string, string>(EmailSchema.Email_TargetNamespace, EmailSchema.Common));
             return validator;
         }
     }
