@@ -74,8 +74,10 @@ namespace Sev.Example
                 case "doc-claims":
                     var docHelper = new DOC_RC_Helper { DocRc = EntityHelper.LoadForEdit<DOC_RC_Entity>(new DOC_RC_Ref(long.Parse(a[0]))) };
                     var claims = ClaimHelper.GetClaimList(docHelper);
+                    string claimsRoot = Path.Combine(SevConfigHelper.GetDirectory(), "Claims");
+                    var earlier = Directory.Exists(claimsRoot) ? Directory.GetFiles(claimsRoot, "*", SearchOption.AllDirectories) : new string[0];
                     ClaimHelper.SendClaim(claims, docHelper);
-                    PrintFiles(Path.Combine(SevConfigHelper.GetDirectory(), "Claims"));
+                    PrintFiles(claimsRoot, earlier);
                     break;
                 case "prj-claims":
                     var prjHelper = new PRJ_RC_Helper { PrjRc = EntityHelper.LoadForEdit<PRJ_RC_Entity>(new PRJ_RC_Ref(long.Parse(a[0]))) };
@@ -267,9 +269,9 @@ namespace Sev.Example
                 Console.WriteLine($"SEV_REPORT {ev.ISN_REPORT_EVENT}\t{ev.EVENT_DATE:dd.MM.yyyy HH:mm}\t{ev.INFO}");
         }
 
-        static void PrintFiles(string directory)
+        static void PrintFiles(string directory, string[] except = null)
         {
-            foreach (string file in Directory.GetFiles(directory, "*", SearchOption.AllDirectories).OrderBy(f => f))
+            foreach (string file in Directory.GetFiles(directory, "*", SearchOption.AllDirectories).Except(except ?? new string[0]).OrderBy(f => f))
                 Console.WriteLine($"{file}\t{new FileInfo(file).Length}");
         }
     }
