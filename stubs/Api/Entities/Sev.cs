@@ -134,6 +134,13 @@ namespace Briraria.Delo96.Api.Entities
         public long ISN_REPORT_EVENT { get => Get<long>(); set => Set(value); }
         public DateTime EVENT_DATE { get => Get<DateTime>(); set => Set(value); }
         public string INFO { get => Get<string>(); set => Set(value); }
+        /// <summary>The organisation the event came from or went to.</summary>
+        public string DUE_ORGANIZ { get => Get<string>(); set => Set(value); }
+    }
+
+    public class SEV_REPORT_Ref : EntityRef<SEV_REPORT_Entity>
+    {
+        public SEV_REPORT_Ref(long isn) : base(isn) { }
     }
 
     /// <summary>When a participant last got a department sync file.</summary>
