@@ -137,11 +137,12 @@ namespace Briraria.Delo.Sev.Service
         /// </summary>
         private SEV_REPORT_Entity ReplaceFirst(SevEventIsn ev, DateTime? eventDate, string info)
         {
-            var rep = Previous(ev).FirstOrDefault();
+            var rep = Previous(ev).FirstOrDefault()?.Reload(LoadOptions.ForEdit);
             if (rep == null)
                 rep = Append(ev, null, null, null);
             rep.EVENT_DATE = eventDate.Value;
             rep.INFO = info;
+            _docRcHelper.Changes.Put(rep);
             return rep;
         }
 

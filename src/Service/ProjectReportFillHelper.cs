@@ -136,9 +136,10 @@ namespace Briraria.Delo.Sev.Service
         {
             // Reuses the first stored report of this event, or creates one. eventDate must not be
             // null.
-            var result = Previous(ev).FirstOrDefault() ?? Append(ev, null, null);
+            var result = Previous(ev).FirstOrDefault()?.Reload(LoadOptions.ForEdit) ?? Append(ev, null, null);
             result.EVENT_DATE = eventDate.Value;
             result.INFO = info;
+            _prjRcHelper.Changes.Put(result);
             return result;
         }
 
