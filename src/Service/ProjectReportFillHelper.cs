@@ -449,12 +449,13 @@ namespace Briraria.Delo.Sev.Service
 
                 // Visa rows awaiting this RETURN_ID that the sender no longer reports as signed
                 // get their reply data and files cleared. This applies unless the current stage
-                // protects visas.
+                // protects visas. Only a main document carries the approvals: a notice exports the
+                // project as not main, so it withdraws nothing.
                 var returnIsns = AssociationHelper.Isns(_info.Header.ReturnID, "PRJ_VISA_SIGN.RETURN_ID");
                 var signedvisaIsns = doc.Approval.Where(app => (app.Contact.Organization.UID == senderUID) && (app.Kind == ApprovalKind.Visa))
                     .SelectMany(app => AssociationHelper.Isns(app.UID, "PRJ_VISA_SIGN"));
 
-                var unsignedvisaIsns = returnIsns.Where(isn => !signedvisaIsns.Contains(isn));
+                var unsignedvisaIsns = returnIsns.Where(isn => doc.MainDocument && !signedvisaIsns.Contains(isn));
 
                 var visaprev = _prjRcHelper.PrjRc.PRJ_VISA_SIGN_List.Where(visa =>
                 {
