@@ -57,7 +57,7 @@ namespace Sev.Tests
         }
 
         [Fact]
-        public void DocumentReports_ReceiptRegistrationTaskReportAndEditingReachA()
+        public void DocumentReports_ReceiptRegistrationTaskReportEditingAndAChangedReplyReachA()
         {
             string message = DocumentAtB();
             string receipt = ReportMessageHelper.MakeReception(Passport(message), new ORGANIZ_CL_Ref("0.1.").Entity).Single();
@@ -85,6 +85,30 @@ namespace Sev.Tests
             Assert.Single(Events(1001), e => e.ISN_REPORT_EVENT == (long)SevEventIsn.FridReport);
             Assert.Contains(Events(1001), e => e.ISN_REPORT_EVENT == (long)SevEventIsn.DocumentEdited && e.INFO.EndsWith("отредактирован"));
             Assert.Equal("Договор подготовлен", new REPLY_Ref(1011).Entity.REPLY_TEXT);
+
+            Switch("org-b.xml");
+            reply.REPLY_TEXT = "Договор подписан";
+            changes.Save();
+            ReceiveAtA(ReportMessageHelper.CreateReport(BCard, Path.Combine(_dir, "r3")).Single());
+            Assert.Equal("Договор подписан", new REPLY_Ref(1011).Entity.REPLY_TEXT);
+            Assert.Single(Events(1001), e => e.ISN_REPORT_EVENT == (long)SevEventIsn.FridReport && e.INFO.Contains("Договор подписан"));
+        }
+
+        [Fact]
+        public void SecondFailure_ReplacesTheFirstAndMovesTheStamp_AnOlderReportChangesNothing()
+        {
+            var passport = Passport(DocumentAtB());
+            var owner = new ORGANIZ_CL_Ref("0.1.").Entity;
+            string first = ReportMessageHelper.MakeFailure(passport, owner, new Failure { Text = "Первый отказ" }, null).Single();
+            string older = ReportMessageHelper.CreateReport(BCard, Path.Combine(_dir, "r1")).Single();
+            System.Threading.Thread.Sleep(1000);
+            string second = ReportMessageHelper.MakeFailure(passport, owner, new Failure { Text = "Второй отказ" }, null).Single();
+            foreach (string dir in new[] { first, second, older, first })
+                ReceiveAtA(dir);
+            Assert.EndsWith("Второй отказ", Events(1001).Single(e => e.ISN_REPORT_EVENT == (long)SevEventIsn.Frid_ReportFailure).INFO);
+            Assert.Equal(Events(1001).Single(e => e.ISN_REPORT_EVENT == (long)SevEventIsn.Frid_ReportFailure).EVENT_DATE,
+                Events(1001).Single(e => e.ISN_REPORT_EVENT == (long)SevEventIsn.ExamenResult).EVENT_DATE);
+            Assert.DoesNotContain(Events(1001), e => e.ISN_REPORT_EVENT == (long)SevEventIsn.Frid_ResolutionPutting);
         }
 
         [Fact]
@@ -131,7 +155,7 @@ namespace Sev.Tests
         }
 
         [Fact]
-        public void ProjectReports_ReceiptVisaAndSignatureReachAOnce()
+        public void ProjectReports_ReceiptVisaAndSignatureReachAOnce_ANoticeKeepsTheVisa_AWithdrawalClearsIt()
         {
             var claim = ClaimHelper.GetClaimList(new PRJ_RC_Helper { PrjRc = new PRJ_RC_Ref(1200).Entity }).Single();
             var xsd = claim.ToXML().DeserializeFromXml<Briraria.Delo.Sev.XSD.Claim.ProjectClaim>();
@@ -151,17 +175,32 @@ namespace Sev.Tests
             changes.Save();
             string report = ReportMessageHelper.CreateProjectReport(project.ISN_PRJ, Path.Combine(_dir, "r1"), null).Single();
 
+            var editing = new Editing { DocumentID = Passport(message).DocumentList.Document.Single(d => d.MainDocument).UID, Text = "отредактирован" };
+            string notice = ReportMessageHelper.CreateProjectEditing(project.ISN_PRJ, editing, 501, "0.1.").Single();
+            var visa = project.PRJ_VISA_SIGN_List.Single(vs => vs.KIND == 2);
+            visa.REP_DATE = null;
+            visa.ISN_VISA_TYPE = null;
+            changes.Save();
+            string withdrawal = ReportMessageHelper.CreateProjectReport(project.ISN_PRJ, Path.Combine(_dir, "r2"), null).Single();
+
             Switch("org-a.xml");
-            foreach (string dir in new[] { receipt, report, report })
+            void Receive(string dir)
             {
                 var helper = new PRJ_RC_Helper { PrjRc = EntityHelper.LoadForEdit<PRJ_RC_Entity>(new PRJ_RC_Ref(1200)) };
                 helper.Changes.Put(helper.PrjRc);
                 ReportMessageHelper.ReceiveProjectReport(helper, dir, "<ReceiveProjectReportRule />", "0.1.");
             }
+            foreach (string dir in new[] { receipt, report, report, notice })
+                Receive(dir);
             Assert.Single(Events(1200), e => e.ISN_REPORT_EVENT == (long)SevEventIsn.Delivery);
             Assert.Single(Events(1200), e => e.ISN_REPORT_EVENT == (long)SevEventIsn.VisaSign);
             Assert.Single(Events(1200), e => e.ISN_REPORT_EVENT == (long)SevEventIsn.SingDocument);
             Assert.All(new PRJ_RC_Ref(1200).Entity.PRJ_VISA_SIGN_List, vs => Assert.Equal(new DateTime(2026, 12, 8), vs.REP_DATE));
+
+            Receive(withdrawal);
+            Assert.DoesNotContain(Events(1200), e => e.ISN_REPORT_EVENT == (long)SevEventIsn.VisaSign);
+            Assert.Null(new PRJ_VISA_SIGN_Ref(1201).Entity.REP_DATE);
+            Assert.Equal(new DateTime(2026, 12, 8), new PRJ_VISA_SIGN_Ref(1202).Entity.REP_DATE);
         }
     }
 }
