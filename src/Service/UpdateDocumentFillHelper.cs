@@ -209,7 +209,12 @@ namespace Briraria.Delo.Sev.Service
 				if (refFile == null)
 				{
 					if (!constraint.AppendItem(item))
+					{
+						_result.DocFileSize.Add(name);
+						_protocol.FileSize(2, 5, xFile.Description);
+						_missed++;
 						continue;
+					}
 					refFile = _docRcHelper.Append_REF_FILE(fileName, null);
 					refFile.LOCK_FLAG = 1;
 					AssociationHelper.AssignUID(refFile.Ref.GetEntityName(), refFile.ISN_REF_FILE, xFile.UID, _ownerOrganizationRef.DUE);
