@@ -297,40 +297,7 @@ namespace Briraria.Delo.Sev.Service
 
             var pvsEntity = _prjRcHelper.Append_PRJ_VISA_SIGN((DEPARTMENT_Ref)depPerson.Ref, depVisa, (int)a.Kind);
 
-            // The result date, type and text are copied only when content receiving is enabled.
-            // The visa type or sign type is set only when a sign date is present.
-            if (options.Content.Use)
-            {
-                if (a.SignDate.HasValue)
-                {
-                    pvsEntity.REP_DATE = a.SignDate.Value;
-
-                    if (a.Kind == ApprovalKind.Visa)
-                    {
-                        VISA_TYPE_CL_Entity visaType = GetClassif<VISA_TYPE_CL_Entity>(null, a.MainInfo);
-                        if (visaType == null)
-                        {
-                            // классификатора с таким именем нет
-                            Collision(47, a.MainInfo, true);
-                        }
-                        // visaType is read here, so this line depends on the collision above
-                        // throwing when the type is not found.
-                        pvsEntity.ISN_VISA_TYPE = visaType.ISN_LCLASSIF;
-                    }
-                    else
-                    {
-                        if (!GetSignType(a.MainInfo).HasValue)
-                        {
-                            // классификатора с таким именем нет
-                            Collision(48, a.MainInfo, true);
-                        }
-                        pvsEntity.SIGN_TYPE = GetSignType(a.MainInfo);
-                    }
-                }
-
-                // The additional text is limited to 2000 characters by ValidateLength.
-                pvsEntity.REP_TEXT = ValidateLength(a.AddInfo, 2000, "Доп. информация о визировании/подписании проекта");
-            }
+            RegisterApprovalContent(a, pvsEntity, options);
 
             if (options.SendOptions.Send)
             {
@@ -373,10 +340,61 @@ namespace Briraria.Delo.Sev.Service
 		/// обновление визирования/подписания
 		/// </summary>
 		/// <param name="app"></param>
-		/// <returns></returns>
+		/// <returns>Строка визирования/подписания, если что-то изменилось, иначе null.</returns>
 		protected PRJ_VISA_SIGN_Entity UpdateApproval(Approval app)
 		{
-			return null;
+			ReceiveVisaSignOptions options = app.Kind == ApprovalKind.Sign ? _config.Project.Sign : _config.Project.Visa;
+			var approvalRef = GetApprovalRefByUID(app.UID);
+			var pvsEntity = _prjRcHelper.PrjRc.PRJ_VISA_SIGN_List.Single(pvs => pvs.Ref.SameAs(approvalRef));
+			RegisterApprovalContent(app, pvsEntity, options);
+			// A deadline is taken as RegisterApproval takes it; one not after the project date
+			// leaves the row's term as it is.
+			if (options.SendOptions.Send && app.TermDate > _prjRcHelper.PrjRc.PRJ_DATE && IsOwnerOrganization(GetOrganization(app.Contact).DUE))
+			{
+				pvsEntity.TERM_DATE = app.TermDate;
+			}
+			return pvsEntity._State == EntityStateEnum.Changed ? pvsEntity : null;
+		}
+
+		/// <summary>
+		/// Результат визирования/подписания из сообщения: дата, вид и текст.
+		/// </summary>
+		private void RegisterApprovalContent(Approval a, PRJ_VISA_SIGN_Entity pvsEntity, ReceiveVisaSignOptions options)
+		{
+            // The result date, type and text are copied only when content receiving is enabled.
+            // The visa type or sign type is set only when a sign date is present.
+            if (options.Content.Use)
+            {
+                if (a.SignDate.HasValue)
+                {
+                    pvsEntity.REP_DATE = a.SignDate.Value;
+
+                    if (a.Kind == ApprovalKind.Visa)
+                    {
+                        VISA_TYPE_CL_Entity visaType = GetClassif<VISA_TYPE_CL_Entity>(null, a.MainInfo);
+                        if (visaType == null)
+                        {
+                            // классификатора с таким именем нет
+                            Collision(47, a.MainInfo, true);
+                        }
+                        // visaType is read here, so this line depends on the collision above
+                        // throwing when the type is not found.
+                        pvsEntity.ISN_VISA_TYPE = visaType.ISN_LCLASSIF;
+                    }
+                    else
+                    {
+                        if (!GetSignType(a.MainInfo).HasValue)
+                        {
+                            // классификатора с таким именем нет
+                            Collision(48, a.MainInfo, true);
+                        }
+                        pvsEntity.SIGN_TYPE = GetSignType(a.MainInfo);
+                    }
+                }
+
+                // The additional text is limited to 2000 characters by ValidateLength.
+                pvsEntity.REP_TEXT = ValidateLength(a.AddInfo, 2000, "Доп. информация о визировании/подписании проекта");
+            }
 		}
 
 		/// <summary>

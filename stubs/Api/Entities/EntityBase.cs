@@ -43,7 +43,8 @@ namespace Briraria.Delo96.Api.Entities
         protected void Set<T>(T value, [CallerMemberName] string column = null)
         {
             if (Values.TryGetValue(column, out object old) && Equals(old, value)) return;
-            if (old == null && value == null && Values.ContainsKey(column)) return;
+            // A loaded row's absent column is null in the store, so null set on it changes nothing.
+            if (old == null && value == null && (Values.ContainsKey(column) || _State != EntityStateEnum.Added)) return;
             Values[column] = value;
             if (Loading) return;
             Dirty.Add(column);
