@@ -164,6 +164,7 @@ public static class EmailUpdateMessage
                     continue;
                 }
                 refFile = _helper.Append_REF_FILE(path);
+                refFile.DESCRIPTION = xFile.Name;
                 RefFileHelper.SetContents(refFile, new MemoryStream(contents));
                 _helper.ApplyDefaultRefFileRules(refFile);
                 _protocol.FileAdded(xFile.Name, false);

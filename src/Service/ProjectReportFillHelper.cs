@@ -565,6 +565,7 @@ namespace Briraria.Delo.Sev.Service
         {
             var newFile = _prjRcHelper.Append_REF_FILE(file.DESCRIPTION, newCategory);
             newFile.CATEGORY = newCategory;
+            newFile.DESCRIPTION = file.DESCRIPTION;
             newFile.APPLY_EDS = file.APPLY_EDS;
             newFile.DONTDEL_FLAG = file.DONTDEL_FLAG;
             newFile.EDS_CNT = file.EDS_CNT;

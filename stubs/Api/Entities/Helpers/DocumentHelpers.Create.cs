@@ -83,6 +83,8 @@ namespace Briraria.Delo96.Api.Entities.Helpers
             return m.Success && int.TryParse(m.Value, out int n) ? n : 0;
         }
 
+        /// <summary>A new file row named by the file name of <paramref name="name"/>; its description is
+        /// that name without the extension (callers set their own description after).</summary>
         internal static REF_FILE_Entity NewFile(long owner, string name, string category, List<REF_FILE_Entity> list)
         {
             var file = new REF_FILE_Entity
@@ -90,7 +92,7 @@ namespace Briraria.Delo96.Api.Entities.Helpers
                 ISN_REF_FILE = NewIsn(),
                 ISN_REF_DOC = owner,
                 NAME = Path.GetFileName(name),
-                DESCRIPTION = Path.GetFileName(name),
+                DESCRIPTION = Path.GetFileNameWithoutExtension(name),
                 CATEGORY = category,
                 ORDERNUM = EntityUpdateHelper.GetOrdernum(list, f => f.ORDERNUM),
             };
