@@ -40,7 +40,9 @@ public static class EmailUpdateMessage
         return update.Finish();
     }
 
-    /// <summary>Одна досылка: РК, протокол, результат и счетчики принятого и непринятого.</summary>
+    /// <summary>
+    /// Одна досылка: РК, протокол, результат и счетчики принятого и непринятого.
+    /// </summary>
     private sealed class Update
     {
         private readonly EmailDocumentUpdateResult _result = new EmailDocumentUpdateResult();
@@ -68,7 +70,9 @@ public static class EmailUpdateMessage
         private EmailFileProtocol NewProtocol(ProtocolType type) =>
             new EmailFileProtocol(type, _receiveDate ?? DateTime.Now, _sender, _receiveDate, null);
 
-        /// <summary>Номер и дата документа у корреспондента (первый корреспондент РК).</summary>
+        /// <summary>
+        /// Номер и дата документа у корреспондента (первый корреспондент РК).
+        /// </summary>
         public void Number(PassportDocumentType document)
         {
             var corresp = _helper.DocRc.REF_CORRESP_List.OrderBy(c => c.ORDERNUM).FirstOrDefault();
@@ -89,7 +93,9 @@ public static class EmailUpdateMessage
             _applied++;
         }
 
-        /// <summary>Кому: ДЛ своей организации; ненайденные попадают в результат.</summary>
+        /// <summary>
+        /// Кому: ДЛ своей организации; ненайденные попадают в результат.
+        /// </summary>
         public void DocumentWho(List<OfficialPersonType> addressees)
         {
             foreach (var person in addressees)
@@ -362,7 +368,9 @@ public static class EmailUpdateMessage
             _missed++;
         }
 
-        /// <summary>ДЛ своей организации: поиск модуля по ФИО, должности и подразделению.</summary>
+        /// <summary>
+        /// ДЛ своей организации: поиск модуля по ФИО, должности и подразделению.
+        /// </summary>
         private DEPARTMENT_Entity FindPerson(OfficialPersonType person, bool includeDeleted) =>
             _finder.GetOfficialPerson(ToContact(person), _branch, includeDeleted);
 
@@ -372,7 +380,9 @@ public static class EmailUpdateMessage
             Department = string.IsNullOrEmpty(person?.Official?.Department) ? null : new Briraria.Delo.XSD.Department { Name = person.Official.Department },
         };
 
-        /// <summary>Сохраняет РК с протоколом и определяет состояние досылки.</summary>
+        /// <summary>
+        /// Сохраняет РК с протоколом и определяет состояние досылки.
+        /// </summary>
         public EmailDocumentUpdateResult Finish()
         {
             if (_applied > 0)
@@ -390,5 +400,20 @@ public static class EmailUpdateMessage
         }
     }
 
-    private sealed record TaskExecutor(DEPARTMENT_Entity Dep, bool Responsible, string Organization);
+    /// <summary>
+    /// Исполнитель резолюции: ДЛ, признак ответственного и внешняя организация, если он ее представитель.
+    /// </summary>
+    private sealed class TaskExecutor
+    {
+        public TaskExecutor(DEPARTMENT_Entity dep, bool responsible, string organization)
+        {
+            Dep = dep;
+            Responsible = responsible;
+            Organization = organization;
+        }
+
+        public DEPARTMENT_Entity Dep { get; }
+        public bool Responsible { get; }
+        public string Organization { get; }
+    }
 }
