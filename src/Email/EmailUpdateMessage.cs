@@ -94,7 +94,7 @@ public static class EmailUpdateMessage
         }
 
         /// <summary>
-        /// Кому: ДЛ своей организации; ненайденные попадают в результат.
+        /// Кому: ДЛ своей организации; ненайденные попадают в результат и в его отчет.
         /// </summary>
         public void DocumentWho(List<OfficialPersonType> addressees)
         {
@@ -103,7 +103,8 @@ public static class EmailUpdateMessage
                 var dep = FindPerson(person, false);
                 if (dep == null)
                 {
-                    _result.OfficialPersonDocWho.Add(person);
+                    _result.OfficialPersonDocWho.Add(ResultPerson(person));
+                    _result.OfficialPerson.Add(ResultPerson(person));
                     _protocol.DocumentWhoNotFound(person);
                     _missed++;
                 }
@@ -203,7 +204,7 @@ public static class EmailUpdateMessage
             }
             else if (res.DUE == author.DUE && res.RESOLUTION_TEXT == task.TaskText && res.PLAN_DATE == task.PlanDate
                 && (task.Date == null || task.Date == res.RESOLUTION_DATE)
-                && executors.Count == res.REPLY_List.Count && executors.All(e => res.REPLY_List.Exists(r => r.DUE == e.Dep.DUE)))
+                && executors.Count == res.REPLY_List.Count && executors.All(e => res.REPLY_List.Exists(r => r.DUE == e.Dep.DUE && r.MAIN_FLAG == Convert.ToInt32(e.Responsible))))
             {
                 return;
             }
@@ -251,6 +252,7 @@ public static class EmailUpdateMessage
         {
             var resHelper = _helper.CreateResolutionHelper(res);
             var log = NewProtocol(ProtocolType.RESOLUTION);
+            var responsible = Responsible(res);
             if (res.DUE != author.DUE)
             {
                 log.AuthorChanged(res.AUTHOR_Ref?.Entity?.CLASSIF_NAME, author.CLASSIF_NAME);
@@ -281,12 +283,23 @@ public static class EmailUpdateMessage
                 resHelper.Append_REPLY_Department(executor.Dep.Ref).MAIN_FLAG = Convert.ToInt32(executor.Responsible);
                 log.ExecutorAdded(executor.Dep.CLASSIF_NAME, executor.Responsible);
             }
+            foreach (var reply in res.REPLY_List.Where(r => r._State != EntityStateEnum.Deleted))
+            {
+                reply.MAIN_FLAG = Convert.ToInt32(executors.Exists(e => e.Dep.DUE == reply.DUE && e.Responsible));
+            }
+            log.ReplyExecutorsChanged(responsible, Responsible(res));
             if (log.Changed)
             {
                 log.WriteToProtocolFile(resHelper);
             }
             _helper.Changes.Put(res);
         }
+
+        /// <summary>
+        /// Ответственные исполнители резолюции через запятую, для протокола.
+        /// </summary>
+        private static string Responsible(RESOLUTION_Entity res) => string.Join(", ", res.REPLY_List
+            .Where(r => r.MAIN_FLAG == 1 && r._State != EntityStateEnum.Deleted).Select(r => r.PERSON_Ref.Entity?.CLASSIF_NAME));
 
         /// <summary>
         /// Исполнители резолюции: ДЛ своей организации или представители чужой. Ненайденные,
@@ -337,7 +350,7 @@ public static class EmailUpdateMessage
                     var contactRef = _finder.GetContact(new ORGANIZ_CL_Ref(org.DUE), ToContact(person));
                     if (contactRef == null)
                     {
-                        _result.Organization.Add(xOrg);
+                        _result.Organization.Add(new TaskOrganizationType { FullName = xOrg.FullName, ShortName = xOrg.ShortName, OfficialPerson = ResultPerson(xOrg.OfficialPerson) });
                         _protocol.ContactNotFound(xOrg.ShortName, person);
                         _missed++;
                         continue;
@@ -348,7 +361,7 @@ public static class EmailUpdateMessage
 
                 if (executors.Exists(e => e.Dep.DUE == dep.DUE))
                 {
-                    repeated.Add(person ?? new OfficialPersonType { Name = dep.CLASSIF_NAME });
+                    repeated.Add(ResultPerson(person ?? new OfficialPersonType { Name = dep.CLASSIF_NAME }));
                     continue;
                 }
                 executors.Add(new TaskExecutor(dep, xExecutor.Responsible, external));
@@ -363,10 +376,17 @@ public static class EmailUpdateMessage
 
         private void PersonNotFound(OfficialPersonType person)
         {
-            _result.OfficialPerson.Add(person);
+            _result.OfficialPerson.Add(ResultPerson(person));
             _protocol.DepartmentNotFound(new List<OfficialPersonType> { person });
             _missed++;
         }
+
+        /// <summary>
+        /// ДЛ паспорта для результата: Official заполняется всегда, как в UIServiceOperations,
+        /// потому что отчет его читает, а в паспорте его может не быть.
+        /// </summary>
+        private static OfficialPersonType ResultPerson(OfficialPersonType person) => person == null ? null
+            : new OfficialPersonType { Name = person.Name, Official = person.Official ?? new OfficialType() };
 
         /// <summary>
         /// ДЛ своей организации: поиск модуля по ФИО, должности и подразделению.

@@ -81,6 +81,29 @@ namespace Sev.Tests
         }
     
         [Theory]
+        [InlineData("<Name>Смирнов С.С.</Name><Official><Post>Инженер</Post></Official>", "Смирнов С.С. - Инженер")]
+        [InlineData("<Name>Смирнов С.С.</Name>", "Смирнов С.С.,")] // no Official in the passport
+        public void EmailUpdate_AddresseeNotFound_IsNamedInTheReport(string addressee, string named)
+        {
+            EditPassport("<Addressee><Name>Белова А.А.</Name></Addressee>", "<Addressee>" + addressee + "</Addressee>");
+
+            Assert.Contains(named, Update().GetReport());
+        }
+
+        [Fact]
+        public void EmailUpdate_ResponsibleExecutorMoved_LeavesTheOneThePassportNames()
+        {
+            EditPassport("<Name>Орлов П.П.</Name><Official><Department>Отдел снабжения</Department></Official>", "<Name>Кузнецов К.К.</Name>");
+            Update();
+            EditPassport("<Executor Responsible=\"true\">", "<Executor>");
+            EditPassport("<Executor><OfficialPerson><Name>Кузнецов", "<Executor Responsible=\"true\"><OfficialPerson><Name>Кузнецов");
+
+            Assert.Equal(EmailDocumentUpdateState.Full, Update().State);
+
+            Assert.Equal("0.1.1.", Resolutions().Single().REPLY_List.Single(r => r.MAIN_FLAG == 1).DUE);
+        }
+
+        [Theory]
         [InlineData("<TaskText>Подготовить ответ по поставке</TaskText>", "<Text>Подготовить ответ по поставке</Text>", "invalid child element 'Text'")]
         [InlineData("<Author><Name>Кузнецов К.К.</Name><Official><Post>Генеральный директор</Post></Official></Author>", "", "Не указан автор резолюции")]
         [InlineData("File Name=\"График поставки.txt\"", "File Name=\"../escape.txt\"", "Недопустимое имя файла сообщения")]
