@@ -118,19 +118,44 @@ namespace Sev.Tests
             DocumentMessageHelper.RegisterDocument(message, "0.1.", Rule, "0.1.", "0.2.", null);
             foreach (int n in new[] { 1, 2 })
             {
-                var passport = Passport(message);
-                File.WriteAllText(Path.Combine(message, $"f{n}.txt"), "том " + n);
-                passport.Header.ResourceList.Resource.Add(new ResourceInfo { UID = 10 + n, UniqueName = $"f{n}.txt" });
-                passport.DocumentList.Document.Single(d => d.MainDocument).File.Add(new DeloFile { UID = $"f{n}", eTag = $"e{n}", Description = $"Том{n}.txt", ResourceID = 10 + n });
-                XmlSerializationHelper.SerializeToFile(passport, Path.Combine(message, "DocInfo.xml"), SevSerializer.DocInfoSerializer);
+                AddFile(message, n);
                 DocumentMessageHelper.UpdateDocument(message, "0.1.", Rule, "0.1.", "0.2.", Registered().ISN_DOC, null);
             }
 
-            var protocol = Registered().REF_FILE_List.Single(f => f.DESCRIPTION == "Протокол регистрации");
+            // The one protocol: the registration's (its collisions) and both updates.
+            var protocol = Registered().REF_FILE_List.Single(f => f.NAME == "Протокол регистрации.txt");
             var text = new MemoryStream();
             RefFileHelper.GetContents(protocol, text);
+            Assert.Contains("Протокол автоматической регистрации", Encoding.UTF8.GetString(text.ToArray()));
             Assert.Contains("Том1.txt", Encoding.UTF8.GetString(text.ToArray()));
             Assert.Contains("Том2.txt", Encoding.UTF8.GetString(text.ToArray()));
+        }
+
+        [Fact]
+        public void DocumentUpdate_AFileOverTheGroupsCountIsReported()
+        {
+            string message = SendToB();
+            DocumentMessageHelper.RegisterDocument(message, "0.1.", Rule, "0.1.", "0.2.", null);
+            var changes = new Changes();
+            changes.Put(new DG_FILE_CONSTRAINT_Entity { ISN_CONSTRAINT = 9001, DUE_DOCGROUP = "0.1.", CATEGORY = "DOC_RC", MAX_COUNT = Registered().REF_FILE_List.Count + 1 });
+            changes.Save();
+            AddFile(message, 1);
+            AddFile(message, 2);
+
+            var result = DocumentMessageHelper.UpdateDocument(message, "0.1.", Rule, "0.1.", "0.2.", Registered().ISN_DOC, null);
+
+            Assert.Equal(SevDocumentUpdateState.Partial, result.State);
+            Assert.Equal("Том2.txt", result.DocFileSize.Single().Name);
+        }
+
+        /// <summary>The message repeated with one more file of the main document, "Том{n}.txt".</summary>
+        static void AddFile(string message, int n)
+        {
+            var passport = Passport(message);
+            File.WriteAllText(Path.Combine(message, $"f{n}.txt"), "том " + n);
+            passport.Header.ResourceList.Resource.Add(new ResourceInfo { UID = 10 + n, UniqueName = $"f{n}.txt" });
+            passport.DocumentList.Document.Single(d => d.MainDocument).File.Add(new DeloFile { UID = $"f{n}", eTag = $"e{n}", Description = $"Том{n}.txt", ResourceID = 10 + n });
+            XmlSerializationHelper.SerializeToFile(passport, Path.Combine(message, "DocInfo.xml"), SevSerializer.DocInfoSerializer);
         }
 
         /// <summary>A's claim of project 1100 for B's visa (row 1101), as the host reads it back.</summary>
@@ -217,6 +242,26 @@ namespace Sev.Tests
             Assert.Equal(SevDocumentUpdateState.Full, result.State);
             Assert.Equal(3, Project().PRJ_VISA_SIGN_List.Count);
             Assert.EndsWith(",a-new", EntityHelper.Search(new Query<SEV_SUBSCRIBE_Entity>()).Single().VISA_SIGN_UIDS);
+        }
+
+        [Fact]
+        public void ProjectUpdate_AChangedApprovalIsWrittenOnce()
+        {
+            string message = SendProjectToB();
+            DocumentMessageHelper.RegisterProject(message, "0.3.", PrjRule, "0.1.", "0.2.");
+            var passport = Passport(message);
+            var visa = passport.DocumentList.Document.Single(d => d.MainDocument).Approval[0];
+            visa.SignDate = new System.DateTime(2026, 12, 14);
+            visa.MainInfo = "Согласовано";
+            visa.AddInfo = "Без замечаний";
+            XmlSerializationHelper.SerializeToFile(passport, Path.Combine(message, "DocInfo.xml"), SevSerializer.DocInfoSerializer);
+
+            Assert.Equal(SevDocumentUpdateState.Full, DocumentMessageHelper.UpdateProject(message, PrjRule, "0.1.", "0.2.", Project().ISN_PRJ, null).State);
+            Assert.Equal(SevDocumentUpdateState.None, DocumentMessageHelper.UpdateProject(message, PrjRule, "0.1.", "0.2.", Project().ISN_PRJ, null).State);
+
+            var row = Project().PRJ_VISA_SIGN_List.Single(v => v.KIND == 2);
+            Assert.Equal(1L, row.ISN_VISA_TYPE);
+            Assert.Equal("Без замечаний", row.REP_TEXT);
         }
     }
 }
