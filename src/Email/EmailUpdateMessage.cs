@@ -40,7 +40,9 @@ public static class EmailUpdateMessage
         return update.Finish();
     }
 
-    /// <summary>Одна досылка: РК, протокол, результат и счетчики принятого и непринятого.</summary>
+    /// <summary>
+    /// Одна досылка: РК, протокол, результат и счетчики принятого и непринятого.
+    /// </summary>
     private sealed class Update
     {
         private readonly EmailDocumentUpdateResult _result = new EmailDocumentUpdateResult();
@@ -68,7 +70,9 @@ public static class EmailUpdateMessage
         private EmailFileProtocol NewProtocol(ProtocolType type) =>
             new EmailFileProtocol(type, _receiveDate ?? DateTime.Now, _sender, _receiveDate, null);
 
-        /// <summary>Номер и дата документа у корреспондента (первый корреспондент РК).</summary>
+        /// <summary>
+        /// Номер и дата документа у корреспондента (первый корреспондент РК).
+        /// </summary>
         public void Number(PassportDocumentType document)
         {
             var corresp = _helper.DocRc.REF_CORRESP_List.OrderBy(c => c.ORDERNUM).FirstOrDefault();
@@ -89,7 +93,9 @@ public static class EmailUpdateMessage
             _applied++;
         }
 
-        /// <summary>Кому: ДЛ своей организации; ненайденные попадают в результат.</summary>
+        /// <summary>
+        /// Кому: ДЛ своей организации; ненайденные попадают в результат и в его отчет.
+        /// </summary>
         public void DocumentWho(List<OfficialPersonType> addressees)
         {
             foreach (var person in addressees)
@@ -97,7 +103,8 @@ public static class EmailUpdateMessage
                 var dep = FindPerson(person, false);
                 if (dep == null)
                 {
-                    _result.OfficialPersonDocWho.Add(person);
+                    _result.OfficialPersonDocWho.Add(ResultPerson(person));
+                    _result.OfficialPerson.Add(ResultPerson(person));
                     _protocol.DocumentWhoNotFound(person);
                     _missed++;
                 }
@@ -164,6 +171,7 @@ public static class EmailUpdateMessage
                     continue;
                 }
                 refFile = _helper.Append_REF_FILE(path);
+                refFile.DESCRIPTION = xFile.Name;
                 RefFileHelper.SetContents(refFile, new MemoryStream(contents));
                 _helper.ApplyDefaultRefFileRules(refFile);
                 _protocol.FileAdded(xFile.Name, false);
@@ -196,7 +204,7 @@ public static class EmailUpdateMessage
             }
             else if (res.DUE == author.DUE && res.RESOLUTION_TEXT == task.TaskText && res.PLAN_DATE == task.PlanDate
                 && (task.Date == null || task.Date == res.RESOLUTION_DATE)
-                && executors.Count == res.REPLY_List.Count && executors.All(e => res.REPLY_List.Exists(r => r.DUE == e.Dep.DUE)))
+                && executors.Count == res.REPLY_List.Count && executors.All(e => res.REPLY_List.Exists(r => r.DUE == e.Dep.DUE && r.MAIN_FLAG == Convert.ToInt32(e.Responsible))))
             {
                 return;
             }
@@ -244,6 +252,7 @@ public static class EmailUpdateMessage
         {
             var resHelper = _helper.CreateResolutionHelper(res);
             var log = NewProtocol(ProtocolType.RESOLUTION);
+            var responsible = Responsible(res);
             if (res.DUE != author.DUE)
             {
                 log.AuthorChanged(res.AUTHOR_Ref?.Entity?.CLASSIF_NAME, author.CLASSIF_NAME);
@@ -274,12 +283,23 @@ public static class EmailUpdateMessage
                 resHelper.Append_REPLY_Department(executor.Dep.Ref).MAIN_FLAG = Convert.ToInt32(executor.Responsible);
                 log.ExecutorAdded(executor.Dep.CLASSIF_NAME, executor.Responsible);
             }
+            foreach (var reply in res.REPLY_List.Where(r => r._State != EntityStateEnum.Deleted))
+            {
+                reply.MAIN_FLAG = Convert.ToInt32(executors.Exists(e => e.Dep.DUE == reply.DUE && e.Responsible));
+            }
+            log.ReplyExecutorsChanged(responsible, Responsible(res));
             if (log.Changed)
             {
                 log.WriteToProtocolFile(resHelper);
             }
             _helper.Changes.Put(res);
         }
+
+        /// <summary>
+        /// Ответственные исполнители резолюции через запятую, для протокола.
+        /// </summary>
+        private static string Responsible(RESOLUTION_Entity res) => string.Join(", ", res.REPLY_List
+            .Where(r => r.MAIN_FLAG == 1 && r._State != EntityStateEnum.Deleted).Select(r => r.PERSON_Ref.Entity?.CLASSIF_NAME));
 
         /// <summary>
         /// Исполнители резолюции: ДЛ своей организации или представители чужой. Ненайденные,
@@ -330,7 +350,7 @@ public static class EmailUpdateMessage
                     var contactRef = _finder.GetContact(new ORGANIZ_CL_Ref(org.DUE), ToContact(person));
                     if (contactRef == null)
                     {
-                        _result.Organization.Add(xOrg);
+                        _result.Organization.Add(new TaskOrganizationType { FullName = xOrg.FullName, ShortName = xOrg.ShortName, OfficialPerson = ResultPerson(xOrg.OfficialPerson) });
                         _protocol.ContactNotFound(xOrg.ShortName, person);
                         _missed++;
                         continue;
@@ -341,7 +361,7 @@ public static class EmailUpdateMessage
 
                 if (executors.Exists(e => e.Dep.DUE == dep.DUE))
                 {
-                    repeated.Add(person ?? new OfficialPersonType { Name = dep.CLASSIF_NAME });
+                    repeated.Add(ResultPerson(person ?? new OfficialPersonType { Name = dep.CLASSIF_NAME }));
                     continue;
                 }
                 executors.Add(new TaskExecutor(dep, xExecutor.Responsible, external));
@@ -356,12 +376,21 @@ public static class EmailUpdateMessage
 
         private void PersonNotFound(OfficialPersonType person)
         {
-            _result.OfficialPerson.Add(person);
+            _result.OfficialPerson.Add(ResultPerson(person));
             _protocol.DepartmentNotFound(new List<OfficialPersonType> { person });
             _missed++;
         }
 
-        /// <summary>ДЛ своей организации: поиск модуля по ФИО, должности и подразделению.</summary>
+        /// <summary>
+        /// ДЛ паспорта для результата: Official заполняется всегда, как в UIServiceOperations,
+        /// потому что отчет его читает, а в паспорте его может не быть.
+        /// </summary>
+        private static OfficialPersonType ResultPerson(OfficialPersonType person) => person == null ? null
+            : new OfficialPersonType { Name = person.Name, Official = person.Official ?? new OfficialType() };
+
+        /// <summary>
+        /// ДЛ своей организации: поиск модуля по ФИО, должности и подразделению.
+        /// </summary>
         private DEPARTMENT_Entity FindPerson(OfficialPersonType person, bool includeDeleted) =>
             _finder.GetOfficialPerson(ToContact(person), _branch, includeDeleted);
 
@@ -371,7 +400,9 @@ public static class EmailUpdateMessage
             Department = string.IsNullOrEmpty(person?.Official?.Department) ? null : new Briraria.Delo.XSD.Department { Name = person.Official.Department },
         };
 
-        /// <summary>Сохраняет РК с протоколом и определяет состояние досылки.</summary>
+        /// <summary>
+        /// Сохраняет РК с протоколом и определяет состояние досылки.
+        /// </summary>
         public EmailDocumentUpdateResult Finish()
         {
             if (_applied > 0)
@@ -389,5 +420,20 @@ public static class EmailUpdateMessage
         }
     }
 
-    private sealed record TaskExecutor(DEPARTMENT_Entity Dep, bool Responsible, string Organization);
+    /// <summary>
+    /// Исполнитель резолюции: ДЛ, признак ответственного и внешняя организация, если он ее представитель.
+    /// </summary>
+    private sealed class TaskExecutor
+    {
+        public TaskExecutor(DEPARTMENT_Entity dep, bool responsible, string organization)
+        {
+            Dep = dep;
+            Responsible = responsible;
+            Organization = organization;
+        }
+
+        public DEPARTMENT_Entity Dep { get; }
+        public bool Responsible { get; }
+        public string Organization { get; }
+    }
 }
