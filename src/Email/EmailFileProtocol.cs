@@ -160,9 +160,9 @@ namespace Briraria.Delo.Sev.Email
             string oldDateString = PrepareValue(oldDate, true);
             string newDateString = PrepareValue(newDate, true);
 
-            // The root's message is replaced, not added to, so only the last number change is
-            // kept, printed below the intro.
-            _root.SetMessage("Номер и дата документа: было «{0} {1}» стало «{2} {3}»", oldNum, oldDateString, newNum, newDateString);
+            // Written into the fixed block 1, so that Changed sees it; the message is replaced, not
+            // added to, so only the last number change is kept.
+            _root.GetChild(1).SetMessage("Номер и дата документа: было «{0} {1}» стало «{2} {3}»", oldNum, oldDateString, newNum, newDateString);
         }
 
         /// <summary>

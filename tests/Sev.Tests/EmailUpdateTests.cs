@@ -103,6 +103,21 @@ namespace Sev.Tests
             Assert.Equal("0.1.1.", Resolutions().Single().REPLY_List.Single(r => r.MAIN_FLAG == 1).DUE);
         }
 
+        [Fact]
+        public void EmailUpdate_OnlyNumberChanged_IsWrittenToTheProtocol()
+        {
+            EditPassport("<Name>Орлов П.П.</Name><Official><Department>Отдел снабжения</Department></Official>", "<Name>Кузнецов К.К.</Name>");
+            Update();
+            EditPassport("01-15/5-1", "01-15/5-2");
+
+            Assert.Equal(EmailDocumentUpdateState.Full, Update().State);
+
+            var protocol = new DOC_RC_Ref(2001).Entity.REF_FILE_List.Single(f => f.DESCRIPTION == "Протокол регистрации");
+            var text = new MemoryStream();
+            RefFileHelper.GetContents(protocol, text);
+            Assert.Contains("стало «01-15/5-2 от 26/11/2026»", Encoding.UTF8.GetString(text.ToArray()));
+        }
+
         [Theory]
         [InlineData("<TaskText>Подготовить ответ по поставке</TaskText>", "<Text>Подготовить ответ по поставке</Text>", "invalid child element 'Text'")]
         [InlineData("<Author><Name>Кузнецов К.К.</Name><Official><Post>Генеральный директор</Post></Official></Author>", "", "Не указан автор резолюции")]
