@@ -98,8 +98,7 @@ namespace Briraria.Delo.Sev.Service
 		}
 
 		/// <summary>
-		/// Written to the root, not to a section, so it appears right under the header and ahead of
-		/// all sections.
+		/// Written to section 1, the correspondent-number section, so that Changed sees it.
 		/// </summary>
 		public void DocumentNumberChanged(string oldNum, string newNum, DateTime? oldDate, DateTime? newDate)
 		{
@@ -107,7 +106,7 @@ namespace Briraria.Delo.Sev.Service
 			newNum = PrepareValue(newNum);
 			string text = PrepareValue(oldDate, prefix: true);
 			string text2 = PrepareValue(newDate, prefix: true);
-			_data.Messages.Add($"Номер и дата документа: было «{oldNum} {text}» стало «{newNum} {text2}»");
+			_data.Childs.First((SevProtocolFileData c) => c.Index == 1).Messages.Add($"Номер и дата документа: было «{oldNum} {text}» стало «{newNum} {text2}»");
 		}
 
 		public void AuthorChanged(string oldAuthor, string newAuthor)

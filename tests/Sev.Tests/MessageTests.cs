@@ -132,6 +132,22 @@ namespace Sev.Tests
         }
 
         [Fact]
+        public void DocumentUpdate_OnlyNumberChanged_IsWrittenToTheProtocol()
+        {
+            string message = SendToB();
+            DocumentMessageHelper.RegisterDocument(message, "0.1.", Rule, "0.1.", "0.2.", null);
+            var passport = Passport(message);
+            passport.DocumentList.Document.Single(d => d.MainDocument).RegistrationInfo.Number = "01-15/8";
+            XmlSerializationHelper.SerializeToFile(passport, Path.Combine(message, "DocInfo.xml"), SevSerializer.DocInfoSerializer);
+
+            DocumentMessageHelper.UpdateDocument(message, "0.1.", Rule, "0.1.", "0.2.", Registered().ISN_DOC, null);
+
+            var text = new MemoryStream();
+            RefFileHelper.GetContents(Registered().REF_FILE_List.Single(f => f.NAME == "Протокол регистрации.txt"), text);
+            Assert.Contains("стало «01-15/8", Encoding.UTF8.GetString(text.ToArray()));
+        }
+
+        [Fact]
         public void DocumentUpdate_AFileOverTheGroupsCountIsReported()
         {
             string message = SendToB();
