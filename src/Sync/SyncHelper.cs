@@ -204,9 +204,7 @@ namespace Briraria.Delo.Sev.Sync
             foreach (var contactISN in contactISNs)
             {
                 var assoc = AssociationHelper.Load(objectName, contactISN);
-                // If syncIdent is null for an identity code, ToUpper throws once a matching
-                // association is found.
-                if (assoc != null && assoc.GLOBAL_ID.ToUpper() == syncIdent.ToUpper())
+                if (assoc != null && string.Equals(assoc.GLOBAL_ID, syncIdent, StringComparison.CurrentCultureIgnoreCase))
                 {
                     AppTrace.Info(@"Удаление {0} для {1}.", objectName, assoc.OBJECT_ID);
                     AssociationHelper.DeleteUID(assoc.OBJECT_ID, objectName);

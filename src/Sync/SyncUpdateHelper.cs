@@ -131,12 +131,13 @@ namespace Briraria.Delo.Sev.Sync
                             AppTrace.Info("Контакт найден по параметрам.");
 
                             // The exchange index is assigned without reporting it; only a newly
-                            // assigned identity code is reported as a change.
+                            // assigned identity code goes into the report. Either marks the batch as changed.
                             changed |= SyncHelper.UpdateGlobalID(contact, syncContact, SyncHelper.CONTACT);
 
                             if (SyncHelper.UpdateGlobalID(contact, syncContact, SyncHelper.IDENTITY_CODE))
                             {
                                 infoMessages.Add("Присвоен идент.код ДЛ");
+                                changed = true;
                             }
                             // A changed deletion flag marks the batch as changed even when nothing
                             // goes into the report.

@@ -105,5 +105,18 @@ namespace Sev.Tests
             Assert.Equal(new[] { "0.2.1. Присвоен идент.код ДЛ" }, Results(new SyncUpdateHelper(info).Update()));
             Assert.Equal(SidorovaIndex, new CONTACT_Ref(203).Entity.SEV_INDEX);
         }
+
+        [Fact]
+        public void ApplySync_ContactWithoutIdentityCodeKeepsTheOtherContactsCode()
+        {
+            var info = FromAToB("0.2.1.");
+            info.SyncDepartments.SyncContacts[0].ContactInfo.IdentityCode = null;
+            AssociationHelper.AssignUID(SyncHelper.IDENTITY_CODE, 202L, "0.2.9.", null);
+
+            new SyncUpdateHelper(info).Update();
+
+            Assert.Equal(SidorovaIndex, new CONTACT_Ref(203).Entity.SEV_INDEX);
+            Assert.Equal(new[] { 202L }, AssociationHelper.Isns("0.2.9.", SyncHelper.IDENTITY_CODE));
+        }
     }
 }
