@@ -735,7 +735,8 @@ namespace Briraria.Delo.Sev.Service
 		/// </summary>
 		private void RegisterFiles()
 		{
-			BooleanUse fileUse = _config.Document.File;
+			ReceiveFileOptions fileUse = _config.Document.File;
+			FileExtFilter extFilter = new FileExtFilter(fileUse.Extensions);
 
 			DGFileConstraintHelper dgConstraintHelper = new DGFileConstraintHelper
 			{
@@ -761,6 +762,10 @@ namespace Briraria.Delo.Sev.Service
 					}
 
 					FileInfo resourceFileInfo = new FileInfo(fileName);
+					// MaxLength is in kilobytes; a file over it or of an extension not listed is
+					// left out, as in the project report.
+					if ((fileUse.MaxLength > 0 && RefFileHelper.CalculateRefFileSize(resourceFileInfo.Length) / 1024m > fileUse.MaxLength) || !extFilter.IsValidExt(fileName))
+						continue;
 
 					FileItem newFile = new FileItem
 					{

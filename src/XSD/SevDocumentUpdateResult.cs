@@ -65,6 +65,7 @@ namespace Briraria.Delo.Sev.XSD
         /// <summary>
         /// Файлы с грифом
         /// </summary>
+        [XmlArrayItem(ElementName = "File")]
         public List<FileName> FileConfidentional { get; set; } = new List<FileName>();
 
         /// <summary>

@@ -66,6 +66,15 @@ namespace Sev.Tests
         }
 
         [Fact]
+        public void DocumentRegistration_LeavesOutFilesOfAnExtensionTheRuleDoesNotList()
+        {
+            string message = SendToB();
+            DocumentMessageHelper.RegisterDocument(message, "0.1.", "<ReceiveDocumentRule><ScriptConfig><Document><File Use=\"true\" Extensions=\"pdf\" /></Document></ScriptConfig></ReceiveDocumentRule>", "0.1.", "0.2.", null);
+
+            Assert.DoesNotContain(Registered().REF_FILE_List, f => f.IS_HIDDEN != 1);
+        }
+
+        [Fact]
         public void DocumentUpdate_AddsFileAndTaskAndReportsAPersonNotFound()
         {
             string message = SendToB();

@@ -103,6 +103,17 @@ namespace Sev.Tests
         }
 
         [Fact]
+        public void SevDocumentUpdateResultWritesFileListsWithFileItems()
+        {
+            var result = new Briraria.Delo.Sev.XSD.SevDocumentUpdateResult();
+            result.FileConfidentional.Add(new Briraria.Delo.Sev.XSD.FileName { Name = "b.txt" });
+
+            var list = XDocument.Parse(result.SerializeToXml()).Root.Elements().Single(e => e.Name.LocalName == "FileConfidentional");
+
+            Assert.Equal("File", list.Elements().Single().Name.LocalName);
+        }
+
+        [Fact]
         public void ReportInfoRoundTripThroughSevSerializer()
         {
             var report = new ReportInfo();

@@ -140,7 +140,7 @@ namespace Briraria.Delo.Sev.XSD.Rule
         /// </summary>
         public ReceiveDocumentOptions()
         {
-            File = new BooleanUse {Use = true};
+            File = new ReceiveFileOptions();
             Link = new ReceiveLinkOptions();
             Access = new BooleanUse {Use = true};
             Rubric = new BooleanUse {Use = true};
@@ -166,7 +166,7 @@ namespace Briraria.Delo.Sev.XSD.Rule
         /// <summary>
         /// Опции для разбора вложений
         /// </summary>
-        public BooleanUse File { get; set; }
+        public ReceiveFileOptions File { get; set; }
         /// <summary>
         /// Опции для разбора связанных документов
         /// </summary>
@@ -216,7 +216,7 @@ namespace Briraria.Delo.Sev.XSD.Rule
         [XmlAttribute]
         public string AccessList { get; set; }
         /// <summary>
-        /// Максимальный размер файла в байтах. Если файл имеет размер больше этого значения,
+        /// Максимальный размер файла в килобайтах. Если файл имеет размер больше этого значения,
         /// он не попадет в разбор и не прикрепится к документу системы.
         /// По умолчанию 0 - все файлы будут разбираться.
         /// </summary>
