@@ -139,6 +139,11 @@ namespace Briraria.Delo.Sev
 			if (String.IsNullOrEmpty(localDir))
 				throw AppTrace.Err("Отсутсвует аргумент dir");
 
+			var manualDir = Path.GetFullPath(Path.Combine(SevConfigHelper.GetDirectory(), "Manual"));
+			localDir = Path.GetFullPath(Path.Combine(manualDir, localDir));
+			if (!localDir.StartsWith(Path.TrimEndingDirectorySeparator(manualDir) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
+				throw AppTrace.Err("Неверный путь к сообщению");
+
 			var documentInfo = XmlSerializationHelper.DeserializeFromFile<DocumentInfo>(Path.Combine(localDir, "DocInfo.xml"));
 			var contact = documentInfo.Header.Recipient.Contact.First();
 

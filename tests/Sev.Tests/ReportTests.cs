@@ -144,10 +144,13 @@ namespace Sev.Tests
         }
 
         [Fact]
-        public void UiUpdate_SendsAnEditingNoticeInAnEnvelopeNamingItsFolder()
+        public void UiUpdate_TakesAMessageUnderManualAndSendsAnEditingNoticeInAnEnvelopeNamingItsFolder()
         {
             string message = DocumentAtB();
-            var result = new UIServiceOperations().UpdateDocumentTyped(new RequestContextBase(), BCard.ToString(), message);
+            Assert.Throws<Exception>(() => new UIServiceOperations().UpdateDocumentTyped(new RequestContextBase(), BCard.ToString(), message));
+            Directory.CreateDirectory(Path.Combine(SevConfigHelper.GetDirectory(), "Manual"));
+            Directory.Move(message, Path.Combine(SevConfigHelper.GetDirectory(), "Manual", "msg"));
+            var result = new UIServiceOperations().UpdateDocumentTyped(new RequestContextBase(), BCard.ToString(), "msg");
 
             Assert.Equal(Briraria.Delo.Sev.Email.EmailDocumentUpdateState.None, result.State);
             string notice = Directory.GetDirectories(Path.Combine(SevConfigHelper.GetDirectory(), "Out")).Single();
