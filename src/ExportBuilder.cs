@@ -295,7 +295,7 @@ namespace Briraria.Delo.Sev
 				MainDocument = isMainDocument,
 			};
 			// если доступ не разрешен, то из этой таблицы в файл будет выгружена вся информация кроме Id и Type
-			if (AccessibleToWho != null && !_currentDocHlpr.CanView()) return resultDoc;
+			if (AccessibleToWho != null && !new DOC_RC_Helper { DocRc = document, User = AccessibleToWho }.CanView()) return resultDoc;
 
 			resultDoc.RegistrationInfo = CreateRegistrationInfo(document.FREE_NUM, document.DOC_DATE);// РКП
 			resultDoc.Author = CreateAuthor(document);

@@ -80,16 +80,20 @@ namespace Sev.Tests
         }
 
         [Fact]
-        public void Export_LeavesOutAFileTheUserMayNotRead()
+        public void Export_LeavesOutAFileAndALinkedCardTheUserMayNotRead()
         {
             var file = EntityHelper.LoadForEdit<REF_FILE_Entity>(new REF_FILE_Ref(1006));
             file.SECURLEVEL = 2;
+            var linked = EntityHelper.LoadForEdit<DOC_RC_Entity>(new DOC_RC_Ref(1010));
+            linked.SECURLEVEL = 2;
             var changes = new Changes();
             changes.Put(file);
+            changes.Put(linked);
             changes.Save();
 
-            var main = Export(Path.Combine(_dir, "out"), new DOC_RC_Ref(1001).Entity).DocumentList.Document.Single(d => d.MainDocument);
-            Assert.Equal(new[] { "1005" }, main.File.Select(f => f.LID));
+            var documents = Export(Path.Combine(_dir, "out"), new DOC_RC_Ref(1001).Entity).DocumentList.Document;
+            Assert.Equal(new[] { "1005" }, documents.Single(d => d.MainDocument).File.Select(f => f.LID));
+            Assert.Null(documents.Single(d => d.LID == "1010").RegistrationInfo);
         }
 
         [Fact]
