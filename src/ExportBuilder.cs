@@ -269,12 +269,13 @@ namespace Briraria.Delo.Sev
 		{
 			// Documents are matched by LID (the ISN_DOC). An entry already marked as main is
 			// returned as is; a non-main entry is reused unless the caller now asks for a main
-			// one, in which case a fresh full document is built and added.
+			// one, in which case a fresh full document is built and takes its place.
 			var doc = _documentList.FirstOrDefault(d => d.LID == document.ISN_DOC.ToString());
 			if (doc?.MainDocument == true) return doc;
 			if (doc != null && !isMainDocument) return doc;
+			var index = _documentList.IndexOf(doc);
 			doc = CreateDocument(document, isMainDocument);
-			_documentList.Add(doc);
+			if (index < 0) _documentList.Add(doc); else _documentList[index] = doc;
 			return doc;
 		}
 
@@ -995,9 +996,10 @@ namespace Briraria.Delo.Sev
 					if (doc == null)
 						continue;
 					// Unlike the document overload, this path sets _currentDocHlpr itself because
-					// a project export has no helper; it is not reset afterwards.
+					// a project export has no helper; it is reset afterwards like the other exports.
 					_currentDocHlpr = new DOC_RC_Helper { DocRc = doc, User = AccessibleToWho };
-					GetOrCreateDocument(doc, false);
+					try { GetOrCreateDocument(doc, false); }
+					finally { _currentDocHlpr = null; }
 				}
 				else if (docLinked is PRJ_RC_Ref)
 				{

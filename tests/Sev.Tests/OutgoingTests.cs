@@ -97,6 +97,20 @@ namespace Sev.Tests
         }
 
         [Fact]
+        public void Export_OneBuilderTakesAProjectLinkedToACardThenTheCardsResolutionThenTheCardOnce()
+        {
+            var changes = new Changes();
+            changes.Put(new REF_LINK_Entity { ISN_REF_LINK = 9001, ISN_REF_DOC = 1100, ISN_LINKED_DOC = 1001, KIND_LINKED_DOC = KIND_DOC.OUTGOING, ISN_CLLINK = 1 });
+            changes.Save();
+            var info = new DocumentInfo();
+            var exporter = new ExportBuilder(info, "DocInfo.xml", 8);
+            exporter.Export(new PRJ_RC_Ref(1100).Entity);
+            exporter.Export(new RESOLUTION_Ref(1007).Entity);
+            exporter.Export(new DOC_RC_Ref(1001).Entity);
+            Assert.True(info.DocumentList.Document.Single(d => d.LID == "1001").MainDocument);
+        }
+
+        [Fact]
         public void ReceiveRule_MatchesTheGroupByItsEtalonAndNamesTheUnknownAddressee()
         {
             Data.Load("org-b.xml");
