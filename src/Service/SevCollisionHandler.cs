@@ -24,9 +24,9 @@ namespace Briraria.Delo.Sev.Service
             }
             if (mustThrow)
             {
-                // Under mustThrow, only code 37 raises its own exception. Any other code is
-                // reported as an invalid resolution method.
-                if (code == 37)
+                // Under mustThrow, a collision with a known resolution (or code 37) raises its own
+                // exception; any other resolution is reported as an invalid resolution method.
+                if (code == 37 || col.ResolveType is 3 or 4 or 5)
                     throw col.Exception();
                 throw AppTrace.Err("Не допустимый способ разрешения коллизи СЭВ: " + code);
             }

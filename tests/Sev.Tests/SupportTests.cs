@@ -84,12 +84,13 @@ namespace Sev.Tests
             Assert.Contains(decision, log);
         }
 
-        [Fact]
-        public void Collision_MustThrowRefusesALoggedResolution()
+        [Theory]
+        [InlineData(37)]
+        [InlineData(43)]
+        public void Collision_MustThrowRaisesTheCollisionOfALoggedResolution(int code)
         {
-            Assert.Throws<SevLogicException>(() => new SevCollisionHelper().Collision(37, null, true));
-            var error = Assert.ThrowsAny<System.Exception>(() => new SevCollisionHelper().Collision(43, null, true));
-            Assert.IsNotType<SevLogicException>(error);
+            var error = Assert.Throws<SevLogicException>(() => new SevCollisionHelper().Collision(code, null, true));
+            Assert.Equal(code, error.Code);
         }
 
         [Theory]
