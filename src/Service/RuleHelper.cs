@@ -100,14 +100,16 @@ namespace Briraria.Delo.Sev.Service {
 						if(!string.IsNullOrEmpty(docTypeRegexp)) {
 							docTypeRegexp += "|";
 						}
+						docTypeRegexp += "^";
 						foreach(var c in docType.Etalon) {
 							docTypeRegexp += c == '*' ? ".*" : @"\u" + ((int)c).ToString("X4");
 						}
+						docTypeRegexp += "$";
 					}
 				}
 
-				// The pattern is unanchored, so a match anywhere in the type name counts. If no
-				// etalon is non-empty, the pattern is empty and matches every type name.
+				// Each etalon is anchored, so it has to match the whole type name. If no etalon is
+				// non-empty, the pattern is empty and matches every type name.
 				if(Regex.IsMatch(docTypeAlias, docTypeRegexp, RegexOptions.IgnoreCase)) {
 					return rule;
 				}

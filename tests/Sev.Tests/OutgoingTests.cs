@@ -103,8 +103,12 @@ namespace Sev.Tests
             Assert.Equal(902, rule.ISN_LCLASSIF);
             Assert.Equal("Иванова Н.Н.", notFound.Single().OfficialPerson.FIO);
 
-            passport.DocumentList.Document.Single(d => d.MainDocument).Group.Name = "Приказы";
-            Assert.Null(RuleHelper.ReceiveDocumentRule(new SEV_PARTICIPANT_Ref(501), passport, branch, 2, out _));
+            // The etalon "Письм*" has to match the whole type name, not a part of it.
+            foreach (string name in new[] { "Приказы", "Ответ на письмо" })
+            {
+                passport.DocumentList.Document.Single(d => d.MainDocument).Group.Name = name;
+                Assert.Null(RuleHelper.ReceiveDocumentRule(new SEV_PARTICIPANT_Ref(501), passport, branch, 2, out _));
+            }
         }
     }
 }
