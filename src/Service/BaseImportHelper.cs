@@ -370,12 +370,11 @@ namespace Briraria.Delo.Sev.Service
                         return false;
                 }
 
-                decimal minVal = ard.MIN_VAL ?? 0;
-                decimal maxVal = ard.MAX_VAL ?? 0;
+                decimal minVal = ard.MIN_VAL ?? decimal.MinValue;
+                decimal maxVal = ard.MAX_VAL ?? decimal.MaxValue;
 
-                // A MIN_VAL and MAX_VAL of both zero or null means no range check at all. If only
-                // one bound is set, the other stays 0, so MIN_VAL 5 with no MAX_VAL rejects every
-                // value above 0.
+                // A MIN_VAL and MAX_VAL of both zero means no range check at all. A bound that is
+                // not set does not limit the value, so MIN_VAL 5 with no MAX_VAL takes 5 and above.
                 if ((minVal != 0 || maxVal != 0) &&
                     (((decimal)test) < minVal || ((decimal)test) > maxVal))
                     return false;

@@ -1143,8 +1143,7 @@ namespace Briraria.Delo.Sev.Service
 					if (departmentEntity == null)
 					{
 						// The handler's answer 3 means falling back to the organization's chief;
-						// any other answer with no department leaves departmentEntity null when it
-						// is used below.
+						// any other answer leaves the executor out.
 						if (Collision(37, FormatContact(exec.Contact), false) == 3)
 						{
 							departmentEntity = GetDepartmentChiefFromOrganiz(refOrganization.DUE);
@@ -1152,6 +1151,10 @@ namespace Briraria.Delo.Sev.Service
 							{
 								Collision(37, FormatContact(exec.Contact), true);
 							}
+						}
+						else
+						{
+							continue;
 						}
 					}
 

@@ -112,6 +112,40 @@ namespace Sev.Tests
         }
 
         [Fact]
+        public void DocumentRegistration_AnExecutorNotFoundUnderALoggedCollisionIsLeftOut()
+        {
+            string message = SendToB();
+            var changes = new Changes();
+            changes.Put(new SEV_COLLISION_Entity { CODE = 37, COLLISION_NAME = "Не найден исполнитель", RESOLVE_TYPE = 4, REASON_NUM = 2 });
+            changes.Save();
+            var passport = Passport(message);
+            // B's executor, not found: code 37 is logged with resolution 4, so no fallback to the chief.
+            passport.TaskList.Task.Single().Executor[1].Contact.OfficialPerson = new OfficialPerson { FIO = "Неизвестный Н.Н." };
+            XmlSerializationHelper.SerializeToFile(passport, Path.Combine(message, "DocInfo.xml"), SevSerializer.DocInfoSerializer);
+
+            DocumentMessageHelper.RegisterDocument(message, "0.1.", Rule, "0.1.", "0.2.", null);
+
+            Assert.Single(EntityHelper.Search(new Query<RESOLUTION_Entity>()).Single().REPLY_List);
+        }
+
+        [Fact]
+        public void DocumentRegistration_ADecimalFieldWithOnlyAMinimumIsTaken()
+        {
+            string message = SendToB();
+            var changes = new Changes();
+            changes.Put(new AR_DESCRIPT_Entity { ISN_AR_DESCRIPT = 9100, UI_NAME = "Сумма", API_NAME = "SUMMA", AR_TYPE = "decimal", MIN_VAL = 1 });
+            changes.Put(new AR_DOCGROUP_Entity { DUE_DOCGROUP = "0.1.", ISN_AR_DESCRIPT = 9100 });
+            changes.Save();
+            var passport = Passport(message);
+            passport.DocumentList.Document.Single(d => d.MainDocument).AdditionalField.Add(new AdditionalField { Name = "Сумма", Type = AdditionalFieldType.Decimal, Value = 5m });
+            XmlSerializationHelper.SerializeToFile(passport, Path.Combine(message, "DocInfo.xml"), SevSerializer.DocInfoSerializer);
+
+            DocumentMessageHelper.RegisterDocument(message, "0.1.", Rule, "0.1.", "0.2.", null);
+
+            Assert.Equal("5", Registered().AR_RC_VALUE_List.Single()["SUMMA"].ToString());
+        }
+
+        [Fact]
         public void DocumentUpdate_ASecondUpdateExtendsTheProtocolFile()
         {
             string message = SendToB();
