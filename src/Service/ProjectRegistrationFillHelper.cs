@@ -451,15 +451,15 @@ namespace Briraria.Delo.Sev.Service
                     var parentOrg = GetOrganization(pcontact);
                     if (parentOrg == null)
                         Collision(46, FormatContact(pcontact), false);
-                    department = ClassifHelper.GetDepartmentLinkFromOrganization(parentOrg.DUE);
-                    if (IsOwnerOrganization(parentOrg.DUE))
+                    else if (IsOwnerOrganization(parentOrg.DUE))
                     {
+                        department = ClassifHelper.GetDepartmentLinkFromOrganization(parentOrg.DUE);
                         //визирование\подписание от собственной организации, определим его из классификатора Сотрудники
                         if (pcontact.OfficialPerson == null)
                         {
                             parent = new DEPARTMENT_Ref(_config.RegistrationParams.RepresentativePerson);
 
-                            if (!IsDepartmentInBranch(department, person))
+                            if (!IsDepartmentInBranch(department, parent.Entity))
                                 Collision(46, null, true);
                         }
                         else

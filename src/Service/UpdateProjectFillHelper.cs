@@ -253,16 +253,14 @@ namespace Briraria.Delo.Sev.Service
                 {
                     Collision(46, FormatContact(xParentContact), false);
                 }
-
-                var depParentBranch = ClassifHelper.GetDepartmentLinkFromOrganization(orgParentRef.DUE);
-                if (IsOwnerOrganization(orgParentRef.DUE))
+                else if (IsOwnerOrganization(orgParentRef.DUE))
                 {
+                    var depParentBranch = ClassifHelper.GetDepartmentLinkFromOrganization(orgParentRef.DUE);
                     if (xParentContact.OfficialPerson == null)
                     {
                         depVisa = new DEPARTMENT_Ref(_config.RegistrationParams.RepresentativePerson);
-                        // This check tests depPerson, the approver, against the parent contact's
-                        // branch, not the representative person.
-                        if (!IsDepartmentInBranch(depParentBranch, depPerson))
+                        // The representative person has to sit inside the parent contact's branch.
+                        if (!IsDepartmentInBranch(depParentBranch, depVisa.Entity))
                         {
                             Collision(46, null, true);
                         }
@@ -549,9 +547,7 @@ namespace Briraria.Delo.Sev.Service
 				}
 
 				var refEDSEntity = fileHelper.Append_REF_FILE_EDS((REF_FILE_Ref)refFileEntity.Ref);
-				// Contents are set from the bare file name, while the file itself was given the
-				// full path.
-				Briraria.Delo96.Api.RefFileHelper.SetContents(refEDSEntity, messageFile.Name);
+				Briraria.Delo96.Api.RefFileHelper.SetContents(refEDSEntity, messageFile.FullName);
 
 				refEDSEntity.ID_CERTIFICATE = null;
 				refEDSEntity.CERTIFICATE_OWNER = ValidateLength(rfe.Certificate, 2000, "Владелец сертификата");

@@ -258,8 +258,9 @@ namespace Sev.Tests
             Assert.Equal(12, repeat.Code);
         }
 
-        [Fact]
-        public void ProjectUpdate_AddsANewApproverAndReportsItApplied()
+        /// <summary>B registers the project, then its message comes again with a new visa of A's
+        /// lawyer ("a-new"), changed by <paramref name="edit"/>.</summary>
+        string ProjectWithNewVisa(System.Action<DocumentInfo, Approval> edit = null)
         {
             string message = SendProjectToB();
             DocumentMessageHelper.RegisterProject(message, "0.3.", PrjRule, "0.1.", "0.2.");
@@ -269,13 +270,49 @@ namespace Sev.Tests
             visa.UID = "a-new";
             visa.Contact = main.Writer[0].Contact; // A's lawyer
             main.Approval.Add(visa);
+            edit?.Invoke(passport, visa);
             XmlSerializationHelper.SerializeToFile(passport, Path.Combine(message, "DocInfo.xml"), SevSerializer.DocInfoSerializer);
+            return message;
+        }
+
+        [Fact]
+        public void ProjectUpdate_AddsANewApproverAndReportsItApplied()
+        {
+            string message = ProjectWithNewVisa();
 
             var result = DocumentMessageHelper.UpdateProject(message, PrjRule, "0.1.", "0.2.", Project().ISN_PRJ, null);
 
             Assert.Equal(SevDocumentUpdateState.Full, result.State);
             Assert.Equal(3, Project().PRJ_VISA_SIGN_List.Count);
             Assert.EndsWith(",a-new", EntityHelper.Search(new Query<SEV_SUBSCRIBE_Entity>()).Single().VISA_SIGN_UIDS);
+        }
+
+        [Fact]
+        public void ProjectUpdate_AVisaOnBehalfOfTheOwnOrganisationNamesTheRepresentative()
+        {
+            string message = ProjectWithNewVisa((passport, visa) => visa.ParentContact = new Contact { Organization = passport.Header.Recipient.Contact[0].Organization });
+            string rule = PrjRule.Replace("<ScriptConfig>", "<ScriptConfig><Project><Visa Use=\"None\" /></Project>");
+
+            Assert.Equal(SevDocumentUpdateState.Full, DocumentMessageHelper.UpdateProject(message, rule, "0.1.", "0.2.", Project().ISN_PRJ, null).State);
+            Assert.Equal("0.1.1.", Project().PRJ_VISA_SIGN_List.Single(v => v.DUE_PERSON_PARENT != null).DUE_PERSON_PARENT);
+        }
+
+        [Fact]
+        public void ProjectUpdate_TheSignatureOfANewVisasFileIsReadFromTheMessage()
+        {
+            string message = ProjectWithNewVisa((passport, visa) =>
+            {
+                passport.Header.ResourceList.Resource.Add(new ResourceInfo { UID = 5, UniqueName = "visa.txt" });
+                passport.Header.ResourceList.Resource.Add(new ResourceInfo { UID = 6, UniqueName = "visa.sig" });
+                visa.File.Add(new DeloFile { UID = "f-visa", Description = "Виза.txt", ResourceID = 5, EDS = { new EDS { ResourceID = 6 } } });
+            });
+            File.WriteAllText(Path.Combine(message, "visa.txt"), "виза");
+            File.WriteAllText(Path.Combine(message, "visa.sig"), "подпись");
+
+            DocumentMessageHelper.UpdateProject(message, PrjRule, "0.1.", "0.2.", Project().ISN_PRJ, null);
+
+            var eds = EntityHelper.Search(new Query<REF_FILE_EDS_Entity>()).Single();
+            Assert.Equal("подпись", Encoding.UTF8.GetString(Store.Current.GetFile("REF_FILE_EDS", eds.ISN_REF_FILE_EDS)));
         }
 
         [Fact]
