@@ -1150,10 +1150,10 @@ namespace Briraria.Delo.Sev.Service
             else if (privatePerson.Sex.GetValueOrDefault(Sex.UnDefined) != Sex.UnDefined && (citizen.SEX == 0 ? Sex.Woman : Sex.Man) != privatePerson.Sex)
                 values.Add("Пол - " + (privatePerson.Sex == Sex.Woman ? "Женский" : "Мужской"));
 
-            if (addressOptions.Use != ContactUse.DoNotUse)
+            if (addressOptions.Use != ContactUse.DoNotUse && address != null)
             {
-                // The address is appended when the citizen has none, or in Always mode when no
-                // stored address matches exactly. Otherwise only the discrepancies are reported.
+                // A message address is appended when the citizen has none, or in Always mode when
+                // no stored address matches exactly. Otherwise only the discrepancies are reported.
                 if (!citizen.ADDRESS_List.Any()
                     || (addressOptions.Use == ContactUse.Always
                         && citizen.ADDRESS_List.FirstOrDefault(a =>

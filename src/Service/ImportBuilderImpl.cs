@@ -69,7 +69,7 @@ namespace Briraria.Delo.Sev.Service
       if (dg is null)
         this.CollisionHandler.Collision(
           "Не найдена группа документов по значениям элемента Document/Group.",
-          string.Format("LID: \"{1}\", UID: \"{0}\", Name: \"{2}\".", mainDocument.Group.LID, mainDocument.Group.UID, mainDocument.Group.Name),
+          string.Format("LID: \"{0}\", UID: \"{1}\", Name: \"{2}\".", mainDocument.Group.LID, mainDocument.Group.UID, mainDocument.Group.Name),
           true);
 
       // Incoming and Created documents become registration cards; every other document type
@@ -165,7 +165,7 @@ namespace Briraria.Delo.Sev.Service
           document.Access.Name);
         if (sl is null)
           this.CollisionHandler.Collision("Не найден гриф доступа по значениям элемента Document/Access.",
-            string.Format("LID: \"{1}\", UID: \"{0}\", Name: \"{2}\".",
+            string.Format("LID: \"{0}\", UID: \"{1}\", Name: \"{2}\".",
             document.Access.LID,
             document.Access.UID,
             document.Access.Name),
@@ -585,7 +585,7 @@ namespace Briraria.Delo.Sev.Service
         var rubric = this.GetClassif<RUBRIC_CL_Entity>(r.LID, r.UID, r.Name);
         if (rubric is null)
           this.CollisionHandler.Collision("Не найдена рубрика по значениям элемента Document/Rubric.",
-            string.Format("LID: \"{1}\", UID: \"{0}\", Name: \"{2}\".", r.LID, r.UID, r.Name),
+            string.Format("LID: \"{0}\", UID: \"{1}\", Name: \"{2}\".", r.LID, r.UID, r.Name),
             optionalSkip: false);
         else
           prjHlp.Append_PRJ_REF_RUBRIC(rubric.Ref);
@@ -611,9 +611,12 @@ namespace Briraria.Delo.Sev.Service
             continue;
           }
           if (w.Contact.OfficialPerson == null)
+          {
             this.CollisionHandler.Collision("Не указано должностное лицо в элементе Writer.",
             string.Format("Контакт: \"{0}\".", this.FormatContact(w.Contact)),
             optionalSkip: false);
+            continue;
+          }
           var dep = this.GetOfficialPerson(w.Contact);
           if (dep is null)
             this.CollisionHandler.Collision("Не найдено должностное лицо, заданное в элементе Writer.",
@@ -701,7 +704,7 @@ namespace Briraria.Delo.Sev.Service
             document.DeliveryType.Name);
           if (dt is null)
             this.CollisionHandler.Collision("Не найден вид доставки по значениям элемента Document/DeliveryType.",
-              string.Format("LID: \"{1}\", UID: \"{0}\", Name: \"{2}\".",
+              string.Format("LID: \"{0}\", UID: \"{1}\", Name: \"{2}\".",
               document.DeliveryType.LID,
               document.DeliveryType.UID,
               document.DeliveryType.Name),
@@ -756,7 +759,7 @@ namespace Briraria.Delo.Sev.Service
           document.Access.Name);
         if (sl is null)
           this.CollisionHandler.Collision("Не найден гриф доступа по значениям элемента Document/Access.",
-            string.Format("LID: \"{1}\", UID: \"{0}\", Name: \"{2}\".",
+            string.Format("LID: \"{0}\", UID: \"{1}\", Name: \"{2}\".",
             document.Access.LID,
             document.Access.UID,
             document.Access.Name),
@@ -896,7 +899,7 @@ namespace Briraria.Delo.Sev.Service
         var rc = this.GetClassif<RESOLUTION_CATEGORY_CL_Entity>(XSDTask.Category.LID, XSDTask.Category.UID, XSDTask.Category.Text);
         if (rc is null)
           this.CollisionHandler.Collision("Не найдена категория поручения по значениям элемента Task/Category.",
-            string.Format("LID: \"{1}\", UID: \"{0}\", Text: \"{2}\".", XSDTask.Category.LID, XSDTask.Category.UID, XSDTask.Category.Text),
+            string.Format("LID: \"{0}\", UID: \"{1}\", Text: \"{2}\".", XSDTask.Category.LID, XSDTask.Category.UID, XSDTask.Category.Text),
             optionalSkip: false);
         else
           newRes.ISN_CATEGORY = rc.ISN_LCLASSIF;
@@ -1090,7 +1093,7 @@ namespace Briraria.Delo.Sev.Service
         var rubric = this.GetClassif<RUBRIC_CL_Entity>(r.LID, r.UID, r.Name);
         if (rubric is null)
           this.CollisionHandler.Collision("Не найдена рубрика по значениям элемента Document/Rubric.",
-            string.Format("LID: \"{1}\", UID: \"{0}\", Name: \"{2}\".", r.LID, r.UID, r.Name),
+            string.Format("LID: \"{0}\", UID: \"{1}\", Name: \"{2}\".", r.LID, r.UID, r.Name),
             optionalSkip: false);
         else
           docHlp.Append_REF_RUBRIC(rubric.Ref);
