@@ -121,6 +121,40 @@ namespace Sev.Tests
         }
 
         [Fact]
+        public void DocumentRegistration_AnExecutorNotFoundUnderALoggedCollisionIsLeftOut()
+        {
+            string message = SendToB();
+            var changes = new Changes();
+            changes.Put(new SEV_COLLISION_Entity { CODE = 37, COLLISION_NAME = "Не найден исполнитель", RESOLVE_TYPE = 4, REASON_NUM = 2 });
+            changes.Save();
+            var passport = Passport(message);
+            // B's executor, not found: code 37 is logged with resolution 4, so no fallback to the chief.
+            passport.TaskList.Task.Single().Executor[1].Contact.OfficialPerson = new OfficialPerson { FIO = "Неизвестный Н.Н." };
+            XmlSerializationHelper.SerializeToFile(passport, Path.Combine(message, "DocInfo.xml"), SevSerializer.DocInfoSerializer);
+
+            DocumentMessageHelper.RegisterDocument(message, "0.1.", Rule, "0.1.", "0.2.", null);
+
+            Assert.Single(EntityHelper.Search(new Query<RESOLUTION_Entity>()).Single().REPLY_List);
+        }
+
+        [Fact]
+        public void DocumentRegistration_ADecimalFieldWithOnlyAMinimumIsTaken()
+        {
+            string message = SendToB();
+            var changes = new Changes();
+            changes.Put(new AR_DESCRIPT_Entity { ISN_AR_DESCRIPT = 9100, UI_NAME = "Сумма", API_NAME = "SUMMA", AR_TYPE = "decimal", MIN_VAL = 1 });
+            changes.Put(new AR_DOCGROUP_Entity { DUE_DOCGROUP = "0.1.", ISN_AR_DESCRIPT = 9100 });
+            changes.Save();
+            var passport = Passport(message);
+            passport.DocumentList.Document.Single(d => d.MainDocument).AdditionalField.Add(new AdditionalField { Name = "Сумма", Type = AdditionalFieldType.Decimal, Value = 5m });
+            XmlSerializationHelper.SerializeToFile(passport, Path.Combine(message, "DocInfo.xml"), SevSerializer.DocInfoSerializer);
+
+            DocumentMessageHelper.RegisterDocument(message, "0.1.", Rule, "0.1.", "0.2.", null);
+
+            Assert.Equal("5", Registered().AR_RC_VALUE_List.Single()["SUMMA"].ToString());
+        }
+
+        [Fact]
         public void DocumentUpdate_ASecondUpdateExtendsTheProtocolFile()
         {
             string message = SendToB();
@@ -249,8 +283,9 @@ namespace Sev.Tests
             Assert.Equal(12, repeat.Code);
         }
 
-        [Fact]
-        public void ProjectUpdate_AddsANewApproverAndReportsItApplied()
+        /// <summary>B registers the project, then its message comes again with a new visa of A's
+        /// lawyer ("a-new"), changed by <paramref name="edit"/>.</summary>
+        string ProjectWithNewVisa(System.Action<DocumentInfo, Approval> edit = null)
         {
             string message = SendProjectToB();
             DocumentMessageHelper.RegisterProject(message, "0.3.", PrjRule, "0.1.", "0.2.");
@@ -260,13 +295,49 @@ namespace Sev.Tests
             visa.UID = "a-new";
             visa.Contact = main.Writer[0].Contact; // A's lawyer
             main.Approval.Add(visa);
+            edit?.Invoke(passport, visa);
             XmlSerializationHelper.SerializeToFile(passport, Path.Combine(message, "DocInfo.xml"), SevSerializer.DocInfoSerializer);
+            return message;
+        }
+
+        [Fact]
+        public void ProjectUpdate_AddsANewApproverAndReportsItApplied()
+        {
+            string message = ProjectWithNewVisa();
 
             var result = DocumentMessageHelper.UpdateProject(message, PrjRule, "0.1.", "0.2.", Project().ISN_PRJ, null);
 
             Assert.Equal(SevDocumentUpdateState.Full, result.State);
             Assert.Equal(3, Project().PRJ_VISA_SIGN_List.Count);
             Assert.EndsWith(",a-new", EntityHelper.Search(new Query<SEV_SUBSCRIBE_Entity>()).Single().VISA_SIGN_UIDS);
+        }
+
+        [Fact]
+        public void ProjectUpdate_AVisaOnBehalfOfTheOwnOrganisationNamesTheRepresentative()
+        {
+            string message = ProjectWithNewVisa((passport, visa) => visa.ParentContact = new Contact { Organization = passport.Header.Recipient.Contact[0].Organization });
+            string rule = PrjRule.Replace("<ScriptConfig>", "<ScriptConfig><Project><Visa Use=\"None\" /></Project>");
+
+            Assert.Equal(SevDocumentUpdateState.Full, DocumentMessageHelper.UpdateProject(message, rule, "0.1.", "0.2.", Project().ISN_PRJ, null).State);
+            Assert.Equal("0.1.1.", Project().PRJ_VISA_SIGN_List.Single(v => v.DUE_PERSON_PARENT != null).DUE_PERSON_PARENT);
+        }
+
+        [Fact]
+        public void ProjectUpdate_TheSignatureOfANewVisasFileIsReadFromTheMessage()
+        {
+            string message = ProjectWithNewVisa((passport, visa) =>
+            {
+                passport.Header.ResourceList.Resource.Add(new ResourceInfo { UID = 5, UniqueName = "visa.txt" });
+                passport.Header.ResourceList.Resource.Add(new ResourceInfo { UID = 6, UniqueName = "visa.sig" });
+                visa.File.Add(new DeloFile { UID = "f-visa", Description = "Виза.txt", ResourceID = 5, EDS = { new EDS { ResourceID = 6 } } });
+            });
+            File.WriteAllText(Path.Combine(message, "visa.txt"), "виза");
+            File.WriteAllText(Path.Combine(message, "visa.sig"), "подпись");
+
+            DocumentMessageHelper.UpdateProject(message, PrjRule, "0.1.", "0.2.", Project().ISN_PRJ, null);
+
+            var eds = EntityHelper.Search(new Query<REF_FILE_EDS_Entity>()).Single();
+            Assert.Equal("подпись", Encoding.UTF8.GetString(Store.Current.GetFile("REF_FILE_EDS", eds.ISN_REF_FILE_EDS)));
         }
 
         [Fact]
