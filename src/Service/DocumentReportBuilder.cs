@@ -128,8 +128,8 @@ namespace Briraria.Delo.Sev.Service
 				var filePath = Path.Combine(msgDirectory, resourceName);
 				if (isRefFile)
 				{
-					// CreateNew throws if the file already exists. A failed ref-file read is only
-					// logged, which leaves an empty or partial file behind.
+					// CreateNew throws if the file already exists. A failed ref-file read is logged
+					// and rethrown, so no report goes out with an empty or partial file.
 					using (var fileStream = File.Open(filePath, FileMode.CreateNew))
 					{
 						try
@@ -139,6 +139,7 @@ namespace Briraria.Delo.Sev.Service
 						catch (Exception ex)
 						{
 							AppTrace.Warn(ex.Message);
+							throw;
 						}
 					}
 				}

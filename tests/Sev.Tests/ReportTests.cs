@@ -112,7 +112,7 @@ namespace Sev.Tests
         }
 
         [Fact]
-        public void DocumentReport_WrittenOnlyWhenTheCardChanged()
+        public void DocumentReport_WrittenOnlyWhenTheCardChangedAndItsFilesAreRead()
         {
             DocumentAtB();
             Assert.Single(ReportMessageHelper.CreateReport(BCard, Path.Combine(_dir, "r1")));
@@ -122,6 +122,12 @@ namespace Sev.Tests
             var changes = new Changes();
             changes.Put(card);
             changes.Save();
+            // A file that cannot be read stops the report; once it can, the report goes out.
+            long file = card.REF_FILE_List[0].ISN_REF_FILE;
+            byte[] contents = Store.Current.GetFile("REF_FILE", file);
+            Store.Current.SetFile("REF_FILE", file, null);
+            Assert.Empty(ReportMessageHelper.CreateReport(BCard, Path.Combine(_dir, "r3")));
+            Store.Current.SetFile("REF_FILE", file, contents);
             Assert.Single(ReportMessageHelper.CreateReport(BCard, Path.Combine(_dir, "r3")));
         }
 
