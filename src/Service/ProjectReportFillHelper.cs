@@ -832,9 +832,9 @@ namespace Briraria.Delo.Sev.Service
                 AssociationHelper.DeleteUID(file.ISN_REF_FILE, "REF_FILE.ETAG");
                 CUSTOM_STORAGE_Helper.Save(timestampKeyName, Enumerable.Empty<string>(), Briraria.Delo96.Api.FolderContentType.ARMFolders, file.ISN_REF_FILE.ToString());
                 RegisterFileEDS(XSDFile, newFileVersion, file, _prjRcHelper);
-                // Restriction and access apply to the previous file, not to newFileVersion.
-                RegisterFileRestriction(XSDFile.Restriction, file);
-                RegisterFileAccess(XSDFile.Access, file);
+                // Restriction and access apply to the new version; the previous file keeps its own.
+                RegisterFileRestriction(XSDFile.Restriction, newFileVersion);
+                RegisterFileAccess(XSDFile.Access, newFileVersion);
                 return newFileVersion;
             }
         }

@@ -56,6 +56,14 @@ namespace Sev.Tests
             ReportMessageHelper.ReceiveReport(helper, dir, "<ReceiveReportRule />", "0.1.", "0.2.");
         }
 
+        /// <summary>A receives the project report in DIR into its project ISN, as the host would.</summary>
+        static void ReceiveProjectAtA(long isn, string dir)
+        {
+            var helper = new PRJ_RC_Helper { PrjRc = EntityHelper.LoadForEdit<PRJ_RC_Entity>(new PRJ_RC_Ref(isn)) };
+            helper.Changes.Put(helper.PrjRc);
+            ReportMessageHelper.ReceiveProjectReport(helper, dir, "<ReceiveProjectReportRule />", "0.1.");
+        }
+
         [Fact]
         public void DocumentReports_ReceiptRegistrationTaskReportEditingAndAChangedReplyReachA()
         {
@@ -190,23 +198,44 @@ namespace Sev.Tests
             string withdrawal = ReportMessageHelper.CreateProjectReport(project.ISN_PRJ, Path.Combine(_dir, "r2"), null).Single();
 
             Switch("org-a.xml");
-            void Receive(string dir)
-            {
-                var helper = new PRJ_RC_Helper { PrjRc = EntityHelper.LoadForEdit<PRJ_RC_Entity>(new PRJ_RC_Ref(1200)) };
-                helper.Changes.Put(helper.PrjRc);
-                ReportMessageHelper.ReceiveProjectReport(helper, dir, "<ReceiveProjectReportRule />", "0.1.");
-            }
             foreach (string dir in new[] { receipt, report, report, notice })
-                Receive(dir);
+                ReceiveProjectAtA(1200, dir);
             Assert.Single(Events(1200), e => e.ISN_REPORT_EVENT == (long)SevEventIsn.Delivery);
             Assert.Single(Events(1200), e => e.ISN_REPORT_EVENT == (long)SevEventIsn.VisaSign);
             Assert.Single(Events(1200), e => e.ISN_REPORT_EVENT == (long)SevEventIsn.SingDocument);
             Assert.All(new PRJ_RC_Ref(1200).Entity.PRJ_VISA_SIGN_List, vs => Assert.Equal(new DateTime(2026, 12, 8), vs.REP_DATE));
 
-            Receive(withdrawal);
+            ReceiveProjectAtA(1200, withdrawal);
             Assert.DoesNotContain(Events(1200), e => e.ISN_REPORT_EVENT == (long)SevEventIsn.VisaSign);
             Assert.Null(new PRJ_VISA_SIGN_Ref(1201).Entity.REP_DATE);
             Assert.Equal(new DateTime(2026, 12, 8), new PRJ_VISA_SIGN_Ref(1202).Entity.REP_DATE);
+        }
+
+        [Fact]
+        public void ProjectReport_CarriesTheChangedFileOnce_AGetsItAsANewVersionWithItsRestriction()
+        {
+            var claim = ClaimHelper.GetClaimList(new PRJ_RC_Helper { PrjRc = new PRJ_RC_Ref(1100).Entity })[0].ToXML().DeserializeFromXml<Briraria.Delo.Sev.XSD.Claim.ProjectClaim>();
+            string message = DocumentMessageHelper.MakeProjectMessage(claim, Path.Combine(_dir, "out"));
+            DocumentMessageHelper.MarkSendProjectResult(claim, Passport(message).Header.ReturnID, null);
+            Switch("org-b.xml");
+            DocumentMessageHelper.RegisterProject(message, "0.3.", File.ReadAllText(Path.Combine(_dir, "receive-prj.xml")), "0.1.", "0.2.");
+            // B gives its visa and changes the file (a new eTag), sendable and under a strict restriction.
+            var project = EntityHelper.LoadForEdit<PRJ_RC_Entity>(EntityHelper.Search(new Query<PRJ_RC_Entity>()).Single().Ref);
+            var visa = project.PRJ_VISA_SIGN_List.Single(vs => vs.KIND == 2);
+            visa.REP_DATE = new DateTime(2026, 12, 8);
+            visa.ISN_VISA_TYPE = 1;
+            var file = project.REF_FILE_List.Single();
+            file.SEND_ENABLED = 1;
+            file.ACCESS_MODE = 5;
+            var changes = new Changes();
+            changes.Put(project);
+            changes.Save();
+            AssociationHelper.AssignUID("REF_FILE.ETAG", file.ISN_REF_FILE, "changed", "0.1.");
+            string report = ReportMessageHelper.CreateProjectReport(project.ISN_PRJ, Path.Combine(_dir, "r1"), null).Single();
+
+            Switch("org-a.xml");
+            ReceiveProjectAtA(1100, report);
+            Assert.Equal(new int?[] { 1, 4 }, new PRJ_RC_Ref(1100).Entity.REF_FILE_List.Select(f => f.ACCESS_MODE));
         }
     }
 }
