@@ -123,10 +123,9 @@ namespace Briraria.Delo.Sev.Service
                 AddresseeRegistration(document);
             }
 
-            // Files are attached only after approvals are collected, and only when the project's
-            // own document holds at least one approval with a sign date; a project with no signed
-            // approval goes out without file entries.
-            if (Passport.DocumentList.Document.Any(d => d.DocumentID == document.ISN_PRJ.ToString() && d.Approval.Any(a => a.SignDate.HasValue)))
+            // Files are attached only after approvals are collected, whenever the project's own
+            // document was exported (by the registration or the sign information).
+            if (Passport.DocumentList.Document.Any(d => d.DocumentID == document.ISN_PRJ.ToString()))
             {
                 Files(document);
             }
@@ -321,6 +320,9 @@ namespace Briraria.Delo.Sev.Service
             // Single throws if the project was never exported into DocumentList, so Files relies
             // on an earlier Registration or SignInformation export of the same project.
             var document = Passport.DocumentList.Document.Single(d => d.DocumentID == project.ISN_PRJ.ToString());
+            // The export brings every sendable file with all its signatures; the list below
+            // replaces it, so no file goes out twice.
+            document.File.Clear();
             foreach (var refFile in project.REF_FILE_List.Where(rf => rf.SEND_ENABLED.GetValueOrDefault() == 1
                                                                       && string.IsNullOrEmpty(rf.CATEGORY)))
             { //для этой АПИ можно передавать только основные файлы

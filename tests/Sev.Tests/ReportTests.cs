@@ -232,6 +232,8 @@ namespace Sev.Tests
             changes.Save();
             AssociationHelper.AssignUID("REF_FILE.ETAG", file.ISN_REF_FILE, "changed", "0.1.");
             string report = ReportMessageHelper.CreateProjectReport(project.ISN_PRJ, Path.Combine(_dir, "r1"), null).Single();
+            var sent = XmlSerializationHelper.DeserializeFromFile<ReportInfo>(Path.Combine(report, "Report.xml"), SevSerializer.ReportInfoSerializer);
+            Assert.Single(sent.DocumentList.Document.Single(d => d.MainDocument).File);
 
             Switch("org-a.xml");
             ReceiveProjectAtA(1100, report);
