@@ -86,8 +86,8 @@ namespace Briraria.Delo.Sev.Service
             _senderOrganization = AssociationHelper.Entity<ORGANIZ_CL_Entity>(_passport.Header.Sender.Contact.Organization.UID);
             
             // Either participant can be null when the organization is not an exchange participant.
-            // Only the original participant is checked before use, in CreateOwnerReport and in the
-            // project CreateReport.
+            // Each is checked before use: the original one in CreateOwnerReport and in the project
+            // CreateReport, the sender in CreateSenderReport.
             _originalParticipant = ParticipantHelper.ParticipantByOrganiz(_originalOrganization.Ref);
             _senderParticipant = ParticipantHelper.ParticipantByOrganiz(_senderOrganization.Ref);
 
@@ -240,14 +240,15 @@ namespace Briraria.Delo.Sev.Service
         }
 
         /// <summary>
-        /// Report back to the sender when the sender is not the original. It is driven by the
+        /// Report back to the sender when the sender is not the original but is an exchange
+        /// participant (a null one has no envelope to go to). It is driven by the
         /// incoming passport's subscriptions and deadline, with no stored rule.
         /// </summary>
         private void CreateSenderReport()
         {
             bool stopDateCome = DateTime.Now >= _reportObject.DOC_DATE.AddDays(_passport.Subscriptions.StopDayCount);
             
-            if (!_senderIsOriginal && _passport.Subscriptions.Registration.Include && !stopDateCome)
+            if (!_senderIsOriginal && _senderParticipant != null && _passport.Subscriptions.Registration.Include && !stopDateCome)
             {
                 Editing editing = new Editing();
                 editing.DocumentID = _passport.DocumentList.Document.Single(d => d.MainDocument).UID;
