@@ -68,9 +68,10 @@ namespace Briraria.Delo.Sev.Service
             catch
             {
                 head.Rollback();
-                // On failure the partly written directory is removed along with the rollback, and
-                // the original exception is rethrown.
-                Directory.Delete(reportDir, true);
+                // On failure the partly written directory, if any, is removed along with the
+                // rollback, and the original exception is rethrown.
+                if (Directory.Exists(reportDir))
+                    Directory.Delete(reportDir, true);
                 throw;
             }
 
@@ -107,7 +108,8 @@ namespace Briraria.Delo.Sev.Service
             catch
             {
                 head.Rollback();
-                Directory.Delete(reportDir, true);
+                if (Directory.Exists(reportDir))
+                    Directory.Delete(reportDir, true);
                 throw;
             }
 
@@ -500,7 +502,7 @@ namespace Briraria.Delo.Sev.Service
                         reportStr = XmlSerializationHelper.SerializeToXml(reportInfo);
                         
                         // Для контроля изменения надо расчитать контрольную сумму 
-                        var hash = SHA256.Create();
+                        using var hash = SHA256.Create();
                         // The digest covers the UTF-16 bytes of the stripped XML, not the UTF-8
                         // form used for the passport. Switching the encoding changes every stored
                         // HASH, so each subscriber's next run writes a fresh report.
@@ -1044,7 +1046,7 @@ namespace Briraria.Delo.Sev.Service
                         reportStr = XmlSerializationHelper.SerializeToXml(reportInfo);
 
                         // Для контроля изменения надо рассчитать контрольную сумму 
-                        var hash = SHA256.Create();
+                        using var hash = SHA256.Create();
                         var hashValue = hash.ComputeHash(Encoding.Unicode.GetBytes(reportStr));
                         var strValue = BitConverter.ToString(hashValue).Replace("-", string.Empty).ToLower();
 
