@@ -44,20 +44,21 @@ namespace Briraria.Delo.Sev.Service
             Warning = null;
 
             // The null check and the filling are not locked, so two threads constructing the first
-            // helpers at once can both fill the templates.
+            // helpers at once can both fill templates; each publishes its scope only once filled.
             if (_Templates == null)
             {
-                _Templates = new DataScope();
-                _Templates.PutValue("$encode", "html");
+                var templates = new DataScope();
+                templates.PutValue("$encode", "html");
                 // In these templates br( - ) puts the separator only between fields that have a
                 // value. For a contact that gives "FIO - Post - Department - Organization".
-                _Templates.PutValue("$contact", "{Contact=>{OfficialPerson.FIO}{br( - )}{OfficialPerson.Post}{br( - )}{Department.Name}{br( - )}{Organization.ShortName}}");
-                _Templates.PutValue("$citizen", "{PrivatePerson=>{FIO}{br( - )}{Address=>{Settlement} }}");
-                _Templates.PutValue("$label$template", "<label>{.}</label>");
+                templates.PutValue("$contact", "{Contact=>{OfficialPerson.FIO}{br( - )}{OfficialPerson.Post}{br( - )}{Department.Name}{br( - )}{Organization.ShortName}}");
+                templates.PutValue("$citizen", "{PrivatePerson=>{FIO}{br( - )}{Address=>{Settlement} }}");
+                templates.PutValue("$label$template", "<label>{.}</label>");
                 // Escaping the slashes keeps them literal whatever the culture date separator is.
                 // It gives text such as 05/03/2024 14:30, the same layout the report methods below
                 // build by hand.
-                _Templates.PutValue("$Date", "{Date: (dd\\/MM\\/yyyy HH:mm)}");
+                templates.PutValue("$Date", "{Date: (dd\\/MM\\/yyyy HH:mm)}");
+                _Templates = templates;
             }
             _senderOrganizationRef = sender;
         }

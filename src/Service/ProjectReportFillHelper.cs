@@ -38,17 +38,19 @@ namespace Briraria.Delo.Sev.Service
             _messageDirectory = messageDirectory;
             _config = config;
             Warning = null;
-            // Templates are shared by all instances and built once, by the first instance created.
+            // Templates are shared by all instances and built by the first instance created; the
+            // scope is published only once filled, so another thread never sees it half built.
             if (_Templates == null)
             {
-                _Templates = new DataScope();
-                _Templates.PutValue("$encode", "html");
-                _Templates.PutValue("$contact", "{Contact=>{OfficialPerson.FIO}{br( - )}{OfficialPerson.Post}{br( - )}{Department.Name}{br( - )}{Organization.ShortName}}");
-                _Templates.PutValue("$citizen", "{PrivatePerson=>{FIO}{br( - )}{Address.Settlement}}");
-                _Templates.PutValue("$label$template", "<label>{.}</label>");
-                _Templates.PutValue("$Date", "{Date: (dd\\/MM\\/yyyy HH:mm)}");
-                _Templates.PutValue("$SignInformation", "{$contact} {MainInfo}{SignDate: (dd\\/MM\\/yyyy HH:mm)}{br(\r\n)}{AddInfo}");
-                _Templates.PutValue("$SignInformationUnlinkedPerson", "{$contact} {MainInfo}{SignDate: (dd\\/MM\\/yyyy HH:mm)}{br(\r\n)}{AddInfo} (Фигурант отсутствует в РКПД)");
+                var templates = new DataScope();
+                templates.PutValue("$encode", "html");
+                templates.PutValue("$contact", "{Contact=>{OfficialPerson.FIO}{br( - )}{OfficialPerson.Post}{br( - )}{Department.Name}{br( - )}{Organization.ShortName}}");
+                templates.PutValue("$citizen", "{PrivatePerson=>{FIO}{br( - )}{Address.Settlement}}");
+                templates.PutValue("$label$template", "<label>{.}</label>");
+                templates.PutValue("$Date", "{Date: (dd\\/MM\\/yyyy HH:mm)}");
+                templates.PutValue("$SignInformation", "{$contact} {MainInfo}{SignDate: (dd\\/MM\\/yyyy HH:mm)}{br(\r\n)}{AddInfo}");
+                templates.PutValue("$SignInformationUnlinkedPerson", "{$contact} {MainInfo}{SignDate: (dd\\/MM\\/yyyy HH:mm)}{br(\r\n)}{AddInfo} (Фигурант отсутствует в РКПД)");
+                _Templates = templates;
             }
         }
 
