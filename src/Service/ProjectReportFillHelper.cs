@@ -331,9 +331,9 @@ namespace Briraria.Delo.Sev.Service
                 string writer = null;
                 if (writersSender.Any())
                 {
-                    var firstWriter = doc.Writer.First();
+                    var firstWriter = writersSender.First();
                     var orgShort = firstWriter.Contact.Organization.ShortName;
-                    writer = FormatProjectWriters("Исп.(" + orgShort + "):", doc.Writer, _config.Executor.Use);
+                    writer = FormatProjectWriters("Исп.(" + orgShort + "):", writersSender, _config.Executor.Use);
                 }
 
                 string oldwr = GetOldWriterText();
