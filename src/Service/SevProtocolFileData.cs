@@ -16,8 +16,7 @@ namespace Briraria.Delo.Sev.Service
 		public bool Inline { get; set; }
 
 		/// <summary>
-		/// A node counts as empty when it has no messages and no children, even if its children are
-		/// all empty.
+		/// A node counts as empty when it has no messages and all its children, if any, are empty.
 		/// </summary>
 		public bool IsEmpty
 		{
@@ -27,7 +26,7 @@ namespace Briraria.Delo.Sev.Service
 				{
 					return false;
 				}
-				return !Childs.Any();
+				return Childs.All((SevProtocolFileData c) => c.IsEmpty);
 			}
 		}
 
