@@ -24,8 +24,8 @@ namespace Briraria.Delo.Sev.Service
 		private SevProtocolFileData _data;
 
 		/// <summary>
-		/// True once any top-level section has a message or a subsection; the root's own messages
-		/// (number change, new-version notice) are not counted here.
+		/// True once any top-level section has a message or a non-empty subsection; the root's own
+		/// messages (number change, new-version notice) are not counted here.
 		/// </summary>
 		public bool Changed => _data.Childs.Any((SevProtocolFileData c) => !c.IsEmpty);
 
@@ -478,8 +478,8 @@ namespace Briraria.Delo.Sev.Service
 			REF_FILE_Entity rEF_FILE_Entity = helper.DocRc.REF_FILE_List.FirstOrDefault((REF_FILE_Entity file) => file.DESCRIPTION == FILENAME && file.NAME.EndsWith(".txt") && file._State != EntityStateEnum.Deleted);
 			if (rEF_FILE_Entity == null)
 			{
-				// A new file is written without calling Sort; sections come out in the order they
-				// were added in the constructor, which is already ascending.
+				// ToStream sorts the sections first, so subsections created out of order come out
+				// in ascending number order here too.
 				rEF_FILE_Entity = helper.Append_REF_FILE(FILENAME, null);
 				rEF_FILE_Entity.IS_HIDDEN = 1;
 				rEF_FILE_Entity.APPLY_EDS = 0;
@@ -541,6 +541,7 @@ namespace Briraria.Delo.Sev.Service
 
 		public Stream ToStream()
 		{
+			_data.Sort();
 			return ToStream(_data.ToString());
 		}
 
