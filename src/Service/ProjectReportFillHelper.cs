@@ -38,17 +38,19 @@ namespace Briraria.Delo.Sev.Service
             _messageDirectory = messageDirectory;
             _config = config;
             Warning = null;
-            // Templates are shared by all instances and built once, by the first instance created.
+            // Templates are shared by all instances and built by the first instance created; the
+            // scope is published only once filled, so another thread never sees it half built.
             if (_Templates == null)
             {
-                _Templates = new DataScope();
-                _Templates.PutValue("$encode", "html");
-                _Templates.PutValue("$contact", "{Contact=>{OfficialPerson.FIO}{br( - )}{OfficialPerson.Post}{br( - )}{Department.Name}{br( - )}{Organization.ShortName}}");
-                _Templates.PutValue("$citizen", "{PrivatePerson=>{FIO}{br( - )}{Address.Settlement}}");
-                _Templates.PutValue("$label$template", "<label>{.}</label>");
-                _Templates.PutValue("$Date", "{Date: (dd\\/MM\\/yyyy HH:mm)}");
-                _Templates.PutValue("$SignInformation", "{$contact} {MainInfo}{SignDate: (dd\\/MM\\/yyyy HH:mm)}{br(\r\n)}{AddInfo}");
-                _Templates.PutValue("$SignInformationUnlinkedPerson", "{$contact} {MainInfo}{SignDate: (dd\\/MM\\/yyyy HH:mm)}{br(\r\n)}{AddInfo} (Фигурант отсутствует в РКПД)");
+                var templates = new DataScope();
+                templates.PutValue("$encode", "html");
+                templates.PutValue("$contact", "{Contact=>{OfficialPerson.FIO}{br( - )}{OfficialPerson.Post}{br( - )}{Department.Name}{br( - )}{Organization.ShortName}}");
+                templates.PutValue("$citizen", "{PrivatePerson=>{FIO}{br( - )}{Address.Settlement}}");
+                templates.PutValue("$label$template", "<label>{.}</label>");
+                templates.PutValue("$Date", "{Date: (dd\\/MM\\/yyyy HH:mm)}");
+                templates.PutValue("$SignInformation", "{$contact} {MainInfo}{SignDate: (dd\\/MM\\/yyyy HH:mm)}{br(\r\n)}{AddInfo}");
+                templates.PutValue("$SignInformationUnlinkedPerson", "{$contact} {MainInfo}{SignDate: (dd\\/MM\\/yyyy HH:mm)}{br(\r\n)}{AddInfo} (Фигурант отсутствует в РКПД)");
+                _Templates = templates;
             }
         }
 
@@ -329,9 +331,9 @@ namespace Briraria.Delo.Sev.Service
                 string writer = null;
                 if (writersSender.Any())
                 {
-                    var firstWriter = doc.Writer.First();
+                    var firstWriter = writersSender.First();
                     var orgShort = firstWriter.Contact.Organization.ShortName;
-                    writer = FormatProjectWriters("Исп.(" + orgShort + "):", doc.Writer, _config.Executor.Use);
+                    writer = FormatProjectWriters("Исп.(" + orgShort + "):", writersSender, _config.Executor.Use);
                 }
 
                 string oldwr = GetOldWriterText();
@@ -832,9 +834,9 @@ namespace Briraria.Delo.Sev.Service
                 AssociationHelper.DeleteUID(file.ISN_REF_FILE, "REF_FILE.ETAG");
                 CUSTOM_STORAGE_Helper.Save(timestampKeyName, Enumerable.Empty<string>(), Briraria.Delo96.Api.FolderContentType.ARMFolders, file.ISN_REF_FILE.ToString());
                 RegisterFileEDS(XSDFile, newFileVersion, file, _prjRcHelper);
-                // Restriction and access apply to the previous file, not to newFileVersion.
-                RegisterFileRestriction(XSDFile.Restriction, file);
-                RegisterFileAccess(XSDFile.Access, file);
+                // Restriction and access apply to the new version; the previous file keeps its own.
+                RegisterFileRestriction(XSDFile.Restriction, newFileVersion);
+                RegisterFileAccess(XSDFile.Access, newFileVersion);
                 return newFileVersion;
             }
         }
