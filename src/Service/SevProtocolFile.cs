@@ -25,7 +25,7 @@ namespace Briraria.Delo.Sev.Service
 
 		/// <summary>
 		/// True once any top-level section has a message or a non-empty subsection; the root's own
-		/// messages (number change, new-version notice) are not counted here.
+		/// messages (the new-version notice) are not counted here.
 		/// </summary>
 		public bool Changed => _data.Childs.Any((SevProtocolFileData c) => !c.IsEmpty);
 
