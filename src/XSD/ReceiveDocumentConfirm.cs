@@ -16,7 +16,7 @@ namespace Briraria.Delo.Sev.XSD
 		public new ReceiveDocumentStatus Status
 		{
 			get { return (ReceiveDocumentStatus)base.Status; }
-			set { base.Status = (System.Enum)value; }
+			set { base.Status = value; }
 		}
 	}
 }
