@@ -152,7 +152,7 @@ namespace Briraria.Delo.Sev.XSD.Claim
     }
 
     /// <summary>
-    /// Poручения.
+    /// Поручения.
     /// </summary>
     [Serializable]
     public class Resolution
