@@ -68,8 +68,8 @@ public static class EmailDocumentUpdateReport
             }
             if (updateResult.FileConfidentional.Count > 0)
             {
-                var strBuilder = string.Format("Не может быть выполнена досылка файла с ограничительным грифом доступа в РК с неограничительным грифом доступа ({0} шт.)", updateResult.FileConfidentional.Count);
-                sb.AppendLine(strBuilder);
+                var message = string.Format("Не может быть выполнена досылка файла с ограничительным грифом доступа в РК с неограничительным грифом доступа ({0} шт.)", updateResult.FileConfidentional.Count);
+                sb.AppendLine(message);
             }
         }
         return sb.ToString();

@@ -627,13 +627,13 @@ namespace Briraria.Delo.Sev.Email
         {
             // The parent must already exist from InitBlocks; an unknown parent index returns null
             // and the next call throws.
-            Block indexRoot = _root.GetChild(indexParent);
-            Block block = indexRoot.GetChild(indexChild);
+            Block parent = _root.GetChild(indexParent);
+            Block block = parent.GetChild(indexChild);
             if (block == null)
             {
                 // The title and inline flag are fixed by the first caller; later calls with a
                 // different title reuse the block unchanged.
-                block = indexRoot.AddBlock(indexChild, title, inline);
+                block = parent.AddBlock(indexChild, title, inline);
             }
             return block;
         }
@@ -667,7 +667,7 @@ namespace Briraria.Delo.Sev.Email
                 };
                 // Order is department-name-post with null and empty parts dropped, for example
                 // "Dept-Name-Post" or "Dept-Post".
-                ret = String.Join("-", keyInfo.Where(mp => (mp != null) && (mp != string.Empty))); 
+                ret = String.Join("-", keyInfo.Where(part => (part != null) && (part != string.Empty))); 
             }
 
             return ret;
