@@ -102,7 +102,7 @@ namespace Briraria.Delo.Sev.Email
             // leaving extra separators; the system number always closes the list.
             string auth = String.IsNullOrEmpty(author) ? String.Empty : String.Format("автор: {0}, ", author);
             string num = String.IsNullOrEmpty(number) ? String.Empty : String.Format("№ пункта {0}, ", number);
-            string datem = date != null ? String.Format("от {0:dd/MM/yyyy}, ", (DateTime)date) : String.Empty;
+            string datem = date != null ? String.Format("от {0:dd/MM/yyyy}, ", date) : String.Empty;
             string isnm = String.Format("системный номер: {0}", isn);
 
             string message = String.Format("Добавлено поручение в новой редакции, т.к. поручение ({0}{1}{2}{3}) – содержит отчет исполнителя и недоступно для редактирования.", auth, num, datem, isnm);
