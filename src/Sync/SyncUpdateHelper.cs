@@ -181,7 +181,7 @@ namespace Briraria.Delo.Sev.Sync
         /// </summary>
         private CONTACT_Entity SearchContact(string globalID, string objectName)
         {
-            var ids = GetIsnsByIdentityCode(globalID, objectName);
+            var ids = GetIsnsByGlobalID(globalID, objectName);
 
             return _sender.CONTACT_List.FirstOrDefault(c => ids.Contains(c.ISN_CONTACT));
         }
@@ -286,7 +286,7 @@ namespace Briraria.Delo.Sev.Sync
 
                 // Every contact in this list was added with a non-null index association, so the
                 // dereference relies on that association still being there.
-                string indexSev1 = indexSev.GLOBAL_ID;
+                string indexSevGlobalId = indexSev.GLOBAL_ID;
                 var syncContacts = new List<SyncContact>();
 
                 AppTrace.Info("Отбор несинхронизированных ранее контактов. Из поиска исключен текущий обрабатываемый контакт.");
@@ -297,7 +297,7 @@ namespace Briraria.Delo.Sev.Sync
                     .Where(c =>
                         c != syncContact &&
                         c.ContactInfo != null &&
-                        GetIsnsByIdentityCode(c.ContactInfo.IdentityCode, SyncHelper.IDENTITY_CODE).Count == 0)
+                        GetIsnsByGlobalID(c.ContactInfo.IdentityCode, SyncHelper.IDENTITY_CODE).Count == 0)
                     .ToList();
                 AppTrace.Info("Отобранно {0} несинхронизированных ранее контактов.", syncContacts.Count);
                 AppTrace.Info("Отбор контактов по имени");
@@ -321,20 +321,20 @@ namespace Briraria.Delo.Sev.Sync
                 AppTrace.Info("Отбор контактов по индексу СЭВ");
                 syncContacts = syncContacts
                     .Where(c => c.Contact.OfficialPerson != null &&
-                        string.Compare(c.Contact.OfficialPerson.UID, indexSev1, true) == 0)
+                        string.Compare(c.Contact.OfficialPerson.UID, indexSevGlobalId, true) == 0)
                     .ToList();
                 AppTrace.Info("Отобранно {0} контактов по индексу СЭВ", syncContacts.Count);
 
                 if (syncContacts.Count == 0)
                 {
                     AppTrace.Info("Контакт ({0} {1} {2} {3}) отсутствует в файле синхронизации. Искомый контакт.",
-                        contact.SURNAME, contact.DUTY, contact.DEPARTMENT, indexSev1);
+                        contact.SURNAME, contact.DUTY, contact.DEPARTMENT, indexSevGlobalId);
                     return contact;
                 }
                 else
                 {
                     AppTrace.Info("Контакт ({0} {1} {2} {3}) есть в файле синхронизации, будет синхронизирован позже.",
-                        contact.SURNAME, contact.DUTY, contact.DEPARTMENT, indexSev1);
+                        contact.SURNAME, contact.DUTY, contact.DEPARTMENT, indexSevGlobalId);
                 }
             }
             
@@ -355,12 +355,12 @@ namespace Briraria.Delo.Sev.Sync
 
             if (syncContact.Contact.OfficialPerson != null)
             {
-                if (StringCompare(contact.SURNAME, officialPerson.FIO))
+                if (StringsDiffer(contact.SURNAME, officialPerson.FIO))
                 {
                     contact.SURNAME = syncContact.Contact.OfficialPerson.FIO;
                     changes.Add("Изменено поле ФИО");
                 }
-                if (StringCompare(contact.DUTY, officialPerson.Post))
+                if (StringsDiffer(contact.DUTY, officialPerson.Post))
                 {
                     contact.DUTY = syncContact.Contact.OfficialPerson.Post;
                     changes.Add("Изменено поле Должность");
@@ -368,12 +368,12 @@ namespace Briraria.Delo.Sev.Sync
             }
             else
             {
-                if (StringCompare(contact.SURNAME, null))
+                if (StringsDiffer(contact.SURNAME, null))
                 {
                     contact.SURNAME = null;
                     changes.Add("Изменено поле ФИО");
                 }
-                if (StringCompare(contact.DUTY, null))
+                if (StringsDiffer(contact.DUTY, null))
                 {
                     contact.DUTY = null;
                     changes.Add("Изменено поле Должность");
@@ -381,13 +381,13 @@ namespace Briraria.Delo.Sev.Sync
             }
             if (syncContact.Contact.Department != null)
             {
-                if (StringCompare(contact.DEPARTMENT, department.Name))
+                if (StringsDiffer(contact.DEPARTMENT, department.Name))
                 {
                     contact.DEPARTMENT = syncContact.Contact.Department.Name;
                     changes.Add("Изменено поле Подразделение");
                 }
             }
-            else if (StringCompare(contact.DEPARTMENT, null))
+            else if (StringsDiffer(contact.DEPARTMENT, null))
             {
                 contact.DEPARTMENT = null;
                 changes.Add("Изменено поле Подразделение");
@@ -564,7 +564,7 @@ namespace Briraria.Delo.Sev.Sync
         /// Returns true when the values differ. Null and whitespace-only values count as equal, so
         /// null and "  " do not cause an update.
         /// </summary>
-        private bool StringCompare(String source, String target)
+        private bool StringsDiffer(String source, String target)
         {
 
             source = source ?? "";
@@ -574,7 +574,7 @@ namespace Briraria.Delo.Sev.Sync
 
         //datamodel
 
-        private List<long> GetIsnsByIdentityCode(string globalID, string objectName)
+        private List<long> GetIsnsByGlobalID(string globalID, string objectName)
         {
             AppTrace.Info("Загрузка ассоциации по GLOBAL_ID={0}", globalID);
             return AssociationHelper.Isns(globalID, objectName).ToList();
