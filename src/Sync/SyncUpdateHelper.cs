@@ -489,7 +489,7 @@ namespace Briraria.Delo.Sev.Sync
             // The audit entry is written right after the contact is appended, before its fields
             // are filled, using the new contact's ISN.
             WriteProtMessage(contact.ISN_CONTACT);
-            contact.ISN_ORGANIZ = (_sender as ORGANIZ_CL_Entity).ISN_NODE;
+            contact.ISN_ORGANIZ = _sender.ISN_NODE;
             contact.MAIL_FORMAT = _sender.SpecContact.MAIL_FORMAT;
             if (syncContact.Contact.OfficialPerson != null)
             {
