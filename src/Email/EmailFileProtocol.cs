@@ -102,7 +102,7 @@ namespace Briraria.Delo.Sev.Email
             // leaving extra separators; the system number always closes the list.
             string auth = String.IsNullOrEmpty(author) ? String.Empty : String.Format("автор: {0}, ", author);
             string num = String.IsNullOrEmpty(number) ? String.Empty : String.Format("№ пункта {0}, ", number);
-            string datem = date != null ? String.Format("от {0:dd/MM/yyyy}, ", (DateTime)date) : String.Empty;
+            string datem = date != null ? String.Format("от {0:dd/MM/yyyy}, ", date) : String.Empty;
             string isnm = String.Format("системный номер: {0}", isn);
 
             string message = String.Format("Добавлено поручение в новой редакции, т.к. поручение ({0}{1}{2}{3}) – содержит отчет исполнителя и недоступно для редактирования.", auth, num, datem, isnm);
@@ -627,13 +627,13 @@ namespace Briraria.Delo.Sev.Email
         {
             // The parent must already exist from InitBlocks; an unknown parent index returns null
             // and the next call throws.
-            Block indexRoot = _root.GetChild(indexParent);
-            Block block = indexRoot.GetChild(indexChild);
+            Block parent = _root.GetChild(indexParent);
+            Block block = parent.GetChild(indexChild);
             if (block == null)
             {
                 // The title and inline flag are fixed by the first caller; later calls with a
                 // different title reuse the block unchanged.
-                block = indexRoot.AddBlock(indexChild, title, inline);
+                block = parent.AddBlock(indexChild, title, inline);
             }
             return block;
         }
@@ -667,7 +667,7 @@ namespace Briraria.Delo.Sev.Email
                 };
                 // Order is department-name-post with null and empty parts dropped, for example
                 // "Dept-Name-Post" or "Dept-Post".
-                ret = String.Join("-", keyInfo.Where(mp => (mp != null) && (mp != string.Empty))); 
+                ret = String.Join("-", keyInfo.Where(part => (part != null) && (part != string.Empty))); 
             }
 
             return ret;
