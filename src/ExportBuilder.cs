@@ -31,7 +31,7 @@ namespace Briraria.Delo.Sev
 		/// <summary>
 		/// Linked documents and projects are loaded with edit options.
 		/// </summary>
-		private static LoadOptions _lo = LoadOptions.ForEdit;
+		private static LoadOptions _linkedLoadOptions = LoadOptions.ForEdit;
 
 		/// <summary>
 		/// Holds the document being exported for the lifetime of one Export call; nested code such
@@ -204,8 +204,8 @@ namespace Briraria.Delo.Sev
 				{
 					// Signature bytes are read through the GET_EDS_DATA query; the result is cast
 					// to byte[], so any other type throws.
-					var s = WorkContext.Current.Head.FetchScalar("GET_EDS_DATA", isn);
-					File.WriteAllBytes(path, (byte[])s);
+					var edsData = WorkContext.Current.Head.FetchScalar("GET_EDS_DATA", isn);
+					File.WriteAllBytes(path, (byte[])edsData);
 				}
 			});
 		}
@@ -229,14 +229,14 @@ namespace Briraria.Delo.Sev
 			foreach (var f in files)
 				CreateResource(dataWriter, f, null); // получатели подписей ознакомления не указаны (общие факсимиля)
 			// создание ресурсов у approvals
-			foreach (var anon in approvalFiles)
-				CreateResource(dataWriter, anon.f, anon.ap.Contact);	// указаны получатели подписей ознакомления
+			foreach (var approvalFile in approvalFiles)
+				CreateResource(dataWriter, approvalFile.f, approvalFile.ap.Contact);	// указаны получатели подписей ознакомления
 			// создание ресурсов у tasks
 			foreach (var f in taskFiles)
 				CreateResource(dataWriter, f, null);// получатели подписей исполнения не указаны (общие факсимиля)
 			// создание ресурсов у reply
-			foreach (var anon in execFiles)
-				CreateResource(dataWriter, anon.f, anon.e.Contact);	// указаны получатели подписей исполнения
+			foreach (var execFile in execFiles)
+				CreateResource(dataWriter, execFile.f, execFile.e.Contact);	// указаны получатели подписей исполнения
 		}
 
 		public void Save(string exportDir)
@@ -516,13 +516,13 @@ namespace Briraria.Delo.Sev
 		/// <param name="document">Документ.</param>
 		private List<Delo.XSD.DeloFile> CreateFile(DOC_RC_Entity document)
 		{
-			var lst = new List<Delo.XSD.DeloFile>();
+			var files = new List<Delo.XSD.DeloFile>();
 			// With a target user set, files that user cannot view are left out of the package.
 			foreach (var rf in document.REF_FILE_List)
 				// SOWSNIM-3477. Не добавляем файлы, для которых нет доступа
 				if (AccessibleToWho == null || _currentDocHlpr.CanViewFile((REF_FILE_Ref)rf.Ref))
-					lst.Add(CreateFile(rf));
-			return lst;
+					files.Add(CreateFile(rf));
+			return files;
 		}
 
 		/// <summary>
@@ -646,14 +646,14 @@ namespace Briraria.Delo.Sev
 				// target cannot be loaded is skipped entirely.
 				if (docLinked is DOC_RC_Ref)
 				{
-					var doc = EntityHelper.Load<DOC_RC_Entity>(rl.LINKED_DOC_Ref, _lo);
+					var doc = EntityHelper.Load<DOC_RC_Entity>(rl.LINKED_DOC_Ref, _linkedLoadOptions);
 					if (doc == null)
 						continue;
 					GetOrCreateDocument(doc, false);
 				}
 				else if (docLinked is PRJ_RC_Ref)
 				{
-					var prj = EntityHelper.Load<PRJ_RC_Entity>(rl.LINKED_PRJ_Ref, _lo);
+					var prj = EntityHelper.Load<PRJ_RC_Entity>(rl.LINKED_PRJ_Ref, _linkedLoadOptions);
 					if (prj == null)
 						continue;
 					CreateProject(prj, false);
@@ -863,11 +863,11 @@ namespace Briraria.Delo.Sev
 		/// <param name="project">Документ.</param>
 		private List<Delo.XSD.DeloFile> CreateFile(PRJ_RC_Entity project)
 		{
-			var lst = new List<Delo.XSD.DeloFile>();
+			var files = new List<Delo.XSD.DeloFile>();
 			//подготавливаем файлы проекта-не для подписей и ознакомлений - как категория стоит NULL
 			foreach (var rf in project.REF_FILE_List.Where(rf => string.IsNullOrEmpty(rf.CATEGORY) && rf.SEND_ENABLED.GetValueOrDefault() == 1))
-				lst.Add(CreateFile(rf));
-			return lst;
+				files.Add(CreateFile(rf));
+			return files;
 		}
 
 		/// <summary>
@@ -992,7 +992,7 @@ namespace Briraria.Delo.Sev
 				var docLinked = rl.LINKED_Ref;
 				if (docLinked is DOC_RC_Ref)
 				{
-					var doc = EntityHelper.Load<DOC_RC_Entity>(rl.LINKED_DOC_Ref, _lo);
+					var doc = EntityHelper.Load<DOC_RC_Entity>(rl.LINKED_DOC_Ref, _linkedLoadOptions);
 					if (doc == null)
 						continue;
 					// Unlike the document overload, this path sets _currentDocHlpr itself because
@@ -1003,7 +1003,7 @@ namespace Briraria.Delo.Sev
 				}
 				else if (docLinked is PRJ_RC_Ref)
 				{
-					var prj = EntityHelper.Load<PRJ_RC_Entity>(rl.LINKED_PRJ_Ref, _lo);
+					var prj = EntityHelper.Load<PRJ_RC_Entity>(rl.LINKED_PRJ_Ref, _linkedLoadOptions);
 					if (prj == null)
 						continue;
 					CreateProject(prj, false);
@@ -1233,9 +1233,9 @@ namespace Briraria.Delo.Sev
 			result.UID = TryGetUID(classif.ISN_LCLASSIF, EntitiesFactory.GetEntityName(classif)); // DELO96.1-42
 			// The classifier name goes into "Name" if the type has one, otherwise into "Text",
 			// otherwise it is not set.
-			var itemName = result.GetType().GetProperty("Name") ?? result.GetType().GetProperty("Text");
-			if (itemName != null)
-				itemName.SetValue(result, classif.CLASSIF_NAME);
+			var nameProperty = result.GetType().GetProperty("Name") ?? result.GetType().GetProperty("Text");
+			if (nameProperty != null)
+				nameProperty.SetValue(result, classif.CLASSIF_NAME);
 			return result;
 		}
 

@@ -56,11 +56,11 @@ namespace Briraria.Delo.Sev
 			var documentInfo = XmlSerializationHelper.DeserializeFromFile<DocumentInfo>(Path.Combine(messageDir, "DocInfo.xml"));
 			var contact = documentInfo.Header.Recipient.Contact.First();
 
-			var senderOrganization = AssociationHelper.Entity<ORGANIZ_CL_Entity>(contact.Organization.UID);
-			if (senderOrganization == null)
+			var ownerOrganization = AssociationHelper.Entity<ORGANIZ_CL_Entity>(contact.Organization.UID);
+			if (ownerOrganization == null)
 				throw AppTrace.Err("Отсутствует участник СЭВ (Получатель)");
 
-			var failureDirectoryes = ReportMessageHelper.MakeFailure(documentInfo, senderOrganization, failure, null);
+			var failureDirectoryes = ReportMessageHelper.MakeFailure(documentInfo, ownerOrganization, failure, null);
 			foreach (var failureDirectory in failureDirectoryes)
 			{
 				AppTrace.Info("Обработка директории отчета '{0}'", failureDirectory);
@@ -147,10 +147,10 @@ namespace Briraria.Delo.Sev
 			var documentInfo = XmlSerializationHelper.DeserializeFromFile<DocumentInfo>(Path.Combine(localDir, "DocInfo.xml"));
 			var contact = documentInfo.Header.Recipient.Contact.First();
 
-			var senderOrganization = AssociationHelper.Entity<ORGANIZ_CL_Entity>(contact.Organization.UID);
-			if (senderOrganization == null)
+			var ownerOrganization = AssociationHelper.Entity<ORGANIZ_CL_Entity>(contact.Organization.UID);
+			if (ownerOrganization == null)
 				throw AppTrace.Err("Отсутствует организация-получатель с идентификатором {0}", contact.Organization.UID);
-			var senderDue = senderOrganization.DUE;
+			var ownerDue = ownerOrganization.DUE;
 
 			var documentOrganization = documentInfo.Header.Sender.Contact.Organization;
 
@@ -165,9 +165,9 @@ namespace Briraria.Delo.Sev
 			if (document == null)
 				throw AppTrace.Err("Отсутствует документ с идентификатором ISN#{0}", docISN);
 
-			var result = DocumentMessageHelper.UpdateDocument(localDir, document.DUE_DOCGROUP, null, senderDue, participantDue, docISN, null);
+			var result = DocumentMessageHelper.UpdateDocument(localDir, document.DUE_DOCGROUP, null, ownerDue, participantDue, docISN, null);
 
-			var ownerDepartment = ClassifHelper.GetDepartmentLinkFromOrganization(senderDue);
+			var ownerDepartment = ClassifHelper.GetDepartmentLinkFromOrganization(ownerDue);
 			if (ownerDepartment == null)
 				throw AppTrace.Err("Отсутствует подразделение владельца");
 
@@ -180,7 +180,7 @@ namespace Briraria.Delo.Sev
 
 			if (rule != null)
 			{
-				SevHelper.CreateEnvelope(docISN, documentInfo, document, rule, participant.ISN_LCLASSIF, senderDue);
+				SevHelper.CreateEnvelope(docISN, documentInfo, document, rule, participant.ISN_LCLASSIF, ownerDue);
 			}
 
 			return result;
@@ -314,9 +314,9 @@ namespace Briraria.Delo.Sev
 			return result;
 		}
 
-		internal static TResult Func<T, TResult>(this T obj, Func<T, TResult> func)
+		internal static TResult Func<T, TResult>(this T source, Func<T, TResult> func)
 		{
-			return func(obj);
+			return func(source);
 		}
 	}
 }
