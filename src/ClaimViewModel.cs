@@ -6,7 +6,6 @@ using Briraria.Delo.Sev.XSD.Claim;
 using Briraria.Delo.Sev.XSD.Rule;
 using Briraria.Delo.XSD;
 using Briraria.Delo96.Api.Entities;
-using ClassifTree = Briraria.Delo96.Api.Entities.ClassifTree;
 using Resolution = Briraria.Delo.Sev.XSD.Claim.Resolution;
 
 namespace Briraria.Delo.Sev;
@@ -70,7 +69,7 @@ public class ClaimViewModel
     public string ToXML()
     {
         // Recipients must hold at least one entry, because DocRc takes its document id from the
-        // first one. Sender must be set and convertible to ClassifTree, or the DUE lookup fails.
+        // first one. Sender must be set, or the DUE lookup fails.
         var claim = new Claim
         {
             IsIOD = IsIOD,
@@ -90,7 +89,7 @@ public class ClaimViewModel
             Subject = Subject,
             Config = Config,
             Subscriptions = DontIncludeSubscriptions ? Subscriptions.Empty : Subscriptions,
-            Sender = new OrganizationRef { DUE = ((ClassifTree)Sender).DUE }
+            Sender = new OrganizationRef { DUE = Sender.DUE }
         };
         // The XML is serialized as UTF-8 and returned as a string.
         return claim.SerializeToXml(new UTF8Encoding());

@@ -520,7 +520,7 @@ namespace Briraria.Delo.Sev
 			// With a target user set, files that user cannot view are left out of the package.
 			foreach (var rf in document.REF_FILE_List)
 				// SOWSNIM-3477. Не добавляем файлы, для которых нет доступа
-				if (AccessibleToWho == null || _currentDocHlpr.CanViewFile((REF_FILE_Ref)rf.Ref))
+				if (AccessibleToWho == null || _currentDocHlpr.CanViewFile(rf.Ref))
 					files.Add(CreateFile(rf));
 			return files;
 		}
@@ -935,7 +935,7 @@ namespace Briraria.Delo.Sev
 				{
 					addressee.AddresseeID = rs.ISN_PRJ_REF_SEND;
 					addressee.Consists = rs.CONSISTS;
-					addressee.Type = rs.ISN_DELIVERY == null ? (string)null : new DELIVERY_CL_Ref(rs.ISN_DELIVERY.Value).Entity.CLASSIF_NAME;
+					addressee.Type = rs.ISN_DELIVERY == null ? null : new DELIVERY_CL_Ref(rs.ISN_DELIVERY.Value).Entity.CLASSIF_NAME;
 				}
 				// Unlike documents, one project send row makes exactly one addressee; a department
 				// overrides an organization contact set just above.
@@ -1143,7 +1143,7 @@ namespace Briraria.Delo.Sev
 				State = (Delo.XSD.ControlState)resolution.CONTROL_STATE.GetValueOrDefault(), // состояние
 				Summary = resolution.SUMMARY, // краткое содержание
 				FactDate = resolution.FACT_DATE,
-				InterimDate = _exportVersion >= 3 ? resolution.INTERIM_DATE : (DateTime?)null,
+				InterimDate = _exportVersion >= 3 ? resolution.INTERIM_DATE : null,
 				Resume = resolution.RESUME,
 			};
 		}
@@ -1473,7 +1473,7 @@ namespace Briraria.Delo.Sev
 				Extension = Path.GetExtension(file.NAME),
 				Size = file.FILESIZE,
 				EDS = file.REF_FILE_EDS_List.Select(CreateEDS).ToList(),
-				ModificationTime = _exportVersion < 4 ? (DateTime?)null : file.UPD_DATE,
+				ModificationTime = _exportVersion < 4 ? null : file.UPD_DATE,
 				Access = CreateAccess(file),
 				Restriction = CreateRestriction(file)
 			};

@@ -172,7 +172,7 @@ namespace Briraria.Delo.Sev
 				throw AppTrace.Err("Отсутствует подразделение владельца");
 
 
-			var rule = RuleHelper.Rule((SEV_PARTICIPANT_Ref)participant.Ref, document.DOCGROUP_Ref, ownerDepartment, SevRulePurpose.Report);
+			var rule = RuleHelper.Rule(participant.Ref, document.DOCGROUP_Ref, ownerDepartment, SevRulePurpose.Report);
 
 			var isWorkFlowAvailable = SysContext.Current.SYS_PARMS.IsOptionAvailable("CB_FUNCTIONS");
 			if (isWorkFlowAvailable && result.State == SevDocumentUpdateState.None)
