@@ -698,7 +698,7 @@ namespace Briraria.Delo.Sev
 				.OrderBy(c => c.ORDERNUM)
 				.Select(corresp =>
 				{
-					var resultDoc = new Delo.XSD.Document
+					return new Delo.XSD.Document
 					{
 						LID = corresp.ISN_REF_CORRESP.ToString(),
 						DocumentID = corresp.ISN_REF_CORRESP.ToString(),
@@ -717,7 +717,6 @@ namespace Briraria.Delo.Sev
 							RegistrationInfo = CreateRegistrationInfo(corresp.CORRESP_NUM, corresp.CORRESP_DATE)
 						}, 1).ToList()
 					};
-					return resultDoc;
 				});
 
 			// The query is lazy: Any, AddRange and the caller's Select each run it again, so each
@@ -958,8 +957,7 @@ namespace Briraria.Delo.Sev
 		/// <param name="project">Документ.</param>
 		public List<Delo.XSD.Writer> CreateWriter(PRJ_RC_Entity project)
 		{
-			var prj_execs = from pe in project.PRJ_EXEC_List select pe;
-			return prj_execs.Select(pe => new Delo.XSD.Writer
+			return project.PRJ_EXEC_List.Select(pe => new Delo.XSD.Writer
 			{
 				Contact = CreateContact(pe.PERSON_Ref),
 				AddInfo = pe.ADDINFO,
@@ -1464,7 +1462,7 @@ namespace Briraria.Delo.Sev
 		/// <returns>Информация о файле DeloFile.</returns>
 		public Delo.XSD.DeloFile CreateFile(REF_FILE_Entity file)
 		{
-			var result = new Delo.XSD.DeloFile
+			return new Delo.XSD.DeloFile
 			{
 				UID = TryGetUID(file.ISN_REF_FILE, nameof(REF_FILE)), // DELO96.37
 				eTag = _exportVersion >= 5 ? TryGetUID(file.ISN_REF_FILE, FileETagObjectName) : null,
@@ -1477,7 +1475,6 @@ namespace Briraria.Delo.Sev
 				Access = CreateAccess(file),
 				Restriction = CreateRestriction(file)
 			};
-			return result;
 		}
 
 		private Delo.XSD.Restriction CreateRestriction(REF_FILE_Entity file)
@@ -1514,7 +1511,7 @@ namespace Briraria.Delo.Sev
 
 		private Delo.XSD.EDS CreateEDS(REF_FILE_EDS_Entity rfEDS)
 		{
-			var eds = new Delo.XSD.EDS
+			return new Delo.XSD.EDS
 			{
 				LID = rfEDS.ISN_REF_FILE_EDS.ToString(),
 				Date = rfEDS.SIGNING_DATE,
@@ -1523,7 +1520,6 @@ namespace Briraria.Delo.Sev
 				Type = rfEDS.SIGN_TEXT,
 				EDSContact = CreateEDSContact(rfEDS)
 			};
-			return eds;
 		}
 
 		private Delo.XSD.EDSContact CreateEDSContact(REF_FILE_EDS_Entity rfEDS)

@@ -79,7 +79,7 @@ namespace Briraria.Delo.Sev
 
 		{
 			var  sevDoc = UpdateDocument(context, rc_id, dir);
-			var res = new EmailDocumentUpdateResult
+			return new EmailDocumentUpdateResult
 			{
 				State = sevDoc.State.Func(x => {
 					                                       switch (x)
@@ -118,8 +118,6 @@ namespace Briraria.Delo.Sev
 				DeletedFileSecurity = sevDoc.DeletedFileSecurity,
 				OwnerIsExternalExecutor = sevDoc.OwnerIsExternalExecutor
 			};
-
-			return res;
 		}
 
 		public SevDocumentUpdateResult UpdateDocument(RequestContextBase context, string rc_id, string dir)
