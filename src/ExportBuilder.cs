@@ -31,7 +31,7 @@ namespace Briraria.Delo.Sev
 		/// <summary>
 		/// Linked documents and projects are loaded with edit options.
 		/// </summary>
-		private static LoadOptions _lo = LoadOptions.ForEdit;
+		private static LoadOptions _linkedLoadOptions = LoadOptions.ForEdit;
 
 		/// <summary>
 		/// Holds the document being exported for the lifetime of one Export call; nested code such
@@ -204,8 +204,8 @@ namespace Briraria.Delo.Sev
 				{
 					// Signature bytes are read through the GET_EDS_DATA query; the result is cast
 					// to byte[], so any other type throws.
-					var s = WorkContext.Current.Head.FetchScalar("GET_EDS_DATA", isn);
-					File.WriteAllBytes(path, (byte[])s);
+					var edsData = WorkContext.Current.Head.FetchScalar("GET_EDS_DATA", isn);
+					File.WriteAllBytes(path, (byte[])edsData);
 				}
 			});
 		}
@@ -229,14 +229,14 @@ namespace Briraria.Delo.Sev
 			foreach (var f in files)
 				CreateResource(dataWriter, f, null); // получатели подписей ознакомления не указаны (общие факсимиля)
 			// создание ресурсов у approvals
-			foreach (var anon in approvalFiles)
-				CreateResource(dataWriter, anon.f, anon.ap.Contact);	// указаны получатели подписей ознакомления
+			foreach (var approvalFile in approvalFiles)
+				CreateResource(dataWriter, approvalFile.f, approvalFile.ap.Contact);	// указаны получатели подписей ознакомления
 			// создание ресурсов у tasks
 			foreach (var f in taskFiles)
 				CreateResource(dataWriter, f, null);// получатели подписей исполнения не указаны (общие факсимиля)
 			// создание ресурсов у reply
-			foreach (var anon in execFiles)
-				CreateResource(dataWriter, anon.f, anon.e.Contact);	// указаны получатели подписей исполнения
+			foreach (var execFile in execFiles)
+				CreateResource(dataWriter, execFile.f, execFile.e.Contact);	// указаны получатели подписей исполнения
 		}
 
 		public void Save(string exportDir)
@@ -516,13 +516,13 @@ namespace Briraria.Delo.Sev
 		/// <param name="document">Документ.</param>
 		private List<Delo.XSD.DeloFile> CreateFile(DOC_RC_Entity document)
 		{
-			var lst = new List<Delo.XSD.DeloFile>();
+			var files = new List<Delo.XSD.DeloFile>();
 			// With a target user set, files that user cannot view are left out of the package.
 			foreach (var rf in document.REF_FILE_List)
 				// SOWSNIM-3477. Не добавляем файлы, для которых нет доступа
-				if (AccessibleToWho == null || _currentDocHlpr.CanViewFile((REF_FILE_Ref)rf.Ref))
-					lst.Add(CreateFile(rf));
-			return lst;
+				if (AccessibleToWho == null || _currentDocHlpr.CanViewFile(rf.Ref))
+					files.Add(CreateFile(rf));
+			return files;
 		}
 
 		/// <summary>
@@ -646,14 +646,14 @@ namespace Briraria.Delo.Sev
 				// target cannot be loaded is skipped entirely.
 				if (docLinked is DOC_RC_Ref)
 				{
-					var doc = EntityHelper.Load<DOC_RC_Entity>(rl.LINKED_DOC_Ref, _lo);
+					var doc = EntityHelper.Load<DOC_RC_Entity>(rl.LINKED_DOC_Ref, _linkedLoadOptions);
 					if (doc == null)
 						continue;
 					GetOrCreateDocument(doc, false);
 				}
 				else if (docLinked is PRJ_RC_Ref)
 				{
-					var prj = EntityHelper.Load<PRJ_RC_Entity>(rl.LINKED_PRJ_Ref, _lo);
+					var prj = EntityHelper.Load<PRJ_RC_Entity>(rl.LINKED_PRJ_Ref, _linkedLoadOptions);
 					if (prj == null)
 						continue;
 					CreateProject(prj, false);
@@ -698,7 +698,7 @@ namespace Briraria.Delo.Sev
 				.OrderBy(c => c.ORDERNUM)
 				.Select(corresp =>
 				{
-					var resultDoc = new Delo.XSD.Document
+					return new Delo.XSD.Document
 					{
 						LID = corresp.ISN_REF_CORRESP.ToString(),
 						DocumentID = corresp.ISN_REF_CORRESP.ToString(),
@@ -717,7 +717,6 @@ namespace Briraria.Delo.Sev
 							RegistrationInfo = CreateRegistrationInfo(corresp.CORRESP_NUM, corresp.CORRESP_DATE)
 						}, 1).ToList()
 					};
-					return resultDoc;
 				});
 
 			// The query is lazy: Any, AddRange and the caller's Select each run it again, so each
@@ -863,11 +862,11 @@ namespace Briraria.Delo.Sev
 		/// <param name="project">Документ.</param>
 		private List<Delo.XSD.DeloFile> CreateFile(PRJ_RC_Entity project)
 		{
-			var lst = new List<Delo.XSD.DeloFile>();
+			var files = new List<Delo.XSD.DeloFile>();
 			//подготавливаем файлы проекта-не для подписей и ознакомлений - как категория стоит NULL
 			foreach (var rf in project.REF_FILE_List.Where(rf => string.IsNullOrEmpty(rf.CATEGORY) && rf.SEND_ENABLED.GetValueOrDefault() == 1))
-				lst.Add(CreateFile(rf));
-			return lst;
+				files.Add(CreateFile(rf));
+			return files;
 		}
 
 		/// <summary>
@@ -935,7 +934,7 @@ namespace Briraria.Delo.Sev
 				{
 					addressee.AddresseeID = rs.ISN_PRJ_REF_SEND;
 					addressee.Consists = rs.CONSISTS;
-					addressee.Type = rs.ISN_DELIVERY == null ? (string)null : new DELIVERY_CL_Ref(rs.ISN_DELIVERY.Value).Entity.CLASSIF_NAME;
+					addressee.Type = rs.ISN_DELIVERY == null ? null : new DELIVERY_CL_Ref(rs.ISN_DELIVERY.Value).Entity.CLASSIF_NAME;
 				}
 				// Unlike documents, one project send row makes exactly one addressee; a department
 				// overrides an organization contact set just above.
@@ -958,8 +957,7 @@ namespace Briraria.Delo.Sev
 		/// <param name="project">Документ.</param>
 		public List<Delo.XSD.Writer> CreateWriter(PRJ_RC_Entity project)
 		{
-			var prj_execs = from pe in project.PRJ_EXEC_List select pe;
-			return prj_execs.Select(pe => new Delo.XSD.Writer
+			return project.PRJ_EXEC_List.Select(pe => new Delo.XSD.Writer
 			{
 				Contact = CreateContact(pe.PERSON_Ref),
 				AddInfo = pe.ADDINFO,
@@ -992,7 +990,7 @@ namespace Briraria.Delo.Sev
 				var docLinked = rl.LINKED_Ref;
 				if (docLinked is DOC_RC_Ref)
 				{
-					var doc = EntityHelper.Load<DOC_RC_Entity>(rl.LINKED_DOC_Ref, _lo);
+					var doc = EntityHelper.Load<DOC_RC_Entity>(rl.LINKED_DOC_Ref, _linkedLoadOptions);
 					if (doc == null)
 						continue;
 					// Unlike the document overload, this path sets _currentDocHlpr itself because
@@ -1003,7 +1001,7 @@ namespace Briraria.Delo.Sev
 				}
 				else if (docLinked is PRJ_RC_Ref)
 				{
-					var prj = EntityHelper.Load<PRJ_RC_Entity>(rl.LINKED_PRJ_Ref, _lo);
+					var prj = EntityHelper.Load<PRJ_RC_Entity>(rl.LINKED_PRJ_Ref, _linkedLoadOptions);
 					if (prj == null)
 						continue;
 					CreateProject(prj, false);
@@ -1143,7 +1141,7 @@ namespace Briraria.Delo.Sev
 				State = (Delo.XSD.ControlState)resolution.CONTROL_STATE.GetValueOrDefault(), // состояние
 				Summary = resolution.SUMMARY, // краткое содержание
 				FactDate = resolution.FACT_DATE,
-				InterimDate = _exportVersion >= 3 ? resolution.INTERIM_DATE : (DateTime?)null,
+				InterimDate = _exportVersion >= 3 ? resolution.INTERIM_DATE : null,
 				Resume = resolution.RESUME,
 			};
 		}
@@ -1233,9 +1231,9 @@ namespace Briraria.Delo.Sev
 			result.UID = TryGetUID(classif.ISN_LCLASSIF, EntitiesFactory.GetEntityName(classif)); // DELO96.1-42
 			// The classifier name goes into "Name" if the type has one, otherwise into "Text",
 			// otherwise it is not set.
-			var itemName = result.GetType().GetProperty("Name") ?? result.GetType().GetProperty("Text");
-			if (itemName != null)
-				itemName.SetValue(result, classif.CLASSIF_NAME);
+			var nameProperty = result.GetType().GetProperty("Name") ?? result.GetType().GetProperty("Text");
+			if (nameProperty != null)
+				nameProperty.SetValue(result, classif.CLASSIF_NAME);
 			return result;
 		}
 
@@ -1464,7 +1462,7 @@ namespace Briraria.Delo.Sev
 		/// <returns>Информация о файле DeloFile.</returns>
 		public Delo.XSD.DeloFile CreateFile(REF_FILE_Entity file)
 		{
-			var result = new Delo.XSD.DeloFile
+			return new Delo.XSD.DeloFile
 			{
 				UID = TryGetUID(file.ISN_REF_FILE, nameof(REF_FILE)), // DELO96.37
 				eTag = _exportVersion >= 5 ? TryGetUID(file.ISN_REF_FILE, FileETagObjectName) : null,
@@ -1473,11 +1471,10 @@ namespace Briraria.Delo.Sev
 				Extension = Path.GetExtension(file.NAME),
 				Size = file.FILESIZE,
 				EDS = file.REF_FILE_EDS_List.Select(CreateEDS).ToList(),
-				ModificationTime = _exportVersion < 4 ? (DateTime?)null : file.UPD_DATE,
+				ModificationTime = _exportVersion < 4 ? null : file.UPD_DATE,
 				Access = CreateAccess(file),
 				Restriction = CreateRestriction(file)
 			};
-			return result;
 		}
 
 		private Delo.XSD.Restriction CreateRestriction(REF_FILE_Entity file)
@@ -1514,7 +1511,7 @@ namespace Briraria.Delo.Sev
 
 		private Delo.XSD.EDS CreateEDS(REF_FILE_EDS_Entity rfEDS)
 		{
-			var eds = new Delo.XSD.EDS
+			return new Delo.XSD.EDS
 			{
 				LID = rfEDS.ISN_REF_FILE_EDS.ToString(),
 				Date = rfEDS.SIGNING_DATE,
@@ -1523,7 +1520,6 @@ namespace Briraria.Delo.Sev
 				Type = rfEDS.SIGN_TEXT,
 				EDSContact = CreateEDSContact(rfEDS)
 			};
-			return eds;
 		}
 
 		private Delo.XSD.EDSContact CreateEDSContact(REF_FILE_EDS_Entity rfEDS)

@@ -56,11 +56,11 @@ namespace Briraria.Delo.Sev
 			var documentInfo = XmlSerializationHelper.DeserializeFromFile<DocumentInfo>(Path.Combine(messageDir, "DocInfo.xml"));
 			var contact = documentInfo.Header.Recipient.Contact.First();
 
-			var senderOrganization = AssociationHelper.Entity<ORGANIZ_CL_Entity>(contact.Organization.UID);
-			if (senderOrganization == null)
+			var ownerOrganization = AssociationHelper.Entity<ORGANIZ_CL_Entity>(contact.Organization.UID);
+			if (ownerOrganization == null)
 				throw AppTrace.Err("Отсутствует участник СЭВ (Получатель)");
 
-			var failureDirectoryes = ReportMessageHelper.MakeFailure(documentInfo, senderOrganization, failure, null);
+			var failureDirectoryes = ReportMessageHelper.MakeFailure(documentInfo, ownerOrganization, failure, null);
 			foreach (var failureDirectory in failureDirectoryes)
 			{
 				AppTrace.Info("Обработка директории отчета '{0}'", failureDirectory);
@@ -79,7 +79,7 @@ namespace Briraria.Delo.Sev
 
 		{
 			var  sevDoc = UpdateDocument(context, rc_id, dir);
-			var res = new EmailDocumentUpdateResult
+			return new EmailDocumentUpdateResult
 			{
 				State = sevDoc.State.Func(x => {
 					                                       switch (x)
@@ -118,8 +118,6 @@ namespace Briraria.Delo.Sev
 				DeletedFileSecurity = sevDoc.DeletedFileSecurity,
 				OwnerIsExternalExecutor = sevDoc.OwnerIsExternalExecutor
 			};
-
-			return res;
 		}
 
 		public SevDocumentUpdateResult UpdateDocument(RequestContextBase context, string rc_id, string dir)
@@ -147,10 +145,10 @@ namespace Briraria.Delo.Sev
 			var documentInfo = XmlSerializationHelper.DeserializeFromFile<DocumentInfo>(Path.Combine(localDir, "DocInfo.xml"));
 			var contact = documentInfo.Header.Recipient.Contact.First();
 
-			var senderOrganization = AssociationHelper.Entity<ORGANIZ_CL_Entity>(contact.Organization.UID);
-			if (senderOrganization == null)
+			var ownerOrganization = AssociationHelper.Entity<ORGANIZ_CL_Entity>(contact.Organization.UID);
+			if (ownerOrganization == null)
 				throw AppTrace.Err("Отсутствует организация-получатель с идентификатором {0}", contact.Organization.UID);
-			var senderDue = senderOrganization.DUE;
+			var ownerDue = ownerOrganization.DUE;
 
 			var documentOrganization = documentInfo.Header.Sender.Contact.Organization;
 
@@ -165,14 +163,14 @@ namespace Briraria.Delo.Sev
 			if (document == null)
 				throw AppTrace.Err("Отсутствует документ с идентификатором ISN#{0}", docISN);
 
-			var result = DocumentMessageHelper.UpdateDocument(localDir, document.DUE_DOCGROUP, null, senderDue, participantDue, docISN, null);
+			var result = DocumentMessageHelper.UpdateDocument(localDir, document.DUE_DOCGROUP, null, ownerDue, participantDue, docISN, null);
 
-			var ownerDepartment = ClassifHelper.GetDepartmentLinkFromOrganization(senderDue);
+			var ownerDepartment = ClassifHelper.GetDepartmentLinkFromOrganization(ownerDue);
 			if (ownerDepartment == null)
 				throw AppTrace.Err("Отсутствует подразделение владельца");
 
 
-			var rule = RuleHelper.Rule((SEV_PARTICIPANT_Ref)participant.Ref, document.DOCGROUP_Ref, ownerDepartment, SevRulePurpose.Report);
+			var rule = RuleHelper.Rule(participant.Ref, document.DOCGROUP_Ref, ownerDepartment, SevRulePurpose.Report);
 
 			var isWorkFlowAvailable = SysContext.Current.SYS_PARMS.IsOptionAvailable("CB_FUNCTIONS");
 			if (isWorkFlowAvailable && result.State == SevDocumentUpdateState.None)
@@ -180,7 +178,7 @@ namespace Briraria.Delo.Sev
 
 			if (rule != null)
 			{
-				SevHelper.CreateEnvelope(docISN, documentInfo, document, rule, participant.ISN_LCLASSIF, senderDue);
+				SevHelper.CreateEnvelope(docISN, documentInfo, document, rule, participant.ISN_LCLASSIF, ownerDue);
 			}
 
 			return result;
@@ -314,9 +312,9 @@ namespace Briraria.Delo.Sev
 			return result;
 		}
 
-		internal static TResult Func<T, TResult>(this T obj, Func<T, TResult> func)
+		internal static TResult Func<T, TResult>(this T source, Func<T, TResult> func)
 		{
-			return func(obj);
+			return func(source);
 		}
 	}
 }
