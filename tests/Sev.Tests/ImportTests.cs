@@ -11,7 +11,7 @@ using Xunit;
 
 namespace Sev.Tests
 {
-    /// <summary>J18: a package written by the export of organisation A is imported back into A
+    /// <summary>A package written by the export of organisation A is imported back into A
     /// (the import finds classifiers by the package's local ids, those of the system that wrote it).</summary>
     public class ImportTests
     {
