@@ -260,7 +260,7 @@ namespace Sev.Example
         static void Warned(Action call)
         {
             try { call(); }
-            catch (SevLogicException warning) when (warning.Code == -1) { Console.WriteLine("warning: " + warning.Message); }
+            catch (SevLogicException warning) when (warning.Code == (int)SevLogicExceptionType.Warning) { Console.WriteLine("warning: " + warning.Message); }
         }
 
         static void PrintEvents(long isn)

@@ -47,8 +47,8 @@ namespace Sev.Tests
             var passport = Passport(DocumentMessageHelper.MakeDocumentMessage(xsd, Path.Combine(_dir, "out")));
 
             var mark = ReportMessageHelper.MarkDocumentSendStatus(passport, false, new System.DateTime(2026, 12, 13, 9, 30, 0));
-            Assert.Equal((1001L, 8L), (mark.ISN_DOC, mark.ISN_REPORT_EVENT));
-            Assert.Contains(EntityHelper.Search(new Query<SEV_REPORT_Entity>()), r => r.ISN_DOC == 1001 && r.ISN_REPORT_EVENT == 8 && r.RETURN_ID == passport.Header.ReturnID);
+            Assert.Equal((1001L, (long)REPORT_EVENT_TYPE.Error), (mark.ISN_DOC, mark.ISN_REPORT_EVENT));
+            Assert.Contains(EntityHelper.Search(new Query<SEV_REPORT_Entity>()), r => r.ISN_DOC == 1001 && r.ISN_REPORT_EVENT == (long)REPORT_EVENT_TYPE.Error && r.RETURN_ID == passport.Header.ReturnID);
         }
 
         [Fact]
@@ -62,7 +62,7 @@ namespace Sev.Tests
             Assert.Equal(2, doc.REF_FILE_List.Count(f => f.IS_HIDDEN != 1));
             Assert.Equal(doc.ISN_DOC, EntityHelper.Search(new Query<SEV_SUBSCRIBE_Entity>()).Single().ISN_DOC);
             var repeat = Assert.Throws<SevLogicException>(() => DocumentMessageHelper.RegisterDocument(message, "0.1.", Rule, "0.1.", "0.2.", null));
-            Assert.Equal(12, repeat.Code);
+            Assert.Equal((int)SevCollisionCode.SecondReceiving, repeat.Code);
         }
 
         [Fact]
@@ -273,14 +273,14 @@ namespace Sev.Tests
             DocumentMessageHelper.RegisterProject(message, "0.3.", PrjRule, "0.1.", "0.2.");
 
             var prj = Project();
-            Assert.Equal(new[] { 2, 1 }, prj.PRJ_VISA_SIGN_List.Select(v => v.KIND));
+            Assert.Equal(new[] { (int)ApprovalKind.Visa, (int)ApprovalKind.Sign }, prj.PRJ_VISA_SIGN_List.Select(v => v.KIND));
             Assert.Equal("0.1.1.", prj.PRJ_VISA_SIGN_List[0].DUE_PERSON);
             var subscription = EntityHelper.Search(new Query<SEV_SUBSCRIBE_Entity>()).Single();
-            Assert.Equal((prj.ISN_PRJ, 7), (subscription.ISN_DOC, subscription.KIND_DOC));
+            Assert.Equal((prj.ISN_PRJ, (int)DocKind.Project), (subscription.ISN_DOC, subscription.KIND_DOC));
             var approvals = Passport(message).DocumentList.Document.Single(d => d.MainDocument).Approval;
             Assert.Equal(string.Join(",", approvals.Select(a => a.UID)), subscription.VISA_SIGN_UIDS);
             var repeat = Assert.Throws<SevLogicException>(() => DocumentMessageHelper.RegisterProject(message, "0.3.", PrjRule, "0.1.", "0.2."));
-            Assert.Equal(12, repeat.Code);
+            Assert.Equal((int)SevCollisionCode.SecondReceiving, repeat.Code);
         }
 
         /// <summary>B registers the project, then its message comes again with a new visa of A's
@@ -355,7 +355,7 @@ namespace Sev.Tests
             Assert.Equal(SevDocumentUpdateState.Full, DocumentMessageHelper.UpdateProject(message, PrjRule, "0.1.", "0.2.", Project().ISN_PRJ, null).State);
             Assert.Equal(SevDocumentUpdateState.None, DocumentMessageHelper.UpdateProject(message, PrjRule, "0.1.", "0.2.", Project().ISN_PRJ, null).State);
 
-            var row = Project().PRJ_VISA_SIGN_List.Single(v => v.KIND == 2);
+            var row = Project().PRJ_VISA_SIGN_List.Single(v => v.KIND == (int)ApprovalKind.Visa);
             Assert.Equal(1L, row.ISN_VISA_TYPE);
             Assert.Equal("Без замечаний", row.REP_TEXT);
         }

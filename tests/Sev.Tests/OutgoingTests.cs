@@ -117,7 +117,7 @@ namespace Sev.Tests
             var passport = (DocumentInfo)File.ReadAllText(Path.Combine(_dir, "msg-a-to-b", "DocInfo.xml")).DeserializeFromXml(SevSerializer.DocInfoSerializer);
             var branch = ClassifHelper.GetDepartmentLinkFromOrganization("0.1.");
 
-            var rule = RuleHelper.ReceiveDocumentRule(new SEV_PARTICIPANT_Ref(501), passport, branch, 2, out var notFound);
+            var rule = RuleHelper.ReceiveDocumentRule(new SEV_PARTICIPANT_Ref(501), passport, branch, (int)SevOutService.ServiceType.ReceiveDocument, out var notFound);
             Assert.Equal(902, rule.ISN_LCLASSIF);
             Assert.Equal("Иванова Н.Н.", notFound.Single().OfficialPerson.FIO);
 
@@ -125,7 +125,7 @@ namespace Sev.Tests
             foreach (string name in new[] { "Приказы", "Ответ на письмо" })
             {
                 passport.DocumentList.Document.Single(d => d.MainDocument).Group.Name = name;
-                Assert.Null(RuleHelper.ReceiveDocumentRule(new SEV_PARTICIPANT_Ref(501), passport, branch, 2, out _));
+                Assert.Null(RuleHelper.ReceiveDocumentRule(new SEV_PARTICIPANT_Ref(501), passport, branch, (int)SevOutService.ServiceType.ReceiveDocument, out _));
             }
         }
     }

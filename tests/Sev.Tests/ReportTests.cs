@@ -185,7 +185,7 @@ namespace Sev.Tests
             foreach (var vs in project.PRJ_VISA_SIGN_List)
             {
                 vs.REP_DATE = new DateTime(2026, 12, 8);
-                if (vs.KIND == 2) vs.ISN_VISA_TYPE = 1; else vs.SIGN_TYPE = 1;
+                if (vs.KIND == (int)ApprovalKind.Visa) vs.ISN_VISA_TYPE = 1; else vs.SIGN_TYPE = 1;
             }
             var changes = new Changes();
             changes.Put(project);
@@ -194,7 +194,7 @@ namespace Sev.Tests
 
             var editing = new Editing { DocumentID = Passport(message).DocumentList.Document.Single(d => d.MainDocument).UID, Text = "отредактирован" };
             string notice = ReportMessageHelper.CreateProjectEditing(project.ISN_PRJ, editing, 501, "0.1.").Single();
-            var visa = project.PRJ_VISA_SIGN_List.Single(vs => vs.KIND == 2);
+            var visa = project.PRJ_VISA_SIGN_List.Single(vs => vs.KIND == (int)ApprovalKind.Visa);
             visa.REP_DATE = null;
             visa.ISN_VISA_TYPE = null;
             changes.Save();
@@ -224,7 +224,7 @@ namespace Sev.Tests
             DocumentMessageHelper.RegisterProject(message, "0.3.", File.ReadAllText(Path.Combine(_dir, "receive-prj.xml")), "0.1.", "0.2.");
             // B gives its visa and changes the file (a new eTag), sendable and under a strict restriction.
             var project = EntityHelper.LoadForEdit<PRJ_RC_Entity>(EntityHelper.Search(new Query<PRJ_RC_Entity>()).Single().Ref);
-            var visa = project.PRJ_VISA_SIGN_List.Single(vs => vs.KIND == 2);
+            var visa = project.PRJ_VISA_SIGN_List.Single(vs => vs.KIND == (int)ApprovalKind.Visa);
             visa.REP_DATE = new DateTime(2026, 12, 8);
             visa.ISN_VISA_TYPE = 1;
             var file = project.REF_FILE_List.Single();
