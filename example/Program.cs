@@ -48,7 +48,7 @@ namespace Sev.Example
             return 0;
         }
 
-        public static void Run(string command, string[] a)
+        public static void Run(string command, string[] args)
         {
             switch (command)
             {
@@ -58,21 +58,21 @@ namespace Sev.Example
                     break;
                 case "collision":
                     var collisions = new SevCollisionHelper();
-                    Console.WriteLine("resolve type: " + collisions.Collision(int.Parse(a[0]), a.ElementAtOrDefault(1), false));
+                    Console.WriteLine("resolve type: " + collisions.Collision(int.Parse(args[0]), args.ElementAtOrDefault(1), false));
                     Console.Write(collisions.CollisionLog);
                     break;
                 case "export":
-                    string[] what = a[0].Split(':');
+                    string[] what = args[0].Split(':');
                     var exporter = new ExportBuilder(new DocumentInfo(), "DocInfo.xml", 8);
                     if (what[0] == "prj") exporter.Export(new PRJ_RC_Ref(long.Parse(what[1])).Entity);
                     else exporter.Export(new DOC_RC_Ref(long.Parse(what[1])).Entity);
-                    Directory.CreateDirectory(a[1]);
-                    exporter.ExportFileContents(a[1]);
-                    exporter.Save(a[1], SevSerializer.DocInfoSerializer);
-                    PrintFiles(a[1]);
+                    Directory.CreateDirectory(args[1]);
+                    exporter.ExportFileContents(args[1]);
+                    exporter.Save(args[1], SevSerializer.DocInfoSerializer);
+                    PrintFiles(args[1]);
                     break;
                 case "doc-claims":
-                    var docHelper = new DOC_RC_Helper { DocRc = EntityHelper.LoadForEdit<DOC_RC_Entity>(new DOC_RC_Ref(long.Parse(a[0]))) };
+                    var docHelper = new DOC_RC_Helper { DocRc = EntityHelper.LoadForEdit<DOC_RC_Entity>(new DOC_RC_Ref(long.Parse(args[0]))) };
                     var claims = ClaimHelper.GetClaimList(docHelper);
                     string claimsRoot = Path.Combine(SevConfigHelper.GetDirectory(), "Claims");
                     var earlier = Directory.Exists(claimsRoot) ? Directory.GetFiles(claimsRoot, "*", SearchOption.AllDirectories) : new string[0];
@@ -80,14 +80,14 @@ namespace Sev.Example
                     PrintFiles(claimsRoot, earlier);
                     break;
                 case "prj-claims":
-                    var prjHelper = new PRJ_RC_Helper { PrjRc = EntityHelper.LoadForEdit<PRJ_RC_Entity>(new PRJ_RC_Ref(long.Parse(a[0]))) };
+                    var prjHelper = new PRJ_RC_Helper { PrjRc = EntityHelper.LoadForEdit<PRJ_RC_Entity>(new PRJ_RC_Ref(long.Parse(args[0]))) };
                     foreach (var claim in ClaimHelper.GetClaimList(prjHelper))
                         Console.WriteLine(claim.ToXML());
                     break;
                 case "receive-rule":
-                    var passport = ReadDocInfo(a[0]);
-                    var rule = RuleHelper.ReceiveDocumentRule(new SEV_PARTICIPANT_Ref(long.Parse(a[1])), passport,
-                        ClassifHelper.GetDepartmentLinkFromOrganization(a[2]), (int)SevOutService.ServiceType.ReceiveDocument, out var notFound);
+                    var passport = ReadDocInfo(args[0]);
+                    var rule = RuleHelper.ReceiveDocumentRule(new SEV_PARTICIPANT_Ref(long.Parse(args[1])), passport,
+                        ClassifHelper.GetDepartmentLinkFromOrganization(args[2]), (int)SevOutService.ServiceType.ReceiveDocument, out var notFound);
                     Console.WriteLine(rule == null ? "no rule" : $"rule {rule.ISN_LCLASSIF}\t{rule.CLASSIF_NAME}");
                     foreach (var contact in notFound)
                         Console.WriteLine("addressee not found: " + (contact.OfficialPerson?.FIO ?? contact.Department?.Name ?? contact.Organization?.ShortName));
@@ -95,65 +95,65 @@ namespace Sev.Example
                 case "send-sync":
                     string claimsDir = Path.Combine(SevConfigHelper.GetDirectory(), "Claims");
                     var before = Directory.Exists(claimsDir) ? Directory.GetFiles(claimsDir, "*.sync") : new string[0];
-                    SyncHelper.SendDepartmentsSyncInfo(a[0], a.Skip(1).ToList());
+                    SyncHelper.SendDepartmentsSyncInfo(args[0], args.Skip(1).ToList());
                     foreach (string path in Directory.GetFiles(claimsDir, "*.sync").Except(before))
                         Console.WriteLine(path);
                     break;
                 case "sync-info":
-                    var builder = new SyncInfoBuilder(new ORGANIZ_CL_Ref(a[0]).Entity);
+                    var builder = new SyncInfoBuilder(new ORGANIZ_CL_Ref(args[0]).Entity);
                     builder.AppendSenderSyncContacts();
-                    builder.SetRecipient(new ORGANIZ_CL_Ref(a[1]));
-                    Directory.CreateDirectory(a[2]);
-                    builder.Export(a[2]);
-                    Console.WriteLine(Path.Combine(a[2], "SyncInfo.xml"));
+                    builder.SetRecipient(new ORGANIZ_CL_Ref(args[1]));
+                    Directory.CreateDirectory(args[2]);
+                    builder.Export(args[2]);
+                    Console.WriteLine(Path.Combine(args[2], "SyncInfo.xml"));
                     break;
                 case "apply-sync":
-                    var info = XmlSerializationHelper.DeserializeFromFile<SyncInfo>(a[0]);
+                    var info = XmlSerializationHelper.DeserializeFromFile<SyncInfo>(args[0]);
                     var update = new SyncUpdateHelper(info);
                     string report = update.Update().SerializeToXml();
                     SyncHelper.SaveSyncDate(update.ParticipantIsn, info.Header.Time);
-                    File.WriteAllText(Path.Combine(Path.GetDirectoryName(Path.GetFullPath(a[0])), "SyncReport.xml"), report);
+                    File.WriteAllText(Path.Combine(Path.GetDirectoryName(Path.GetFullPath(args[0])), "SyncReport.xml"), report);
                     Console.WriteLine(report);
                     Console.WriteLine("last sync date: " + SyncHelper.LoadLastSyncDate(update.ParticipantIsn));
                     break;
                 case "doc-message":
-                    var docClaim = File.ReadAllText(a[0]).DeserializeFromXml<Claim>();
-                    PrintMessage(DocumentMessageHelper.MakeDocumentMessage(docClaim, a[1]));
+                    var docClaim = File.ReadAllText(args[0]).DeserializeFromXml<Claim>();
+                    PrintMessage(DocumentMessageHelper.MakeDocumentMessage(docClaim, args[1]));
                     break;
                 case "prj-message":
-                    var prjClaim = File.ReadAllText(a[0]).DeserializeFromXml<ProjectClaim>();
-                    PrintMessage(DocumentMessageHelper.MakeProjectMessage(prjClaim, a[1]));
+                    var prjClaim = File.ReadAllText(args[0]).DeserializeFromXml<ProjectClaim>();
+                    PrintMessage(DocumentMessageHelper.MakeProjectMessage(prjClaim, args[1]));
                     break;
                 case "mark-doc-sent":
-                    DocumentMessageHelper.MarkSendDocumentResult(File.ReadAllText(a[0]).DeserializeFromXml<Claim>(), a[1], a.ElementAtOrDefault(2));
+                    DocumentMessageHelper.MarkSendDocumentResult(File.ReadAllText(args[0]).DeserializeFromXml<Claim>(), args[1], args.ElementAtOrDefault(2));
                     break;
                 case "mark-prj-sent":
-                    DocumentMessageHelper.MarkSendProjectResult(File.ReadAllText(a[0]).DeserializeFromXml<ProjectClaim>(), a[1], a.ElementAtOrDefault(2));
+                    DocumentMessageHelper.MarkSendProjectResult(File.ReadAllText(args[0]).DeserializeFromXml<ProjectClaim>(), args[1], args.ElementAtOrDefault(2));
                     break;
                 case "register-doc":
-                    DocumentMessageHelper.RegisterDocument(a[0], a[1], File.ReadAllText(a[2]), a[3], a[4], a.Length > 5 ? int.Parse(a[5]) : null);
-                    var registered = AssociationHelper.DocRef(ReadDocInfo(a[0]).DocumentList.Document.Single(d => d.MainDocument).UID).Entity;
+                    DocumentMessageHelper.RegisterDocument(args[0], args[1], File.ReadAllText(args[2]), args[3], args[4], args.Length > 5 ? int.Parse(args[5]) : null);
+                    var registered = AssociationHelper.DocRef(ReadDocInfo(args[0]).DocumentList.Document.Single(d => d.MainDocument).UID).Entity;
                     Console.WriteLine($"card {registered.ISN_DOC}\t{registered.FREE_NUM}");
                     break;
                 case "register-prj":
-                    DocumentMessageHelper.RegisterProject(a[0], a[1], File.ReadAllText(a[2]), a[3], a[4]);
-                    var registeredProject = AssociationHelper.PrjRef(ReadDocInfo(a[0]).DocumentList.Document.Single(d => d.MainDocument).VersionUID).Entity;
+                    DocumentMessageHelper.RegisterProject(args[0], args[1], File.ReadAllText(args[2]), args[3], args[4]);
+                    var registeredProject = AssociationHelper.PrjRef(ReadDocInfo(args[0]).DocumentList.Document.Single(d => d.MainDocument).VersionUID).Entity;
                     Console.WriteLine($"project {registeredProject.ISN_PRJ}\t{registeredProject.FREE_NUM}");
                     break;
                 case "update-doc":
-                    Console.WriteLine(DocumentMessageHelper.UpdateDocument(a[0], a[1], a[2] == "-" ? null : File.ReadAllText(a[2]), a[3], a[4],
-                        long.Parse(a[5]), a.Length > 6 ? int.Parse(a[6]) : null).SerializeToXml());
+                    Console.WriteLine(DocumentMessageHelper.UpdateDocument(args[0], args[1], args[2] == "-" ? null : File.ReadAllText(args[2]), args[3], args[4],
+                        long.Parse(args[5]), args.Length > 6 ? int.Parse(args[6]) : null).SerializeToXml());
                     break;
                 case "update-prj":
-                    Console.WriteLine(DocumentMessageHelper.UpdateProject(a[0], a[1] == "-" ? null : File.ReadAllText(a[1]), a[2], a[3],
-                        long.Parse(a[4]), a.Length > 5 ? int.Parse(a[5]) : null).SerializeToXml());
+                    Console.WriteLine(DocumentMessageHelper.UpdateProject(args[0], args[1] == "-" ? null : File.ReadAllText(args[1]), args[2], args[3],
+                        long.Parse(args[4]), args.Length > 5 ? int.Parse(args[5]) : null).SerializeToXml());
                     break;
                 case "import":
                     var request = new RequestContextBase();
                     var importer = new ImportBuilder(request)
                     {
-                        Passport = ReadDocInfo(a[0]),
-                        GetResourceContent = name => File.Exists(Path.Combine(a[0], name)) ? Path.Combine(a[0], name) : null,
+                        Passport = ReadDocInfo(args[0]),
+                        GetResourceContent = name => File.Exists(Path.Combine(args[0], name)) ? Path.Combine(args[0], name) : null,
                     };
                     importer.Import();
                     request.Changes.Save();
@@ -164,40 +164,40 @@ namespace Sev.Example
                     Console.Write(importer.GetCollisionLog());
                     break;
                 case "reception":
-                    PrintReports(ReportMessageHelper.MakeReception(ReadDocInfo(a[0]), new ORGANIZ_CL_Ref(a[1]).Entity));
+                    PrintReports(ReportMessageHelper.MakeReception(ReadDocInfo(args[0]), new ORGANIZ_CL_Ref(args[1]).Entity));
                     break;
                 case "failure":
-                    PrintReports(ReportMessageHelper.MakeFailure(ReadDocInfo(a[0]), new ORGANIZ_CL_Ref(a[1]).Entity, new Failure { Text = a[2] }, null));
+                    PrintReports(ReportMessageHelper.MakeFailure(ReadDocInfo(args[0]), new ORGANIZ_CL_Ref(args[1]).Entity, new Failure { Text = args[2] }, null));
                     break;
                 case "ui-send-failure":
-                    PrintNew(Path.Combine(SevConfigHelper.GetDirectory(), "Out"), () => new UIServiceOperations().SendFailure(new RequestContextBase(), a[0], a[1]));
+                    PrintNew(Path.Combine(SevConfigHelper.GetDirectory(), "Out"), () => new UIServiceOperations().SendFailure(new RequestContextBase(), args[0], args[1]));
                     break;
                 case "mark-status":
-                    var mark = ReportMessageHelper.MarkDocumentSendStatus(ReadDocInfo(a[0]), bool.Parse(a[1]), DateTime.Now);
+                    var mark = ReportMessageHelper.MarkDocumentSendStatus(ReadDocInfo(args[0]), bool.Parse(args[1]), DateTime.Now);
                     Console.WriteLine($"SEV_REPORT ISN_DOC={mark.ISN_DOC} EVENT={mark.ISN_REPORT_EVENT} INFO={mark.INFO} RETURN_ID={mark.RETURN_ID}");
                     break;
                 case "doc-reports":
-                    PrintReports(ReportMessageHelper.CreateReport(long.Parse(a[0]), a[1]));
+                    PrintReports(ReportMessageHelper.CreateReport(long.Parse(args[0]), args[1]));
                     break;
                 case "prj-reports":
-                    PrintReports(ReportMessageHelper.CreateProjectReport(long.Parse(a[0]), a[1], null));
+                    PrintReports(ReportMessageHelper.CreateProjectReport(long.Parse(args[0]), args[1], null));
                     break;
                 case "editing-report":
-                    string[] edited = a[0].Split(':');
-                    string ruleXml = new SEV_RULE_Ref(long.Parse(a[4])).Entity.SCRIPT_CONFIG;
+                    string[] edited = args[0].Split(':');
+                    string ruleXml = new SEV_RULE_Ref(long.Parse(args[4])).Entity.SCRIPT_CONFIG;
                     PrintNew(Path.Combine(SevConfigHelper.GetDirectory(), "Out"), () =>
                     {
-                        if (edited[0] == "prj") ReportMessageHelper.CreateUpdateReport(new PRJ_RC_Ref(long.Parse(edited[1])).Entity, ReadDocInfo(a[1]), new ORGANIZ_CL_Ref(a[2]),
-                            new SEV_PARTICIPANT_Ref(long.Parse(a[3])), ruleXml.DeserializeFromXml<SendProjectReportRule>().NotificationConfig);
-                        else ReportMessageHelper.CreateUpdateReport(new DOC_RC_Ref(long.Parse(edited[1])).Entity, ReadDocInfo(a[1]), new ORGANIZ_CL_Ref(a[2]),
-                            new SEV_PARTICIPANT_Ref(long.Parse(a[3])), ruleXml.DeserializeFromXml<SendReportRule>().NotificationConfig);
+                        if (edited[0] == "prj") ReportMessageHelper.CreateUpdateReport(new PRJ_RC_Ref(long.Parse(edited[1])).Entity, ReadDocInfo(args[1]), new ORGANIZ_CL_Ref(args[2]),
+                            new SEV_PARTICIPANT_Ref(long.Parse(args[3])), ruleXml.DeserializeFromXml<SendProjectReportRule>().NotificationConfig);
+                        else ReportMessageHelper.CreateUpdateReport(new DOC_RC_Ref(long.Parse(edited[1])).Entity, ReadDocInfo(args[1]), new ORGANIZ_CL_Ref(args[2]),
+                            new SEV_PARTICIPANT_Ref(long.Parse(args[3])), ruleXml.DeserializeFromXml<SendReportRule>().NotificationConfig);
                     });
                     break;
                 case "receive-report":
-                    var docReport = XmlSerializationHelper.DeserializeFromFile<ReportInfo>(Path.Combine(a[0], "Report.xml"), SevSerializer.ReportInfoSerializer);
+                    var docReport = XmlSerializationHelper.DeserializeFromFile<ReportInfo>(Path.Combine(args[0], "Report.xml"), SevSerializer.ReportInfoSerializer);
                     var reportDoc = new DOC_RC_Helper { DocRc = EntityHelper.LoadForEdit<DOC_RC_Entity>(AssociationHelper.DocRef(docReport.Notification.InitialDoc.UID)) };
                     reportDoc.Changes.Put(reportDoc.DocRc);
-                    Warned(() => ReportMessageHelper.ReceiveReport(reportDoc, a[0], File.ReadAllText(a[1]), a[2], a[3]));
+                    Warned(() => ReportMessageHelper.ReceiveReport(reportDoc, args[0], File.ReadAllText(args[1]), args[2], args[3]));
                     PrintEvents(reportDoc.DocRc.ISN_DOC);
                     foreach (var send in new DOC_RC_Ref(reportDoc.DocRc.ISN_DOC).Entity.REF_SEND_List)
                         Console.WriteLine($"REF_SEND {send.ISN_REF_SEND}\tREG_N={send.REG_N}\tREG_DATE={send.REG_DATE:dd.MM.yyyy}\tANSWER={send.ANSWER}");
@@ -205,20 +205,20 @@ namespace Sev.Example
                         Console.WriteLine($"REPLY {reply.ISN_REPLY}\t{reply.REPLY_DATE:dd.MM.yyyy}\t{reply.REPLY_TEXT}");
                     break;
                 case "receive-prj-report":
-                    var prjReport = XmlSerializationHelper.DeserializeFromFile<ReportInfo>(Path.Combine(a[0], "Report.xml"), SevSerializer.ReportInfoSerializer);
+                    var prjReport = XmlSerializationHelper.DeserializeFromFile<ReportInfo>(Path.Combine(args[0], "Report.xml"), SevSerializer.ReportInfoSerializer);
                     var reportPrj = new PRJ_RC_Helper { PrjRc = EntityHelper.LoadForEdit<PRJ_RC_Entity>(AssociationHelper.PrjRef(prjReport.Notification.InitialDoc.VersionUID)) };
                     reportPrj.Changes.Put(reportPrj.PrjRc);
-                    Warned(() => ReportMessageHelper.ReceiveProjectReport(reportPrj, a[0], File.ReadAllText(a[1]), a[2]));
+                    Warned(() => ReportMessageHelper.ReceiveProjectReport(reportPrj, args[0], File.ReadAllText(args[1]), args[2]));
                     PrintEvents(reportPrj.PrjRc.ISN_PRJ);
                     foreach (var visa in new PRJ_RC_Ref(reportPrj.PrjRc.ISN_PRJ).Entity.PRJ_VISA_SIGN_List)
                         Console.WriteLine($"PRJ_VISA_SIGN {visa.ISN_PRJ_VISA_SIGN}\tREP_DATE={visa.REP_DATE:dd.MM.yyyy}\tREP_TEXT={visa.REP_TEXT}");
                     break;
                 case "ui-update-doc":
                     PrintNew(Path.Combine(SevConfigHelper.GetDirectory(), "Out"), () =>
-                        Console.WriteLine(new UIServiceOperations().UpdateDocumentTyped(new RequestContextBase(), a[0], a[1]).SerializeToXml()));
+                        Console.WriteLine(new UIServiceOperations().UpdateDocumentTyped(new RequestContextBase(), args[0], args[1]).SerializeToXml()));
                     break;
                 case "email-update":
-                    using (var emailUpdate = new EmailDocumentUpdateHelper(long.Parse(a[0]), long.Parse(a[1]), a[2], long.Parse(a[3])))
+                    using (var emailUpdate = new EmailDocumentUpdateHelper(long.Parse(args[0]), long.Parse(args[1]), args[2], long.Parse(args[3])))
                         Console.WriteLine(emailUpdate.Update().SerializeToXml());
                     break;
                 default:

@@ -215,21 +215,21 @@ namespace Briraria.Delo.Common
             var store = new Store { Directory = Path.GetDirectoryName(Path.GetFullPath(path)) };
             foreach (XElement e in XDocument.Load(path).Root.Elements())
             {
-                string a(string name) => (string)e.Attribute(name);
+                string attribute(string name) => (string)e.Attribute(name);
                 switch (e.Name.LocalName)
                 {
-                    case "Config": store.Config[a("Key")] = a("Value"); break;
-                    case "Setting": store.Settings[a("Name")] = e.Elements().First(); break;
-                    case "User": store.UserIsn = long.Parse(a("Isn")); break;
-                    case "Sequence": store.Sequence = long.Parse(a("Value")); break;
+                    case "Config": store.Config[attribute("Key")] = attribute("Value"); break;
+                    case "Setting": store.Settings[attribute("Name")] = e.Elements().First(); break;
+                    case "User": store.UserIsn = long.Parse(attribute("Isn")); break;
+                    case "Sequence": store.Sequence = long.Parse(attribute("Value")); break;
                     case "Storage":
-                        if (!store.CustomStorage.TryGetValue(a("Key"), out var values)) store.CustomStorage[a("Key")] = values = new List<string>();
-                        values.Add(a("Value"));
-                        if (a("ObjectId") != null) store.CustomStorageOwners[a("Key")] = (int.Parse(a("Flags") ?? "0"), a("ObjectId"));
+                        if (!store.CustomStorage.TryGetValue(attribute("Key"), out var values)) store.CustomStorage[attribute("Key")] = values = new List<string>();
+                        values.Add(attribute("Value"));
+                        if (attribute("ObjectId") != null) store.CustomStorageOwners[attribute("Key")] = (int.Parse(attribute("Flags") ?? "0"), attribute("ObjectId"));
                         break;
                     case "File":
-                        store.Files[a("Table") + "#" + a("Isn")] = a("Path") != null
-                            ? File.ReadAllBytes(Path.Combine(store.Directory, a("Path")))
+                        store.Files[attribute("Table") + "#" + attribute("Isn")] = attribute("Path") != null
+                            ? File.ReadAllBytes(Path.Combine(store.Directory, attribute("Path")))
                             : Convert.FromBase64String(e.Value);
                         break;
                     default:

@@ -55,8 +55,8 @@ namespace Briraria.Delo.Utils
 
         private static object Get(Dictionary<string, object> values, string name)
         {
-            object v;
-            return values.TryGetValue(name, out v) ? v : null;
+            object value;
+            return values.TryGetValue(name, out value) ? value : null;
         }
 
         private class Evaluator
@@ -64,21 +64,21 @@ namespace Briraria.Delo.Utils
             public object[] Args;
             public Dictionary<string, object> Values;   // this call's copy; {$name=...} adds to it
 
-            public string Eval(string t, object cur, bool html)
+            public string Eval(string template, object current, bool html)
             {
-                var tokens = Tokenize(t);
+                var tokens = Tokenize(template);
                 string name, def;
-                foreach (var tk in tokens)                     // definitions may be used before they appear
-                    if (tk.Key && IsDefinition(tk.Value, out name, out def))
+                foreach (var token in tokens)                  // definitions may be used before they appear
+                    if (token.Key && IsDefinition(token.Value, out name, out def))
                         Values[name] = def;
 
                 var sb = new StringBuilder();
                 string sep = null, label = null;
                 bool afterPart = false;                         // a non-empty part was written last
-                foreach (var tk in tokens)
+                foreach (var token in tokens)
                 {
-                    string body = tk.Value;
-                    if (!tk.Key)
+                    string body = token.Value;
+                    if (!token.Key)
                     {
                         sb.Append(body);                        // literal text cancels a pending separator/label
                         sep = label = null;
@@ -94,18 +94,18 @@ namespace Briraria.Delo.Utils
                     }
                     else if (body.StartsWith("label(", StringComparison.Ordinal) && body.EndsWith(")", StringComparison.Ordinal))
                     {
-                        label = Eval(body.Substring(6, body.Length - 7), cur, false);
+                        label = Eval(body.Substring(6, body.Length - 7), current, false);
                     }
                     else if (body.StartsWith("label$(", StringComparison.Ordinal) && body.EndsWith(")", StringComparison.Ordinal))
                     {
-                        label = Eval(body.Substring(7, body.Length - 8), cur, false);
+                        label = Eval(body.Substring(7, body.Length - 8), current, false);
                         var markup = Get(Values, "$label$template") as string;
                         if (markup != null)
                             label = Eval(markup, label, false);
                     }
                     else
                     {
-                        string part = Part(body, cur, html);
+                        string part = Part(body, current, html);
                         if (part.Length > 0)
                         {
                             sb.Append(sep).Append(label).Append(part);
@@ -119,20 +119,20 @@ namespace Briraria.Delo.Utils
             }
 
             /// <summary>Evaluates one value block (the text between its braces).</summary>
-            private string Part(string body, object cur, bool html)
+            private string Part(string body, object current, bool html)
             {
                 if (body.Length >= 2 && body[0] == '\'' && body[body.Length - 1] == '\'')
                     return body.Substring(1, body.Length - 2);
                 if (body.StartsWith("$", StringComparison.Ordinal))
                 {
                     object named = Get(Values, body);
-                    return named is string ? Eval((string)named, cur, html) : Text(named, null, html);
+                    return named is string ? Eval((string)named, current, html) : Text(named, null, html);
                 }
-                int p = 0;
-                while (p < body.Length && (char.IsLetterOrDigit(body[p]) || body[p] == '.' || body[p] == '_'))
-                    p++;
-                object value = Resolve(body.Substring(0, p), cur);
-                string rest = body.Substring(p);
+                int pathEnd = 0;
+                while (pathEnd < body.Length && (char.IsLetterOrDigit(body[pathEnd]) || body[pathEnd] == '.' || body[pathEnd] == '_'))
+                    pathEnd++;
+                object value = Resolve(body.Substring(0, pathEnd), current);
+                string rest = body.Substring(pathEnd);
                 if (rest.Length == 0)
                     return Text(value, null, html);
                 if (rest[0] == ':')
@@ -153,28 +153,28 @@ namespace Briraria.Delo.Utils
                     string key = Convert.ToString(value, CultureInfo.InvariantCulture);
                     foreach (string branch in SplitTop(rest.Substring(1), '?'))
                     {
-                        int c = branch.IndexOf(':');
-                        if (c > 0 && branch.Substring(0, c) == key)
-                            return Eval(branch.Substring(c + 1), cur, html);
+                        int colon = branch.IndexOf(':');
+                        if (colon > 0 && branch.Substring(0, colon) == key)
+                            return Eval(branch.Substring(colon + 1), current, html);
                     }
                 }
                 return "";
             }
 
             /// <summary>"" or "." is the current object; a leading number is that argument; then properties.</summary>
-            private object Resolve(string path, object cur)
+            private object Resolve(string path, object current)
             {
-                string[] segs = path.Split(new[] { '.' }, StringSplitOptions.RemoveEmptyEntries);
-                object v = cur;
-                int k = 0, n;
-                if (segs.Length > 0 && int.TryParse(segs[0], NumberStyles.None, CultureInfo.InvariantCulture, out n))
+                string[] segments = path.Split(new[] { '.' }, StringSplitOptions.RemoveEmptyEntries);
+                object value = current;
+                int k = 0, argIndex;
+                if (segments.Length > 0 && int.TryParse(segments[0], NumberStyles.None, CultureInfo.InvariantCulture, out argIndex))
                 {
-                    v = n < Args.Length ? Args[n] : null;
+                    value = argIndex < Args.Length ? Args[argIndex] : null;
                     k = 1;
                 }
-                for (; k < segs.Length && v != null; k++)
-                    v = Member(v, segs[k]);
-                return v;
+                for (; k < segments.Length && value != null; k++)
+                    value = Member(value, segments[k]);
+                return value;
             }
 
             /// <summary>A public property; on a list that lacks it, the property of the first element.</summary>
@@ -191,19 +191,19 @@ namespace Briraria.Delo.Utils
         }
 
         /// <summary>The value as text: nothing for null/empty; fmt with {0} wraps the text, else formats it.</summary>
-        private static string Text(object v, string fmt, bool html)
+        private static string Text(object value, string fmt, bool html)
         {
-            if (v == null)
+            if (value == null)
                 return "";
             if (fmt != null && fmt.Contains("{0"))
             {
-                string inner = Text(v, null, html);
+                string inner = Text(value, null, html);
                 return inner.Length == 0 ? "" : string.Format(CultureInfo.InvariantCulture, fmt, inner);
             }
-            string s = v is IFormattable f && !(v is Enum)
+            string text = value is IFormattable f && !(value is Enum)
                 ? f.ToString(string.IsNullOrEmpty(fmt) ? null : fmt, CultureInfo.InvariantCulture)
-                : Convert.ToString(v, CultureInfo.InvariantCulture);
-            return html ? WebUtility.HtmlEncode(s) : s;
+                : Convert.ToString(value, CultureInfo.InvariantCulture);
+            return html ? WebUtility.HtmlEncode(text) : text;
         }
 
         private static bool IsDefinition(string body, out string name, out string template)
@@ -221,66 +221,66 @@ namespace Briraria.Delo.Utils
         }
 
         /// <summary>Splits a template into literal text (false) and brace blocks without their braces (true).</summary>
-        private static List<KeyValuePair<bool, string>> Tokenize(string t)
+        private static List<KeyValuePair<bool, string>> Tokenize(string template)
         {
             var tokens = new List<KeyValuePair<bool, string>>();
             int i = 0;
-            while (i < t.Length)
+            while (i < template.Length)
             {
-                int open = t.IndexOf('{', i);
-                int close = open < 0 ? -1 : Match(t, open);
+                int open = template.IndexOf('{', i);
+                int close = open < 0 ? -1 : Match(template, open);
                 if (close < 0)
                 {
-                    tokens.Add(new KeyValuePair<bool, string>(false, t.Substring(i)));
+                    tokens.Add(new KeyValuePair<bool, string>(false, template.Substring(i)));
                     break;
                 }
                 if (open > i)
-                    tokens.Add(new KeyValuePair<bool, string>(false, t.Substring(i, open - i)));
-                tokens.Add(new KeyValuePair<bool, string>(true, t.Substring(open + 1, close - open - 1)));
+                    tokens.Add(new KeyValuePair<bool, string>(false, template.Substring(i, open - i)));
+                tokens.Add(new KeyValuePair<bool, string>(true, template.Substring(open + 1, close - open - 1)));
                 i = close + 1;
             }
             return tokens;
         }
 
         /// <summary>Index of the brace closing the one at i, skipping quoted {'...'} blocks; -1 if none.</summary>
-        private static int Match(string t, int i)
+        private static int Match(string template, int i)
         {
             int depth = 0;
-            for (int k = i; k < t.Length; k++)
+            for (int k = i; k < template.Length; k++)
             {
-                if (t[k] == '{' && k + 1 < t.Length && t[k + 1] == '\'')
+                if (template[k] == '{' && k + 1 < template.Length && template[k + 1] == '\'')
                 {
-                    int q = t.IndexOf("'}", k + 2, StringComparison.Ordinal);
-                    if (q < 0)
+                    int quoteEnd = template.IndexOf("'}", k + 2, StringComparison.Ordinal);
+                    if (quoteEnd < 0)
                         return -1;
                     if (depth == 0)
-                        return q + 1;
-                    k = q + 1;
+                        return quoteEnd + 1;
+                    k = quoteEnd + 1;
                 }
-                else if (t[k] == '{')
+                else if (template[k] == '{')
                     depth++;
-                else if (t[k] == '}' && --depth == 0)
+                else if (template[k] == '}' && --depth == 0)
                     return k;
             }
             return -1;
         }
 
         /// <summary>Splits on a separator outside braces.</summary>
-        private static List<string> SplitTop(string s, char separator)
+        private static List<string> SplitTop(string text, char separator)
         {
             var parts = new List<string>();
             int depth = 0, start = 0;
-            for (int k = 0; k < s.Length; k++)
+            for (int k = 0; k < text.Length; k++)
             {
-                if (s[k] == '{') depth++;
-                else if (s[k] == '}') depth--;
-                else if (s[k] == separator && depth == 0)
+                if (text[k] == '{') depth++;
+                else if (text[k] == '}') depth--;
+                else if (text[k] == separator && depth == 0)
                 {
-                    parts.Add(s.Substring(start, k - start));
+                    parts.Add(text.Substring(start, k - start));
                     start = k + 1;
                 }
             }
-            parts.Add(s.Substring(start));
+            parts.Add(text.Substring(start));
             return parts;
         }
     }

@@ -88,7 +88,7 @@ namespace Briraria.Delo96.Api.Entities
             if (CURRENT_FLAG != 1) return;
             string batch = ISN_PRJ_BATCH.ToString(System.Globalization.CultureInfo.InvariantCulture), self = ISN_PRJ.ToString(System.Globalization.CultureInfo.InvariantCulture);
             foreach (var row in store.Table("PRJ_RC"))
-                if (row.TryGetValue("ISN_PRJ_BATCH", out string b) && b == batch && row.TryGetValue("ISN_PRJ", out string p) && p != self)
+                if (row.TryGetValue("ISN_PRJ_BATCH", out string rowBatch) && rowBatch == batch && row.TryGetValue("ISN_PRJ", out string rowIsn) && rowIsn != self)
                     row["CURRENT_FLAG"] = "0";
         }
     }

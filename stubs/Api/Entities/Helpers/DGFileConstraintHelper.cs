@@ -54,24 +54,24 @@ namespace Briraria.Delo96.Api.Entities.Helpers
 
         public bool CheckFileExt(FileItem item)
         {
-            var c = Constraint;
-            if (string.IsNullOrEmpty(c?.EXTENSIONS)) return true;
+            var constraint = Constraint;
+            if (string.IsNullOrEmpty(constraint?.EXTENSIONS)) return true;
             string ext = Path.GetExtension(item.Name ?? "");
-            return USER_CL_Entity.Items(c.EXTENSIONS).Any(e => string.Equals(e, ext, StringComparison.OrdinalIgnoreCase));
+            return USER_CL_Entity.Items(constraint.EXTENSIONS).Any(e => string.Equals(e, ext, StringComparison.OrdinalIgnoreCase));
         }
 
         public bool CheckFileSize(FileItem item)
         {
-            var c = Constraint;
-            return c?.MAX_SIZE == null || (item.Size ?? 0) <= c.MAX_SIZE;
+            var constraint = Constraint;
+            return constraint?.MAX_SIZE == null || (item.Size ?? 0) <= constraint.MAX_SIZE;
         }
 
         /// <summary>Adds the file to <see cref="SourceList"/> when its extension, size and the
         /// number of files allow it.</summary>
         public bool AppendItem(FileItem item)
         {
-            var c = Constraint;
-            if (!CheckFileExt(item) || !CheckFileSize(item) || (c?.MAX_COUNT != null && SourceList.Count >= c.MAX_COUNT)) return false;
+            var constraint = Constraint;
+            if (!CheckFileExt(item) || !CheckFileSize(item) || (constraint?.MAX_COUNT != null && SourceList.Count >= constraint.MAX_COUNT)) return false;
             SourceList.Add(item);
             return true;
         }

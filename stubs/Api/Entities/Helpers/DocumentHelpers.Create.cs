@@ -79,8 +79,8 @@ namespace Briraria.Delo96.Api.Entities.Helpers
         /// <summary>The order number of a free number: its first run of digits, 0 when none.</summary>
         internal static int OrderNum(string freeNum)
         {
-            var m = Regex.Match(freeNum ?? "", @"\d+");
-            return m.Success && int.TryParse(m.Value, out int n) ? n : 0;
+            var match = Regex.Match(freeNum ?? "", @"\d+");
+            return match.Success && int.TryParse(match.Value, out int number) ? number : 0;
         }
 
         /// <summary>A new file row named by the file name of <paramref name="name"/>; its description is
@@ -199,13 +199,13 @@ namespace Briraria.Delo96.Api.Entities.Helpers
 
         public REF_RUBRIC_Entity Append_REF_RUBRIC(RUBRIC_CL_Ref rubricRef)
         {
-            var rr = Row(DocRc.REF_RUBRIC_List, new REF_RUBRIC_Entity
+            var rubric = Row(DocRc.REF_RUBRIC_List, new REF_RUBRIC_Entity
             {
                 ISN_REF_RUBRIC = MandatoryRules.NewIsn(), KIND_DOC = DocRc.KIND_DOC, DUE_RUBRIC = rubricRef.DUE,
                 ORDERNUM = EntityUpdateHelper.GetOrdernum(DocRc.REF_RUBRIC_List, r => r.ORDERNUM),
             });
-            rr.AR_RUBRIC_VALUE_List.Add(new AR_RUBRIC_VALUE_Entity { ISN_REF_RUBRIC = rr.ISN_REF_RUBRIC });
-            return rr;
+            rubric.AR_RUBRIC_VALUE_List.Add(new AR_RUBRIC_VALUE_Entity { ISN_REF_RUBRIC = rubric.ISN_REF_RUBRIC });
+            return rubric;
         }
 
         /// <summary>A link of the card to a card or project (none when the target is null).</summary>
