@@ -14,14 +14,14 @@ namespace Briraria.Delo96.Api.Entities.Helpers
         public static DateTime? GetDateFromOrganiz(this string orgDue, DateTime date)
         {
             var term = orgDue == null ? null : new ORGANIZ_CL_Ref(orgDue).Entity?.PLAN_TERM;
-            return term == null ? (DateTime?)null : date.Date.AddDays(term.Value);
+            return term == null ? null : date.Date.AddDays(term.Value);
         }
 
         /// <summary>The plan date the document group sets: the date plus its PLAN_TERM days, or null.</summary>
         public static DateTime? GetDateFromDocgroup(this string groupDue, DateTime date)
         {
             var term = groupDue == null ? null : new DOCGROUP_CL_Ref(groupDue).Entity?.PLAN_TERM;
-            return term == null ? (DateTime?)null : date.Date.AddDays(term.Value);
+            return term == null ? null : date.Date.AddDays(term.Value);
         }
 
         /// <summary>A default value (text) as a value of the field type: flag an int, date a
