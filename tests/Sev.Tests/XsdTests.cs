@@ -67,9 +67,9 @@ namespace Sev.Tests
             info.DocumentList.Document.Add(doc);
 
             var xml = info.SerializeToXml(SevSerializer.DocInfoSerializer);
-            var x = XDocument.Parse(xml);
+            var parsed = XDocument.Parse(xml);
             XNamespace sev = Sev;
-            var xdoc = x.Root.Element(sev + "DocumentList").Element(sev + "Document");
+            var xdoc = parsed.Root.Element(sev + "DocumentList").Element(sev + "Document");
             Assert.Equal("etag-42", (string)xdoc.Element(sev + "File").Attribute(XName.Get("eTag", Ext2015)));
             Assert.Equal(new[] { true, false }, xdoc.Elements(sev + "Approval").Select(a => a.Element(XName.Get("TermDate", Ext2016)) != null));
             Assert.Equal("1", (string)xdoc.Element(XName.Get("EDocument", Ext2016)));
@@ -77,9 +77,9 @@ namespace Sev.Tests
             Assert.NotNull(xdoc.Element(sev + "Addressee").Element(XName.Get("Type", Ext2019)));
             Assert.NotNull(xdoc.Element(sev + "Addressee").Element(XName.Get("Consists", Ext2019)));
             Assert.NotNull(xdoc.Descendants(XName.Get("EDSContact", Ext2019_2)).Single().Element(sev + "Contact"));
-            Assert.NotNull(x.Root.Element(sev + "Subscriptions").Element(XName.Get("ProjectRegistrationSubscription", Ext2018)));
-            Assert.NotNull(x.Root.Element(sev + "Subscriptions").Element(XName.Get("AddresseeRegSubscription", Ext2019_2)));
-            Assert.DoesNotContain(x.Descendants().Attributes(), a => a.Name.LocalName == "nil");
+            Assert.NotNull(parsed.Root.Element(sev + "Subscriptions").Element(XName.Get("ProjectRegistrationSubscription", Ext2018)));
+            Assert.NotNull(parsed.Root.Element(sev + "Subscriptions").Element(XName.Get("AddresseeRegSubscription", Ext2019_2)));
+            Assert.DoesNotContain(parsed.Descendants().Attributes(), a => a.Name.LocalName == "nil");
             var validator = NewSevValidator();
             Assert.True(validator.Validate(xml), validator.ErrorsText);
 
@@ -130,10 +130,10 @@ namespace Sev.Tests
 
             var xml = report.SerializeToXml(SevSerializer.ReportInfoSerializer);
             XNamespace sev = Sev;
-            var n = XDocument.Parse(xml).Root.Element(sev + "Notification");
-            Assert.Equal("changed", (string)n.Element(XName.Get("Editing", Ext2016)).Element(sev + "Text"));
-            Assert.NotNull(n.Element(XName.Get("ProjectRegistrationNotification", Ext2018)));
-            var reg = n.Element(XName.Get("AddresseeRegNotification", Ext2019_2));
+            var notification = XDocument.Parse(xml).Root.Element(sev + "Notification");
+            Assert.Equal("changed", (string)notification.Element(XName.Get("Editing", Ext2016)).Element(sev + "Text"));
+            Assert.NotNull(notification.Element(XName.Get("ProjectRegistrationNotification", Ext2018)));
+            var reg = notification.Element(XName.Get("AddresseeRegNotification", Ext2019_2));
             Assert.Equal("1", (string)reg.Element(XName.Get("ResutlType", Ext2019_2)));
             Assert.NotNull(reg.Element(sev + "Contact"));
             Assert.NotNull(reg.Element(sev + "RegistrationInfo"));
