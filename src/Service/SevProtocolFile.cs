@@ -84,17 +84,17 @@ namespace Briraria.Delo.Sev.Service
 		/// </summary>
 		public SevProtocolFile(string author, string number, DateTime? date, long isn)
 		{
-			string text = string.IsNullOrEmpty(author) ? string.Empty : $"автор: {author}, ";
-			string text2 = string.IsNullOrEmpty(number) ? string.Empty : $"№ пункта {number}, ";
-			string text3 = date.HasValue ? $"от {date.Value:dd/MM/yyyy}, " : string.Empty;
-			string arg = $"системный номер: {isn}";
+			string authorPart = string.IsNullOrEmpty(author) ? string.Empty : $"автор: {author}, ";
+			string numberPart = string.IsNullOrEmpty(number) ? string.Empty : $"№ пункта {number}, ";
+			string datePart = date.HasValue ? $"от {date.Value:dd/MM/yyyy}, " : string.Empty;
+			string isnPart = $"системный номер: {isn}";
 			// Example: author "Иванов", number "3", date 01.02.2024, isn 55 gives "(автор: Иванов,
 			// № пункта 3, от 01/02/2024, системный номер: 55)"; empty parts drop out together with
 			// their trailing comma.
-			string value = $"Добавлено поручение в новой редакции, т.к. поручение ({text}{text2}{text3}{arg}) – содержит отчет исполнителя и недоступно для редактирования.";
+			string message = $"Добавлено поручение в новой редакции, т.к. поручение ({authorPart}{numberPart}{datePart}{isnPart}) – содержит отчет исполнителя и недоступно для редактирования.";
 			_type = SevProtocolFileType.RES_VERSION;
 			_data = new SevProtocolFileData(null);
-			_data.Messages.Add(value);
+			_data.Messages.Add(message);
 		}
 
 		/// <summary>
@@ -104,9 +104,9 @@ namespace Briraria.Delo.Sev.Service
 		{
 			oldNum = PrepareValue(oldNum);
 			newNum = PrepareValue(newNum);
-			string text = PrepareValue(oldDate, prefix: true);
-			string text2 = PrepareValue(newDate, prefix: true);
-			_data.Childs.First((SevProtocolFileData c) => c.Index == 1).Messages.Add($"Номер и дата документа: было «{oldNum} {text}» стало «{newNum} {text2}»");
+			string oldDateText = PrepareValue(oldDate, prefix: true);
+			string newDateText = PrepareValue(newDate, prefix: true);
+			_data.Childs.First((SevProtocolFileData c) => c.Index == 1).Messages.Add($"Номер и дата документа: было «{oldNum} {oldDateText}» стало «{newNum} {newDateText}»");
 		}
 
 		public void AuthorChanged(string oldAuthor, string newAuthor)
@@ -114,167 +114,167 @@ namespace Briraria.Delo.Sev.Service
 			string format = "Автор резолюции: было «{0}» стало «{1}»";
 			// Section 1 exists only in the non-DOC layout, where it has no title; for a DOC log
 			// this is the correspondent-number section instead.
-			SevProtocolFileData sevProtocolFileData = _data.Childs.FirstOrDefault((SevProtocolFileData c) => c.Index == 1);
-			sevProtocolFileData.Messages.Add(string.Format(format, PrepareValue(oldAuthor), PrepareValue(newAuthor)));
+			SevProtocolFileData section = _data.Childs.FirstOrDefault((SevProtocolFileData c) => c.Index == 1);
+			section.Messages.Add(string.Format(format, PrepareValue(oldAuthor), PrepareValue(newAuthor)));
 		}
 
 		public void DateChanged(DateTime? oldDate, DateTime? newDate)
 		{
 			string format = "Дата резолюции: была «{0}» стала «{1}»";
-			SevProtocolFileData sevProtocolFileData = _data.Childs.FirstOrDefault((SevProtocolFileData c) => c.Index == 2);
-			sevProtocolFileData.Messages.Add(string.Format(format, PrepareValue(oldDate, prefix: false), PrepareValue(newDate, prefix: false)));
+			SevProtocolFileData section = _data.Childs.FirstOrDefault((SevProtocolFileData c) => c.Index == 2);
+			section.Messages.Add(string.Format(format, PrepareValue(oldDate, prefix: false), PrepareValue(newDate, prefix: false)));
 		}
 
 		public void ItemNumberChanged(string oldNum, string newNum)
 		{
 			string format = "Номер пункта: было «{0}» стало «{1}»";
-			SevProtocolFileData sevProtocolFileData = _data.Childs.FirstOrDefault((SevProtocolFileData c) => c.Index == 3);
-			sevProtocolFileData.Messages.Add(string.Format(format, PrepareValue(oldNum), PrepareValue(newNum)));
+			SevProtocolFileData section = _data.Childs.FirstOrDefault((SevProtocolFileData c) => c.Index == 3);
+			section.Messages.Add(string.Format(format, PrepareValue(oldNum), PrepareValue(newNum)));
 		}
 
 		public void TextChanged(string oldText, string newText)
 		{
 			string format = "Текст поручения: был «{0}» стал «{1}»";
-			SevProtocolFileData sevProtocolFileData = _data.Childs.FirstOrDefault((SevProtocolFileData c) => c.Index == 4);
-			sevProtocolFileData.Messages.Add(string.Format(format, PrepareValue(oldText), PrepareValue(newText)));
+			SevProtocolFileData section = _data.Childs.FirstOrDefault((SevProtocolFileData c) => c.Index == 4);
+			section.Messages.Add(string.Format(format, PrepareValue(oldText), PrepareValue(newText)));
 		}
 
 		public void PlanDateChanged(DateTime? oldDate, DateTime? newDate)
 		{
 			string format = "Плановая дата: была «{0}» стала «{1}»";
-			SevProtocolFileData sevProtocolFileData = _data.Childs.FirstOrDefault((SevProtocolFileData c) => c.Index == 5);
-			sevProtocolFileData.Messages.Add(string.Format(format, PrepareValue(oldDate, prefix: false), PrepareValue(newDate, prefix: false)));
+			SevProtocolFileData section = _data.Childs.FirstOrDefault((SevProtocolFileData c) => c.Index == 5);
+			section.Messages.Add(string.Format(format, PrepareValue(oldDate, prefix: false), PrepareValue(newDate, prefix: false)));
 		}
 
 		public void DocumentWhoAdded(string department, bool isCB = false)
 		{
 			// Section 4 must already exist; GetDataOrCreate only creates the subsection. Repeated
 			// calls reuse the first title, so mixing isCB values keeps whichever title came first.
-			SevProtocolFileData dataOrCreate = GetDataOrCreate(4, 1, isCB ? "Добавлены фигуранты из новой организации:" : "Добавлены ДЛ из справочника подразделений:", inline: true);
-			dataOrCreate.Messages.Add(department);
+			SevProtocolFileData subsection = GetDataOrCreate(4, 1, isCB ? "Добавлены фигуранты из новой организации:" : "Добавлены ДЛ из справочника подразделений:", inline: true);
+			subsection.Messages.Add(department);
 		}
 
 		public void DocumentWhoNotAdded(string department, bool isCB = false)
 		{
-			SevProtocolFileData dataOrCreate = GetDataOrCreate(4, 2, isCB ? "Найдены, но не добавлены по причине присутствия организации фигуранта в карточке:" : "Найдены, но не добавлены по причине дублирования ДЛ в справочнике подразделений", inline: true);
-			dataOrCreate.Messages.Add(department);
+			SevProtocolFileData subsection = GetDataOrCreate(4, 2, isCB ? "Найдены, но не добавлены по причине присутствия организации фигуранта в карточке:" : "Найдены, но не добавлены по причине дублирования ДЛ в справочнике подразделений", inline: true);
+			subsection.Messages.Add(department);
 		}
 
 		public void DocumentWhoNotFound(OfficialPerson person)
 		{
-			SevProtocolFileData dataOrCreate = GetDataOrCreate(4, 3, "Не найдены ДЛ в справочнике подразделений:", inline: true);
-			dataOrCreate.Messages.Add(PreparePerson(person));
+			SevProtocolFileData subsection = GetDataOrCreate(4, 3, "Не найдены ДЛ в справочнике подразделений:", inline: true);
+			subsection.Messages.Add(PreparePerson(person));
 		}
 
 		public void DocumentWhoNotFound(string department)
 		{
-			SevProtocolFileData dataOrCreate = GetDataOrCreate(4, 3, "Не найдены ДЛ в справочнике подразделений:", inline: true);
-			dataOrCreate.Messages.Add(department);
+			SevProtocolFileData subsection = GetDataOrCreate(4, 3, "Не найдены ДЛ в справочнике подразделений:", inline: true);
+			subsection.Messages.Add(department);
 		}
 
 		public void ResolutionAdded(string department, DateTime? resolutionDate)
 		{
 			string item = PrepareResolutionValue(department, resolutionDate);
 			// The subsection title is fixed on the first call; later calls only add lines.
-			SevProtocolFileData dataOrCreate = GetDataOrCreate(3, 1, "Добавлены поручения:", inline: false);
-			dataOrCreate.Messages.Add(item);
+			SevProtocolFileData subsection = GetDataOrCreate(3, 1, "Добавлены поручения:", inline: false);
+			subsection.Messages.Add(item);
 		}
 
 		public void ResolutionAdded(string itemNumber)
 		{
 			string item = $"№ пункта {itemNumber}";
-			SevProtocolFileData dataOrCreate = GetDataOrCreate(3, 1, "Добавлены поручения:", inline: false);
-			dataOrCreate.Messages.Add(item);
+			SevProtocolFileData subsection = GetDataOrCreate(3, 1, "Добавлены поручения:", inline: false);
+			subsection.Messages.Add(item);
 		}
 
 		public void ResolutionChanged(string department, DateTime? resolutionDate)
 		{
 			string item = PrepareResolutionValue(department, resolutionDate);
-			SevProtocolFileData dataOrCreate = GetDataOrCreate(3, 2, "Отредактированы поручения:", inline: false);
-			dataOrCreate.Messages.Add(item);
+			SevProtocolFileData subsection = GetDataOrCreate(3, 2, "Отредактированы поручения:", inline: false);
+			subsection.Messages.Add(item);
 		}
 
 		public void ResolutionChanged(string itemNumber)
 		{
-			SevProtocolFileData dataOrCreate = GetDataOrCreate(3, 2, "Отредактированы поручения:", inline: false);
-			dataOrCreate.Messages.Add($"№ пункта {itemNumber}");
+			SevProtocolFileData subsection = GetDataOrCreate(3, 2, "Отредактированы поручения:", inline: false);
+			subsection.Messages.Add($"№ пункта {itemNumber}");
 		}
 
 		public void ResolutionVersionAdded(string department, DateTime? resolutionDate)
 		{
 			string item = PrepareResolutionValue(department, resolutionDate);
-			SevProtocolFileData dataOrCreate = GetDataOrCreate(3, 3, "Добавлены новые редакции поручений, недоступных для редактирования:", inline: false);
-			dataOrCreate.Messages.Add(item);
+			SevProtocolFileData subsection = GetDataOrCreate(3, 3, "Добавлены новые редакции поручений, недоступных для редактирования:", inline: false);
+			subsection.Messages.Add(item);
 		}
 
 		public void ResolutionVersionAdded(string itemNumber)
 		{
-			SevProtocolFileData dataOrCreate = GetDataOrCreate(3, 3, "Добавлены новые редакции поручений, недоступных для редактирования:", inline: false);
-			dataOrCreate.Messages.Add($"№ пункта {itemNumber}");
+			SevProtocolFileData subsection = GetDataOrCreate(3, 3, "Добавлены новые редакции поручений, недоступных для редактирования:", inline: false);
+			subsection.Messages.Add($"№ пункта {itemNumber}");
 		}
 
 		public void DepartmentNotFound(OfficialPerson person)
 		{
-			SevProtocolFileData dataOrCreate = GetDataOrCreate(3, 4, "Не найдены ДЛ в справочнике подразделений:", inline: true);
-			dataOrCreate.Messages.Add(PreparePerson(person));
+			SevProtocolFileData subsection = GetDataOrCreate(3, 4, "Не найдены ДЛ в справочнике подразделений:", inline: true);
+			subsection.Messages.Add(PreparePerson(person));
 		}
 
 		public void OrganizationNotFound(Organization organization)
 		{
-			SevProtocolFileData dataOrCreate = GetDataOrCreate(3, 5, "Не найдены организации в справочнике организаций:", inline: true);
-			dataOrCreate.Messages.Add(organization.ShortName);
+			SevProtocolFileData subsection = GetDataOrCreate(3, 5, "Не найдены организации в справочнике организаций:", inline: true);
+			subsection.Messages.Add(organization.ShortName);
 		}
 
 		public void ContactNotFound(Organization organization, OfficialPerson person)
 		{
-			SevProtocolFileData dataOrCreate = GetDataOrCreate(3, 6, "Не найдены представители организаций в справочнике организаций:", inline: true);
-			dataOrCreate.Messages.Add($"{PreparePerson(person)}-{organization.ShortName}");
+			SevProtocolFileData subsection = GetDataOrCreate(3, 6, "Не найдены представители организаций в справочнике организаций:", inline: true);
+			subsection.Messages.Add($"{PreparePerson(person)}-{organization.ShortName}");
 		}
 
 		public void ExternalExecutor(string organization, string deparment, DateTime? resolutionDate)
 		{
-			string item = $"Добавлен внешний исполнитель поручения «{organization}»";
-			string item2 = PrepareResolutionValue(deparment, resolutionDate);
+			string title = $"Добавлен внешний исполнитель поручения «{organization}»";
+			string item = PrepareResolutionValue(deparment, resolutionDate);
 			// Subsection 3.7 is keyed by number, not by organization, so a second external
 			// executor is listed under the title naming the first organization.
-			SevProtocolFileData dataOrCreate = GetDataOrCreate(3, 7, item, inline: false);
-			dataOrCreate.Messages.Add(item2);
+			SevProtocolFileData subsection = GetDataOrCreate(3, 7, title, inline: false);
+			subsection.Messages.Add(item);
 		}
 
 		public void ExternalExecutor(string organization, string itemNumber)
 		{
-			string item = $"Добавлен внешний исполнитель поручения «{organization}»:";
-			SevProtocolFileData dataOrCreate = GetDataOrCreate(3, 7, item, inline: false);
-			dataOrCreate.Messages.Add($"№ пункта {itemNumber}");
+			string title = $"Добавлен внешний исполнитель поручения «{organization}»:";
+			SevProtocolFileData subsection = GetDataOrCreate(3, 7, title, inline: false);
+			subsection.Messages.Add($"№ пункта {itemNumber}");
 		}
 
 		public void ContactChanged(Organization organization, string chief)
 		{
-			SevProtocolFileData dataOrCreate = GetDataOrCreate(3, 8, "Исполнитель-организация " + organization.ShortName + " заменен на начальника организации:", inline: true);
-			dataOrCreate.Messages.Add(chief);
+			SevProtocolFileData subsection = GetDataOrCreate(3, 8, "Исполнитель-организация " + organization.ShortName + " заменен на начальника организации:", inline: true);
+			subsection.Messages.Add(chief);
 		}
 
 		public void ExecutorDeleted(Organization organization, OfficialPerson person)
 		{
 			// Nothing is logged when both person and organization are null.
-			List<string> list = new List<string>();
+			List<string> names = new List<string>();
 			if (person != null)
 			{
-				list.Add(PreparePerson(person));
+				names.Add(PreparePerson(person));
 			}
 			if (organization != null)
 			{
-				list.Add(organization.ShortName);
+				names.Add(organization.ShortName);
 			}
-			if (!list.Any())
+			if (!names.Any())
 			{
 				return;
 			}
 			string title = "Не был отредактирован существующий на поручении лог.удаленный исполнитель, указанный в паспорте";
-			SevProtocolFileData dataOrCreate = GetDataOrCreate(3, 11, title, inline: true);
+			SevProtocolFileData subsection = GetDataOrCreate(3, 11, title, inline: true);
 			// When person is null, PreparePerson yields its "not filled" text; a null organization
 			// leaves an empty part after the dash.
-			dataOrCreate.Messages.Add($"{PreparePerson(person)}-{organization?.ShortName}");
+			subsection.Messages.Add($"{PreparePerson(person)}-{organization?.ShortName}");
 		}
 
 		private string PrepareResolutionValue(string department, DateTime? date)
@@ -288,38 +288,38 @@ namespace Briraria.Delo.Sev.Service
 		{
 			// Section 7 exists only in the non-DOC layout; clearing first keeps at most one sign
 			// entry, the latest call winning.
-			SevProtocolFileData sevProtocolFileData = _data.Childs.FirstOrDefault((SevProtocolFileData c) => c.Index == 7);
-			sevProtocolFileData.Messages.Clear();
-			sevProtocolFileData.Messages.Add("Добавлена подпись резолюции");
+			SevProtocolFileData section = _data.Childs.FirstOrDefault((SevProtocolFileData c) => c.Index == 7);
+			section.Messages.Clear();
+			section.Messages.Add("Добавлена подпись резолюции");
 		}
 
 		public void SignChanged()
 		{
-			SevProtocolFileData sevProtocolFileData = _data.Childs.FirstOrDefault((SevProtocolFileData c) => c.Index == 7);
-			sevProtocolFileData.Messages.Clear();
-			sevProtocolFileData.Messages.Add("Изменена подпись резолюции");
+			SevProtocolFileData section = _data.Childs.FirstOrDefault((SevProtocolFileData c) => c.Index == 7);
+			section.Messages.Clear();
+			section.Messages.Add("Изменена подпись резолюции");
 		}
 
 		public void ExecutorAdded(string department, bool main)
 		{
-			SevProtocolFileData dataOrCreate = GetDataOrCreate(6, 1, "Добавлены:", inline: true);
+			SevProtocolFileData subsection = GetDataOrCreate(6, 1, "Добавлены:", inline: true);
 			string item = (main ? (department + " (отв.)") : department);
-			dataOrCreate.Messages.Add(item);
+			subsection.Messages.Add(item);
 		}
 
 		public void ExecutorRemoved(string department, bool main)
 		{
-			SevProtocolFileData dataOrCreate = GetDataOrCreate(6, 2, "Удалены:", inline: true);
+			SevProtocolFileData subsection = GetDataOrCreate(6, 2, "Удалены:", inline: true);
 			string item = (main ? (department + " (отв.)") : department);
-			dataOrCreate.Messages.Add(item);
+			subsection.Messages.Add(item);
 		}
 
 		public void ExecutorNotRemoved(string department, bool main, DateTime reportDate)
 		{
-			SevProtocolFileData dataOrCreate = GetDataOrCreate(6, 3, "Не удалены (есть отчет исполнителя):", inline: true);
+			SevProtocolFileData subsection = GetDataOrCreate(6, 3, "Не удалены (есть отчет исполнителя):", inline: true);
 			department = (main ? (department + " (отв.)") : department);
 			string item = $"{department} отчет об исполнении от {reportDate:dd/MM/yyyy}";
-			dataOrCreate.Messages.Add(item);
+			subsection.Messages.Add(item);
 		}
 
 		public void ReplyExecutorsChanged(string oldReplyExecutors, string newReplyExecutors)
@@ -328,50 +328,50 @@ namespace Briraria.Delo.Sev.Service
 			if (!(oldReplyExecutors == newReplyExecutors))
 			{
 				string item = $"Было {"{" + oldReplyExecutors + "}"}, стало {"{" + newReplyExecutors + "}"}";
-				SevProtocolFileData dataOrCreate = GetDataOrCreate(6, 4, "Изменен перечень ответственных исполнителей:", inline: true);
-				dataOrCreate.Messages.Add(item);
+				SevProtocolFileData subsection = GetDataOrCreate(6, 4, "Изменен перечень ответственных исполнителей:", inline: true);
+				subsection.Messages.Add(item);
 			}
 		}
 
 		public void RepeatedExecutor(List<OfficialPerson> dublicates)
 		{
-			SevProtocolFileData dataOrCreate = GetDataOrCreate(6, 5, "Не добавлены повторно исполнители в списки исполнителей поручений:", inline: true);
+			SevProtocolFileData subsection = GetDataOrCreate(6, 5, "Не добавлены повторно исполнители в списки исполнителей поручений:", inline: true);
 			foreach (OfficialPerson dublicate in dublicates)
 			{
 				// Persons with neither FIO nor Post are skipped; FIO is preferred over Post.
 				if (!string.IsNullOrWhiteSpace(dublicate.FIO) || !string.IsNullOrWhiteSpace(dublicate.Post))
 				{
 					string item = (string.IsNullOrWhiteSpace(dublicate.FIO) ? dublicate.Post : dublicate.FIO);
-					dataOrCreate.Messages.Add(item);
+					subsection.Messages.Add(item);
 				}
 			}
 		}
 
 		public void FileAdded(string filename, bool eds)
 		{
-			SevProtocolFileData dataOrCreate = GetDataOrCreate(2, 1, "Добавлены файлы:", inline: false);
+			SevProtocolFileData subsection = GetDataOrCreate(2, 1, "Добавлены файлы:", inline: false);
 			if (eds)
 			{
 				filename += " (ЭП)";
 			}
-			dataOrCreate.Messages.Add(filename);
+			subsection.Messages.Add(filename);
 		}
 
 		public void FileVersionAdded(string filename, bool eds)
 		{
-			SevProtocolFileData dataOrCreate = GetDataOrCreate(2, 2, "Добавлены новые версии файлов:", inline: false);
+			SevProtocolFileData subsection = GetDataOrCreate(2, 2, "Добавлены новые версии файлов:", inline: false);
 			if (eds)
 			{
 				filename += " (ЭП)";
 			}
-			dataOrCreate.Messages.Add(filename);
+			subsection.Messages.Add(filename);
 		}
 
 		public void FileSecure(string secure, string filename)
 		{
 			string title = $"В том числе файлы (новые версии файлов) с логически удаленным грифом доступа «{secure}»:";
-			SevProtocolFileData dataOrCreate = GetDataOrCreate(2, 3, title, inline: true);
-			dataOrCreate.Messages.Add(filename);
+			SevProtocolFileData subsection = GetDataOrCreate(2, 3, title, inline: true);
+			subsection.Messages.Add(filename);
 		}
 
 		/// <summary>
@@ -381,26 +381,26 @@ namespace Briraria.Delo.Sev.Service
 		/// </summary>
 		public void FileExtension(int parentIndex, int childIndex, string filename)
 		{
-			SevProtocolFileData dataOrCreate = GetDataOrCreate(parentIndex, childIndex, "Не добавлены новые файлы (ограничение по расширению файлов):", inline: true);
-			dataOrCreate.Messages.Add(filename);
+			SevProtocolFileData subsection = GetDataOrCreate(parentIndex, childIndex, "Не добавлены новые файлы (ограничение по расширению файлов):", inline: true);
+			subsection.Messages.Add(filename);
 		}
 
 		public void FileSize(int parentIndex, int childIndex, string filename)
 		{
-			SevProtocolFileData dataOrCreate = GetDataOrCreate(parentIndex, childIndex, "Не добавлены новые файлы (ограничение по максимальному размеру):", inline: true);
-			dataOrCreate.Messages.Add(filename);
+			SevProtocolFileData subsection = GetDataOrCreate(parentIndex, childIndex, "Не добавлены новые файлы (ограничение по максимальному размеру):", inline: true);
+			subsection.Messages.Add(filename);
 		}
 
 		public void FileConfidentional(int parentIndex, int childIndex, string filename)
 		{
-			SevProtocolFileData dataOrCreate = GetDataOrCreate(parentIndex, childIndex, "Не выполнена досылка файлов с ограничительным грифом доступа в РК с неограничительным грифом доступа:", inline: true);
-			dataOrCreate.Messages.Add(filename);
+			SevProtocolFileData subsection = GetDataOrCreate(parentIndex, childIndex, "Не выполнена досылка файлов с ограничительным грифом доступа в РК с неограничительным грифом доступа:", inline: true);
+			subsection.Messages.Add(filename);
 		}
 
 		public void RubricNotFound(string rubric)
 		{
-			SevProtocolFileData dataOrCreate = GetDataOrCreate(5, 1, "Не найдены рубрики в справочнике рубрик:", inline: true);
-			dataOrCreate.Messages.Add(rubric);
+			SevProtocolFileData subsection = GetDataOrCreate(5, 1, "Не найдены рубрики в справочнике рубрик:", inline: true);
+			subsection.Messages.Add(rubric);
 		}
 
 		/// <summary>
@@ -410,13 +410,13 @@ namespace Briraria.Delo.Sev.Service
 		/// </summary>
 		private SevProtocolFileData GetDataOrCreate(int indexParent, int indexChild, string title, bool inline)
 		{
-			SevProtocolFileData sevProtocolFileData = _data.Childs.FirstOrDefault((SevProtocolFileData c) => c.Index == indexParent);
-			SevProtocolFileData sevProtocolFileData2 = sevProtocolFileData.Childs.FirstOrDefault((SevProtocolFileData c) => c.Index == indexChild);
-			if (sevProtocolFileData2 == null)
+			SevProtocolFileData section = _data.Childs.FirstOrDefault((SevProtocolFileData c) => c.Index == indexParent);
+			SevProtocolFileData subsection = section.Childs.FirstOrDefault((SevProtocolFileData c) => c.Index == indexChild);
+			if (subsection == null)
 			{
-				sevProtocolFileData2 = sevProtocolFileData.AppendChild(indexChild, title, inline);
+				subsection = section.AppendChild(indexChild, title, inline);
 			}
-			return sevProtocolFileData2;
+			return subsection;
 		}
 
 		/// <summary>
@@ -474,25 +474,25 @@ namespace Briraria.Delo.Sev.Service
 			}
 			// The existing protocol is matched by description and a .txt name, ignoring files
 			// marked deleted, so a deleted protocol leads to a fresh file.
-			REF_FILE_Entity rEF_FILE_Entity = helper.DocRc.REF_FILE_List.FirstOrDefault((REF_FILE_Entity file) => file.DESCRIPTION == FILENAME && file.NAME.EndsWith(".txt") && file._State != EntityStateEnum.Deleted);
-			if (rEF_FILE_Entity == null)
+			REF_FILE_Entity protocolFile = helper.DocRc.REF_FILE_List.FirstOrDefault((REF_FILE_Entity file) => file.DESCRIPTION == FILENAME && file.NAME.EndsWith(".txt") && file._State != EntityStateEnum.Deleted);
+			if (protocolFile == null)
 			{
 				// ToStream sorts the sections first, so subsections created out of order come out
 				// in ascending number order here too.
-				rEF_FILE_Entity = helper.Append_REF_FILE(FILENAME, null);
-				rEF_FILE_Entity.IS_HIDDEN = 1;
-				rEF_FILE_Entity.APPLY_EDS = 0;
-				rEF_FILE_Entity.SEND_ENABLED = 0;
+				protocolFile = helper.Append_REF_FILE(FILENAME, null);
+				protocolFile.IS_HIDDEN = 1;
+				protocolFile.APPLY_EDS = 0;
+				protocolFile.SEND_ENABLED = 0;
 				// The extension is appended after Append_REF_FILE sets the name from the
 				// description.
-				rEF_FILE_Entity.NAME += ".txt";
+				protocolFile.NAME += ".txt";
 				// Contents are set before the default rules are applied to the file.
-				RefFileHelper.SetContents(rEF_FILE_Entity, ToStream());
-				helper.ApplyDefaultRefFileRules(rEF_FILE_Entity);
+				RefFileHelper.SetContents(protocolFile, ToStream());
+				helper.ApplyDefaultRefFileRules(protocolFile);
 			}
 			else
 			{
-				AppendProtocolMessages(rEF_FILE_Entity);
+				AppendProtocolMessages(protocolFile);
 			}
 		}
 
@@ -504,17 +504,17 @@ namespace Briraria.Delo.Sev.Service
 			}
 			// Unlike the document case, the name extension is not checked here and the file is not
 			// hidden.
-			REF_FILE_Entity rEF_FILE_Entity = helper.Res.REF_FILE_List.FirstOrDefault((REF_FILE_Entity file) => file.DESCRIPTION == "Протокол автоматического редактирования" && file._State != EntityStateEnum.Deleted);
-			if (rEF_FILE_Entity == null)
+			REF_FILE_Entity protocolFile = helper.Res.REF_FILE_List.FirstOrDefault((REF_FILE_Entity file) => file.DESCRIPTION == "Протокол автоматического редактирования" && file._State != EntityStateEnum.Deleted);
+			if (protocolFile == null)
 			{
-				rEF_FILE_Entity = helper.Append_REF_FILE("Протокол автоматического редактирования", null);
-				rEF_FILE_Entity.NAME += ".txt";
-				rEF_FILE_Entity.SEND_ENABLED = 0;
-				RefFileHelper.SetContents(rEF_FILE_Entity, ToStream());
+				protocolFile = helper.Append_REF_FILE("Протокол автоматического редактирования", null);
+				protocolFile.NAME += ".txt";
+				protocolFile.SEND_ENABLED = 0;
+				RefFileHelper.SetContents(protocolFile, ToStream());
 			}
 			else
 			{
-				AppendProtocolMessages(rEF_FILE_Entity);
+				AppendProtocolMessages(protocolFile);
 			}
 		}
 
@@ -526,14 +526,14 @@ namespace Briraria.Delo.Sev.Service
 			// Reads with StreamReader's default encoding detection, matching the UTF-8 written by
 			// ToStream.
 			TextReader textReader = new StreamReader(destination);
-			string value = textReader.ReadToEnd();
+			string oldText = textReader.ReadToEnd();
 			// Sorting before rendering puts subsections created out of order into ascending number
 			// order.
 			_data.Sort();
 			// New entries go first, then a blank line, then the old text, so the file reads newest
 			// first.
 			StringBuilder stringBuilder = new StringBuilder(_data.ToString() + Environment.NewLine);
-			stringBuilder.AppendLine(value);
+			stringBuilder.AppendLine(oldText);
 			Stream stream = ToStream(stringBuilder.ToString());
 			RefFileHelper.SetContents(protocolFile, stream);
 		}

@@ -47,18 +47,18 @@ namespace Briraria.Delo.Sev.Service
 		{
 			// A repeated index returns the existing child unchanged; the new title and inline flag
 			// are ignored.
-			SevProtocolFileData sevProtocolFileData = Childs.FirstOrDefault((SevProtocolFileData b) => b.Index == index);
-			if (sevProtocolFileData == null)
+			SevProtocolFileData child = Childs.FirstOrDefault((SevProtocolFileData b) => b.Index == index);
+			if (child == null)
 			{
-				sevProtocolFileData = new SevProtocolFileData(this)
+				child = new SevProtocolFileData(this)
 				{
 					Index = index,
 					Title = title,
 					Inline = inline
 				};
-				Childs.Add(sevProtocolFileData);
+				Childs.Add(child);
 			}
-			return sevProtocolFileData;
+			return child;
 		}
 
 		public void Sort()
