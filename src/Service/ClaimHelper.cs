@@ -23,7 +23,7 @@ namespace Briraria.Delo.Sev.Service
     /// </summary>
     public static List<ClaimViewModel> GetClaimList(DOC_RC_Helper helper)
     {
-      var claimList = GetClaimList(helper, (IEnumerable<REF_SEND_Entity>)helper.DocRc.REF_SEND_List);
+      var claimList = GetClaimList(helper, helper.DocRc.REF_SEND_List);
       FillClaim(helper, claimList);
       return claimList;
     }
@@ -473,7 +473,7 @@ namespace Briraria.Delo.Sev.Service
     /// </summary>
     public static List<ProjectClaimViewModel> GetClaimList(PRJ_RC_Helper helper)
     {
-      return GetClaimList(helper, (IEnumerable<PRJ_VISA_SIGN_Entity>)helper.PrjRc.PRJ_VISA_SIGN_List);
+      return GetClaimList(helper, helper.PrjRc.PRJ_VISA_SIGN_List);
     }
 
     /// <summary>

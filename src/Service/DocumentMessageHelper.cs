@@ -29,7 +29,7 @@ namespace Briraria.Delo.Sev.Service
     {
       Changes changes = new Changes();
 
-      string participantUID = ( (DeloEntity)docInfo.Header.Sender.Contact.Organization ).UID;
+      string participantUID = docInfo.Header.Sender.Contact.Organization.UID;
 
       SEV_PARTICIPANT_Entity participant = ParticipantHelper.ParticipantByUID( participantUID );
 
@@ -45,17 +45,17 @@ namespace Briraria.Delo.Sev.Service
       newSubscribe.DUE_OWNER_ORGANIZ = dueOwner;
       // The participant is looked up by the sender organization's UID. It must already exist,
       // because its ISN_LCLASSIF is read with no null check.
-      newSubscribe.PARTICIPANT_ISN = ( (ClassifEntity)participant ).ISN_LCLASSIF;
+      newSubscribe.PARTICIPANT_ISN = participant.ISN_LCLASSIF;
       newSubscribe.RETURN_ID = docInfo.Header.ReturnID;
       newSubscribe.EDMS_NAME = docInfo.Header.Sender.EDMS.Name;
       newSubscribe.EDMS_VERSION = docInfo.Header.Sender.EDMS.Version;
-      newSubscribe.EDMS_UID = ( (DeloEntity)docInfo.Header.Sender.EDMS ).UID;
-      newSubscribe.DOC_UID = ( (DeloEntity)mainDoc ).UID;
+      newSubscribe.EDMS_UID = docInfo.Header.Sender.EDMS.UID;
+      newSubscribe.DOC_UID = mainDoc.UID;
       newSubscribe.DOC_VERSION_UID = mainDoc.VersionUID;
       newSubscribe.DOC_NUMBER = mainDoc.RegistrationInfo.Number;
       newSubscribe.DOC_DATE = mainDoc.RegistrationInfo.Date;
       newSubscribe.DOC_GROUP = mainDoc.Group.Name;
-      newSubscribe.DOC_GROUP_UID = ( (DeloEntity)mainDoc.Group ).UID;
+      newSubscribe.DOC_GROUP_UID = mainDoc.Group.UID;
       // Exactly one of VISA_SIGN_UIDS and TASKS_UIDS is filled, chosen by the main document type.
       // The other is stored as null.
       newSubscribe.VISA_SIGN_UIDS = mainDoc.Type == DocumentType.OutputIncoming ? string.Join( ",", uidList ) : null;
@@ -80,13 +80,13 @@ namespace Briraria.Delo.Sev.Service
     {
       Document mainDoc = docInfo.DocumentList.Document.Single( d => d.MainDocument == true );
 
-      string participantUID = ( (DeloEntity)docInfo.Header.Sender.Contact.Organization ).UID;
+      string participantUID = docInfo.Header.Sender.Contact.Organization.UID;
 
       SEV_PARTICIPANT_Entity participant = ParticipantHelper.ParticipantByUID( participantUID );
 
       Query<SEV_SUBSCRIBE_Entity> query = new Query<SEV_SUBSCRIBE_Entity>( LoadMode.List );
       query.SetCriterion( ss => ss.ISN_DOC, isnDoc );
-      query.SetCriterion( ss => ss.PARTICIPANT_ISN, ( (ClassifEntity)participant ).ISN_LCLASSIF );
+      query.SetCriterion( ss => ss.PARTICIPANT_ISN, participant.ISN_LCLASSIF );
       query.SetCriterion( ss => ss.DUE_OWNER_ORGANIZ, dueOwner );
 
       // SingleOrDefault throws if more than one subscription matches the three criteria. This
@@ -175,7 +175,7 @@ namespace Briraria.Delo.Sev.Service
       {
         Address = participant.ADDRESS,
         MessageDir = messageDirectory,
-        Channel = ( (ClassifEntity)channel ).ISN_LCLASSIF.ToString(),
+        Channel = channel.ISN_LCLASSIF.ToString(),
         Subject = subject,
         Encrypt_flag = participant.CRYPT,
         Certificate = organiz.SpecContact.ID_CERTIFICATE,

@@ -685,7 +685,7 @@ namespace Briraria.Delo.Sev.Service
         {
             if (restriction == null)
                 return;
-            int a = (int)restriction.Data;
+            int a = restriction.Data;
             // Maps the restriction data to modes 1, 2 or 4: values 0–1 give 1, values 2–3 give 2,
             // and 4 or more give 4.
             file.ACCESS_MODE = a > 3 ? 4 : a > 1 ? 2 : 1;

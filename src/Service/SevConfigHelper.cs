@@ -33,7 +33,7 @@ namespace Briraria.Delo.Sev.Service
             else
             {
                 // Elsewhere the share is reached through its mount name under the base directory.
-                var baseVarDir = HttpDI.GetConfigValue.Invoke((string)null, "Briraria:BaseVarDirPath", (string)null);
+                var baseVarDir = HttpDI.GetConfigValue.Invoke(null, "Briraria:BaseVarDirPath", null);
                 // If the base directory is not configured, null is returned.
                 if (!string.IsNullOrEmpty(baseVarDir))
                     directory = Path.Combine(baseVarDir, smbCfg.MountName, sevCfg.UseSmb.Directory);
