@@ -81,7 +81,7 @@ namespace Briraria.Delo.Sev.Service
       {
         // Participants without a document exchange rule (kind 1) for this document group and
         // department get no claim at all.
-        var rule = RuleHelper.Rule((SEV_PARTICIPANT_Ref)groupedItem.Key.Ref, helper.DocRc.DOCGROUP_Ref, deprt, 1);
+        var rule = RuleHelper.Rule((SEV_PARTICIPANT_Ref)groupedItem.Key.Ref, helper.DocRc.DOCGROUP_Ref, deprt, (long)SevOutService.ServiceType.SendDocument);
         if (rule == null)
         {
           continue;
@@ -455,7 +455,7 @@ namespace Briraria.Delo.Sev.Service
         claimList.Add(item);
         // Rule kind 5 is the project rule. The claim is kept even without a rule, with Config left
         // null, and the Register methods then skip it.
-        var rule = RuleHelper.Rule((SEV_PARTICIPANT_Ref)participantList.Key.Ref, helper.PrjRc.DOCGROUP_Ref, deprt, 5);
+        var rule = RuleHelper.Rule((SEV_PARTICIPANT_Ref)participantList.Key.Ref, helper.PrjRc.DOCGROUP_Ref, deprt, (long)SevOutService.ServiceType.SendProject);
         if (rule != null)
         {
           var scenarioConfig = XmlSerializationHelper.DeserializeFromXml<SendProjectRule>(rule.SCRIPT_CONFIG);

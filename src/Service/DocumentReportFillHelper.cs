@@ -274,7 +274,7 @@ namespace Briraria.Delo.Sev.Service
             AppTrace.Info("Удаление предыдущих SevReports");
             // Only kinds above 100 are deleted, except 109. The replace-once records with lower
             // numbers survive a new notification.
-            foreach (var rep in PreviosReports.Where(r => r.ISN_REPORT_EVENT > 100 && r.ISN_REPORT_EVENT != 109))
+            foreach (var rep in PreviosReports.Where(r => r.ISN_REPORT_EVENT > (long)SevEventIsn.Frid_ResolutionPutting && r.ISN_REPORT_EVENT != (long)SevEventIsn.ProjectRegistration))
             {
                 // The stored copies are read-only, so each one is reloaded for editing before it
                 // is marked deleted.

@@ -94,11 +94,11 @@ namespace Briraria.Delo.Sev.Service
             }
             if (subscriptions.SignDirection.Include && rule.NotificationConfig.SignDirection.Include != VisaSignInclude.None)
             {
-                Direction(document, rule.NotificationConfig.SignDirection.Include, 1, visasigns);
+                Direction(document, rule.NotificationConfig.SignDirection.Include, (int)XSD.ApprovalKind.Sign, visasigns);
             }
             if (subscriptions.VisaDirection.Include && rule.NotificationConfig.VisaDirection.Include != VisaSignInclude.None)
             {
-                Direction(document, rule.NotificationConfig.VisaDirection.Include, 2, visasigns);
+                Direction(document, rule.NotificationConfig.VisaDirection.Include, (int)XSD.ApprovalKind.Visa, visasigns);
             }
 
             // Possible approvals must be loaded before RemoveExtraInfo, which uses them to decide
@@ -106,11 +106,11 @@ namespace Briraria.Delo.Sev.Service
             LoadPossibleApproval(document, rule, visasigns);
             if (subscriptions.SignInformation.Include && rule.NotificationConfig.Sign.Include != VisaSignInclude.None)
             {
-                SignInformation(document, rule.NotificationConfig.Sign.Include, 1, visasigns);
+                SignInformation(document, rule.NotificationConfig.Sign.Include, (int)XSD.ApprovalKind.Sign, visasigns);
             }
             if (subscriptions.VisaInformation.Include && rule.NotificationConfig.Visa.Include != VisaSignInclude.None)
             {
-                SignInformation(document, rule.NotificationConfig.Visa.Include, 2, visasigns);
+                SignInformation(document, rule.NotificationConfig.Visa.Include, (int)XSD.ApprovalKind.Visa, visasigns);
             }
 
             if (subscriptions.ProjectRegistrationSubscription.Include && rule.NotificationConfig.ProjectRegistration.Include)
@@ -391,8 +391,8 @@ namespace Briraria.Delo.Sev.Service
         /// <param name="visasigns">Визы и подписи ответственного учреждения</param>
         private void LoadPossibleApproval(PRJ_RC_Entity project, SendProjectReportRule rule, List<string> visasigns)
         {
-            this._signs = this.GetApproval(project, rule.NotificationConfig.Sign.Include, 1, visasigns);
-            this._visas = this.GetApproval(project, rule.NotificationConfig.Visa.Include, 2, visasigns);
+            this._signs = this.GetApproval(project, rule.NotificationConfig.Sign.Include, (int)XSD.ApprovalKind.Sign, visasigns);
+            this._visas = this.GetApproval(project, rule.NotificationConfig.Visa.Include, (int)XSD.ApprovalKind.Visa, visasigns);
         }
 
         private IEnumerable<XSD.Approval> GetApproval(PRJ_RC_Entity project, VisaSignInclude include, int kind, List<string> visasigns)

@@ -462,7 +462,7 @@ namespace Briraria.Delo.Sev.Service
                 var visaprev = _prjRcHelper.PrjRc.PRJ_VISA_SIGN_List.Where(visa =>
                 {
                     // KIND 2 is treated as a visa here.
-                    if (visa.KIND == 2)  // визы
+                    if (visa.KIND == (int)ApprovalKind.Visa)  // визы
                     {
                         if (visa.REP_DATE != null)
                         {

@@ -165,7 +165,7 @@ namespace Briraria.Delo.Sev.Service
 
                 resReport.EVENT_DATE = sendTime;
                 // The event code is 1 for a successful send and 8 for a failed one.
-                resReport.ISN_REPORT_EVENT = result ? 1L : 8L;
+                resReport.ISN_REPORT_EVENT = result ? (long)REPORT_EVENT_TYPE.Sended : (long)REPORT_EVENT_TYPE.Error;
                 // The date text escapes the slashes so they stay literal under any culture, for
                 // example "05/03/2024 14:07".
                 resReport.INFO = sendTime.ToString("dd\\/MM\\/yyyy HH:mm");
