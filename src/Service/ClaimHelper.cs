@@ -275,9 +275,9 @@ namespace Briraria.Delo.Sev.Service
       var extFilter = new FileExtFilter(sendProjectFileOptions.Extensions);
       var maxLength = sendProjectFileOptions.MaxLength.GetValueOrDefault();
 
-      claim.Tasks.ForEach(task0 =>
-        claim.Attachments.AddRange(task0.REF_FILE_List.Where(f =>
-          (userGrantedOnly ? helper.CreateResolutionHelper(task0).CanViewFile((REF_FILE_Ref)f.Ref) : !f.IsResHardCopy)
+      claim.Tasks.ForEach(task =>
+        claim.Attachments.AddRange(task.REF_FILE_List.Where(f =>
+          (userGrantedOnly ? helper.CreateResolutionHelper(task).CanViewFile((REF_FILE_Ref)f.Ref) : !f.IsResHardCopy)
           && (maxLength == 0 || (f.FILESIZE.HasValue && Decimal.Divide(f.FILESIZE.Value, 1024) <= maxLength))
           && (!f.SEND_ENABLED.HasValue || f.SEND_ENABLED == 1)
           && extFilter.IsValidExt(f.NAME))
@@ -288,10 +288,10 @@ namespace Briraria.Delo.Sev.Service
           DisplayName = f.NAME,
           DisplayDescription = f.DESCRIPTION,
           Filesize = f.FILESIZE.GetValueOrDefault(),
-          CanView = helper.CreateResolutionHelper(task0).CanViewFile((REF_FILE_Ref)f.Ref),
+          CanView = helper.CreateResolutionHelper(task).CanViewFile((REF_FILE_Ref)f.Ref),
           DocID = f.ISN_REF_DOC,
-          IsResFile = task0.IsResolution,
-          IsPointFile = task0.IsItem
+          IsResFile = task.IsResolution,
+          IsPointFile = task.IsItem
         })));
     }
 
@@ -442,14 +442,14 @@ namespace Briraria.Delo.Sev.Service
 
       foreach (var participantList in groupedItems)
       {
-        var csvName = helper.PrjRc.DOCGROUP_Ref.Entity.CLASSIF_NAME;
+        var docGroupName = helper.PrjRc.DOCGROUP_Ref.Entity.CLASSIF_NAME;
         var isIOD = SysContext.Current.SYS_PARMS.IsOptionAvailable("CB_FUNCTIONS");
         var item = new ProjectClaimViewModel
         {
           CheckIOD = isIOD,
           IsIOD = organzIOD.Any(org => org.DUE == participantList.Key.DUE_ORGANIZ),
           Sender = deprt.LINK_ORGANIZ_Ref.Entity,
-          Subject = string.Format("№ {0} от {1:d} {2} версия {3}", helper.PrjRc.FREE_NUM, helper.PrjRc.PRJ_DATE, csvName, helper.PrjRc.PRJ_VERSION)
+          Subject = string.Format("№ {0} от {1:d} {2} версия {3}", helper.PrjRc.FREE_NUM, helper.PrjRc.PRJ_DATE, docGroupName, helper.PrjRc.PRJ_VERSION)
         };
         item.Recipients.AddRange(participantList.Select(i => i.VisaSign));
         claimList.Add(item);
@@ -650,9 +650,9 @@ namespace Briraria.Delo.Sev.Service
     private static List<ORGANIZ_CL_Ref> GetIODOrganizations()
     {
       // With no IOD list, list id 0 is searched.
-      var organzIOD = GetIODList()?.ISN_LIST ?? 0L;
+      var iodListIsn = GetIODList()?.ISN_LIST ?? 0L;
       var q = new Query<ORGANIZ_CL_Entity>();
-      q.SA.Criteria["LISTITEM.ISN_LIST"] = organzIOD.ToString();
+      q.SA.Criteria["LISTITEM.ISN_LIST"] = iodListIsn.ToString();
 
       return EntityHelper.SearchRef<ORGANIZ_CL_Ref>(q.SA);
     }

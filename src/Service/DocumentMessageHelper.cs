@@ -578,29 +578,29 @@ namespace Briraria.Delo.Sev.Service
 
       try
       {
-        PrjInfoBuilder ib = new PrjInfoBuilder( organiz );
-        ib.ExportBuilder.Export( prj );
+        PrjInfoBuilder prjInfoBuilder = new PrjInfoBuilder( organiz );
+        prjInfoBuilder.ExportBuilder.Export( prj );
 
         /* Создаем уникальный идентификатор для DocInfo и заполняем структуру Header */
-        ib.BuildHeader( returnID, prj, claim );
+        prjInfoBuilder.BuildHeader( returnID, prj, claim );
         // Unlike the document path, the expansion is created right after the header and before the
         // subscriptions are set.
-        ib.CreateExpansion();
+        prjInfoBuilder.CreateExpansion();
 
         /*Записываем в ретурн подсистемы*/
-        ib.Passport.Subscriptions = claim.Subscriptions;
+        prjInfoBuilder.Passport.Subscriptions = claim.Subscriptions;
         // The passport is logged after the subscriptions are assigned, so the log shows what will
         // be sent.
-        AppTrace.Verbose( "SEVPassport: {0}", ib.Passport.SerializeToXml() );
-        ib.RemoveExtraInfo( prj, claim );
+        AppTrace.Verbose( "SEVPassport: {0}", prjInfoBuilder.Passport.SerializeToXml() );
+        prjInfoBuilder.RemoveExtraInfo( prj, claim );
 
-        ib.ExportBuilder.ExportFileContents( fileActionFabric.Create() );
+        prjInfoBuilder.ExportBuilder.ExportFileContents( fileActionFabric.Create() );
 
         /*Создаем уникальные идентификаторы по всему сообщению*/
-        ib.CreateRequiredUID();
-        ib.RemoveAllLID();
+        prjInfoBuilder.CreateRequiredUID();
+        prjInfoBuilder.RemoveAllLID();
 
-        ib.ExportBuilder.Save( di.FullName, SevSerializer.DocInfoSerializer );
+        prjInfoBuilder.ExportBuilder.Save( di.FullName, SevSerializer.DocInfoSerializer );
         head.Commit();
       }
       catch

@@ -278,9 +278,9 @@ namespace Briraria.Delo.Sev.Service
             {
                 // The stored copies are read-only, so each one is reloaded for editing before it
                 // is marked deleted.
-                var rForeEdit = rep.Reload(LoadOptions.ForEdit);
-                rForeEdit._State = EntityStateEnum.Deleted;
-                _docRcHelper.Changes.Put(rForeEdit);
+                var reportForEdit = rep.Reload(LoadOptions.ForEdit);
+                reportForEdit._State = EntityStateEnum.Deleted;
+                _docRcHelper.Changes.Put(reportForEdit);
             }
         }
 
@@ -397,12 +397,12 @@ namespace Briraria.Delo.Sev.Service
                 // A file whose resource is not in the header list gives null resInfo and throws on
                 // UniqueName.
                 ResourceInfo resInfo = _info.Header.ResourceList.Resource.SingleOrDefault(r => r.UID == rfe.ResourceID);
-                string fne = ResourcePath(resInfo.UniqueName);
-                if (!File.Exists(fne))
+                string edsPath = ResourcePath(resInfo.UniqueName);
+                if (!File.Exists(edsPath))
                 {
                     // mustThrow is true, so a missing signature file is expected to stop the
                     // import rather than save an empty signature.
-                    Collision(11, "Файл не найден: " + fne, true);
+                    Collision(11, "Файл не найден: " + edsPath, true);
                 }
 
                 string edsDepartmentDue = null;
@@ -420,7 +420,7 @@ namespace Briraria.Delo.Sev.Service
                 }
                 
                 REF_FILE_EDS_Entity edsFile = fileHelper.Append_REF_FILE_EDS(file.Ref);
-                RefFileHelper.SetContents(edsFile, fne);
+                RefFileHelper.SetContents(edsFile, edsPath);
                 edsFile.ID_CERTIFICATE = null;
                 edsFile.CERTIFICATE_OWNER = ValidateLength(rfe.Certificate, 2000, "Владелец сертификата");
                 edsFile.ISN_SIGN_KIND = (int?)rfe.KindID;
@@ -559,11 +559,11 @@ namespace Briraria.Delo.Sev.Service
                     foreach (var exec in t.Executor.Where(r => r.Date.HasValue))
                     {                                                                                                       //Для всех исполнителей из предложения где есть дата
                         // Throws if the executor's organisation or contact does not resolve, since
-                        // e and con are used without a check.
-                        ORGANIZ_CL_Entity e = AssociationHelper.Entity<ORGANIZ_CL_Entity>(exec.Contact.Organization.UID);   //загрузка организации исполнителя по ID
-                        CONTACT_Ref con = GetContact(e.Ref, exec.Contact);                                                  //загрузка Контакта исполнителя
+                        // both are used without a check.
+                        ORGANIZ_CL_Entity executorOrganiz = AssociationHelper.Entity<ORGANIZ_CL_Entity>(exec.Contact.Organization.UID);   //загрузка организации исполнителя по ID
+                        CONTACT_Ref executorContact = GetContact(executorOrganiz.Ref, exec.Contact);                                                  //загрузка Контакта исполнителя
                         bool someRep = false;
-                        foreach (REPLY_Entity rep in res.REPLY_List.Where(rp => rp.PERSON_Ref.Entity.ISN_CONTACT == con.ISN_CONTACT))    //из всех исполнителей в поручении ищем нашего
+                        foreach (REPLY_Entity rep in res.REPLY_List.Where(rp => rp.PERSON_Ref.Entity.ISN_CONTACT == executorContact.ISN_CONTACT))    //из всех исполнителей в поручении ищем нашего
                         {
                             rep.REPLY_DATE = exec.Date;
                             rep.REPLY_TEXT = exec.Text;
@@ -599,7 +599,7 @@ namespace Briraria.Delo.Sev.Service
                                 foreach (var XSDFile in exec.File)
                                 {
                                     ResourceInfo resInfo = _info.Header.ResourceList.Resource.SingleOrDefault(r => r.UID == XSDFile.ResourceID);
-                                    string fn = ResourcePath(resInfo.UniqueName);
+                                    string filePath = ResourcePath(resInfo.UniqueName);
                                     var isnDublicates = AssociationHelper.Isns(XSDFile.UID, "REF_FILE");
                                     // A file already imported under this UID for this reply is
                                     // refreshed in place. This keeps a repeated report from adding
@@ -607,20 +607,20 @@ namespace Briraria.Delo.Sev.Service
                                     REF_FILE_Entity rfe = resHelper.Res.REF_FILE_List.FirstOrDefault(f => f.CATEGORY == rep.ISN_REPLY.ToString() && isnDublicates.Any(isn => isn == f.ISN_REF_FILE));
                                     if (rfe != null)
                                     {
-                                        RefFileHelper.SetContents(rfe, fn);
+                                        RefFileHelper.SetContents(rfe, filePath);
                                     }
                                     else
                                     {
-                                        FileInfo fi = new FileInfo(fn);
+                                        FileInfo fi = new FileInfo(filePath);
                                         // The hash only identifies the candidate inside the
                                         // checker. The real ISN comes from Append_REF_FILE.
-                                        FileItem li = new FileItem() { Isn = XSDFile.UID.GetHashCode(), Name = fi.Name, isNew = true, Size = RefFileHelper.CalculateRefFileSize(fi.Length) };
+                                        FileItem fileItem = new FileItem() { Isn = XSDFile.UID.GetHashCode(), Name = fi.Name, isNew = true, Size = RefFileHelper.CalculateRefFileSize(fi.Length) };
                                         // A file the document group rules refuse is skipped
                                         // without a warning.
-                                        if (dgf.AppendItem(li))
+                                        if (dgf.AppendItem(fileItem))
                                         {
-                                            var file = resHelper.Append_REF_FILE(fn, rep.ISN_REPLY.ToString());
-                                            RefFileHelper.SetContents(file, fn);
+                                            var file = resHelper.Append_REF_FILE(filePath, rep.ISN_REPLY.ToString());
+                                            RefFileHelper.SetContents(file, filePath);
                                             file.DESCRIPTION = ValidateLength(XSDFile.Description, 255, "Описание файла");
                                             file.SEND_ENABLED = 1;
                                             // Links the incoming UID to the new record, so the
@@ -671,10 +671,10 @@ namespace Briraria.Delo.Sev.Service
             file.SECURLEVEL = sec.ISN_LCLASSIF;
             if (sec.CONFIDENTIONAL == 1)
             {
-                int? fe = file.ACCESS_MODE;
+                int? accessMode = file.ACCESS_MODE;
                 // A null mode compares as false, so a file with no mode and no fallback stays
                 // without one even on a confidential level.
-                if (fe < 4)
+                if (accessMode < 4)
                 {
                     file.ACCESS_MODE = 4;
                 }
@@ -685,10 +685,10 @@ namespace Briraria.Delo.Sev.Service
         {
             if (restriction == null)
                 return;
-            int a = restriction.Data;
+            int data = restriction.Data;
             // Maps the restriction data to modes 1, 2 or 4: values 0–1 give 1, values 2–3 give 2,
             // and 4 or more give 4.
-            file.ACCESS_MODE = a > 3 ? 4 : a > 1 ? 2 : 1;
+            file.ACCESS_MODE = data > 3 ? 4 : data > 1 ? 2 : 1;
         }
 
 

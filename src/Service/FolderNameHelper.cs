@@ -18,9 +18,9 @@ namespace Briraria.Delo.Sev.Service
     public static string GetFolderName(DOC_RC_Entity document)
     {
       // The suffix marks urgent documents (CITO equal to 1) in the folder name.
-      var isHight = document.CITO == 1 ? "_high" : "";
+      var highSuffix = document.CITO == 1 ? "_high" : "";
       // The GUID keeps names unique even when FREE_NUM repeats or is empty.
-      var name = $"{Guid.NewGuid().ToString()}_{document.FREE_NUM}{isHight}";
+      var name = $"{Guid.NewGuid().ToString()}_{document.FREE_NUM}{highSuffix}";
       return ReplaceInvalidCharacters(name);
     }
 

@@ -463,16 +463,16 @@ namespace Briraria.Delo.Sev.Service
 		/// </summary>
 		protected string GetOrCreateDocUID<TBase>(string id) where TBase : EntityBase
 		{
-			var pid = ExportBuilder.OwnerOrganiz.DUE;
+			var ownerDue = ExportBuilder.OwnerOrganiz.DUE;
 
-			return AssociationHelper.GetOrCreateUID(EntitiesFactory.GetEntityName(typeof(TBase)), "ISN#" + id, pid, pid);
+			return AssociationHelper.GetOrCreateUID(EntitiesFactory.GetEntityName(typeof(TBase)), "ISN#" + id, ownerDue, ownerDue);
 		}
 
 		protected string GetOrCreatePrjBatchUID(string id)
 		{
-			var pid = ExportBuilder.OwnerOrganiz.DUE;
+			var ownerDue = ExportBuilder.OwnerOrganiz.DUE;
 
-			return AssociationHelper.GetOrCreateUID("PRJ_RC.PRJ_BATCH", "ISN#" + id, pid, pid);
+			return AssociationHelper.GetOrCreateUID("PRJ_RC.PRJ_BATCH", "ISN#" + id, ownerDue, ownerDue);
 		}
 	}
 }

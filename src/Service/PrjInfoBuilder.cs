@@ -97,14 +97,14 @@ namespace Briraria.Delo.Sev.Service
             // hold exactly one.
             XsdDoc.Document mainDoc = DocumentList.Single(d => d.MainDocument);
 
-            // Despite its name, this selects links the claim does not list; those links and their
-            // linked documents are removed below.
-            Func<XsdDoc.Link, bool> loadedLinkSelector = link =>
+            // Selects the links the claim does not list; those links and their linked documents
+            // are removed below.
+            Func<XsdDoc.Link, bool> absentLinkSelector = link =>
                 claim.RefLinkList.FirstOrDefault(rl => rl.ISN_REF_LINK.ToString() == link.LID) == null;
 
-            List<XsdDoc.Link> loadedLinks = mainDoc.Link.Where(loadedLinkSelector).ToList();
+            List<XsdDoc.Link> absentLinks = mainDoc.Link.Where(absentLinkSelector).ToList();
 
-            foreach (XsdDoc.Link link in loadedLinks)
+            foreach (XsdDoc.Link link in absentLinks)
             {
                 mainDoc.Link.Remove(link);
                 // Every document with the removed link's DocumentID goes, so a document referenced

@@ -37,8 +37,8 @@ namespace Briraria.Delo.Sev.Service
             }
             else
             {
-                var eDsData = WorkContext.Current.Head.FetchScalar("GET_EDS_DATA", isnFile);
-                File.WriteAllBytes(fileName, (byte[]) eDsData);
+                var edsData = WorkContext.Current.Head.FetchScalar("GET_EDS_DATA", isnFile);
+                File.WriteAllBytes(fileName, (byte[]) edsData);
             }
         }
     }

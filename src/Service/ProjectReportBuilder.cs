@@ -399,18 +399,18 @@ namespace Briraria.Delo.Sev.Service
         {
             // Unlike Direction, which uses RECEIVE_DATE, this selects only visas and signs that
             // already have a REP_DATE.
-            var andResolution = project.PRJ_VISA_SIGN_List
+            var visaSigns = project.PRJ_VISA_SIGN_List
                                        .Where(pvs => pvs.REP_DATE.HasValue &&
                                                      pvs.KIND == kind &&
                                                      (include == VisaSignInclude.All || IsOwnerVisaSignFromMessage(pvs, visasigns)));
-            if (!andResolution.Any())
+            if (!visaSigns.Any())
             {
                 // Null rather than an empty sequence; RemoveExtraInfo handles it with ?. checks.
                 return null;
             }
             // Approvals are built for the whole project and then narrowed by a join on LID and the
             // visa/sign ISN, so only rows that passed the filter remain, in CreateApproval order.
-            return this.ExportBuilder.CreateApproval(project).Join(andResolution, app => app.LID, pvs => pvs.ISN_PRJ_VISA_SIGN.ToString(), (app, pvs) => app);
+            return this.ExportBuilder.CreateApproval(project).Join(visaSigns, app => app.LID, pvs => pvs.ISN_PRJ_VISA_SIGN.ToString(), (app, pvs) => app);
         }
 
         /// <summary>
@@ -421,11 +421,11 @@ namespace Briraria.Delo.Sev.Service
         /// <param name="kind">Вид реквизита: подпись или виза</param>
         private void SignInformation(PRJ_RC_Entity project, VisaSignInclude include, int kind, List<string> visasigns)
         {
-            var andResolution = project.PRJ_VISA_SIGN_List
+            var visaSigns = project.PRJ_VISA_SIGN_List
                                        .Where(pvs => pvs.REP_DATE.HasValue &&
                                                      pvs.KIND == kind &&
                                                      (include == VisaSignInclude.All || IsOwnerVisaSignFromMessage(pvs, visasigns)));
-            if (!andResolution.Any())
+            if (!visaSigns.Any())
             {
                 return;
             }
@@ -442,7 +442,7 @@ namespace Briraria.Delo.Sev.Service
             // DocumentList; when sign and visa information both run, the second call reuses that
             // export.
             var document = this.DocumentList.Single(d => d.DocumentID == this.Passport.Notification.SignInformation.DocumentID);
-            var approvals = this.ExportBuilder.CreateApproval(project).Join(andResolution, app => app.LID, pvs => pvs.ISN_PRJ_VISA_SIGN.ToString(), (app, pvs) => app);
+            var approvals = this.ExportBuilder.CreateApproval(project).Join(visaSigns, app => app.LID, pvs => pvs.ISN_PRJ_VISA_SIGN.ToString(), (app, pvs) => app);
             document.Approval.AddRange(approvals);
         }
 

@@ -389,11 +389,11 @@ namespace Briraria.Delo.Sev.Service
                 {
                     string visa_stage = app.Kind == ApprovalKind.Visa ? SysContext.Current.SYS_PARMS.SystemParms.PrjStageVisaProtected : SysContext.Current.SYS_PARMS.SystemParms.PrjStageSignProtected;
 
-                    var visasign = (from pvs2 in _prjRcHelper.PrjRc.PRJ_VISA_SIGN_List
-                                    where pvs2.KIND == (int)app.Kind
-                                    join vs in AssociationHelper.Isns(app.UID, "PRJ_VISA_SIGN") on pvs2.ISN_PRJ_VISA_SIGN equals vs
-                                    join vs2 in AssociationHelper.Isns(_info.Header.ReturnID, "PRJ_VISA_SIGN.RETURN_ID") on pvs2.ISN_PRJ_VISA_SIGN equals vs2
-                                    select pvs2).FirstOrDefault();
+                    var visasign = (from pvs in _prjRcHelper.PrjRc.PRJ_VISA_SIGN_List
+                                    where pvs.KIND == (int)app.Kind
+                                    join uidIsn in AssociationHelper.Isns(app.UID, "PRJ_VISA_SIGN") on pvs.ISN_PRJ_VISA_SIGN equals uidIsn
+                                    join returnIsn in AssociationHelper.Isns(_info.Header.ReturnID, "PRJ_VISA_SIGN.RETURN_ID") on pvs.ISN_PRJ_VISA_SIGN equals returnIsn
+                                    select pvs).FirstOrDefault();
 
                     // SingDocument is the enum member as named.
                     var eventType = app.Kind == ApprovalKind.Visa ? SevEventIsn.VisaSign : SevEventIsn.SingDocument;
@@ -505,13 +505,13 @@ namespace Briraria.Delo.Sev.Service
             {
                 AppTrace.Info("Заполнение информации о регистрации РК из РКПД в примечании");
 
-                var doc2 = _info.DocumentList.Document.SingleOrDefault(d => d.DocumentID == _info.Notification.ProjectRegistrationNotification.DocumentID);
-                if (doc2 == null)
+                var registeredDoc = _info.DocumentList.Document.SingleOrDefault(d => d.DocumentID == _info.Notification.ProjectRegistrationNotification.DocumentID);
+                if (registeredDoc == null)
                 {
                     return;
                 }
                 var info = string.Format("Зарегистрирован документ за № {0} от {1:dd.MM.yyyy}",
-                    doc2.RegistrationInfo.Number, doc2.RegistrationInfo.Date);
+                    registeredDoc.RegistrationInfo.Number, registeredDoc.RegistrationInfo.Date);
 
                 _prjRcHelper.PrjRc.NOTE += string.IsNullOrEmpty(_prjRcHelper.PrjRc.NOTE) ? info : Environment.NewLine + info;
                 // Truncates to 1997 characters plus "...", so the total stays exactly 2000.

@@ -126,11 +126,11 @@ namespace Briraria.Delo.Sev.Service
             // The main document is looked up with First(), so a list without a main document
             // throws here, before any transaction starts.
             var docType = docInfo.DocumentList.Document.Where(doc => doc.MainDocument).First().Type == DocumentType.Project ? "PRJ_RC" : "DOC_RC";
-            var org_ref = AssociationHelper.LocalId(organizUid, "ORGANIZ_CL");
+            var organizLocalId = AssociationHelper.LocalId(organizUid, "ORGANIZ_CL");
 
             // The organization must already be mapped in SEV_ASSOCIATION. Otherwise the method
             // fails before opening a transaction.
-            if (string.IsNullOrEmpty(org_ref))
+            if (string.IsNullOrEmpty(organizLocalId))
             {
                 throw new Exception("Ошибка при поиске организации в SEV_ASSOCIATION");
             }
@@ -150,7 +150,7 @@ namespace Briraria.Delo.Sev.Service
                     var pHlpr = new PRJ_RC_Helper { PrjRc = EntityHelper.LoadForEdit<PRJ_RC_Entity>(pRef) };
                     pHlpr.Changes = ch;
 
-                    resReport = pHlpr.Append_SEV_REPORT(new ORGANIZ_CL_Ref(org_ref));
+                    resReport = pHlpr.Append_SEV_REPORT(new ORGANIZ_CL_Ref(organizLocalId));
                 }
                 else
                 {
@@ -160,7 +160,7 @@ namespace Briraria.Delo.Sev.Service
                     var dHlpr = new DOC_RC_Helper { DocRc = EntityHelper.LoadForEdit<DOC_RC_Entity>(dRef) };
                     dHlpr.Changes = ch;
 
-                    resReport = dHlpr.Append_SEV_REPORT(new ORGANIZ_CL_Ref(org_ref));
+                    resReport = dHlpr.Append_SEV_REPORT(new ORGANIZ_CL_Ref(organizLocalId));
                 }
 
                 resReport.EVENT_DATE = sendTime;
@@ -581,7 +581,7 @@ namespace Briraria.Delo.Sev.Service
         {
             var xmlFilename = Path.Combine(msgDir, "Report.xml");
 
-            var msgParms = XmlSerializationHelper.DeserializeFromXml<ReceiveReportRule>(scriptConfig);
+            var receiveRule = XmlSerializationHelper.DeserializeFromXml<ReceiveReportRule>(scriptConfig);
             var department = dueOwner.GetDepartmentLinkFromOrganization();
             var senderOrg = new ORGANIZ_CL_Ref(dueSender);
 
@@ -590,22 +590,22 @@ namespace Briraria.Delo.Sev.Service
             head.BeginDbTran();
             try
             {
-                var parms = new DocumentReportFillHelper(hlpr, msgDir, 
+                var fillHelper = new DocumentReportFillHelper(hlpr, msgDir, 
                     XmlSerializationHelper.DeserializeFromFile<ReportInfo>(xmlFilename, SevSerializer.ReportInfoSerializer), 
-                    msgParms.ScriptConfig, department, senderOrg);
+                    receiveRule.ScriptConfig, department, senderOrg);
 
-                parms.FindInitialDoc();
+                fillHelper.FindInitialDoc();
 
-                if (parms.LoadSEV_REPORT())
+                if (fillHelper.LoadSEV_REPORT())
                 {
-                    parms.MarkDocRc();
+                    fillHelper.MarkDocRc();
                 }
 
-                parms.SaveChanges();
+                fillHelper.SaveChanges();
 
                 head.Commit();
 
-                warningMessage = parms.Warning;
+                warningMessage = fillHelper.Warning;
             }
             catch (SevLogicException ex)
             {
@@ -641,10 +641,10 @@ namespace Briraria.Delo.Sev.Service
             var subscriptions = BuildSubscriptionsArray(documentInfo.Subscriptions, config);
             var editing = BuildEditing(doc.FREE_NUM, doc.DOC_DATE, documentInfo, subscriptions);
 
-            var docDir = CreateEditing(doc.ISN_DOC, editing, participantRef.ISN_LCLASSIF, ownerRef.DUE);
-            foreach (var item in docDir)
+            var reportDirs = CreateEditing(doc.ISN_DOC, editing, participantRef.ISN_LCLASSIF, ownerRef.DUE);
+            foreach (var reportDir in reportDirs)
             {
-                CreateEnvelopeToReportDirectory(item);
+                CreateEnvelopeToReportDirectory(reportDir);
             }
         }
 
@@ -720,7 +720,7 @@ namespace Briraria.Delo.Sev.Service
 
                 var sendRule = XmlSerializationHelper.DeserializeFromXml<SendReportRule>(rule.SCRIPT_CONFIG);
 
-                var subscribes = BuildSubscriptionsArray(subscriptions, sendRule.NotificationConfig);
+                var reportKinds = BuildSubscriptionsArray(subscriptions, sendRule.NotificationConfig);
 
                 // строим отчет
                 try
@@ -813,7 +813,7 @@ namespace Briraria.Delo.Sev.Service
         {
             var xmlFilename = Path.Combine(msgDir, "Report.xml");
 
-            var msgParms = XmlSerializationHelper.DeserializeFromXml<ReceiveProjectReportRule>(scriptConfig);
+            var receiveRule = XmlSerializationHelper.DeserializeFromXml<ReceiveProjectReportRule>(scriptConfig);
             var department = dueOwner.GetDepartmentLinkFromOrganization();
 
             string warningMessage = null;
@@ -821,24 +821,24 @@ namespace Briraria.Delo.Sev.Service
             head.BeginDbTran();
             try
             {
-                var parms = new ProjectReportFillHelper(hlpr, XmlSerializationHelper.DeserializeFromFile<ReportInfo>(xmlFilename, SevSerializer.ReportInfoSerializer),
-                    msgParms.ScriptConfig, msgDir, department);
+                var fillHelper = new ProjectReportFillHelper(hlpr, XmlSerializationHelper.DeserializeFromFile<ReportInfo>(xmlFilename, SevSerializer.ReportInfoSerializer),
+                    receiveRule.ScriptConfig, msgDir, department);
 
-                parms.FindInitialDoc();
+                fillHelper.FindInitialDoc();
 
-                parms.FindSender();
-                if (parms.LoadSEV_REPORT())
+                fillHelper.FindSender();
+                if (fillHelper.LoadSEV_REPORT())
                 {
-                    parms.MarkPrjRc();
+                    fillHelper.MarkPrjRc();
                     // The previous report is cleared only when a report record was loaded.
-                    parms.ClearPreviosReport();
+                    fillHelper.ClearPreviosReport();
                 }
 
-                parms.SaveChanges();
+                fillHelper.SaveChanges();
 
                 head.Commit();
 
-                warningMessage = parms.Warning;
+                warningMessage = fillHelper.Warning;
             }
             catch
             {
@@ -1101,10 +1101,10 @@ namespace Briraria.Delo.Sev.Service
             var subscriptions = BuildSubscriptionsArray(documentInfo.Subscriptions, config);
             var editing = BuildEditing(prj.FREE_NUM, prj.PRJ_DATE, documentInfo, subscriptions);
 
-            var prjDir = CreateProjectEditing(prj.ISN_PRJ, editing, participantRef.ISN_LCLASSIF, ownerRef.DUE);
-            foreach (var item in prjDir)
+            var reportDirs = CreateProjectEditing(prj.ISN_PRJ, editing, participantRef.ISN_LCLASSIF, ownerRef.DUE);
+            foreach (var reportDir in reportDirs)
             {
-                CreateEnvelopeToReportDirectory(item);
+                CreateEnvelopeToReportDirectory(reportDir);
             }
         }
 
@@ -1176,7 +1176,7 @@ namespace Briraria.Delo.Sev.Service
                 }
 
                 var sendRule = XmlSerializationHelper.DeserializeFromXml<SendProjectReportRule>(rule.SCRIPT_CONFIG);
-                var subscribes = BuildSubscriptionsArray(subscriptions, sendRule.NotificationConfig);
+                var reportKinds = BuildSubscriptionsArray(subscriptions, sendRule.NotificationConfig);
 
                 // строим отчет
                 try

@@ -162,9 +162,9 @@ namespace Briraria.Delo.Sev.Service
                 return refa;
             });
             // Refs is evaluated lazily here, so a bad id type throws only while loading.
-            var entitys = EntityHelper.Load<SEV_ASSOCIATION_Entity>(refs, LoadOptions.ForEdit);
+            var entities = EntityHelper.Load<SEV_ASSOCIATION_Entity>(refs, LoadOptions.ForEdit);
             Changes externalChanges = this._externalChanges ?? new Changes();
-            foreach (var entity in entitys)
+            foreach (var entity in entities)
             {
                 if (entity != null)
                 {
@@ -221,19 +221,19 @@ namespace Briraria.Delo.Sev.Service
         {
             if (string.IsNullOrEmpty(globalId))
                 return null;
-            var enumerable = FindByGlobal(globalId, objectName);
+            var associations = FindByGlobal(globalId, objectName);
             // Each Count re-enumerates the search result, which may run the query again.
-            if (enumerable.Count() == 0)
+            if (associations.Count() == 0)
                 return null;
             // An exact owner and sender match wins; links with both codes empty are used only as a
             // fallback when no exact match exists.
-            if (enumerable.Count(ass => ass.OWNER_ID == ownerId && ass.SENDER_ID == senderID) == 1)
-                return enumerable.Single(ass => ass.OWNER_ID == ownerId && ass.SENDER_ID == senderID).OBJECT_ID;
-            if (enumerable.Count(ass => ass.OWNER_ID == ownerId && ass.SENDER_ID == senderID) > 1)
+            if (associations.Count(ass => ass.OWNER_ID == ownerId && ass.SENDER_ID == senderID) == 1)
+                return associations.Single(ass => ass.OWNER_ID == ownerId && ass.SENDER_ID == senderID).OBJECT_ID;
+            if (associations.Count(ass => ass.OWNER_ID == ownerId && ass.SENDER_ID == senderID) > 1)
                 throw AppTrace.Err("Не уникальный глобальный индекс (идентификатор) СЭВ '{0}':'{1}'", objectName, globalId);
-            if (enumerable.Count(ass => string.IsNullOrEmpty(ass.OWNER_ID) && string.IsNullOrEmpty(ass.SENDER_ID)) == 1)
-                return enumerable.Single(ass => string.IsNullOrEmpty(ass.OWNER_ID) && string.IsNullOrEmpty(ass.SENDER_ID)).OBJECT_ID;
-            if (enumerable.Count(ass => string.IsNullOrEmpty(ass.OWNER_ID) && string.IsNullOrEmpty(ass.SENDER_ID)) > 1)
+            if (associations.Count(ass => string.IsNullOrEmpty(ass.OWNER_ID) && string.IsNullOrEmpty(ass.SENDER_ID)) == 1)
+                return associations.Single(ass => string.IsNullOrEmpty(ass.OWNER_ID) && string.IsNullOrEmpty(ass.SENDER_ID)).OBJECT_ID;
+            if (associations.Count(ass => string.IsNullOrEmpty(ass.OWNER_ID) && string.IsNullOrEmpty(ass.SENDER_ID)) > 1)
                 throw AppTrace.Err("Не уникальный глобальный индекс (идентификатор) СЭВ '{0}':'{1}'", objectName, globalId);
             // Links that match neither rule, or only partly, yield null rather than an error.
             return null;

@@ -226,10 +226,10 @@ namespace Briraria.Delo.Sev.Service
         /// sorting by that prefix as text gives numeric order. The prefix is then removed. An empty
         /// list yields an empty string, and a chunk shorter than 10 characters throws.
         /// </summary>
-        private static string RestoreText(List<string> rulesCS)
+        private static string RestoreText(List<string> chunks)
         {
             StringBuilder builder = new StringBuilder();
-            foreach (string line in rulesCS.OrderBy(s => s.Substring(0, 10)))
+            foreach (string line in chunks.OrderBy(s => s.Substring(0, 10)))
                 builder.Append(line.Substring(10));
             string text = builder.ToString();
             return text;
@@ -237,21 +237,21 @@ namespace Briraria.Delo.Sev.Service
 
         /// <summary>
         /// Splits text into pieces of 1990 characters, each prefixed with its 10-digit index,
-        /// giving at most 2000 characters per chunk. For example, a length of 4000 gives mod 2 and
-        /// rem 20, so three chunks indexed 0000000000, 0000000001 and 0000000002, the last holding
-        /// 20 characters. Empty text gives an empty array.
+        /// giving at most 2000 characters per chunk. For example, a length of 4000 gives 2 full
+        /// chunks and rem 20, so three chunks indexed 0000000000, 0000000001 and 0000000002, the
+        /// last holding 20 characters. Empty text gives an empty array.
         /// </summary>
         private static string[] PrepareText(string text)
         {
-            int mod = text.Length / 1990;
+            int fullChunks = text.Length / 1990;
             int rem = text.Length % 1990;
-            string[] data = new string[mod + (rem > 0 ? 1 : 0)];
-            for (int i = 0; i < mod; i++)
+            string[] data = new string[fullChunks + (rem > 0 ? 1 : 0)];
+            for (int i = 0; i < fullChunks; i++)
                 data[i] = i.ToString("0000000000") + text.Substring(i * 1990, 1990);
-            // The partial tail chunk takes index mod, right after the full chunks, so it sorts
+            // The partial tail chunk takes the index right after the full chunks, so it sorts
             // last when the value is restored.
             if (rem > 0)
-                data[mod] = mod.ToString("0000000000") + text.Substring(mod * 1990);
+                data[fullChunks] = fullChunks.ToString("0000000000") + text.Substring(fullChunks * 1990);
             return data;
         }
     }
