@@ -88,13 +88,11 @@ namespace Briraria.Delo.Sev.Service
 
 		private Recipient CreateRecipient(IEnumerable<REF_SEND_Entity> recipients)
 		{
-			var recipient = new Recipient
+			return new Recipient
 			{
 				Contact = recipients.Select(rs => 
 					ExportBuilder.CreateContact(rs.ORGANIZ_Ref, rs.CONTACT_Ref, rs.SEND_PERSON)).ToList()
 			};
-
-			return recipient;
 		}
 
 		/// <summary>
@@ -132,9 +130,8 @@ namespace Briraria.Delo.Sev.Service
 
 			foreach (var file in allFiles)
 			{
-				DeloFile file1 = file;
 				var claimFile = claim.RefFileList.FirstOrDefault(cf =>
-					cf.ISN_REF_FILE == Int64.Parse(file1.LID) && cf.Confidential && !string.IsNullOrWhiteSpace(cf.Path));
+					cf.ISN_REF_FILE == Int64.Parse(file.LID) && cf.Confidential && !string.IsNullOrWhiteSpace(cf.Path));
 
 				if (claimFile != null)
 				{

@@ -76,14 +76,12 @@ namespace Briraria.Delo.Sev.Service
         /// <returns></returns>
         private XsdDoc.Recipient CreateRecipient(IEnumerable<PRJ_VISA_SIGN_Entity> recipients)
         {
-            var recipient = new XsdDoc.Recipient()
+            return new XsdDoc.Recipient()
             {
                 Contact = recipients.Select(vs =>
                     ExportBuilder.CreateContact(vs.PERSON_Ref.Entity.ORGANIZ_Ref,
                         vs.PERSON_Ref.Entity.CONTACT_Ref)).ToList()
             };
-
-            return recipient;
         }
 
         #region Удаление лишней данные в паспорте согласно настройкам

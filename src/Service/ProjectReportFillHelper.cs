@@ -203,14 +203,14 @@ namespace Briraria.Delo.Sev.Service
 
         private void ReplaceReception()
         {
-            SEV_REPORT_Entity report = ReplaceFirst(SevEventIsn.Delivery, _info.Notification.Reception.Value, _info.Notification.Reception.Value.ToString("dd\\/MM\\/yyyy HH:mm"));
+            ReplaceFirst(SevEventIsn.Delivery, _info.Notification.Reception.Value, _info.Notification.Reception.Value.ToString("dd\\/MM\\/yyyy HH:mm"));
         }
 
         private void ReplaceFailure()
         {
             Failure failure = _info.Notification.Failure;
 
-            SEV_REPORT_Entity report = ReplaceFirst(SevEventIsn.Failure, _info.Header.Time, string.Format("{0} {1}", _info.Header.Time.ToString("dd\\/MM\\/yyyy HH:mm"), failure.Text));
+            ReplaceFirst(SevEventIsn.Failure, _info.Header.Time, string.Format("{0} {1}", _info.Header.Time.ToString("dd\\/MM\\/yyyy HH:mm"), failure.Text));
         }
 
         private void ReplaceReport()
@@ -297,11 +297,9 @@ namespace Briraria.Delo.Sev.Service
         IEnumerable<PRJ_VISA_SIGN_Entity> VISA_SIGNbyRETURN_ID()
         {
             var visasignIsns = AssociationHelper.Isns(_info.Header.ReturnID, "PRJ_VISA_SIGN.RETURN_ID");
-            var byret = from isn in visasignIsns
-                        join vs in _prjRcHelper.PrjRc.PRJ_VISA_SIGN_List on isn equals vs.ISN_PRJ_VISA_SIGN
-                        select vs;
-
-            return byret;
+            return from isn in visasignIsns
+                   join vs in _prjRcHelper.PrjRc.PRJ_VISA_SIGN_List on isn equals vs.ISN_PRJ_VISA_SIGN
+                   select vs;
         }
 
         private void AppendEditing()

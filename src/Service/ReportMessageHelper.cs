@@ -190,7 +190,7 @@ namespace Briraria.Delo.Sev.Service
         {
             var mainDocInfo = documentInfo.DocumentList.Document.FirstOrDefault(d => d.MainDocument);
 
-            var reportParams = new ReportHeaderParms()
+            return new ReportHeaderParms()
             {
                 RETURN_ID = documentInfo.Header.ReturnID,
                 EDMS_NAME = documentInfo.Header.Sender.EDMS.Name,
@@ -204,8 +204,6 @@ namespace Briraria.Delo.Sev.Service
                 DOC_GROUP = mainDocInfo.Group.Name,
                 DOC_GROUP_UID = mainDocInfo.Group.UID,
             };
-
-            return reportParams;
         }
 
         /// <summary>
@@ -214,7 +212,7 @@ namespace Briraria.Delo.Sev.Service
         /// </summary>
         private static ReportHeaderParms CreateHeaderParams(SEV_SUBSCRIBE_Entity subscribe)
         {
-            var reportParams = new ReportHeaderParms()
+            return new ReportHeaderParms()
             {
                 RETURN_ID = subscribe.RETURN_ID,
                 EDMS_NAME = subscribe.EDMS_NAME,
@@ -227,8 +225,6 @@ namespace Briraria.Delo.Sev.Service
                 DOC_GROUP = subscribe.DOC_GROUP,
                 DOC_GROUP_UID = subscribe.DOC_GROUP_UID,
             };
-
-            return reportParams;
         }
 
         /// <summary>
@@ -237,7 +233,7 @@ namespace Briraria.Delo.Sev.Service
         private static Subscriptions SubscribeToSubscriptions(SEV_SUBSCRIBE_Entity subscribe)
         {
             var subsrc = new SEV_SUBSCRIBE_Helper(subscribe);
-            var result = new Subscriptions()
+            return new Subscriptions()
             {
                 Reception = new SubscriptionEvent { Include = subsrc.HasSubscription(SEV_SUBSCRIPTION.SEV_SUBSC_RECEPTION) },
                 Registration = new SubscriptionEvent { Include = subsrc.HasSubscription(SEV_SUBSCRIPTION.SEV_SUBSC_REGISTRATION) },
@@ -253,8 +249,6 @@ namespace Briraria.Delo.Sev.Service
                 ProjectRegistrationSubscription = new SubscriptionEvent { Include = subsrc.HasSubscription(SEV_SUBSCRIPTION.SEV_SUBSC_PROJECT_REGISTRATION) },
                 AddresseeRegSubscription = new SubscriptionEvent { Include = subsrc.HasSubscription(SEV_SUBSCRIPTION.SEV_SUBSC_ADDRESSEE_REG) },
             };
-
-            return result;
         }
 
         #endregion
@@ -267,14 +261,12 @@ namespace Briraria.Delo.Sev.Service
         /// </summary>
         private static Editing BuildEditing(string freeNum, DateTime docDate, DocumentInfo documentInfo, string[] subscriptions)
         {
-            var editing = new Editing()
+            return new Editing()
             {
                 DocumentID = documentInfo.DocumentList.Document.Single(d => d.MainDocument).UID,
                 Text = $"документ, зарегистрированный за № {freeNum} от {docDate:dd.MM.yyyy}" +
                 $"<br/>Доклады: {string.Join(", ", subscriptions)}."
             };
-
-            return editing;
         }
 
         /// <summary>

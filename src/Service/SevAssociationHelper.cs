@@ -158,8 +158,7 @@ namespace Briraria.Delo.Sev.Service
             var refs = ids.Select(id =>
             {
                 string strId = id is long ? "ISN#" + id.ToString() : (string)id;
-                var refa = new SEV_ASSOCIATION_Ref(strId, objectName);
-                return refa;
+                return new SEV_ASSOCIATION_Ref(strId, objectName);
             });
             // Refs is evaluated lazily here, so a bad id type throws only while loading.
             var entities = EntityHelper.Load<SEV_ASSOCIATION_Entity>(refs, LoadOptions.ForEdit);

@@ -231,8 +231,7 @@ namespace Briraria.Delo.Sev.Service
             StringBuilder builder = new StringBuilder();
             foreach (string line in chunks.OrderBy(s => s.Substring(0, 10)))
                 builder.Append(line.Substring(10));
-            string text = builder.ToString();
-            return text;
+            return builder.ToString();
         }
 
         /// <summary>

@@ -279,9 +279,7 @@ namespace Briraria.Delo.Sev.Service
 
 		private string PrepareResolutionValue(string department, DateTime? date)
 		{
-			string result = string.Empty;
-			result = ((!date.HasValue) ? $"Автор резолюции {department}" : $"Автор резолюции {department} {PrepareValue(date, prefix: true)}");
-			return result;
+			return !date.HasValue ? $"Автор резолюции {department}" : $"Автор резолюции {department} {PrepareValue(date, prefix: true)}";
 		}
 
 		public void SignAdded()
@@ -325,7 +323,7 @@ namespace Briraria.Delo.Sev.Service
 		public void ReplyExecutorsChanged(string oldReplyExecutors, string newReplyExecutors)
 		{
 			// Ordinal string comparison; identical lists, including both null, are not logged.
-			if (!(oldReplyExecutors == newReplyExecutors))
+			if (oldReplyExecutors != newReplyExecutors)
 			{
 				string item = $"Было {"{" + oldReplyExecutors + "}"}, стало {"{" + newReplyExecutors + "}"}";
 				SevProtocolFileData subsection = GetDataOrCreate(6, 4, "Изменен перечень ответственных исполнителей:", inline: true);
