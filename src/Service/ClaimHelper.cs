@@ -23,7 +23,7 @@ namespace Briraria.Delo.Sev.Service
     /// </summary>
     public static List<ClaimViewModel> GetClaimList(DOC_RC_Helper helper)
     {
-      var claimList = GetClaimList(helper, (IEnumerable<REF_SEND_Entity>)helper.DocRc.REF_SEND_List);
+      var claimList = GetClaimList(helper, helper.DocRc.REF_SEND_List);
       FillClaim(helper, claimList);
       return claimList;
     }
@@ -81,7 +81,7 @@ namespace Briraria.Delo.Sev.Service
       {
         // Participants without a document exchange rule (kind 1) for this document group and
         // department get no claim at all.
-        var rule = RuleHelper.Rule((SEV_PARTICIPANT_Ref)groupedItem.Key.Ref, helper.DocRc.DOCGROUP_Ref, deprt, 1);
+        var rule = RuleHelper.Rule((SEV_PARTICIPANT_Ref)groupedItem.Key.Ref, helper.DocRc.DOCGROUP_Ref, deprt, (long)SevOutService.ServiceType.SendDocument);
         if (rule == null)
         {
           continue;
@@ -275,9 +275,9 @@ namespace Briraria.Delo.Sev.Service
       var extFilter = new FileExtFilter(sendProjectFileOptions.Extensions);
       var maxLength = sendProjectFileOptions.MaxLength.GetValueOrDefault();
 
-      claim.Tasks.ForEach(task0 =>
-        claim.Attachments.AddRange(task0.REF_FILE_List.Where(f =>
-          (userGrantedOnly ? helper.CreateResolutionHelper(task0).CanViewFile((REF_FILE_Ref)f.Ref) : !f.IsResHardCopy)
+      claim.Tasks.ForEach(task =>
+        claim.Attachments.AddRange(task.REF_FILE_List.Where(f =>
+          (userGrantedOnly ? helper.CreateResolutionHelper(task).CanViewFile((REF_FILE_Ref)f.Ref) : !f.IsResHardCopy)
           && (maxLength == 0 || (f.FILESIZE.HasValue && Decimal.Divide(f.FILESIZE.Value, 1024) <= maxLength))
           && (!f.SEND_ENABLED.HasValue || f.SEND_ENABLED == 1)
           && extFilter.IsValidExt(f.NAME))
@@ -288,10 +288,10 @@ namespace Briraria.Delo.Sev.Service
           DisplayName = f.NAME,
           DisplayDescription = f.DESCRIPTION,
           Filesize = f.FILESIZE.GetValueOrDefault(),
-          CanView = helper.CreateResolutionHelper(task0).CanViewFile((REF_FILE_Ref)f.Ref),
+          CanView = helper.CreateResolutionHelper(task).CanViewFile((REF_FILE_Ref)f.Ref),
           DocID = f.ISN_REF_DOC,
-          IsResFile = task0.IsResolution,
-          IsPointFile = task0.IsItem
+          IsResFile = task.IsResolution,
+          IsPointFile = task.IsItem
         })));
     }
 
@@ -442,20 +442,20 @@ namespace Briraria.Delo.Sev.Service
 
       foreach (var participantList in groupedItems)
       {
-        var csvName = helper.PrjRc.DOCGROUP_Ref.Entity.CLASSIF_NAME;
+        var docGroupName = helper.PrjRc.DOCGROUP_Ref.Entity.CLASSIF_NAME;
         var isIOD = SysContext.Current.SYS_PARMS.IsOptionAvailable("CB_FUNCTIONS");
         var item = new ProjectClaimViewModel
         {
           CheckIOD = isIOD,
           IsIOD = organzIOD.Any(org => org.DUE == participantList.Key.DUE_ORGANIZ),
           Sender = deprt.LINK_ORGANIZ_Ref.Entity,
-          Subject = string.Format("№ {0} от {1:d} {2} версия {3}", helper.PrjRc.FREE_NUM, helper.PrjRc.PRJ_DATE, csvName, helper.PrjRc.PRJ_VERSION)
+          Subject = string.Format("№ {0} от {1:d} {2} версия {3}", helper.PrjRc.FREE_NUM, helper.PrjRc.PRJ_DATE, docGroupName, helper.PrjRc.PRJ_VERSION)
         };
         item.Recipients.AddRange(participantList.Select(i => i.VisaSign));
         claimList.Add(item);
         // Rule kind 5 is the project rule. The claim is kept even without a rule, with Config left
         // null, and the Register methods then skip it.
-        var rule = RuleHelper.Rule((SEV_PARTICIPANT_Ref)participantList.Key.Ref, helper.PrjRc.DOCGROUP_Ref, deprt, 5);
+        var rule = RuleHelper.Rule((SEV_PARTICIPANT_Ref)participantList.Key.Ref, helper.PrjRc.DOCGROUP_Ref, deprt, (long)SevOutService.ServiceType.SendProject);
         if (rule != null)
         {
           var scenarioConfig = XmlSerializationHelper.DeserializeFromXml<SendProjectRule>(rule.SCRIPT_CONFIG);
@@ -473,7 +473,7 @@ namespace Briraria.Delo.Sev.Service
     /// </summary>
     public static List<ProjectClaimViewModel> GetClaimList(PRJ_RC_Helper helper)
     {
-      return GetClaimList(helper, (IEnumerable<PRJ_VISA_SIGN_Entity>)helper.PrjRc.PRJ_VISA_SIGN_List);
+      return GetClaimList(helper, helper.PrjRc.PRJ_VISA_SIGN_List);
     }
 
     /// <summary>
@@ -650,9 +650,9 @@ namespace Briraria.Delo.Sev.Service
     private static List<ORGANIZ_CL_Ref> GetIODOrganizations()
     {
       // With no IOD list, list id 0 is searched.
-      var organzIOD = GetIODList()?.ISN_LIST ?? 0L;
+      var iodListIsn = GetIODList()?.ISN_LIST ?? 0L;
       var q = new Query<ORGANIZ_CL_Entity>();
-      q.SA.Criteria["LISTITEM.ISN_LIST"] = organzIOD.ToString();
+      q.SA.Criteria["LISTITEM.ISN_LIST"] = iodListIsn.ToString();
 
       return EntityHelper.SearchRef<ORGANIZ_CL_Ref>(q.SA);
     }

@@ -76,14 +76,12 @@ namespace Briraria.Delo.Sev.Service
         /// <returns></returns>
         private XsdDoc.Recipient CreateRecipient(IEnumerable<PRJ_VISA_SIGN_Entity> recipients)
         {
-            var recipient = new XsdDoc.Recipient()
+            return new XsdDoc.Recipient()
             {
                 Contact = recipients.Select(vs =>
                     ExportBuilder.CreateContact(vs.PERSON_Ref.Entity.ORGANIZ_Ref,
                         vs.PERSON_Ref.Entity.CONTACT_Ref)).ToList()
             };
-
-            return recipient;
         }
 
         #region Удаление лишней данные в паспорте согласно настройкам
@@ -97,14 +95,14 @@ namespace Briraria.Delo.Sev.Service
             // hold exactly one.
             XsdDoc.Document mainDoc = DocumentList.Single(d => d.MainDocument);
 
-            // Despite its name, this selects links the claim does not list; those links and their
-            // linked documents are removed below.
-            Func<XsdDoc.Link, bool> loadedLinkSelector = link =>
+            // Selects the links the claim does not list; those links and their linked documents
+            // are removed below.
+            Func<XsdDoc.Link, bool> absentLinkSelector = link =>
                 claim.RefLinkList.FirstOrDefault(rl => rl.ISN_REF_LINK.ToString() == link.LID) == null;
 
-            List<XsdDoc.Link> loadedLinks = mainDoc.Link.Where(loadedLinkSelector).ToList();
+            List<XsdDoc.Link> absentLinks = mainDoc.Link.Where(absentLinkSelector).ToList();
 
-            foreach (XsdDoc.Link link in loadedLinks)
+            foreach (XsdDoc.Link link in absentLinks)
             {
                 mainDoc.Link.Remove(link);
                 // Every document with the removed link's DocumentID goes, so a document referenced

@@ -203,14 +203,14 @@ namespace Briraria.Delo.Sev.Service
 
         private void ReplaceReception()
         {
-            SEV_REPORT_Entity report = ReplaceFirst(SevEventIsn.Delivery, _info.Notification.Reception.Value, _info.Notification.Reception.Value.ToString("dd\\/MM\\/yyyy HH:mm"));
+            ReplaceFirst(SevEventIsn.Delivery, _info.Notification.Reception.Value, _info.Notification.Reception.Value.ToString("dd\\/MM\\/yyyy HH:mm"));
         }
 
         private void ReplaceFailure()
         {
             Failure failure = _info.Notification.Failure;
 
-            SEV_REPORT_Entity report = ReplaceFirst(SevEventIsn.Failure, _info.Header.Time, string.Format("{0} {1}", _info.Header.Time.ToString("dd\\/MM\\/yyyy HH:mm"), failure.Text));
+            ReplaceFirst(SevEventIsn.Failure, _info.Header.Time, string.Format("{0} {1}", _info.Header.Time.ToString("dd\\/MM\\/yyyy HH:mm"), failure.Text));
         }
 
         private void ReplaceReport()
@@ -297,11 +297,9 @@ namespace Briraria.Delo.Sev.Service
         IEnumerable<PRJ_VISA_SIGN_Entity> VISA_SIGNbyRETURN_ID()
         {
             var visasignIsns = AssociationHelper.Isns(_info.Header.ReturnID, "PRJ_VISA_SIGN.RETURN_ID");
-            var byret = from isn in visasignIsns
-                        join vs in _prjRcHelper.PrjRc.PRJ_VISA_SIGN_List on isn equals vs.ISN_PRJ_VISA_SIGN
-                        select vs;
-
-            return byret;
+            return from isn in visasignIsns
+                   join vs in _prjRcHelper.PrjRc.PRJ_VISA_SIGN_List on isn equals vs.ISN_PRJ_VISA_SIGN
+                   select vs;
         }
 
         private void AppendEditing()
@@ -389,11 +387,11 @@ namespace Briraria.Delo.Sev.Service
                 {
                     string visa_stage = app.Kind == ApprovalKind.Visa ? SysContext.Current.SYS_PARMS.SystemParms.PrjStageVisaProtected : SysContext.Current.SYS_PARMS.SystemParms.PrjStageSignProtected;
 
-                    var visasign = (from pvs2 in _prjRcHelper.PrjRc.PRJ_VISA_SIGN_List
-                                    where pvs2.KIND == (int)app.Kind
-                                    join vs in AssociationHelper.Isns(app.UID, "PRJ_VISA_SIGN") on pvs2.ISN_PRJ_VISA_SIGN equals vs
-                                    join vs2 in AssociationHelper.Isns(_info.Header.ReturnID, "PRJ_VISA_SIGN.RETURN_ID") on pvs2.ISN_PRJ_VISA_SIGN equals vs2
-                                    select pvs2).FirstOrDefault();
+                    var visasign = (from pvs in _prjRcHelper.PrjRc.PRJ_VISA_SIGN_List
+                                    where pvs.KIND == (int)app.Kind
+                                    join uidIsn in AssociationHelper.Isns(app.UID, "PRJ_VISA_SIGN") on pvs.ISN_PRJ_VISA_SIGN equals uidIsn
+                                    join returnIsn in AssociationHelper.Isns(_info.Header.ReturnID, "PRJ_VISA_SIGN.RETURN_ID") on pvs.ISN_PRJ_VISA_SIGN equals returnIsn
+                                    select pvs).FirstOrDefault();
 
                     // SingDocument is the enum member as named.
                     var eventType = app.Kind == ApprovalKind.Visa ? SevEventIsn.VisaSign : SevEventIsn.SingDocument;
@@ -462,7 +460,7 @@ namespace Briraria.Delo.Sev.Service
                 var visaprev = _prjRcHelper.PrjRc.PRJ_VISA_SIGN_List.Where(visa =>
                 {
                     // KIND 2 is treated as a visa here.
-                    if (visa.KIND == 2)  // визы
+                    if (visa.KIND == (int)ApprovalKind.Visa)  // визы
                     {
                         if (visa.REP_DATE != null)
                         {
@@ -505,13 +503,13 @@ namespace Briraria.Delo.Sev.Service
             {
                 AppTrace.Info("Заполнение информации о регистрации РК из РКПД в примечании");
 
-                var doc2 = _info.DocumentList.Document.SingleOrDefault(d => d.DocumentID == _info.Notification.ProjectRegistrationNotification.DocumentID);
-                if (doc2 == null)
+                var registeredDoc = _info.DocumentList.Document.SingleOrDefault(d => d.DocumentID == _info.Notification.ProjectRegistrationNotification.DocumentID);
+                if (registeredDoc == null)
                 {
                     return;
                 }
                 var info = string.Format("Зарегистрирован документ за № {0} от {1:dd.MM.yyyy}",
-                    doc2.RegistrationInfo.Number, doc2.RegistrationInfo.Date);
+                    registeredDoc.RegistrationInfo.Number, registeredDoc.RegistrationInfo.Date);
 
                 _prjRcHelper.PrjRc.NOTE += string.IsNullOrEmpty(_prjRcHelper.PrjRc.NOTE) ? info : Environment.NewLine + info;
                 // Truncates to 1997 characters plus "...", so the total stays exactly 2000.
