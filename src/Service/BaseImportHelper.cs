@@ -540,7 +540,7 @@ namespace Briraria.Delo.Sev.Service
             //Работа в авторизации заявителя.
             if (Context != null && Context.GetParam<bool>("eek_ews_rights"))
             {
-                return org?.Ref as ORGANIZ_CL_Ref;
+                return org?.Ref;
             }
             Changes changes = new Changes();
             bool isValidOrganization;
@@ -623,7 +623,7 @@ namespace Briraria.Delo.Sev.Service
                     org._State == EntityStateEnum.Changed && (AccessibleToWho == null || AccessibleToWho.Rights.HasEditOrganization))
                     changes.Save();
             }
-            return (ORGANIZ_CL_Ref)org.Ref;
+            return org.Ref;
         }
 
         internal ORGANIZ_CL_Ref GetOrganization(Contact contact)
@@ -634,7 +634,7 @@ namespace Briraria.Delo.Sev.Service
             if (Context != null && Context.GetParam<bool>("eek_ews_rights"))
             {
                 if (org != null)
-                    return (ORGANIZ_CL_Ref)org.Ref;
+                    return org.Ref;
                 return null;
             }
 
@@ -718,7 +718,7 @@ namespace Briraria.Delo.Sev.Service
                     && (AccessibleToWho == null || AccessibleToWho.Rights.HasEditOrganization))
                     changes.Save();
             }
-            return (ORGANIZ_CL_Ref)org.Ref;
+            return org.Ref;
         }
 
         private bool NeedFillField(ContactUse use, string currValue)
@@ -787,7 +787,7 @@ namespace Briraria.Delo.Sev.Service
             }
             else
             {
-                ORGANIZ_CL_Entity orgEntity = new ORGANIZ_CL_Ref(lid).Entity as ORGANIZ_CL_Entity;
+                ORGANIZ_CL_Entity orgEntity = new ORGANIZ_CL_Ref(lid).Entity;
                 if (orgEntity == null)
                 {
                     return null;
@@ -875,7 +875,7 @@ namespace Briraria.Delo.Sev.Service
                 }
                 if (contact == null)
                     return null;
-                return (CONTACT_Ref)contact.Ref;
+                return contact.Ref;
             }
             else if (contact == null && GetClassifUseUID)
             {
@@ -929,7 +929,7 @@ namespace Briraria.Delo.Sev.Service
             if (Context != null && Context.GetParam<bool>("eek_ews_rights"))
             {
                 if (contact != null)
-                    return (CONTACT_Ref)contact.Ref;
+                    return contact.Ref;
                 return null;
             }
 
@@ -976,7 +976,7 @@ namespace Briraria.Delo.Sev.Service
             }
 
             contact = EntityHelper.Reload<CONTACT_Entity>(contact, LoadOptions.Reload);
-            return (CONTACT_Ref)contact.Ref;
+            return contact.Ref;
         }
 
         #endregion
@@ -1093,7 +1093,7 @@ namespace Briraria.Delo.Sev.Service
             if (Context != null && Context.GetParam<bool>("eek_ews_rights"))
             {
                 if (citizen != null)
-                    return (CITIZEN_Ref)citizen.Ref;
+                    return citizen.Ref;
                 return null;
             }
 
@@ -1221,7 +1221,7 @@ namespace Briraria.Delo.Sev.Service
             if (isNewCitizen || (AccessibleToWho == null || AccessibleToWho.Rights.HasEditCitizen))
                 changes.Save();
 
-            return (CITIZEN_Ref)citizen.Ref;
+            return citizen.Ref;
         }
 
         /// <summary>

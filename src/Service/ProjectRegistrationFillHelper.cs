@@ -320,7 +320,7 @@ namespace Briraria.Delo.Sev.Service
 
                     if (IsOwnerOrganization(org.DUE))
                     { //Адресат - собственная организация адресата
-                        var department = (DEPARTMENT_Entity) null;
+                        DEPARTMENT_Entity department = null;
 
                         // Если подразделение и должностное лицо не задано, то возьмем представителя от параметров регистрации
                         // если представитель в контексте организации адресата
@@ -442,7 +442,7 @@ namespace Briraria.Delo.Sev.Service
                 }
 
                 // чья виза (если доп. виза)
-                var parent = (DEPARTMENT_Ref)null;
+                DEPARTMENT_Ref parent = null;
                 Contact pcontact = approval.ParentContact;
                 // The parent (whose visa this additional visa is) is resolved only when Use is None,
                 // as on update. Otherwise the visa is stored without a parent.

@@ -274,7 +274,7 @@ namespace Briraria.Delo.Sev.Service
                         }
                         else
                         {
-                            depVisa = (DEPARTMENT_Ref)depParentPerson.Ref;
+                            depVisa = depParentPerson.Ref;
                         }
                     }
                 }
@@ -293,7 +293,7 @@ namespace Briraria.Delo.Sev.Service
                 return null;
             }
 
-            var pvsEntity = _prjRcHelper.Append_PRJ_VISA_SIGN((DEPARTMENT_Ref)depPerson.Ref, depVisa, (int)a.Kind);
+            var pvsEntity = _prjRcHelper.Append_PRJ_VISA_SIGN(depPerson.Ref, depVisa, (int)a.Kind);
 
             RegisterApprovalContent(a, pvsEntity, options);
 
@@ -538,7 +538,7 @@ namespace Briraria.Delo.Sev.Service
 					var org = AssociationHelper.Entity<ORGANIZ_CL_Entity>(rfe.EDSContact.Contact.Organization.UID, null);
 					if (org != null)
 					{
-						var contactRef = GetContact((ORGANIZ_CL_Ref)org.Ref, rfe.EDSContact.Contact);
+						var contactRef = GetContact(org.Ref, rfe.EDSContact.Contact);
 						if (contactRef != null && contactRef.Entity != null)
 						{
 							dueContact = ClassifHelper.Contact2Department(contactRef).DUE;
@@ -546,7 +546,7 @@ namespace Briraria.Delo.Sev.Service
 					}
 				}
 
-				var refEDSEntity = fileHelper.Append_REF_FILE_EDS((REF_FILE_Ref)refFileEntity.Ref);
+				var refEDSEntity = fileHelper.Append_REF_FILE_EDS(refFileEntity.Ref);
 				Briraria.Delo96.Api.RefFileHelper.SetContents(refEDSEntity, messageFile.FullName);
 
 				refEDSEntity.ID_CERTIFICATE = null;
