@@ -117,7 +117,7 @@ namespace Briraria.Delo.Sev.Service
             // already registered from this exchange, so registration is aborted with conflict 12.
             if (docRef != null)
             {
-                Collision(12, null, true);
+                Collision((int)SevCollisionCode.SecondReceiving, null, true);
             }
 
             // The card and cabinet have to be placed in the save context before Create, because
@@ -189,7 +189,7 @@ namespace Briraria.Delo.Sev.Service
 			_docRcHelper.ApplyDefaultRules();
 
 			List<string> absentList = new List<string>();
-			if (!_docRcHelper.ValidateMandatoryRules(0, absentList))
+			if (!_docRcHelper.ValidateMandatoryRules(DocMandatoryRules.Default, absentList))
 			{
 				Collision(41, string.Format("Отсутствуют значения в одном или нескольких реквизитах: {0}", string.Join(", ", absentList.ToArray())), true);
 			}
@@ -827,7 +827,7 @@ namespace Briraria.Delo.Sev.Service
 				// No certificate ID is stored, so the signature record with its check mark is
 				// built entirely in this system.
 				refFileEDS.ID_CERTIFICATE = null; // Т.к. в ССТ не указывается ЭП регистратора, а нужно поставить отметку о проверке, приходится создавать ее целиком в Дело
-				refFileEDS.CERTIFICATE_OWNER = ValidateLength(rfe.Certificate, 2000, "Владелец сертификата");
+				refFileEDS.CERTIFICATE_OWNER = ValidateLength(rfe.Certificate, REF_FILE_EDS_Helper.CERTIFICATE_OWNER_MAX_LENGTH, "Владелец сертификата");
 				// A missing signature kind becomes 0.
 				refFileEDS.ISN_SIGN_KIND = (long)rfe.KindID.GetValueOrDefault();
 				refFileEDS.SIGN_TEXT = rfe.Type;
@@ -1323,7 +1323,7 @@ namespace Briraria.Delo.Sev.Service
 		protected new int Collision(int code, string info, bool mustThrow)
 		{
             // For collision codes 12, 19 and 20 each message gets a repeat-receipt prefix.
-            string prefix = _collisionCode == 12 || _collisionCode == 19 || _collisionCode == 20 ? "Повторное получение документа по СЭВ" : string.Empty;
+            string prefix = _collisionCode == (int)SevCollisionCode.SecondReceiving || _collisionCode == (int)SevCollisionCode.SecondReceivingRejected_DEP || _collisionCode == (int)SevCollisionCode.SecondReceivingRejected_USER ? "Повторное получение документа по СЭВ" : string.Empty;
 			// When mustThrow is true the handler is expected to throw; the return value is the
 			// handler's chosen resolution.
 			return ((SevCollisionHandler)CollisionHandler).Collision(code, prefix, info, mustThrow);

@@ -1126,7 +1126,7 @@ namespace Briraria.Delo.Sev.Service
                   officialPerson.FIO,
                   DOC_RC_Helper.SEND_PERSON_MAX_LENGTH,
                   "Кому (адресат)");
-              else if (dep != null && (string.IsNullOrEmpty(dep.Name) ? "" : dep.Name).Length > 255)
+              else if (dep != null && (string.IsNullOrEmpty(dep.Name) ? "" : dep.Name).Length > DOC_RC_Helper.SEND_PERSON_MAX_LENGTH)
                 rsend.SEND_PERSON = this.ValidateLength(
                   dep.Name,
                   DOC_RC_Helper.SEND_PERSON_MAX_LENGTH,
@@ -1289,7 +1289,7 @@ namespace Briraria.Delo.Sev.Service
 
         var fileEds = fileHlp.Append_REF_FILE_EDS(rf.Ref);
         this.SetFileEdsContents(fileEds, fileRes.UniqueName);
-        fileEds.CERTIFICATE_OWNER = this.ValidateLength(eds.Certificate, 2000, "Сертификат");
+        fileEds.CERTIFICATE_OWNER = this.ValidateLength(eds.Certificate, REF_FILE_EDS_Helper.CERTIFICATE_OWNER_MAX_LENGTH, "Сертификат");
         fileEds.SIGNING_DATE = eds.Date;
         // The sign-kind ID is stored as int?, so a null kind stays null.
         fileEds.ISN_SIGN_KIND = (int?)eds.KindID;

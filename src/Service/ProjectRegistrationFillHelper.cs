@@ -53,9 +53,9 @@ namespace Briraria.Delo.Sev.Service
             _documentInfo = documentInfo;
 
             _docGroup = (new DOCGROUP_CL_Ref(dueDocGroup)).Entity;
-            // The target group must be a leaf of the project kind (RC_TYPE 3) with project
+            // The target group must be a leaf of the outgoing kind (RC_TYPE 3), with project
             // numbering enabled. Any other group stops construction.
-            if (_docGroup.RC_TYPE != 3 || _docGroup.PRJ_NUM_FLAG != 1 || !_docGroup.IsLeaf())
+            if (_docGroup.RC_TYPE != (int)DOC_TYPES.BLANK || _docGroup.PRJ_NUM_FLAG != 1 || !_docGroup.IsLeaf())
                 Collision(14, null, true);
 
             _senderOrganizationRef = senderRef;
@@ -81,7 +81,7 @@ namespace Briraria.Delo.Sev.Service
             // определяем наличие проекта с документом документом-оригиналом 
             var prj = AssociationHelper.Ref<PRJ_RC_Entity>(_mainDocument.VersionUID, _ownerOrganizationRef.DUE, _senderOrganizationRef.DUE);
             if (prj != null)
-                Collision(12, null, true);
+                Collision((int)SevCollisionCode.SecondReceiving, null, true);
 
             if (!_documentInfo.Header.Recipient.Contact.Exists(c => c.Organization.UID == _ownerOrganizationUID))
                 Collision(15, null, true);
@@ -743,14 +743,14 @@ namespace Briraria.Delo.Sev.Service
                 var bf = _isCB ? files.FirstOrDefault(f => RefFileHelper.MAIN_FILE_PDF_CB.IsMatch(f.DESCRIPTION)) : files.FirstOrDefault(f => RefFileHelper.MAIN_FILE_PDF.IsMatch(f.DESCRIPTION));
                 if (bf != null)
                 {
-                    bf.ISN_FILE_TYPE = 1;
+                    bf.ISN_FILE_TYPE = (long)REF_FILE_TYPE.MAIN;
                     return;
                 }
 
                 bf = _isCB ? files.FirstOrDefault(f => RefFileHelper.MAIN_FILE_DOCX_CB.IsMatch(f.DESCRIPTION)) : files.FirstOrDefault(f => RefFileHelper.MAIN_FILE_DOCX.IsMatch(f.DESCRIPTION));
                 if (bf != null)
                 {
-                    bf.ISN_FILE_TYPE = 1;
+                    bf.ISN_FILE_TYPE = (long)REF_FILE_TYPE.MAIN;
                     return;
                 }
             }

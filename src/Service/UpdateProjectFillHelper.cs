@@ -550,7 +550,7 @@ namespace Briraria.Delo.Sev.Service
 				Briraria.Delo96.Api.RefFileHelper.SetContents(refEDSEntity, messageFile.FullName);
 
 				refEDSEntity.ID_CERTIFICATE = null;
-				refEDSEntity.CERTIFICATE_OWNER = ValidateLength(rfe.Certificate, 2000, "Владелец сертификата");
+				refEDSEntity.CERTIFICATE_OWNER = ValidateLength(rfe.Certificate, REF_FILE_EDS_Helper.CERTIFICATE_OWNER_MAX_LENGTH, "Владелец сертификата");
 				// A missing signature kind is stored as 0.
 				refEDSEntity.ISN_SIGN_KIND = (long)rfe.KindID.GetValueOrDefault();
 				refEDSEntity.SIGN_TEXT = rfe.Type;
