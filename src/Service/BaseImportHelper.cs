@@ -127,7 +127,7 @@ namespace Briraria.Delo.Sev.Service
         {
             // Exactly one document in the list must be marked as main, otherwise Single throws
             // before the link options are checked.
-            Document d = documentList.Single(delegate(Document doc) { return doc.MainDocument; });
+            Document mainDocument = documentList.Single(delegate(Document doc) { return doc.MainDocument; });
             if (linkOptions.Use == LinkUse.None)
                 return;
 
@@ -137,7 +137,7 @@ namespace Briraria.Delo.Sev.Service
             IEnumerable<long> acceptLinkTypes = from s in linkOptions.LinkTypeList.Split(new[] { '|' }, StringSplitOptions.RemoveEmptyEntries)
                                                 select Convert.ToInt64(s);
 
-            d.Link.ForEach(delegate(Link XSDLink)
+            mainDocument.Link.ForEach(delegate(Link XSDLink)
             {
                 var links = from doc in documentList where doc.DocumentID == XSDLink.DocumentID select doc;
                 // C21 is called with true, but execution continues. With zero matches, First below
@@ -1013,9 +1013,9 @@ namespace Briraria.Delo.Sev.Service
                         regionDue = region.DUE;
                 }
             }
-            Econtact contact = privatePerson.Econtact.FirstOrDefault(c => c.Type == "e");
-            if (contact != null)
-                email = contact.Address;
+            Econtact emailContact = privatePerson.Econtact.FirstOrDefault(c => c.Type == "e");
+            if (emailContact != null)
+                email = emailContact.Address;
 
             List<CITIZEN_Entity> foundCitizen = new List<CITIZEN_Entity>();
             string messagePattern = "По реквизиту(ам): {0}. " + string.Format("Гражд.: {0}{1}.", privatePerson.FIO, string.IsNullOrEmpty(city) ? string.Empty : ", " + city);

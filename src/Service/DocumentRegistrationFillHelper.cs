@@ -124,23 +124,23 @@ namespace Briraria.Delo.Sev.Service
             // the new card and the later ToFolder call read them from that context.
             DOC_RCSaveContext.Current.CURRENT_CARD = _config.RegistrationParams.Card;
 			DOC_RCSaveContext.Current.CURRENT_CAB = _config.RegistrationParams.Cabinet;
-            DOC_RC_Entity d = _docRcHelper.Create(_docGroup.Ref);
+            DOC_RC_Entity docRc = _docRcHelper.Create(_docGroup.Ref);
 
-			d.DOC_DATE = DbDateTime.Now.Date;
-			d.RECEIPT_DATE = DbDateTime.Now;
-			d.ISN_DELIVERY = _isnDelivery;
-			d.ANNOTAT = ValidateLength(NormalizeText(_mainDocument.Annotation), 2000, "Содержание"); //Аннотация == ANNOTAT
-			d.CONSISTS = ValidateLength(NormalizeText(_mainDocument.Consists), 255, "Состав"); //Состав == CONSIST
-			d.E_DOCUMENT = (int)_mainDocument.EDocument; //Электронный == E_DOCUMENT
-			d.SENDER_NUM = _mainDocument.RegistrationInfo.Number; //Вх. регистрационный индекс корреспондента == SENDER_NUM
+			docRc.DOC_DATE = DbDateTime.Now.Date;
+			docRc.RECEIPT_DATE = DbDateTime.Now;
+			docRc.ISN_DELIVERY = _isnDelivery;
+			docRc.ANNOTAT = ValidateLength(NormalizeText(_mainDocument.Annotation), 2000, "Содержание"); //Аннотация == ANNOTAT
+			docRc.CONSISTS = ValidateLength(NormalizeText(_mainDocument.Consists), 255, "Состав"); //Состав == CONSIST
+			docRc.E_DOCUMENT = (int)_mainDocument.EDocument; //Электронный == E_DOCUMENT
+			docRc.SENDER_NUM = _mainDocument.RegistrationInfo.Number; //Вх. регистрационный индекс корреспондента == SENDER_NUM
 			
 			if (_docGroup.RC_TYPE == (int)DOC_TYPES.URLICO)
 			{
-				d.ISCOLLECTIVE = 0; // Коллективное 
+				docRc.ISCOLLECTIVE = 0; // Коллективное 
 			    if (_mainDocument.Collective != null) {
-                    d.ISCOLLECTIVE = Convert.ToInt32(_mainDocument.Collective);
+                    docRc.ISCOLLECTIVE = Convert.ToInt32(_mainDocument.Collective);
 			    }
-				d.ANONIM = 0; // Анонимное
+				docRc.ANONIM = 0; // Анонимное
 			}
 
 			AppendNote(_mainDocument.Note);
@@ -159,7 +159,7 @@ namespace Briraria.Delo.Sev.Service
 				}
 				else
 				{
-					d.SECURLEVEL = accessEntity.ISN_LCLASSIF;
+					docRc.SECURLEVEL = accessEntity.ISN_LCLASSIF;
 				}
 			}
 
@@ -177,7 +177,7 @@ namespace Briraria.Delo.Sev.Service
 			if (_noteBuilder.Length > 0)
 			{
 				NormalizeText(_noteBuilder);
-				d.NOTE = ValidateLength(_noteBuilder.ToString(), 2000, "Примечание документа");
+				docRc.NOTE = ValidateLength(_noteBuilder.ToString(), 2000, "Примечание документа");
 			}
 			// Filing and the plan date come after correspondents are registered, because
 			// RegisterPlanDate takes its date from the first correspondent's organization.
@@ -227,7 +227,7 @@ namespace Briraria.Delo.Sev.Service
 
 			// UIDs are assigned only after a successful save, because they need the ISN_DOC of the
 			// saved card; if the save fails, Collision throws first.
-			AssociationHelper.AssignUID(d.Ref.GetEntityName(), d.ISN_DOC, _mainDocument.UID, dueOwner, _senderOrganizationRef.DUE);
+			AssociationHelper.AssignUID(docRc.Ref.GetEntityName(), docRc.ISN_DOC, _mainDocument.UID, dueOwner, _senderOrganizationRef.DUE);
 			foreach (KeyValuePair<string, RESOLUTION_Ref> kvp in _registeredResolutions)
 			{
 				// Single throws if the passport has no task, or more than one, with this ID, so
@@ -807,7 +807,7 @@ namespace Briraria.Delo.Sev.Service
 					Collision(11, "Файл не найден: " + fileName, true);
 				}
 
-				string DUE_PERSON = null;
+				string duePerson = null;
 				if (rfe.EDSContact != null && rfe.EDSContact.Contact != null && rfe.EDSContact.Contact.Organization != null)
 				{
 					ORGANIZ_CL_Entity org =
@@ -817,7 +817,7 @@ namespace Briraria.Delo.Sev.Service
 						CONTACT_Ref person = GetContact(org.Ref, rfe.EDSContact.Contact);
 						if (person != null && person.Entity != null)
 						{
-							DUE_PERSON = ClassifHelper.Contact2Department(person).DUE;
+							duePerson = ClassifHelper.Contact2Department(person).DUE;
 						}
 					}
 				}
@@ -832,7 +832,7 @@ namespace Briraria.Delo.Sev.Service
 				refFileEDS.ISN_SIGN_KIND = (long)rfe.KindID.GetValueOrDefault();
 				refFileEDS.SIGN_TEXT = rfe.Type;
 				refFileEDS.SIGNING_DATE = rfe.Date;
-				refFileEDS.DUE_PERSON = DUE_PERSON;
+				refFileEDS.DUE_PERSON = duePerson;
 				refFileEDS.ISN_USER = Convert.ToInt64(WorkContext.Current.UserID);
 			}
 		}
@@ -1212,9 +1212,9 @@ namespace Briraria.Delo.Sev.Service
 			var firstFile = task.File.First();
 			// A first file whose description equals "<TaskID>.txt" is stored as the hard copy
 			// category and is taken out of the normal file loop below.
-			bool excelFile = firstFile.Description == task.TaskID + ".txt";
+			bool isHardCopy = firstFile.Description == task.TaskID + ".txt";
 
-			if (excelFile)
+			if (isHardCopy)
 			{
 				ResourceInfo resource = _documentInfo.Header.ResourceList.Resource.SingleOrDefault(r => r.UID == firstFile.ResourceID);
 				string fileName = GetResourceFileName(resource);
@@ -1244,7 +1244,7 @@ namespace Briraria.Delo.Sev.Service
 
 			if (fileUse.Use)
 			{
-				foreach (DeloFile XSDFile in excelFile ? task.File.Skip(1) : task.File)
+				foreach (DeloFile XSDFile in isHardCopy ? task.File.Skip(1) : task.File)
 				{
 					ResourceInfo resource = _documentInfo.Header.ResourceList.Resource.SingleOrDefault(r => r.UID == XSDFile.ResourceID);
 					string fileName = GetResourceFileName(resource);

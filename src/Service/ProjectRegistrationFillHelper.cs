@@ -672,7 +672,7 @@ namespace Briraria.Delo.Sev.Service
                     }
                 }
 
-                var rfileEDS = fileHelper.Append_REF_FILE_EDS(@file.Ref);
+                var rfileEDS = fileHelper.Append_REF_FILE_EDS(file.Ref);
 
                 RefFileHelper.SetContents(rfileEDS, fileUniqueName);
                 // Т.к. структура сертификата не известна, то оставим пустое значение 
@@ -740,17 +740,17 @@ namespace Briraria.Delo.Sev.Service
             {
                 // The first description matching the main-PDF pattern is marked as the main file.
                 // A DOCX match is used only when no PDF matches, and at most one file is marked.
-                var bf = _isCB ? files.FirstOrDefault(f => RefFileHelper.MAIN_FILE_PDF_CB.IsMatch(f.DESCRIPTION)) : files.FirstOrDefault(f => RefFileHelper.MAIN_FILE_PDF.IsMatch(f.DESCRIPTION));
-                if (bf != null)
+                var mainFile = _isCB ? files.FirstOrDefault(f => RefFileHelper.MAIN_FILE_PDF_CB.IsMatch(f.DESCRIPTION)) : files.FirstOrDefault(f => RefFileHelper.MAIN_FILE_PDF.IsMatch(f.DESCRIPTION));
+                if (mainFile != null)
                 {
-                    bf.ISN_FILE_TYPE = (long)REF_FILE_TYPE.MAIN;
+                    mainFile.ISN_FILE_TYPE = (long)REF_FILE_TYPE.MAIN;
                     return;
                 }
 
-                bf = _isCB ? files.FirstOrDefault(f => RefFileHelper.MAIN_FILE_DOCX_CB.IsMatch(f.DESCRIPTION)) : files.FirstOrDefault(f => RefFileHelper.MAIN_FILE_DOCX.IsMatch(f.DESCRIPTION));
-                if (bf != null)
+                mainFile = _isCB ? files.FirstOrDefault(f => RefFileHelper.MAIN_FILE_DOCX_CB.IsMatch(f.DESCRIPTION)) : files.FirstOrDefault(f => RefFileHelper.MAIN_FILE_DOCX.IsMatch(f.DESCRIPTION));
+                if (mainFile != null)
                 {
-                    bf.ISN_FILE_TYPE = (long)REF_FILE_TYPE.MAIN;
+                    mainFile.ISN_FILE_TYPE = (long)REF_FILE_TYPE.MAIN;
                     return;
                 }
             }
