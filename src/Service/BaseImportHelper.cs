@@ -1330,8 +1330,7 @@ namespace Briraria.Delo.Sev.Service
             if (foundDepts.Count == 0 || foundDepts.Count > 1)
                 return null;
 
-            DEPARTMENT_Entity department = foundDepts.Single();
-            return department;
+            return foundDepts.Single();
         }
 
         // Обертка для старых тестов без прав
@@ -1425,8 +1424,7 @@ namespace Briraria.Delo.Sev.Service
                 return null;
             }
 
-            DEPARTMENT_Entity official = foundDepts.Single();
-            return official;
+            return foundDepts.Single();
         }
 
         #endregion

@@ -581,7 +581,6 @@ namespace Briraria.Delo.Sev.Service
         // Создание одного или множества файлов
         private void RegisterFiles(List<DeloFile> fileList, string duePerson)
         {
-            var localHelper = _config.Project.FileOptions;
             // The constraint starts from files already on the project. The category depends on
             // whether these are project files or files of a visa/signature.
             var constraint = new DGFileConstraintHelper
