@@ -140,8 +140,8 @@ namespace Briraria.Delo.Sev.Service
             mainDocument.Link.ForEach(delegate(Link XSDLink)
             {
                 var links = from doc in documentList where doc.DocumentID == XSDLink.DocumentID select doc;
-                // C21 is called with true, but execution continues. With zero matches, First below
-                // throws unless the handler itself aborts.
+                // C21 is called with mustThrow set, so both handlers throw unless exactly one
+                // document matches, before First below is reached.
                 if (links.Count() != 1)
                     CollisionHandler.C21(null, true);
                 Document linkObject = links.First();

@@ -206,8 +206,9 @@ namespace Briraria.Delo.Sev.Service
             }
 
             // These run after Save so that the record's keys are the persisted ones. The first
-            // links the document UID to the batch, which line 91 reads for later versions. The
-            // second links the version UID to this record, which line 84 checks.
+            // links the document UID to the batch, which the batch lookup above reads for later
+            // versions. The second links the version UID to this record, which the repeat check
+            // at the start reads.
             AssociationHelper.AssignUID("PRJ_RC.PRJ_BATCH", currentBatchPrjRc.ISN_PRJ_BATCH, _mainDocument.UID, _ownerOrganizationRef.DUE, _senderOrganizationRef.DUE);
             AssociationHelper.AssignUID(currentBatchPrjRc.Ref.GetEntityName(), currentBatchPrjRc.ISN_PRJ, _mainDocument.VersionUID, _ownerOrganizationRef.DUE, _senderOrganizationRef.DUE);
 
