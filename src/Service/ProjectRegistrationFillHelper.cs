@@ -46,7 +46,7 @@ namespace Briraria.Delo.Sev.Service
             _prjRcHelper = new PRJ_RC_Helper
                            {
                                ViewContext = DOC_RCSaveContext.Current,
-                               Changes = new global::Briraria.Delo.Common.Changes(),
+                               Changes = new Changes(),
                                User = UserContext.Current.USER_CL
                            };
 
