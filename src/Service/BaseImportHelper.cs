@@ -1657,10 +1657,10 @@ namespace Briraria.Delo.Sev.Service
             string output = String.Empty;
             switch (kind)
             {
-                case 1:
+                case (int)ApprovalKind.Sign:
                     output = "Подписывающий";
                     break;
-                case 2:
+                case (int)ApprovalKind.Visa:
                     output = "Визирующий";
                     break;
             }
