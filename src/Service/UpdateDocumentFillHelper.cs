@@ -19,7 +19,7 @@ namespace Briraria.Delo.Sev.Service
 	/// </summary>
 	internal class UpdateDocumentFillHelper : DocumentRegistrationFillHelper
 	{
-		private readonly bool _useDocGroupSequence;
+		private readonly bool _isManualUpdate;
 		private readonly SevDocumentUpdateResult _result = new SevDocumentUpdateResult();
 		private readonly SevProtocolFile _protocol;
 		private readonly string _sender;
@@ -32,13 +32,13 @@ namespace Briraria.Delo.Sev.Service
 		/// <summary>
 		/// Создает обработчик досылки для РК <paramref name="docID"/>.
 		/// </summary>
-		/// <param name="useDocGroupSequence">Ручная досылка (правило по умолчанию): длинный текст обрезается без коллизии.</param>
+		/// <param name="isManualUpdate">Ручная досылка (правило по умолчанию): длинный текст обрезается без коллизии.</param>
 		internal UpdateDocumentFillHelper(long docID, DocumentInfo documentInfo, DocumentReceiveRuleConfig config,
-			string messageDirectory, DEPARTMENT_Entity owner, ORGANIZ_CL_Ref senderRef, bool useDocGroupSequence, int collisionCode)
+			string messageDirectory, DEPARTMENT_Entity owner, ORGANIZ_CL_Ref senderRef, bool isManualUpdate, int collisionCode)
 			: base(documentInfo, new DOC_RC_Ref(docID).Entity.DUE_DOCGROUP, config, messageDirectory, owner, senderRef, collisionCode)
 		{
 			UserContext.Current.ReLoad();
-			_useDocGroupSequence = useDocGroupSequence;
+			_isManualUpdate = isManualUpdate;
 			_mainDocument = documentInfo.DocumentList.Document.Single(d => d.MainDocument);
 			_docRcHelper.DocRc = EntityHelper.LoadForEdit<DOC_RC_Entity>(new DOC_RC_Ref(docID));
 			_docRcHelper.User = UserContext.Current.USER_CL;
@@ -482,7 +482,7 @@ namespace Briraria.Delo.Sev.Service
 		/// </summary>
 		private string Text(string text, int length, string fieldName)
 		{
-			return _useDocGroupSequence && text != null && text.Length > length
+			return _isManualUpdate && text != null && text.Length > length
 				? text.Substring(0, length - 3) + "..."
 				: ValidateLength(text, length, fieldName);
 		}
