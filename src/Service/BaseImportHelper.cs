@@ -127,7 +127,7 @@ namespace Briraria.Delo.Sev.Service
         {
             // Exactly one document in the list must be marked as main, otherwise Single throws
             // before the link options are checked.
-            Document d = documentList.Single(delegate(Document doc) { return doc.MainDocument; });
+            Document mainDocument = documentList.Single(delegate(Document doc) { return doc.MainDocument; });
             if (linkOptions.Use == LinkUse.None)
                 return;
 
@@ -137,11 +137,11 @@ namespace Briraria.Delo.Sev.Service
             IEnumerable<long> acceptLinkTypes = from s in linkOptions.LinkTypeList.Split(new[] { '|' }, StringSplitOptions.RemoveEmptyEntries)
                                                 select Convert.ToInt64(s);
 
-            d.Link.ForEach(delegate(Link XSDLink)
+            mainDocument.Link.ForEach(delegate(Link XSDLink)
             {
                 var links = from doc in documentList where doc.DocumentID == XSDLink.DocumentID select doc;
-                // C21 is called with true, but execution continues. With zero matches, First below
-                // throws unless the handler itself aborts.
+                // C21 is called with mustThrow set, so both handlers throw unless exactly one
+                // document matches, before First below is reached.
                 if (links.Count() != 1)
                     CollisionHandler.C21(null, true);
                 Document linkObject = links.First();
@@ -540,7 +540,7 @@ namespace Briraria.Delo.Sev.Service
             //Работа в авторизации заявителя.
             if (Context != null && Context.GetParam<bool>("eek_ews_rights"))
             {
-                return org?.Ref as ORGANIZ_CL_Ref;
+                return org?.Ref;
             }
             Changes changes = new Changes();
             bool isValidOrganization;
@@ -623,7 +623,7 @@ namespace Briraria.Delo.Sev.Service
                     org._State == EntityStateEnum.Changed && (AccessibleToWho == null || AccessibleToWho.Rights.HasEditOrganization))
                     changes.Save();
             }
-            return (ORGANIZ_CL_Ref)org.Ref;
+            return org.Ref;
         }
 
         internal ORGANIZ_CL_Ref GetOrganization(Contact contact)
@@ -634,7 +634,7 @@ namespace Briraria.Delo.Sev.Service
             if (Context != null && Context.GetParam<bool>("eek_ews_rights"))
             {
                 if (org != null)
-                    return (ORGANIZ_CL_Ref)org.Ref;
+                    return org.Ref;
                 return null;
             }
 
@@ -718,7 +718,7 @@ namespace Briraria.Delo.Sev.Service
                     && (AccessibleToWho == null || AccessibleToWho.Rights.HasEditOrganization))
                     changes.Save();
             }
-            return (ORGANIZ_CL_Ref)org.Ref;
+            return org.Ref;
         }
 
         private bool NeedFillField(ContactUse use, string currValue)
@@ -787,7 +787,7 @@ namespace Briraria.Delo.Sev.Service
             }
             else
             {
-                ORGANIZ_CL_Entity orgEntity = new ORGANIZ_CL_Ref(lid).Entity as ORGANIZ_CL_Entity;
+                ORGANIZ_CL_Entity orgEntity = new ORGANIZ_CL_Ref(lid).Entity;
                 if (orgEntity == null)
                 {
                     return null;
@@ -875,7 +875,7 @@ namespace Briraria.Delo.Sev.Service
                 }
                 if (contact == null)
                     return null;
-                return (CONTACT_Ref)contact.Ref;
+                return contact.Ref;
             }
             else if (contact == null && GetClassifUseUID)
             {
@@ -929,7 +929,7 @@ namespace Briraria.Delo.Sev.Service
             if (Context != null && Context.GetParam<bool>("eek_ews_rights"))
             {
                 if (contact != null)
-                    return (CONTACT_Ref)contact.Ref;
+                    return contact.Ref;
                 return null;
             }
 
@@ -976,7 +976,7 @@ namespace Briraria.Delo.Sev.Service
             }
 
             contact = EntityHelper.Reload<CONTACT_Entity>(contact, LoadOptions.Reload);
-            return (CONTACT_Ref)contact.Ref;
+            return contact.Ref;
         }
 
         #endregion
@@ -1013,9 +1013,9 @@ namespace Briraria.Delo.Sev.Service
                         regionDue = region.DUE;
                 }
             }
-            Econtact contact = privatePerson.Econtact.FirstOrDefault(c => c.Type == "e");
-            if (contact != null)
-                email = contact.Address;
+            Econtact emailContact = privatePerson.Econtact.FirstOrDefault(c => c.Type == "e");
+            if (emailContact != null)
+                email = emailContact.Address;
 
             List<CITIZEN_Entity> foundCitizen = new List<CITIZEN_Entity>();
             string messagePattern = "По реквизиту(ам): {0}. " + string.Format("Гражд.: {0}{1}.", privatePerson.FIO, string.IsNullOrEmpty(city) ? string.Empty : ", " + city);
@@ -1093,7 +1093,7 @@ namespace Briraria.Delo.Sev.Service
             if (Context != null && Context.GetParam<bool>("eek_ews_rights"))
             {
                 if (citizen != null)
-                    return (CITIZEN_Ref)citizen.Ref;
+                    return citizen.Ref;
                 return null;
             }
 
@@ -1221,7 +1221,7 @@ namespace Briraria.Delo.Sev.Service
             if (isNewCitizen || (AccessibleToWho == null || AccessibleToWho.Rights.HasEditCitizen))
                 changes.Save();
 
-            return (CITIZEN_Ref)citizen.Ref;
+            return citizen.Ref;
         }
 
         /// <summary>
@@ -1330,8 +1330,7 @@ namespace Briraria.Delo.Sev.Service
             if (foundDepts.Count == 0 || foundDepts.Count > 1)
                 return null;
 
-            DEPARTMENT_Entity department = foundDepts.Single();
-            return department;
+            return foundDepts.Single();
         }
 
         // Обертка для старых тестов без прав
@@ -1425,8 +1424,7 @@ namespace Briraria.Delo.Sev.Service
                 return null;
             }
 
-            DEPARTMENT_Entity official = foundDepts.Single();
-            return official;
+            return foundDepts.Single();
         }
 
         #endregion
@@ -1659,10 +1657,10 @@ namespace Briraria.Delo.Sev.Service
             string output = String.Empty;
             switch (kind)
             {
-                case 1:
+                case (int)ApprovalKind.Sign:
                     output = "Подписывающий";
                     break;
-                case 2:
+                case (int)ApprovalKind.Visa:
                     output = "Визирующий";
                     break;
             }

@@ -46,16 +46,16 @@ namespace Briraria.Delo.Sev.Service
             _prjRcHelper = new PRJ_RC_Helper
                            {
                                ViewContext = DOC_RCSaveContext.Current,
-                               Changes = new global::Briraria.Delo.Common.Changes(),
+                               Changes = new Changes(),
                                User = UserContext.Current.USER_CL
                            };
 
             _documentInfo = documentInfo;
 
             _docGroup = (new DOCGROUP_CL_Ref(dueDocGroup)).Entity;
-            // The target group must be a leaf of the project kind (RC_TYPE 3) with project
+            // The target group must be a leaf of the outgoing kind (RC_TYPE 3), with project
             // numbering enabled. Any other group stops construction.
-            if (_docGroup.RC_TYPE != 3 || _docGroup.PRJ_NUM_FLAG != 1 || !_docGroup.IsLeaf())
+            if (_docGroup.RC_TYPE != (int)DOC_TYPES.BLANK || _docGroup.PRJ_NUM_FLAG != 1 || !_docGroup.IsLeaf())
                 Collision(14, null, true);
 
             _senderOrganizationRef = senderRef;
@@ -81,7 +81,7 @@ namespace Briraria.Delo.Sev.Service
             // определяем наличие проекта с документом документом-оригиналом 
             var prj = AssociationHelper.Ref<PRJ_RC_Entity>(_mainDocument.VersionUID, _ownerOrganizationRef.DUE, _senderOrganizationRef.DUE);
             if (prj != null)
-                Collision(12, null, true);
+                Collision((int)SevCollisionCode.SecondReceiving, null, true);
 
             if (!_documentInfo.Header.Recipient.Contact.Exists(c => c.Organization.UID == _ownerOrganizationUID))
                 Collision(15, null, true);
@@ -206,8 +206,9 @@ namespace Briraria.Delo.Sev.Service
             }
 
             // These run after Save so that the record's keys are the persisted ones. The first
-            // links the document UID to the batch, which line 91 reads for later versions. The
-            // second links the version UID to this record, which line 84 checks.
+            // links the document UID to the batch, which the batch lookup above reads for later
+            // versions. The second links the version UID to this record, which the repeat check
+            // at the start reads.
             AssociationHelper.AssignUID("PRJ_RC.PRJ_BATCH", currentBatchPrjRc.ISN_PRJ_BATCH, _mainDocument.UID, _ownerOrganizationRef.DUE, _senderOrganizationRef.DUE);
             AssociationHelper.AssignUID(currentBatchPrjRc.Ref.GetEntityName(), currentBatchPrjRc.ISN_PRJ, _mainDocument.VersionUID, _ownerOrganizationRef.DUE, _senderOrganizationRef.DUE);
 
@@ -320,7 +321,7 @@ namespace Briraria.Delo.Sev.Service
 
                     if (IsOwnerOrganization(org.DUE))
                     { //Адресат - собственная организация адресата
-                        var department = (DEPARTMENT_Entity) null;
+                        DEPARTMENT_Entity department = null;
 
                         // Если подразделение и должностное лицо не задано, то возьмем представителя от параметров регистрации
                         // если представитель в контексте организации адресата
@@ -442,7 +443,7 @@ namespace Briraria.Delo.Sev.Service
                 }
 
                 // чья виза (если доп. виза)
-                var parent = (DEPARTMENT_Ref)null;
+                DEPARTMENT_Ref parent = null;
                 Contact pcontact = approval.ParentContact;
                 // The parent (whose visa this additional visa is) is resolved only when Use is None,
                 // as on update. Otherwise the visa is stored without a parent.
@@ -581,7 +582,6 @@ namespace Briraria.Delo.Sev.Service
         // Создание одного или множества файлов
         private void RegisterFiles(List<DeloFile> fileList, string duePerson)
         {
-            var localHelper = _config.Project.FileOptions;
             // The constraint starts from files already on the project. The category depends on
             // whether these are project files or files of a visa/signature.
             var constraint = new DGFileConstraintHelper
@@ -672,7 +672,7 @@ namespace Briraria.Delo.Sev.Service
                     }
                 }
 
-                var rfileEDS = fileHelper.Append_REF_FILE_EDS(@file.Ref);
+                var rfileEDS = fileHelper.Append_REF_FILE_EDS(file.Ref);
 
                 RefFileHelper.SetContents(rfileEDS, fileUniqueName);
                 // Т.к. структура сертификата не известна, то оставим пустое значение 
@@ -740,17 +740,17 @@ namespace Briraria.Delo.Sev.Service
             {
                 // The first description matching the main-PDF pattern is marked as the main file.
                 // A DOCX match is used only when no PDF matches, and at most one file is marked.
-                var bf = _isCB ? files.FirstOrDefault(f => RefFileHelper.MAIN_FILE_PDF_CB.IsMatch(f.DESCRIPTION)) : files.FirstOrDefault(f => RefFileHelper.MAIN_FILE_PDF.IsMatch(f.DESCRIPTION));
-                if (bf != null)
+                var mainFile = _isCB ? files.FirstOrDefault(f => RefFileHelper.MAIN_FILE_PDF_CB.IsMatch(f.DESCRIPTION)) : files.FirstOrDefault(f => RefFileHelper.MAIN_FILE_PDF.IsMatch(f.DESCRIPTION));
+                if (mainFile != null)
                 {
-                    bf.ISN_FILE_TYPE = 1;
+                    mainFile.ISN_FILE_TYPE = (long)REF_FILE_TYPE.MAIN;
                     return;
                 }
 
-                bf = _isCB ? files.FirstOrDefault(f => RefFileHelper.MAIN_FILE_DOCX_CB.IsMatch(f.DESCRIPTION)) : files.FirstOrDefault(f => RefFileHelper.MAIN_FILE_DOCX.IsMatch(f.DESCRIPTION));
-                if (bf != null)
+                mainFile = _isCB ? files.FirstOrDefault(f => RefFileHelper.MAIN_FILE_DOCX_CB.IsMatch(f.DESCRIPTION)) : files.FirstOrDefault(f => RefFileHelper.MAIN_FILE_DOCX.IsMatch(f.DESCRIPTION));
+                if (mainFile != null)
                 {
-                    bf.ISN_FILE_TYPE = 1;
+                    mainFile.ISN_FILE_TYPE = (long)REF_FILE_TYPE.MAIN;
                     return;
                 }
             }
